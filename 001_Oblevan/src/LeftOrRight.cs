@@ -1,0 +1,6 @@
+public enum LeftOrRight
+{
+    None = 0,
+    Left,
+    Right
+}

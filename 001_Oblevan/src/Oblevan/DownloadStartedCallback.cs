@@ -1,0 +1,4 @@
+namespace Oblevan
+{
+    public delegate void DownloadStartedCallback();
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Oblevan
+{
+    [Serializable]
+    public struct ExperimentalFeature
+    {
+        public string name;
+        public bool isActive;
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Oblevan
+{
+    [Serializable]
+    public struct ImageType
+    {
+        public string Name;
+        public string SOPClassUID;
+    }
+}

@@ -1,0 +1,12 @@
+namespace Oblevan
+{
+    public enum InteractionType
+    {
+        SmartTool = 0,
+        Brush,
+        Move,
+        LabelPicker,
+        Zoom,
+        Eraser
+    }
+}

@@ -1,0 +1,10 @@
+namespace Oblevan
+{
+    public enum MeasurementType
+    {
+        None = 0,
+        Angle,
+        DirectedDistance,
+        RelativeDistance,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Oblevan
+{
+    public enum ModelType
+    {
+        None = 0,
+        Analyzed,
+        Corrected
+    }
+}
