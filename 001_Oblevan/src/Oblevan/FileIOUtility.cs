@@ -54,7 +54,7 @@ namespace Oblevan
             return result;
         }
 
-        public static byte[] CompressBytes(byte[] bytes)
+        public static byte[] CompressBytes(this byte[] bytes)
         {
             if (bytes != null)
             {

@@ -129,8 +129,8 @@ namespace Oblevan
         }
 
         /// <summary>
-        /// Laterality is written as an int in this overload, while the single-argument overload
-        /// writes the metadata laterality string under the same field name.
+        /// Laterality is written as an int (LeftOrRight) in this overload, while the single-argument
+        /// overload writes the metadata laterality string under the same field name; the reader takes both.
         /// </summary>
         public DMesh.DMeshObject ToDMeshObject(float[] seedCoords, int laterality)
         {

@@ -28,7 +28,7 @@ namespace Oblevan
 
                     ParsedLogEntry entry = ParseEntry(line);
 
-                    if (entry.MessageType == MessageType.None || entry.Message.Length == 0)
+                    if (entry.MessageType == MessageType.Unknown || entry.Message.Length == 0)
                         continue;
 
                     parsedLog.Add(entry);
@@ -42,7 +42,7 @@ namespace Oblevan
         {
             List<ParsedLogEntry> parsedLog = new List<ParsedLogEntry>();
 
-            VerbosityLevel allowedVerbosity = ProductManager.isInternalBuild ? VerbosityLevel.VERBOSE : VerbosityLevel.BASIC;
+            VerbosityLevel allowedVerbosity = ProductManager.isInternalBuild ? VerbosityLevel.Level4 : VerbosityLevel.Level1;
 
             foreach (string line in logLines)
             {
@@ -51,7 +51,7 @@ namespace Oblevan
 
                 ParsedLogEntry entry = ParseEntry(line);
 
-                if (entry.MessageType == MessageType.None || entry.Message.Length == 0 || entry.VerbosityLevel > allowedVerbosity)
+                if (entry.MessageType == MessageType.Unknown || entry.Message.Length == 0 || entry.VerbosityLevel > allowedVerbosity)
                 {
                     continue;
                 }

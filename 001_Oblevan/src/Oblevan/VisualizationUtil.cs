@@ -9,7 +9,7 @@ namespace Oblevan
     /// </summary>
     public delegate void VolumeMeshingCallback(bool success, bool terminated = false);
     public delegate void SolverStatusCallback(string status);
-    public enum ProductName { Common, CMF, Bonelogic, OrthoAnkle, OrthoWrist, Osteotomy }
+    public enum ProductName { Common, CMF, Bonelogic, OrthoAnkle, OrthoWrist, Osteotomy, Leg, Shoulder }
     public enum RoentgenType { Full, Selective }
     /// <summary>
     /// Numbering starts at 1, so default(VerbosityLevel) is 0 and matches no named member. Check

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using static Oblevan.DMesh.DMeshLibrary;
+using static Oblevan.DMeshLibrary;
 using UnityEngine;
 using UnityEngine.Rendering;
 

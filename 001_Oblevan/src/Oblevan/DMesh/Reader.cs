@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using UnityEngine;
-using static FileIOUtility;
+using static Oblevan.FileIOUtility;
 using Object = System.Object;
 
 namespace Oblevan.DMesh
@@ -760,7 +760,7 @@ namespace Oblevan.DMesh
                     else if (field.label == "imageID")
                         imageID = GetString(buffer, byteShift + 32, field.bufferLength);
                     else if (field.label == "laterality")
-                        laterality = GetString(buffer, byteShift + 32, field.bufferLength);
+                        laterality = field.size == 1 ? GetString(buffer, byteShift + 32, field.bufferLength) : new[] { "", "L", "R" }[BitConverter.ToInt32(buffer, byteShift + 32)];
                     byteShift += 32 + field.bufferLength;
                 }
             }
@@ -770,7 +770,7 @@ namespace Oblevan.DMesh
             if (laterality == null)
                 laterality = caseData != null ? caseData.laterality : string.Empty;
             return new MedicalImage<short>(shortArr, dimensions, voxelSize, dicomToPatient, accessionString, 
-                patientString, patientID, bodyPart, laterality, imageID) { meshHU = meshHU };
+                patientString, patientID, bodyPart, laterality, imageID, false, null) { meshHU = meshHU };
         }
     }
 }

@@ -1,0 +1,39 @@
+// Stand-in for Ookii.Dialogs.WinForms (not served by the package registry): each Vista dialog hands on
+// to the Windows Forms dialog of the same kind, which runs under Mono.
+using System;
+using System.Windows.Forms;
+
+namespace Ookii.Dialogs.WinForms
+{
+    public class VistaFolderBrowserDialog : IDisposable
+    {
+        readonly FolderBrowserDialog dialog = new FolderBrowserDialog();
+        public Environment.SpecialFolder RootFolder { get => dialog.RootFolder; set => dialog.RootFolder = value; }
+        public string Description { get => dialog.Description; set => dialog.Description = value ?? string.Empty; }
+        public string SelectedPath { get => dialog.SelectedPath; set => dialog.SelectedPath = value ?? string.Empty; }
+        public DialogResult ShowDialog() => dialog.ShowDialog();
+        public void Dispose() => dialog.Dispose();
+    }
+
+    public class VistaSaveFileDialog : IDisposable
+    {
+        readonly SaveFileDialog dialog = new SaveFileDialog();
+        public string Filter { get => dialog.Filter; set => dialog.Filter = value; }
+        public string Title { get => dialog.Title; set => dialog.Title = value; }
+        public string FileName { get => dialog.FileName; set => dialog.FileName = value; }
+        public string InitialDirectory { get => dialog.InitialDirectory; set => dialog.InitialDirectory = value; }
+        public DialogResult ShowDialog() => dialog.ShowDialog();
+        public void Dispose() => dialog.Dispose();
+    }
+
+    public class VistaOpenFileDialog : IDisposable
+    {
+        readonly OpenFileDialog dialog = new OpenFileDialog();
+        public string Filter { get => dialog.Filter; set => dialog.Filter = value; }
+        public string Title { get => dialog.Title; set => dialog.Title = value; }
+        public string FileName { get => dialog.FileName; set => dialog.FileName = value; }
+        public string InitialDirectory { get => dialog.InitialDirectory; set => dialog.InitialDirectory = value; }
+        public DialogResult ShowDialog() => dialog.ShowDialog();
+        public void Dispose() => dialog.Dispose();
+    }
+}

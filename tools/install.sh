@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# Installs what this machine needs from Debian to build, run and test the project.
+set -euo pipefail
+packages=(mono-complete xvfb xauth xdotool)
+missing=()
+for p in "${packages[@]}"; do
+  dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")
+done
+if [ ${#missing[@]} -gt 0 ]; then
+  export DEBIAN_FRONTEND=noninteractive
+  apt-get update -qq
+  apt-get install -y -qq "${missing[@]}" >/dev/null
+fi
