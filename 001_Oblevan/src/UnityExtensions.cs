@@ -1,5 +1,6 @@
 using Oblevan.DMesh;
 using UnityEngine;
+using Mesh = UnityEngine.Mesh;
 
 public static class UnityExtensions
 {

@@ -5,10 +5,10 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public class Object
+    public partial class Object
     {
         internal bool destroyed;
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
@@ -77,6 +77,8 @@ namespace UnityEngine
 
     public static partial class Application
     {
+        public static int targetFrameRate { get; set; } = -1;
+
         /// <summary>The folder of the program, plus "Oblevan_Data", as a Unity player names it.</summary>
         public static string dataPath =>
             Environment.GetEnvironmentVariable("OBLEVAN_DATA_PATH") ??

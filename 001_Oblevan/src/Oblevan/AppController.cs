@@ -161,7 +161,7 @@ namespace Oblevan
                 Debug.Log("License check message: " + message);
                 if (isUpdateAvailable)
                 {
-                    NotificationUtility.IssueInformation("UpdateAvailable", null, () => {
+                    NotificationUtility.IssueInformation("UpdateAvailable", (string[])null, () => {
                         Application.OpenURL(updateUrl);
                     });
                 }

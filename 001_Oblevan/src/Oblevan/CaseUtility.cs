@@ -107,7 +107,7 @@ namespace Oblevan
             catch (Exception e)
             {
                 Debug.LogError("Error opening case file: " + e.ToString());
-                NotificationUtility.IssueInformation("CaseCorrupted", null, null);
+                NotificationUtility.IssueInformation("CaseCorrupted", (string[])null, null);
             }
         }
 

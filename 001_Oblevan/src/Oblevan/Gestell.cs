@@ -40,6 +40,7 @@ namespace Oblevan
             isCloudBuild = productInformation.cloudBuild;
             isDemoBuild = productInformation.demoBuild;
             isReleaseCandidate = productInformation.releaseCandidate;
+            useLimitedFeatures = productInformation.limitedFeatures;
             // The ID is computed before the build number is reformatted, so it never depends on
             // the build string.
             customerID = ComputeCustomerID();

@@ -189,7 +189,7 @@ namespace Oblevan
             instance.openPopup = true;
         }
 
-        public static void OpenModelChangePopup(ModelChangePopupCallback callback, bool[] args) 
+        public static void OpenModelChangePopup(ModelChangePopupCallback callback, params bool[] args) 
         {
             instance.modelChangePopup.callback = callback;
             instance.popupQueue.Enqueue(new Popup(instance.modelChangePopup, args));

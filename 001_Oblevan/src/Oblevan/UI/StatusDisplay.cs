@@ -35,8 +35,16 @@ namespace Oblevan.UI
 			instance.statusMessages = Enumerable.Repeat(string.Empty, count).ToArray();
 		}
 
-		public static void SetStatus(string message, int viewIndex = 0, bool logMessage = true)
+		/// <summary>
+		/// animated shows the loading icon beside the message; a message always brings the display up,
+		/// which is what forcePopup asks for.
+		/// </summary>
+		public static void SetStatus(string message = null, int viewIndex = 0, bool logMessage = true, bool animated = false, bool forcePopup = false)
 		{
+			if (instance.loadingIcon != null)
+			{
+				instance.loadingIcon.isVisible = animated;
+			}
 			// A null message clears the slot for that view.
 			if (message != null)
 			{

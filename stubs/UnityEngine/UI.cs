@@ -1,0 +1,485 @@
+// Stand-in for the Unity engine (the host program, which is not rebuilt): events, the UI event system and
+// the UI widgets (UnityEngine.UI, TextMesh Pro, and the RangeSlider of the UI Extensions asset). Widgets
+// hold their state and raise their events as Unity's do; rendering and layout are not rebuilt, so colour
+// fades and layout rebuilds accept their calls and draw nothing.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.EventSystems;
+using UnityEngine.Events;
+using UnityEngine.UI;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+
+    /// <summary>Listeners added at run time; they are not serialized, so Instantiate does not copy them.</summary>
+    [Serializable]
+    public abstract class UnityEventBase
+    {
+        [NonSerialized] readonly List<Delegate> calls = new List<Delegate>();
+        public void RemoveAllListeners() => calls.Clear();
+        protected void Add(Delegate call) => calls.Add(call);
+        protected void Remove(Delegate call) => calls.Remove(call);
+        protected IEnumerable<T> Calls<T>() => calls.ToList().Cast<T>();
+    }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        public void AddListener(UnityAction call) => Add(call);
+        public void RemoveListener(UnityAction call) => Remove(call);
+        public void Invoke() { foreach (UnityAction call in Calls<UnityAction>()) call(); }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0> call) => Add(call);
+        public void RemoveListener(UnityAction<T0> call) => Remove(call);
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in Calls<UnityAction<T0>>()) call(arg0); }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0, T1> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1> call) => Add(call);
+        public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
+        public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> call in Calls<UnityAction<T0, T1>>()) call(arg0, arg1); }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        protected virtual void Awake() { }
+        protected virtual void OnEnable() { }
+        protected virtual void Start() { }
+        protected virtual void OnDisable() { }
+        protected virtual void OnDestroy() { }
+        protected virtual void OnRectTransformDimensionsChange() { }
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+
+    public class EventSystem : UIBehaviour
+    {
+        public static EventSystem current { get; set; }
+        public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+        protected override void OnEnable() => current = this;
+    }
+
+    public class BaseEventData { }
+
+    public class PointerEventData : BaseEventData
+    {
+        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public InputButton button;
+    }
+
+    public interface IEventSystemHandler { }
+    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+}
+
+namespace UnityEngine
+{
+    public sealed class Canvas : Behaviour
+    {
+        /// <summary>Layout is not computed: nothing to update.</summary>
+        public static void ForceUpdateCanvases() { }
+    }
+
+    public sealed class Camera : Behaviour
+    {
+        public float fieldOfView = 60f;
+
+        /// <summary>Perspective projection onto the screen: pixels from the bottom left, z the depth.</summary>
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            Vector3 p = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            float f = Screen.height / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
+            return new Vector3(Screen.width / 2f + p.x * f / p.z, Screen.height / 2f + p.y * f / p.z, p.z);
+        }
+    }
+
+    public static class RectTransformUtility
+    {
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam != null ? cam.WorldToScreenPoint(worldPoint) : worldPoint;
+    }
+
+    public class Renderer : Component { }
+
+    public class SpriteRenderer : Renderer
+    {
+        public Color color = Color.white;
+    }
+
+    [Serializable]
+    public struct Keyframe
+    {
+        public float time, value;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+    }
+
+    /// <summary>A curve of straight segments between its keys, constant beyond them.</summary>
+    [Serializable]
+    public class AnimationCurve
+    {
+        [SerializeField] Keyframe[] m_Keys;
+        public AnimationCurve(params Keyframe[] keys) { m_Keys = keys.OrderBy(k => k.time).ToArray(); }
+
+        public float Evaluate(float time)
+        {
+            if (m_Keys.Length == 0) return 0f;
+            int i = Array.FindIndex(m_Keys, k => k.time > time);
+            if (i == 0) return m_Keys[0].value;
+            if (i < 0) return m_Keys[m_Keys.Length - 1].value;
+            Keyframe a = m_Keys[i - 1], b = m_Keys[i];
+            return Mathf.Lerp(a.value, b.value, (time - a.time) / (b.time - a.time));
+        }
+    }
+
+    [Serializable]
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    [Serializable]
+    public struct ColorBlock
+    {
+        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public float colorMultiplier, fadeDuration;
+
+        public static ColorBlock defaultColorBlock => new ColorBlock
+        {
+            normalColor = new Color32(255, 255, 255, 255),
+            highlightedColor = new Color32(245, 245, 245, 255),
+            pressedColor = new Color32(200, 200, 200, 255),
+            selectedColor = new Color32(245, 245, 245, 255),
+            disabledColor = new Color32(200, 200, 200, 128),
+            colorMultiplier = 1f,
+            fadeDuration = 0.1f,
+        };
+    }
+
+    public abstract class Graphic : UIBehaviour
+    {
+        [SerializeField] Color m_Color = Color.white;
+        [SerializeField] bool m_RaycastTarget = true;
+        public virtual Color color { get => m_Color; set => m_Color = value; }
+        public bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+        public RectTransform rectTransform => (RectTransform)transform;
+        /// <summary>Rendering is not rebuilt: the fade is not drawn.</summary>
+        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { }
+    }
+
+    public abstract class MaskableGraphic : Graphic { }
+
+    public class Image : MaskableGraphic { }
+
+    public class Text : MaskableGraphic
+    {
+        [SerializeField] string m_Text = string.Empty;
+        public virtual string text { get => m_Text; set => m_Text = value ?? string.Empty; }
+        public int fontSize = 14;
+        internal override string Describe() => "text \"" + m_Text + "\"";
+    }
+
+    public class Selectable : UIBehaviour
+    {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
+
+        [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
+        [SerializeField] Transition m_Transition = Transition.ColorTint;
+        [SerializeField] Graphic m_TargetGraphic;
+        [SerializeField] bool m_Interactable = true;
+
+        public ColorBlock colors { get => m_Colors; set { m_Colors = value; Transit(); } }
+        public Transition transition { get => m_Transition; set => m_Transition = value; }
+        public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
+        public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
+        public bool interactable
+        {
+            get => m_Interactable;
+            set { if (m_Interactable == value) return; m_Interactable = value; Transit(); }
+        }
+        public virtual bool IsInteractable() => m_Interactable;
+
+        public virtual void Select()
+        {
+            if (EventSystem.current) EventSystem.current.SetSelectedGameObject(gameObject);
+        }
+
+        protected override void OnEnable() => Transit();
+
+        void Transit()
+        {
+            if (isActiveAndEnabled) DoStateTransition(m_Interactable ? SelectionState.Normal : SelectionState.Disabled, true);
+        }
+
+        /// <summary>Rendering is not rebuilt: the colour of the state is not drawn.</summary>
+        protected virtual void DoStateTransition(SelectionState state, bool instant) { }
+
+        /// <summary>
+        /// Why a click does not reach this widget, or null: inactive, not interactable, or covered by an
+        /// overlay (an active, stretched child image that catches the ray, as a disabling cover does).
+        /// </summary>
+        internal string Blocked()
+        {
+            if (!IsActive()) return "is not active";
+            if (!IsInteractable()) return "is not interactable";
+            Transform cover = transform.children.FirstOrDefault(c => c.gameObject.activeSelf && ((RectTransform)c).stretched
+                && c.GetComponent<Image>() is Image i && i.enabled && i.raycastTarget);
+            return cover != null ? "is covered by " + cover.name : null;
+        }
+
+        internal virtual void Click() { }
+        protected string State() => Blocked() is string reason ? " (" + reason.Substring(3) + ")" : string.Empty;
+
+        internal override void Dress()
+        {
+            if (!m_TargetGraphic) m_TargetGraphic = GetComponent<Graphic>() ?? gameObject.AddComponent<Image>();
+        }
+
+        protected void Label<T>(string name) where T : Component
+        {
+            if (transform.childCount == 0) Player.Child<T>(this, name);
+        }
+    }
+
+    public class Button : Selectable
+    {
+        [Serializable] public class ButtonClickedEvent : UnityEvent { }
+        [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
+        internal override void Click() => m_OnClick.Invoke();
+        internal override string Describe() => "button" + State();
+        internal override void Dress() { base.Dress(); Label<TMPro.TextMeshProUGUI>("Text"); }
+    }
+
+    public class Toggle : Selectable
+    {
+        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
+        [SerializeField] bool m_IsOn;
+        [SerializeField] ToggleGroup m_Group;
+        public ToggleEvent onValueChanged = new ToggleEvent();
+
+        public bool isOn { get => m_IsOn; set => Set(value, true); }
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        public ToggleGroup group
+        {
+            get => m_Group;
+            set
+            {
+                if (m_Group) m_Group.toggles.Remove(this);
+                m_Group = value;
+                if (m_Group && IsActive()) m_Group.Register(this);
+            }
+        }
+
+        /// <summary>A group that does not allow switching off keeps one toggle on; turning one on turns the others off.</summary>
+        void Set(bool value, bool sendCallback)
+        {
+            if (m_IsOn == value) return;
+            m_IsOn = value;
+            if (m_Group && m_Group.isActiveAndEnabled && IsActive() && (m_IsOn || !m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff))
+            {
+                m_IsOn = true;
+                m_Group.NotifyToggleOn(this, sendCallback);
+            }
+            if (sendCallback) onValueChanged.Invoke(m_IsOn);
+        }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            if (m_Group) m_Group.Register(this);
+        }
+
+        protected override void OnDisable()
+        {
+            if (m_Group) m_Group.toggles.Remove(this);
+        }
+
+        internal override void Click() => isOn = !isOn;
+        internal override string Describe() => "toggle " + (m_IsOn ? "on" : "off") + State();
+        internal override void Dress() { base.Dress(); Label<TMPro.TextMeshProUGUI>("Label"); }
+    }
+
+    public class ToggleGroup : UIBehaviour
+    {
+        [SerializeField] bool m_AllowSwitchOff;
+        [NonSerialized] internal readonly List<Toggle> toggles = new List<Toggle>();
+        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
+
+        internal void Register(Toggle toggle)
+        {
+            if (!toggles.Contains(toggle)) toggles.Add(toggle);
+        }
+
+        internal void NotifyToggleOn(Toggle toggle, bool sendCallback)
+        {
+            foreach (Toggle other in toggles.ToList())
+                if (other != toggle)
+                {
+                    if (sendCallback) other.isOn = false;
+                    else other.SetIsOnWithoutNotify(false);
+                }
+        }
+
+        public bool AnyTogglesOn() => toggles.Any(t => t.isOn);
+    }
+
+    public class Slider : Selectable
+    {
+        [Serializable] public class SliderEvent : UnityEvent<float> { }
+        [SerializeField] float m_MinValue, m_MaxValue = 1f, m_Value;
+        [SerializeField] bool m_WholeNumbers;
+        public SliderEvent onValueChanged = new SliderEvent();
+
+        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value); } }
+        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value); } }
+        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value); } }
+        public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value); }
+
+        void Set(float input)
+        {
+            float v = Mathf.Clamp(input, m_MinValue, m_MaxValue);
+            if (m_WholeNumbers) v = Mathf.Round(v);
+            if (m_Value == v) return;
+            m_Value = v;
+            onValueChanged.Invoke(v);
+        }
+
+        internal override string Describe() => $"slider {value} [{m_MinValue}..{m_MaxValue}]" + State();
+    }
+
+    /// <summary>What InputField and TMP_InputField share: the text, its events and the focus.</summary>
+    public abstract class InputFieldBase : Selectable
+    {
+        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
+        [Serializable] public class SubmitEvent : UnityEvent<string> { }
+        [SerializeField] string m_Text = string.Empty;
+        [SerializeField] Graphic m_Placeholder;
+        public OnChangeEvent onValueChanged = new OnChangeEvent();
+        public SubmitEvent onEndEdit = new SubmitEvent();
+
+        public Graphic placeholder { get => m_Placeholder; set => m_Placeholder = value; }
+        public bool isFocused { get; private set; }
+
+        public string text
+        {
+            get => m_Text;
+            set
+            {
+                value = value ?? string.Empty;
+                if (m_Text == value) return;
+                m_Text = value;
+                onValueChanged.Invoke(value);
+            }
+        }
+
+        public void ActivateInputField() => isFocused = IsActive() && IsInteractable();
+        public void DeactivateInputField() => isFocused = false;
+
+        /// <summary>The console's typing: focus, the new text, then the end of the edit.</summary>
+        internal void Type(string value)
+        {
+            Select();
+            ActivateInputField();
+            text = value;
+            DeactivateInputField();
+            onEndEdit.Invoke(m_Text);
+        }
+
+        internal override string Describe() => "input \"" + m_Text + "\"" + State();
+    }
+
+    public class InputField : InputFieldBase
+    {
+        internal override void Dress() { base.Dress(); if (!placeholder) placeholder = Player.Child<Text>(this, "Placeholder"); }
+    }
+
+    public class LayoutElement : UIBehaviour
+    {
+        public float preferredWidth = -1f, preferredHeight = -1f;
+    }
+
+    public abstract class LayoutGroup : UIBehaviour
+    {
+        public RectOffset padding = new RectOffset();
+    }
+
+    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing;
+        public bool childControlHeight = true, childForceExpandHeight = true;
+    }
+
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    public static class LayoutRebuilder
+    {
+        /// <summary>Layout is not computed: nothing to rebuild.</summary>
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
+}
+
+namespace UnityEngine.UI.Extensions
+{
+    /// <summary>A slider with a low and a high handle inside its range.</summary>
+    public class RangeSlider : Selectable
+    {
+        [Serializable] public class RangeSliderEvent : UnityEvent<float, float> { }
+        [SerializeField] float m_MinValue, m_MaxValue = 1f, m_LowValue, m_HighValue = 1f;
+        [SerializeField] bool m_WholeNumbers;
+        public RangeSliderEvent OnValueChanged = new RangeSliderEvent();
+
+        public bool WholeNumbers { get => m_WholeNumbers; set => m_WholeNumbers = value; }
+        public float LowValue { get => m_LowValue; set => Set(Mathf.Clamp(value, m_MinValue, m_HighValue), m_HighValue); }
+        public float HighValue { get => m_HighValue; set => Set(m_LowValue, Mathf.Clamp(value, m_LowValue, m_MaxValue)); }
+
+        void Set(float low, float high)
+        {
+            if (m_WholeNumbers) { low = Mathf.Round(low); high = Mathf.Round(high); }
+            if (low == m_LowValue && high == m_HighValue) return;
+            m_LowValue = low;
+            m_HighValue = high;
+            OnValueChanged.Invoke(low, high);
+        }
+
+        internal override string Describe() => $"range {m_LowValue}..{m_HighValue} [{m_MinValue}..{m_MaxValue}]" + State();
+    }
+}
+
+namespace TMPro
+{
+    using UnityEngine;
+
+    public abstract class TMP_Text : MaskableGraphic
+    {
+        [SerializeField] string m_text = string.Empty;
+        public virtual string text { get => m_text; set => m_text = value ?? string.Empty; }
+        public float fontSize = 36f;
+        internal override string Describe() => "text \"" + m_text + "\"";
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshPro : TMP_Text { }
+
+    public class TMP_InputField : InputFieldBase
+    {
+        internal override void Dress() { base.Dress(); if (!placeholder) placeholder = Player.Child<TextMeshProUGUI>(this, "Placeholder"); }
+    }
+}
