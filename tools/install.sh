@@ -11,3 +11,6 @@ if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq
   apt-get install -y -qq "${missing[@]}" >/dev/null
 fi
+# ProductManager reads HKLM\Software\Microsoft\Windows NT\CurrentVersion\ProductId, which Mono's registry
+# (files under /etc/mono/registry) does not hold here: write it from this machine's own id.
+csharp -e 'var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion"); if (key.GetValue("ProductId") == null) key.SetValue("ProductId", System.IO.File.ReadAllText("/etc/machine-id").Trim()); key.Close();'

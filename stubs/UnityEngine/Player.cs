@@ -49,8 +49,10 @@ namespace UnityEngine
                     Frame();
         }
 
-        /// <summary>A new GameObject under parent (a root when null) carrying a T, made as Unity's menu makes it.</summary>
-        public static T Child<T>(Component parent, string name) where T : Component => (T)Child(parent ? parent.gameObject : null, name, typeof(T));
+        /// <summary>A new root GameObject of the scene carrying a T, made as Unity's menu makes it.</summary>
+        public static T Root<T>(string name) where T : Component => (T)Child(null, name, typeof(T));
+        /// <summary>A new GameObject under parent carrying a T, made as Unity's menu makes it.</summary>
+        public static T Child<T>(Component parent, string name) where T : Component => (T)Child(parent.gameObject, name, typeof(T));
         public static T Child<T>(GameObject parent, string name) where T : Component => (T)Child(parent, name, typeof(T));
 
         /// <summary>A prefab asset carrying a T: outside the scene, used only as the original of Instantiate.</summary>

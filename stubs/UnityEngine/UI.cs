@@ -130,6 +130,7 @@ namespace UnityEngine
     public class AnimationCurve
     {
         [SerializeField] Keyframe[] m_Keys;
+        public AnimationCurve() : this(new Keyframe[0]) { }
         public AnimationCurve(params Keyframe[] keys) { m_Keys = keys.OrderBy(k => k.time).ToArray(); }
 
         public float Evaluate(float time)

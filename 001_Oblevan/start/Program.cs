@@ -1,0 +1,30 @@
+using System;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Oblevan
+{
+    /// <summary>
+    /// The start of Oblevan.exe: registers the scenes, loads the launcher and runs the player until the
+    /// program quits. The player's console reads its commands from standard input (see the README).
+    /// </summary>
+    public static class Program
+    {
+        public static void Main()
+        {
+            RegisterScenes(Launcher.CustomerProduct());
+            SceneManager.LoadScene(Launcher.SceneName);
+            Player.Run(Console.In, Console.Out);
+            Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// The scenes by name, each with the product the build is made for; the program scenes join
+        /// them as they are built.
+        /// </summary>
+        public static void RegisterScenes(ProductInformation product)
+        {
+            Player.RegisterScene(Launcher.SceneName, () => Launcher.Build(product));
+        }
+    }
+}
