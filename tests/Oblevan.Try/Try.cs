@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Oblevan.Try
+{
+    /// <summary>
+    /// The way tries and tests begin behind the licence check: a scene loaded by name with the licences
+    /// granted by this program's own call, as ProductController.Initialize receives them after a
+    /// successful check, and with the build flavour flags that the try names; then standard input goes
+    /// to the player's console.
+    /// Usage: Oblevan.Try.exe [scene] [licence …] [--internal] [--demo] [--limited] [--release-candidate] [--local]
+    /// (scene: Launcher by default; licences: OrthoAnkle, OrthoWrist, Osteotomy …; --local: not the cloud build).
+    /// </summary>
+    public static class Try
+    {
+        public static void Main(string[] args)
+        {
+            ProductInformation product = Launcher.CustomerProduct();
+            string scene = Launcher.SceneName;
+            var licences = new List<ProductName>();
+            foreach (string arg in args)
+            {
+                switch (arg)
+                {
+                    case "--internal": product.internalBuild = true; break;
+                    case "--demo": product.demoBuild = true; break;
+                    case "--limited": product.limitedFeatures = true; break;
+                    case "--release-candidate": product.releaseCandidate = true; break;
+                    case "--local": product.cloudBuild = false; break;
+                    default:
+                        if (Enum.TryParse(arg, out ProductName licence)) licences.Add(licence);
+                        else scene = arg;
+                        break;
+                }
+            }
+            Open(scene, product, licences.ToArray());
+            Player.Run(Console.In, Console.Out);
+            Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// Registers the program's scenes for the product, loads the scene and runs its first frame, then
+        /// grants the licences: in the launcher through the licence check's own success path.
+        /// </summary>
+        public static void Open(string scene, ProductInformation product, ProductName[] licences)
+        {
+            Program.RegisterScenes(product);
+            ProductManager.availableLicenses = licences;
+            SceneManager.LoadScene(scene);
+            Player.Run(new StringReader(string.Empty), Console.Out);
+            AppController launcher = UnityEngine.Object.FindObjectOfType<AppController>();
+            if (launcher != null)
+                launcher.OnLicenseCheckReady(true, "Licences granted by the try program", licences, false, string.Empty, false);
+        }
+    }
+}
