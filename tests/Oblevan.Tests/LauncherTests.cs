@@ -1,0 +1,97 @@
+using System.IO;
+using System.Linq;
+using Oblevan.UI;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Oblevan.Tests
+{
+    /// <summary>The player's state is the process's: its tests run one at a time.</summary>
+    [CollectionDefinition("Player", DisableParallelization = true)]
+    public class PlayerCollection { }
+
+    static class Play
+    {
+        const string window = "Canvas/ProductSelection/ProgramSelectionWindow/";
+
+        /// <summary>Typed console commands, one a line; returns what the console wrote.</summary>
+        public static string Run(params string[] commands)
+        {
+            var output = new StringWriter();
+            Player.Run(new StringReader(string.Join("\n", commands)), output);
+            return output.ToString();
+        }
+
+        public static string Line(string output, string path) =>
+            output.Split('\n').Select(l => l.TrimEnd()).FirstOrDefault(l => l.StartsWith(path + "  ")) ?? string.Empty;
+
+        public static string Button(string product) => window + product + "Button";
+    }
+
+    [Collection("Player")]
+    public class LauncherTests
+    {
+        [Fact]
+        public void StartShowsTheLoginWindowAndLogsTheProduct()
+        {
+            Program.RegisterScenes(Launcher.CustomerProduct());
+            SceneManager.LoadScene(Launcher.SceneName);
+            string listed = Play.Run("list Canvas/LoginWindow");
+
+            Assert.Equal("Canvas/LoginWindow  [LoginController]", Play.Line(listed, "Canvas/LoginWindow"));
+            Assert.Equal("Canvas/LoginWindow/loginButton  button", Play.Line(listed, "Canvas/LoginWindow/loginButton"));
+            string log;
+            using (var reader = new StreamReader(new FileStream(Path.Combine(Application.persistentDataPath, "Player.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                log = reader.ReadToEnd();
+            Assert.Contains("Product: Bonelogic", log);
+            Assert.Contains("Version: 2.1.0", log);
+            Assert.Matches("Customer ID: [0-9a-f]{32}", log);
+        }
+
+        [Fact]
+        public void ProductButtonsOpenOnlyTheLicencedProgram()
+        {
+            Try.Try.Open(Launcher.SceneName, Launcher.CustomerProduct(), new[] { ProductName.OrthoAnkle });
+            Player.RegisterScene("AnkleProgram", () => new GameObject("AnkleProgramLoaded"));
+            Player.RegisterScene("WristProgram", () => new GameObject("WristProgramLoaded"));
+
+            string refused = Play.Run("click " + Play.Button("handAndWrist"), "list");
+            Assert.Contains("covered by Disabler", refused);
+            Assert.Equal(Play.Button("footAndAnkle") + "  button", Play.Line(refused, Play.Button("footAndAnkle")));
+            Assert.DoesNotContain("WristProgramLoaded", refused);
+
+            string loaded = Play.Run("click " + Play.Button("footAndAnkle"), "list");
+            Assert.Equal("AnkleProgramLoaded", loaded.Trim());
+        }
+
+        [Fact]
+        public void FailedLoginShowsTheNotificationText()
+        {
+            Program.RegisterScenes(Launcher.CustomerProduct());
+            SceneManager.LoadScene(Launcher.SceneName);
+            string listed = Play.Run("type Canvas/LoginWindow/emailInput user@example.org", "type Canvas/LoginWindow/passwordInput secret",
+                "click Canvas/LoginWindow/loginButton", "list Canvas/Notifications");
+
+            Assert.Contains("text \"THE SERVER COULD NOT BE REACHED; PLEASE CHECK THE INTERNET CONNECTION\"", listed);
+        }
+
+        [Fact]
+        public void PopupOpensFromTheQueueAndCloses()
+        {
+            Program.RegisterScenes(Launcher.CustomerProduct());
+            SceneManager.LoadScene(Launcher.SceneName);
+            Play.Run();
+            bool? confirmed = null;
+            PopupUtility.OpenExitPopup(exit => confirmed = exit, new[] { true, false }, new[] { "Exit?" });
+
+            string open = Play.Run("frames 1", "list Canvas/Popups");
+            Assert.Contains("Canvas/Popups/PopupBackground", open);
+            Assert.Equal("Canvas/Popups/ExitPopup/title  text \"Exit?\"", Play.Line(open, "Canvas/Popups/ExitPopup/title"));
+
+            string closed = Play.Run("click Canvas/Popups/ExitPopup/cancelButton", "list Canvas/Popups");
+            Assert.Equal(false, confirmed);
+            Assert.Equal("Canvas/Popups  [PopupUtility]", closed.Trim());
+        }
+    }
+}
