@@ -26,13 +26,7 @@ namespace UnityEngine
         /// <summary>Part of a prefab asset: outside the scene, never active, no lifecycle calls.</summary>
         internal bool isAsset;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type type in components)
-                if (GetComponent(type) == null) AddComponent(type);
-        }
         internal GameObject(string name, bool sceneRoot)
         {
             this.name = name;
@@ -130,7 +124,6 @@ namespace UnityEngine
 
         public bool hasChanged { get; set; } = true;
         public Transform parent { get => m_Parent; set => SetParent(value); }
-        public Transform root => m_Parent != null ? m_Parent.root : this;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public int GetSiblingIndex() => m_Parent != null ? m_Parent.children.IndexOf(this) : Player.roots.IndexOf(gameObject);

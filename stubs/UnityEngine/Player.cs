@@ -434,7 +434,7 @@ namespace UnityEngine
             Player.Components(true).Concat(Player.AssetComponents()).OfType<T>().ToArray();
     }
 
-    public enum KeyCode { None = 0, Return = 13, Escape = 27, Space = 32, Delete = 127, KeypadEnter = 271, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325 }
+    public enum KeyCode { None = 0, Return = 13, KeypadEnter = 271, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325 }
 
     /// <summary>Keys come from the console's "key" command and are down for the next frame.</summary>
     public static class Input

@@ -22,7 +22,6 @@ namespace UnityEngine.Events
         [NonSerialized] readonly List<Delegate> calls = new List<Delegate>();
         public void RemoveAllListeners() => calls.Clear();
         protected void Add(Delegate call) => calls.Add(call);
-        protected void Remove(Delegate call) => calls.Remove(call);
         protected IEnumerable<T> Calls<T>() => calls.ToList().Cast<T>();
     }
 
@@ -30,7 +29,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
         public void Invoke() { foreach (UnityAction call in Calls<UnityAction>()) call(); }
     }
 
@@ -38,7 +36,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in Calls<UnityAction<T0>>()) call(arg0); }
     }
 
@@ -46,7 +43,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0, T1> : UnityEventBase
     {
         public void AddListener(UnityAction<T0, T1> call) => Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
         public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> call in Calls<UnityAction<T0, T1>>()) call(arg0, arg1); }
     }
 }
@@ -77,7 +73,6 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public InputButton button;
     }
 
     public interface IEventSystemHandler { }
