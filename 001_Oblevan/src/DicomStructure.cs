@@ -66,6 +66,8 @@ public class Patient
         studyIDs = new List<string>();
     }
 
+    public Patient(string id) : this(null, id, null) { }
+
     /// <summary>
     /// Keeps studyIDs parallel to studyList, keyed on instanceID rather than studyID.
     /// </summary>
@@ -120,6 +122,8 @@ public class Series
         firstFileRemoved = false;
     }
 
+    public Series(string seriesInstanceID) : this(seriesInstanceID, null, null, null, null, null, null, null) { }
+
 
     /// <summary>
     /// Opens the file at once and appends it. A failure is logged and skipped, so files may hold
@@ -164,6 +168,8 @@ public class Study
         seriesIDs = new List<string>();
 
     }
+
+    public Study(string instanceID) : this(instanceID, null, null, null, null, null) { }
 
     /// <summary>
     /// Keeps seriesIDs parallel to seriesList. GetSeries returns null and GetSeriesIndex returns -1

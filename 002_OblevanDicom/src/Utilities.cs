@@ -1,0 +1,38 @@
+// The decoder names the Unity value types without their namespace, and the linked
+// 001_Oblevan/src/DicomStructure.cs (`using Dicom;`) holds the decoder's fo-dicom 5 files.
+global using Vector3Int = UnityEngine.Vector3Int;
+global using Mathf = UnityEngine.Mathf;
+global using DicomFile = FellowOakDicom.DicomFile;
+
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Oblevan.Dicom
+{
+    /// <summary>
+    /// Helpers of the decoder's reading code.
+    /// </summary>
+    public static class Utilities
+    {
+        public static System.Numerics.Vector3 Cross(System.Numerics.Vector3 left, System.Numerics.Vector3 right)
+        {
+            return System.Numerics.Vector3.Cross(left, right);
+        }
+
+        /// <summary>
+        /// Compares float arrays by content, so that equal pixel spacings count as one key.
+        /// </summary>
+        public class FloatArrayComparer : EqualityComparer<float[]>
+        {
+            public override bool Equals(float[] left, float[] right)
+            {
+                return left == right || (left != null && right != null && left.SequenceEqual(right));
+            }
+
+            public override int GetHashCode(float[] array)
+            {
+                return array.Aggregate(17, (hash, value) => hash * 23 + value.GetHashCode());
+            }
+        }
+    }
+}

@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Dicom;
+using Dicom.Imaging;
+using Dicom.IO.Buffer;
+
+namespace Oblevan.Tests
+{
+    /// <summary>Small CT series written with the fo-dicom stand-in, and the tools the tests run.</summary>
+    static class DicomSeries
+    {
+        public const string CT = "1.2.840.10008.5.1.4.1.1.2";
+        public const string EnhancedCT = "1.2.840.10008.5.1.4.1.1.2.1";
+        public const int Size = 8;
+
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "oblevan-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>The stored value of pixel i of slice z.</summary>
+        public static short Raw(int z, int i) => (short)(100 * z + i);
+
+        public static DicomDataset Slice(int z, string series = "1.2.3.1", double spacing = 0.5, int rows = Size)
+        {
+            var dataset = new DicomDataset();
+            dataset.Add(DicomTag.SOPClassUID, CT);
+            dataset.Add(DicomTag.SOPInstanceUID, $"{series}.{z + 1}");
+            dataset.Add(DicomTag.PatientID, "P1");
+            dataset.Add(DicomTag.PatientName, "Doe^Jane");
+            dataset.Add(DicomTag.StudyInstanceUID, "1.2.3");
+            dataset.Add(DicomTag.SeriesInstanceUID, series);
+            dataset.Add(DicomTag.Modality, "CT");
+            dataset.Add(DicomTag.InstanceNumber, z + 1);
+            dataset.Add(DicomTag.ImagePositionPatient, 0m, 0m, 2m * z);
+            dataset.Add(DicomTag.ImageOrientationPatient, 1, 0, 0, 0, 1, 0);
+            dataset.Add(DicomTag.PixelSpacing, spacing, 0.7);
+            dataset.Add(DicomTag.SliceThickness, 2);
+            dataset.Add(DicomTag.RescaleIntercept, -1024);
+            dataset.Add(DicomTag.RescaleSlope, 1);
+            AddPixels(dataset, rows, Enumerable.Range(0, rows * Size).Select(i => Raw(z, i)).ToArray());
+            return dataset;
+        }
+
+        public static void AddPixels(DicomDataset dataset, int rows, params short[][] frames)
+        {
+            dataset.Add(DicomTag.Rows, (ushort)rows);
+            dataset.Add(DicomTag.Columns, (ushort)Size);
+            dataset.Add(DicomTag.BitsAllocated, (ushort)16);
+            dataset.Add(DicomTag.PhotometricInterpretation, "MONOCHROME2");
+            DicomPixelData pixelData = DicomPixelData.Create(dataset, true);
+            pixelData.BitsStored = 16;
+            pixelData.HighBit = 15;
+            pixelData.SamplesPerPixel = 1;
+            pixelData.PixelRepresentation = PixelRepresentation.Signed;
+            foreach (short[] frame in frames)
+            {
+                var bytes = new byte[frame.Length * 2];
+                Buffer.BlockCopy(frame, 0, bytes, 0, bytes.Length);
+                pixelData.AddFrame(new MemoryByteBuffer(bytes));
+            }
+        }
+
+        public static string Write(string folder, DicomDataset dataset, string name)
+        {
+            string path = Path.Combine(folder, name);
+            new DicomFile(dataset).Save(path);
+            return path;
+        }
+
+        /// <summary>Writes slices 0..count-1 of a series into the folder.</summary>
+        public static string WriteSeries(int count)
+        {
+            string folder = NewFolder();
+            for (int z = 0; z < count; z++) Write(folder, Slice(z), $"IM{z:D4}");
+            return folder;
+        }
+
+        public static (int exitCode, string output) Run(string program, string arguments)
+        {
+            var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, output);
+            }
+        }
+
+        /// <summary>Oblevan_Data beside 001's build output, where the build places the decoder.</summary>
+        public static string DataPath
+        {
+            get
+            {
+                string folder = AppDomain.CurrentDomain.BaseDirectory;
+                string configuration = new DirectoryInfo(folder).Parent.Parent.Name == "bin" ? new DirectoryInfo(folder).Parent.Name : "Debug";
+                while (!File.Exists(Path.Combine(folder, "Oblevan.slnx"))) folder = Path.GetDirectoryName(folder);
+                return Path.Combine(folder, "001_Oblevan", "bin", configuration, "net48", "Oblevan_Data");
+            }
+        }
+
+        public static string Decoder => Path.Combine(DataPath, "Plugins", "Decoder", "Decoder.exe");
+    }
+}
