@@ -15,9 +15,9 @@ namespace Ookii.Dialogs.WinForms
         public void Dispose() => dialog.Dispose();
     }
 
-    public class VistaSaveFileDialog : IDisposable
+    public class VistaFileDialog<T> : IDisposable where T : FileDialog, new()
     {
-        readonly SaveFileDialog dialog = new SaveFileDialog();
+        readonly T dialog = new T();
         public string Filter { get => dialog.Filter; set => dialog.Filter = value; }
         public string Title { get => dialog.Title; set => dialog.Title = value; }
         public string FileName { get => dialog.FileName; set => dialog.FileName = value; }
@@ -26,14 +26,7 @@ namespace Ookii.Dialogs.WinForms
         public void Dispose() => dialog.Dispose();
     }
 
-    public class VistaOpenFileDialog : IDisposable
-    {
-        readonly OpenFileDialog dialog = new OpenFileDialog();
-        public string Filter { get => dialog.Filter; set => dialog.Filter = value; }
-        public string Title { get => dialog.Title; set => dialog.Title = value; }
-        public string FileName { get => dialog.FileName; set => dialog.FileName = value; }
-        public string InitialDirectory { get => dialog.InitialDirectory; set => dialog.InitialDirectory = value; }
-        public DialogResult ShowDialog() => dialog.ShowDialog();
-        public void Dispose() => dialog.Dispose();
-    }
+    public class VistaSaveFileDialog : VistaFileDialog<SaveFileDialog> { }
+
+    public class VistaOpenFileDialog : VistaFileDialog<OpenFileDialog> { }
 }
