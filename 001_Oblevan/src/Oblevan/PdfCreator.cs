@@ -1,16 +1,18 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Drawing;
-using PdfSharp.Fonts;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Fonts;
+using PdfSharpCore.Pdf;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using UnityEngine;
-using Color = MigraDoc.DocumentObjectModel.Color;
+using Color = MigraDocCore.DocumentObjectModel.Color;
+using PdfUnit = MigraDocCore.DocumentObjectModel.Unit;
 
 namespace Oblevan {    
     /// <summary>
@@ -42,19 +44,19 @@ namespace Oblevan {
     /// A class that acts as a container for PDF styles.
     /// </summary>
     public class PdfStyle {
-        public Unit pageWidth = (Unit) "21.0cm";
-        public Unit pageHeight = (Unit) "29.7cm";
-        public Unit veryThinMargin = (Unit) "0.15cm";
-        public Unit thinMargin = (Unit) "0.30cm";
-        public Unit normalMargin = (Unit) "0.6cm";
-        public Unit wideMargin = (Unit) "1.2cm";
-        public Unit coverHeaderHeight = (Unit) "6.8cm";
-        public Unit contentHeaderHeight = (Unit) "2.66cm";
-        public Unit bottomMargin = (Unit) "1.18cm";
-        public Unit pageContentWidth = (Unit) "18.6cm";
-        public Unit analysisTableResultsWidth = (Unit) "4cm";
-        public Unit analysisTableRowHeight = (Unit) "1.2cm";
-        public Unit analysisImageHeight = (Unit) "11.0cm";
+        public PdfUnit pageWidth = (PdfUnit) "21.0cm";
+        public PdfUnit pageHeight = (PdfUnit) "29.7cm";
+        public PdfUnit veryThinMargin = (PdfUnit) "0.15cm";
+        public PdfUnit thinMargin = (PdfUnit) "0.30cm";
+        public PdfUnit normalMargin = (PdfUnit) "0.6cm";
+        public PdfUnit wideMargin = (PdfUnit) "1.2cm";
+        public PdfUnit coverHeaderHeight = (PdfUnit) "6.8cm";
+        public PdfUnit contentHeaderHeight = (PdfUnit) "2.66cm";
+        public PdfUnit bottomMargin = (PdfUnit) "1.18cm";
+        public PdfUnit pageContentWidth = (PdfUnit) "18.6cm";
+        public PdfUnit analysisTableResultsWidth = (PdfUnit) "4cm";
+        public PdfUnit analysisTableRowHeight = (PdfUnit) "1.2cm";
+        public PdfUnit analysisImageHeight = (PdfUnit) "11.0cm";
         public Color lightGray = Color.FromCmyk(5, 5, 5, 0);
         public Color oblevanBlue = Color.FromCmyk(93, 85, 49, 61);
 
@@ -75,7 +77,7 @@ namespace Oblevan {
             h1.ParagraphFormat.SpaceAfter = normalMargin;
 
             Style header = document.Styles.AddStyle("Header", "Heading1");
-            header.Font.Color = MigraDoc.DocumentObjectModel.Colors.White;            
+            header.Font.Color = MigraDocCore.DocumentObjectModel.Colors.White;            
             header.ParagraphFormat.SpaceBefore = thinMargin;
             header.ParagraphFormat.SpaceAfter = thinMargin;
 
@@ -84,7 +86,7 @@ namespace Oblevan {
             footer.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
             Style date = document.Styles.AddStyle("Date", "Normal");
-            date.Font.Color = MigraDoc.DocumentObjectModel.Colors.White;
+            date.Font.Color = MigraDocCore.DocumentObjectModel.Colors.White;
             date.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
             Style bold = document.Styles.AddStyle("Bold", "Normal");
@@ -108,14 +110,14 @@ namespace Oblevan {
             }
 
             pageSetup.BottomMargin = bottomMargin;
-            pageSetup.LeftMargin = (Unit) "0cm";
-            pageSetup.RightMargin = (Unit) "0cm";
-            pageSetup.HeaderDistance = (Unit) "0cm";
-            pageSetup.FooterDistance = (Unit) "0cm";
+            pageSetup.LeftMargin = (PdfUnit) "0cm";
+            pageSetup.RightMargin = (PdfUnit) "0cm";
+            pageSetup.HeaderDistance = (PdfUnit) "0cm";
+            pageSetup.FooterDistance = (PdfUnit) "0cm";
             pageSetup.PageWidth = pageWidth;
             pageSetup.PageHeight = pageHeight;
             pageSetup.Orientation = Orientation.Portrait;
-            pageSetup.SectionStart = BreakType.NewPage;
+            pageSetup.SectionStart = BreakType.BreakNextPage;
 
             if (pageNumberStart) {
                 pageSetup.StartingNumber = 2;
@@ -160,6 +162,7 @@ namespace Oblevan {
             // Roboto-Regular families that only this resolver supplies.
             if (!fontResolved) {
                 GlobalFontSettings.FontResolver = new RobotoFontResolver();
+                ImageSource.ImageSourceImpl = new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
                 fontResolved = true;
             }
 
@@ -184,8 +187,8 @@ namespace Oblevan {
             Table coverInfoTable = new Table();
             coverInfoTable.Rows.Alignment = RowAlignment.Center;
             // Two equal columns of 9.3cm each, from 18.6cm / 2.
-            coverInfoTable.AddColumn(style.pageContentWidth / 2);
-            coverInfoTable.AddColumn(style.pageContentWidth / 2);
+            coverInfoTable.AddColumn(style.pageContentWidth.Point / 2);
+            coverInfoTable.AddColumn(style.pageContentWidth.Point / 2);
 
             Row row = coverInfoTable.AddRow();
             Paragraph p = row.Cells[0].AddParagraph();
@@ -233,7 +236,7 @@ namespace Oblevan {
                 // KeepTogether moves the whole table to the next page instead of splitting it.
                 table.KeepTogether = true;
                 table.Rows.Alignment = RowAlignment.Center;
-                table.Rows.VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Center;
+                table.Rows.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Center;
                 table.Rows.Height = style.analysisTableRowHeight;
                 // Label column is 18.6cm - 4cm = 14.6cm wide; the result column is 4cm.
                 table.AddColumn(style.pageContentWidth - style.analysisTableResultsWidth);
@@ -274,7 +277,7 @@ namespace Oblevan {
 
                 // Set horizontal borders between the rows.
 #pragma warning disable CS0618 // Type or member is obsolete
-                table.SetEdge(0, 0, table.Columns.Count, table.Rows.Count, Edge.Horizontal, BorderStyle.Single, (Unit) 1.0 ,style.lightGray);
+                table.SetEdge(0, 0, table.Columns.Count, table.Rows.Count, Edge.Horizontal, BorderStyle.Single, (PdfUnit) 1.0 ,style.lightGray);
 #pragma warning restore CS0618 // Type or member is obsolete
                 analysesSection.Add(table);
             }
@@ -323,7 +326,7 @@ namespace Oblevan {
                     caption.Style = "Caption";
                     imagesSection.Add(caption); 
 
-                    Image image = imagesSection.AddImage(path);
+                    Image image = imagesSection.AddImage(ImageSource.FromFile(path));
                     // Only the height is fixed; with the locked aspect ratio the width follows
                     // from the image's proportions.
                     image.Height = style.analysisImageHeight;
@@ -349,23 +352,23 @@ namespace Oblevan {
             table.AddRow();
             table.AddRow();
             table.Rows.Alignment = RowAlignment.Center;
-            table.Rows[0].Height = style.coverHeaderHeight * 0.5;
-            table.Rows[0].VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Bottom;
+            table.Rows[0].Height = style.coverHeaderHeight.Point * 0.5;
+            table.Rows[0].VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Bottom;
             table.Rows[0].Cells[0].Format.Alignment = ParagraphAlignment.Center;
             table.Rows[0].Cells[0].Format.SpaceAfter = style.normalMargin;
-            Image image = table.Rows[0].Cells[0].AddParagraph().AddImage(imagePath);
+            Image image = table.Rows[0].Cells[0].AddParagraph().AddImage(ImageSource.FromFile(imagePath));
             // Resolution scales the logo's printed size: a higher value renders the same bitmap
             // smaller.
             image.Resolution = 140d;
             image.Left = ShapePosition.Center;
             image.LockAspectRatio = true;
-            table.Rows[1].Height = style.coverHeaderHeight * 0.25;
-            table.Rows[1].VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Bottom;
+            table.Rows[1].Height = style.coverHeaderHeight.Point * 0.25;
+            table.Rows[1].VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Bottom;
             Paragraph paragraph = table.Rows[1].Cells[0].AddParagraph();
             paragraph.Style = "Header";
             paragraph.AddText(coverText);
-            table.Rows[2].Height = style.coverHeaderHeight * 0.25;
-            table.Rows[2].VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Top;
+            table.Rows[2].Height = style.coverHeaderHeight.Point * 0.25;
+            table.Rows[2].VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Top;
             paragraph = table.Rows[2].Cells[0].AddParagraph();
             paragraph.Style = "Date";
             // The date is printed in English month names, for example "05 MARCH 2024", regardless
@@ -384,17 +387,17 @@ namespace Oblevan {
             table.Borders.Visible = false;
             table.LeftPadding = table.RightPadding = style.normalMargin;
             table.Shading.Color = style.oblevanBlue;
-            table.AddColumn(style.pageWidth / 3);
-            table.AddColumn(style.pageWidth / 3);
-            table.AddColumn(style.pageWidth / 3);
+            table.AddColumn(style.pageWidth.Point / 3);
+            table.AddColumn(style.pageWidth.Point / 3);
+            table.AddColumn(style.pageWidth.Point / 3);
 
             Row row = table.AddRow();
             table.Rows.Alignment = RowAlignment.Center;
             table.Rows.Height = style.contentHeaderHeight;
-            table.Rows.VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Center;
+            table.Rows.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Center;
             Paragraph paragraph = row.Cells[0].AddParagraph();
             paragraph.Format.Alignment = ParagraphAlignment.Left;
-            Image image = paragraph.AddImage(imagePath);
+            Image image = paragraph.AddImage(ImageSource.FromFile(imagePath));
             image.LockAspectRatio = true;
             image.Resolution = 167d;
             paragraph = row.Cells[1].AddParagraph();
@@ -419,7 +422,7 @@ namespace Oblevan {
             Table table = new Table();
             table.Rows.Alignment = RowAlignment.Center;
             table.Rows.Height = style.bottomMargin;
-            table.Rows.VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Center;
+            table.Rows.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Center;
             table.Shading.Color = style.lightGray;
             table.AddColumn(style.pageWidth);
             table.AddRow();
@@ -441,7 +444,7 @@ namespace Oblevan {
 
             for (int pageIndex = 1; pageIndex <= migraDocRenderer.FormattedDocument.PageCount; pageIndex++) {
                 PdfPage pdfPage = document.AddPage();
-                MigraDoc.Rendering.PageInfo pageInfo = migraDocRenderer.FormattedDocument.GetPageInfo(pageIndex);
+                MigraDocCore.Rendering.PageInfo pageInfo = migraDocRenderer.FormattedDocument.GetPageInfo(pageIndex);
 
                 pdfPage.Width = pageInfo.Width;
                 pdfPage.Height = pageInfo.Height;
@@ -470,6 +473,8 @@ namespace Oblevan {
     /// and italic flags are ignored. Any other family resolves to null.
     /// </summary>
     public class RobotoFontResolver : IFontResolver {
+        public string DefaultFontName => "Roboto-Regular";
+
         public FontResolverInfo ResolveTypeface(string familyName, bool isBold = false, bool isItalic = false) {
             if (familyName.Equals("Roboto-Regular", StringComparison.CurrentCultureIgnoreCase)) {
                 return new FontResolverInfo("Roboto-Regular");
