@@ -38,7 +38,9 @@ namespace Oblevan
         
         public Settings()
         {
-            string settingsFolderPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDocuments), "OblevanAnalytics", "Bonelogic");
+            // Mono has no shared documents folder (CommonDocuments is empty): the user's documents stand in.
+            string documentsPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDocuments);
+            string settingsFolderPath = Path.Combine(documentsPath.Length > 0 ? documentsPath : System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "OblevanAnalytics", "Bonelogic");
             this.settingsPath = Path.Combine(settingsFolderPath, "settings.ini");
             this.defaultSettingsPath = Path.Combine(Application.dataPath, "Utilities/defaultsettings.ini");
             if (!File.Exists(this.settingsPath))
@@ -50,11 +52,15 @@ namespace Oblevan
                 Debug.Log("Settings.ini not found, creating a new settings file");
                 File.Copy(this.defaultSettingsPath, this.settingsPath);
 
-                /// Give C# file read/write access since third party DLLS cant seem to do this
-                DirectoryInfo di = new DirectoryInfo(this.settingsPath);
-                DirectorySecurity ds = di.GetAccessControl();
-                ds.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
-                di.SetAccessControl(ds);
+                /// Give C# file read/write access since third party DLLS cant seem to do this (Windows ACLs only)
+                if (System.Environment.OSVersion.Platform == System.PlatformID.Win32NT)
+                {
+                    DirectoryInfo di = new DirectoryInfo(this.settingsPath);
+                    DirectorySecurity ds = di.GetAccessControl();
+                    ds.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
+                    di.SetAccessControl(ds);
+                }
+                this.settings = File.ReadAllLines(this.settingsPath);
             }
             else
             {
@@ -70,15 +76,15 @@ namespace Oblevan
 
                     UpdateSettingsFile();
                 }
-
-                RunDicomServerOnStartup = bool.Parse(ReadSetting("RunDSOnStart", "Networking"));
-                InboundPort = this.ReadIntSetting("InPort", "Networking");
-                InboundLocalAE = this.ReadSetting("InLocalAE", "Networking");
-                OutboundIP = this.ReadSetting("OutIP", "Networking");
-                OutboundPort = this.ReadIntSetting("OutPort", "Networking");
-                OutboundLocalAE = this.ReadSetting("OutLocalAE", "Networking");
-                OutboundRemoteAE = this.ReadSetting("OutRemoteAE", "Networking");
             }
+
+            RunDicomServerOnStartup = bool.Parse(ReadSetting("RunDSOnStart", "Networking"));
+            InboundPort = this.ReadIntSetting("InPort", "Networking");
+            InboundLocalAE = this.ReadSetting("InLocalAE", "Networking");
+            OutboundIP = this.ReadSetting("OutIP", "Networking");
+            OutboundPort = this.ReadIntSetting("OutPort", "Networking");
+            OutboundLocalAE = this.ReadSetting("OutLocalAE", "Networking");
+            OutboundRemoteAE = this.ReadSetting("OutRemoteAE", "Networking");
         }
 
         private string ReadVersionNumber(string path)
