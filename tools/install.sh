@@ -1,7 +1,15 @@
-#!/bin/sh
-# Installs what the build, the programs and the tests need from Debian.
-set -e
-apt-get update
+#!/usr/bin/env bash
+# Installs what this machine needs from Debian to build, run and test the project.
 # libgdcm-tools: gdcmconv decodes compressed DICOM for the fo-dicom 5 stand-in (Decoder.exe);
 # dcmtk: the tests compress DICOM files and build a DICOMDIR with it.
-apt-get install -y mono-complete libgdcm-tools dcmtk
+set -euo pipefail
+packages=(mono-complete xvfb xauth xdotool libgdcm-tools dcmtk)
+missing=()
+for p in "${packages[@]}"; do
+  dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")
+done
+if [ ${#missing[@]} -gt 0 ]; then
+  export DEBIAN_FRONTEND=noninteractive
+  apt-get update -qq
+  apt-get install -y -qq "${missing[@]}" >/dev/null
+fi
