@@ -8,10 +8,10 @@ namespace Oblevan.Tests
     public class DecoderTests
     {
         static (int exitCode, string output) Decode(string folder, string output, string series = "1.2.3.1") =>
-            DicomSeries.Run("mono", $"\"{DicomSeries.Decoder}\" +in \"{folder}\" +out \"{output}\" +patient \"P1\" +study \"1.2.3\" +series \"{series}\" +sop \"{DicomSeries.CT}\" +remove 0");
+            DicomSeries.Run("mono", $"\"{DicomSeries.Decoder}\" +in \"{folder}\" +out \"{output}\" +patient \"P1\" +study \"1.2.3\" +series \"{series}\" +sop \"{DicomSeries.CT}\" +sop \"{DicomSeries.EnhancedCT}\" +remove 0");
 
         /// <summary>Checks image.json and the HU values of image.bin against the written series.</summary>
-        static void AssertImage(string output, int slices)
+        static short[] AssertImage(string output, int slices)
         {
             JObject json = JObject.Parse(File.ReadAllText(Path.Combine(output, "image.json")));
             Assert.Equal(new[] { 8, 8, slices }, json["voxelDimensions"].ToObject<int[]>());
@@ -24,10 +24,15 @@ namespace Oblevan.Tests
             var voxels = new short[bytes.Length / 2];
             System.Buffer.BlockCopy(bytes, 0, voxels, 0, bytes.Length);
             Assert.Equal(8 * 8 * slices, voxels.Length);
-            // the reader walks the sorted slices up to the one before the last (see the report on the loop bound)
+            return voxels;
+        }
+
+        /// <summary>HU of the slices in position order; the reader walks the sorted slices up to the one before the last.</summary>
+        static void AssertSlices(short[] voxels, int slices, int slope = 1)
+        {
             for (int z = 0; z < slices - 1; z++)
                 for (int i = 0; i < 64; i++)
-                    Assert.Equal(DicomSeries.Raw(z, i) - 1024, voxels[z * 64 + i]);
+                    Assert.Equal(slope * DicomSeries.Raw(z, i) - 1024, voxels[z * 64 + i]);
         }
 
         [Fact]
@@ -36,7 +41,7 @@ namespace Oblevan.Tests
             string folder = DicomSeries.WriteSeries(4), output = Path.Combine(folder, "out");
             var (exitCode, log) = Decode(folder, output);
             Assert.True(exitCode == 0, log);
-            AssertImage(output, 4);
+            AssertSlices(AssertImage(output, 4), 4);
         }
 
         [Fact]
@@ -53,7 +58,7 @@ namespace Oblevan.Tests
 
             var (exitCode, log) = Decode(compressed, output);
             Assert.True(exitCode == 0, log);
-            AssertImage(output, 5);
+            AssertSlices(AssertImage(output, 5), 5);
         }
 
         [Fact]
@@ -63,6 +68,54 @@ namespace Oblevan.Tests
             var (exitCode, log) = Decode(folder, output, "9.9.9");
             Assert.NotEqual(0, exitCode);
             Assert.False(File.Exists(Path.Combine(output, "image.bin")));
+        }
+    
+        [Fact]
+        public void SortsSlicesByPositionAndDropsOddPixelSpacing()
+        {
+            string folder = DicomSeries.NewFolder(), output = Path.Combine(folder, "out");
+            for (int z = 0; z < 4; z++) DicomSeries.Write(folder, DicomSeries.Slice(z), $"IM{3 - z}");
+            DicomSeries.Write(folder, DicomSeries.Slice(9, position: 3, spacing: 0.9), "IM9");
+            var (exitCode, log) = Decode(folder, output);
+            Assert.True(exitCode == 0, log);
+            AssertSlices(AssertImage(output, 4), 4);
+        }
+
+        [Fact]
+        public void AppliesRescaleSlopeAndIntercept()
+        {
+            string folder = DicomSeries.NewFolder(), output = Path.Combine(folder, "out");
+            for (int z = 0; z < 3; z++) DicomSeries.Write(folder, DicomSeries.Slice(z, slope: 2), $"IM{z}");
+            var (exitCode, log) = Decode(folder, output);
+            Assert.True(exitCode == 0, log);
+            AssertSlices(AssertImage(output, 3), 3, slope: 2);
+        }
+
+        [Fact]
+        public void DecodesEnhancedMultiFrameFile()
+        {
+            string folder = DicomSeries.NewFolder(), output = Path.Combine(folder, "out");
+            DicomSeries.Write(folder, DicomSeries.EnhancedSlices(3), "IM0");
+            var (exitCode, log) = Decode(folder, output);
+            Assert.True(exitCode == 0, log);
+            JObject json = JObject.Parse(File.ReadAllText(Path.Combine(output, "image.json")));
+            Assert.Equal(new[] { 8, 8, 3 }, json["voxelDimensions"].ToObject<int[]>());
+            Assert.Equal(new[] { 2f, 2f, 2f }, json["voxelSize"].ToObject<float[]>());
+            short[] voxels = System.Linq.Enumerable.Range(0, 3 * 64).Select(i => System.BitConverter.ToInt16(File.ReadAllBytes(Path.Combine(output, "image.bin")), 2 * i)).ToArray();
+            // the frames of the file are taken from the last to the first
+            for (int frame = 0; frame < 3; frame++)
+                for (int i = 0; i < 64; i++)
+                    Assert.Equal(DicomSeries.Raw(frame, i) - 1024, voxels[(2 - frame) * 64 + i]);
+        }
+
+        [Fact]
+        public void SliceWithoutPositionFailsTheDecoding()
+        {
+            string folder = DicomSeries.WriteSeries(2), output = Path.Combine(folder, "out");
+            DicomSeries.Write(folder, DicomSeries.Slice(2, withPosition: false), "IM0002");
+            var (exitCode, log) = Decode(folder, output);
+            Assert.NotEqual(0, exitCode);
+            Assert.Contains("(0020,0032)", log);
         }
     }
 }

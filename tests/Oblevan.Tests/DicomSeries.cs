@@ -25,8 +25,10 @@ namespace Oblevan.Tests
         /// <summary>The stored value of pixel i of slice z.</summary>
         public static short Raw(int z, int i) => (short)(100 * z + i);
 
-        public static DicomDataset Slice(int z, string series = "1.2.3.1", double spacing = 0.5, int rows = Size)
+        /// <summary>Slice z of the series: 8x8 pixels at 2 mm steps, 0.5 x 0.7 mm pixels, HU = slope * raw - 1024.</summary>
+        public static DicomDataset Slice(int z, double position = double.NaN, double spacing = 0.5, int slope = 1, bool withPosition = true)
         {
+            const string series = "1.2.3.1";
             var dataset = new DicomDataset();
             dataset.Add(DicomTag.SOPClassUID, CT);
             dataset.Add(DicomTag.SOPInstanceUID, $"{series}.{z + 1}");
@@ -36,19 +38,38 @@ namespace Oblevan.Tests
             dataset.Add(DicomTag.SeriesInstanceUID, series);
             dataset.Add(DicomTag.Modality, "CT");
             dataset.Add(DicomTag.InstanceNumber, z + 1);
-            dataset.Add(DicomTag.ImagePositionPatient, 0m, 0m, 2m * z);
+            if (withPosition) dataset.Add(DicomTag.ImagePositionPatient, 0, 0, double.IsNaN(position) ? 2 * z : position);
             dataset.Add(DicomTag.ImageOrientationPatient, 1, 0, 0, 0, 1, 0);
             dataset.Add(DicomTag.PixelSpacing, spacing, 0.7);
             dataset.Add(DicomTag.SliceThickness, 2);
             dataset.Add(DicomTag.RescaleIntercept, -1024);
-            dataset.Add(DicomTag.RescaleSlope, 1);
-            AddPixels(dataset, rows, Enumerable.Range(0, rows * Size).Select(i => Raw(z, i)).ToArray());
+            dataset.Add(DicomTag.RescaleSlope, slope);
+            AddPixels(dataset, Enumerable.Range(0, Size * Size).Select(i => Raw(z, i)).ToArray());
             return dataset;
         }
 
-        public static void AddPixels(DicomDataset dataset, int rows, params short[][] frames)
+        /// <summary>An enhanced CT file holding the given number of slices as frames, with functional groups.</summary>
+        public static DicomDataset EnhancedSlices(int frames)
         {
-            dataset.Add(DicomTag.Rows, (ushort)rows);
+            var dataset = new DicomDataset();
+            dataset.Add(DicomTag.SOPClassUID, EnhancedCT);
+            dataset.Add(DicomTag.SOPInstanceUID, "1.2.3.1.1");
+            dataset.Add(DicomTag.PatientID, "P1");
+            dataset.Add(DicomTag.StudyInstanceUID, "1.2.3");
+            dataset.Add(DicomTag.SeriesInstanceUID, "1.2.3.1");
+            dataset.Add(DicomTag.SharedFunctionalGroupsSequence, new DicomDataset()
+                .Add(DicomTag.PixelMeasuresSequence, new DicomDataset().Add(DicomTag.PixelSpacing, 0.5, 0.7).Add(DicomTag.SliceThickness, 2))
+                .Add(DicomTag.PlaneOrientationSequence, new DicomDataset().Add(DicomTag.ImageOrientationPatient, 1, 0, 0, 0, 1, 0))
+                .Add(DicomTag.PixelValueTransformationSequence, new DicomDataset().Add(DicomTag.RescaleIntercept, -1024).Add(DicomTag.RescaleSlope, 1)));
+            dataset.Add(DicomTag.PerFrameFunctionalGroupsSequence, Enumerable.Range(0, frames).Select(z =>
+                new DicomDataset().Add(DicomTag.PlanePositionSequence, new DicomDataset().Add(DicomTag.ImagePositionPatient, 0, 0, 2 * z))).ToArray());
+            AddPixels(dataset, Enumerable.Range(0, frames).Select(z => Enumerable.Range(0, Size * Size).Select(i => Raw(z, i)).ToArray()).ToArray());
+            return dataset;
+        }
+
+        public static void AddPixels(DicomDataset dataset, params short[][] frames)
+        {
+            dataset.Add(DicomTag.Rows, (ushort)Size);
             dataset.Add(DicomTag.Columns, (ushort)Size);
             dataset.Add(DicomTag.BitsAllocated, (ushort)16);
             dataset.Add(DicomTag.PhotometricInterpretation, "MONOCHROME2");
