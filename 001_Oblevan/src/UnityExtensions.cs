@@ -20,7 +20,7 @@ public static class UnityExtensions
     /// Swaps X and Y on vertices and swaps the first two indices of each triangle, the same
     /// conversion STLStream.Read applies. regions is passed through unchecked.
     /// </summary>
-    public static DMeshObject ToDMeshObject(this Mesh mesh, int[] regions)
+    public static DMeshObject ToDMeshObject(this UnityEngine.Mesh mesh, int[] regions)
     {
         // Each mesh.vertices and mesh.triangles access returns a new array copy, so the arrays are
         // fetched once below.
