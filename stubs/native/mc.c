@@ -56,24 +56,14 @@ static void buildTables(void)
 typedef struct { float *v; int64_t n, cap; } fbuf;
 typedef struct { int *v; int64_t n, cap; } ibuf;
 
-static int growf(fbuf *b, int64_t add)
+static int grow(void **v, int64_t *cap, int64_t n, int64_t add, size_t size)
 {
-    if (b->n + add <= b->cap) return 1;
-    int64_t cap = b->cap ? b->cap * 2 : 3 * 4096;
-    while (cap < b->n + add) cap *= 2;
-    float *p = realloc(b->v, cap * sizeof(float));
+    if (n + add <= *cap) return 1;
+    int64_t c = *cap ? *cap * 2 : 3 * 4096;
+    while (c < n + add) c *= 2;
+    void *p = realloc(*v, c * size);
     if (!p) return 0;
-    b->v = p; b->cap = cap; return 1;
-}
-
-static int growi(ibuf *b, int64_t add)
-{
-    if (b->n + add <= b->cap) return 1;
-    int64_t cap = b->cap ? b->cap * 2 : 3 * 4096;
-    while (cap < b->n + add) cap *= 2;
-    int *p = realloc(b->v, cap * sizeof(int));
-    if (!p) return 0;
-    b->v = p; b->cap = cap; return 1;
+    *v = p; *cap = c; return 1;
 }
 
 int mc_run(const void *data, mc_value_fn value, int nc, int nr, int ns, float level, float eps,
@@ -110,7 +100,7 @@ int mc_run(const void *data, mc_value_fn value, int nc, int nr, int ns, float le
                 }
                 if (c == 0 || c == 255) continue;
                 const int *t = caseTris[c];
-                if (!growi(&tb, 30)) { ok = 0; break; }
+                if (!grow((void **)&tb.v, &tb.cap, tb.n, 30, sizeof(int))) { ok = 0; break; }
                 for (; *t >= 0; t++)
                 {
                     int lo = *t / 3, axis = *t % 3;
@@ -125,7 +115,7 @@ int mc_run(const void *data, mc_value_fn value, int nc, int nr, int ns, float le
                         else if (fabsf(level - b) < eps) f = 1.0f;
                         else if (fabsf(a - b) < eps) f = 0.0f;
                         else f = (level - a) / (b - a);
-                        if (!growf(&vb, 3)) { ok = 0; break; }
+                        if (!grow((void **)&vb.v, &vb.cap, vb.n, 3, sizeof(float))) { ok = 0; break; }
                         vb.v[vb.n++] = ci + (axis == 0 ? f : 0.0f);
                         vb.v[vb.n++] = cj + (axis == 1 ? f : 0.0f);
                         vb.v[vb.n++] = k + ck + (axis == 2 ? f : 0.0f);
