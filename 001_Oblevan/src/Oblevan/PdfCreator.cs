@@ -143,6 +143,8 @@ namespace Oblevan {
             // Builds the MigraDoc model first and renders it at the end. The analyses section must
             // be added before the images section because it fills data.captions, which image
             // captions then read.
+            // The sections below load their images through the served package's image source.
+            ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
             Document document = new Document();
             document.Info.Title = data.documentTitle;
             document.Info.Subject = data.subject;
@@ -162,7 +164,6 @@ namespace Oblevan {
             // Roboto-Regular families that only this resolver supplies.
             if (!fontResolved) {
                 GlobalFontSettings.FontResolver = new RobotoFontResolver();
-                ImageSource.ImageSourceImpl = new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
                 fontResolved = true;
             }
 
@@ -476,6 +477,8 @@ namespace Oblevan {
         public string DefaultFontName => "Roboto-Regular";
 
         public FontResolverInfo ResolveTypeface(string familyName, bool isBold = false, bool isItalic = false) {
+            // PdfSharpCore asks again by the family names inside the font files ("Roboto", "Roboto Thin").
+            familyName = familyName == "Roboto" ? "Roboto-Regular" : familyName.Replace(' ', '-');
             if (familyName.Equals("Roboto-Regular", StringComparison.CurrentCultureIgnoreCase)) {
                 return new FontResolverInfo("Roboto-Regular");
             }
