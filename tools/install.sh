@@ -3,7 +3,7 @@
 # libgdcm-tools: gdcmconv decodes compressed DICOM for the fo-dicom 5 stand-in (Decoder.exe);
 # dcmtk: the tests compress DICOM files and build a DICOMDIR with it.
 set -euo pipefail
-packages=(mono-complete xvfb xauth xdotool libgdcm-tools dcmtk)
+packages=(mono-complete xvfb xauth xdotool fonts-roboto-unhinted gcc make libc6-dev libgdcm-tools dcmtk)
 missing=()
 for p in "${packages[@]}"; do
   dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")
