@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs what this machine needs from Debian to build, run and test the project.
 set -euo pipefail
-packages=(mono-complete xvfb xauth xdotool fonts-roboto-unhinted)
+packages=(mono-complete xvfb xauth xdotool fonts-roboto-unhinted openssh-server python3)
 missing=()
 for p in "${packages[@]}"; do
   dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")

@@ -8,7 +8,7 @@
 #     email PATH                   -> stores the e-mail (JSON) in outbox/
 #     delete FOLDER / terminate FOLDER
 #   Accounts: accounts.txt, one `user<TAB>sha256(password)<TAB>ok|change` a line.
-# - `server.py watch ROOT SOLVER`: runs `mono SOLVER <case folder>` for each job file in home/jobfiles, its
+# - `server.py watch ROOT SOLVER ACCOUNT`: runs `[mono] SOLVER <case folder>` for each job file in home/jobfiles, its
 #   output going to the case's progressLog.txt, followed by `FILE <name>` for each file it wrote and
 #   DONE, FAILED or TERMINATED.
 import hashlib, json, os, shlex, shutil, subprocess, sys, time
@@ -73,7 +73,7 @@ def run_job(root, path, solver):
         if not os.path.exists(solver):
             log.write('ERR: The analyzer is not installed on the server\nFAILED\n')
             return
-        process = subprocess.Popen(['mono', solver, case], cwd=case, stdout=log, stderr=subprocess.STDOUT)
+        process = subprocess.Popen((['mono'] if solver.endswith('.exe') else []) + [solver, case], cwd=case, stdout=log, stderr=subprocess.STDOUT)
         while process.poll() is None:
             if os.path.exists(os.path.join(case, '.terminate')):
                 process.kill()

@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using Oblevan;
+using Xunit;
+
+namespace Oblevan.Tests
+{
+    /// <summary>
+    /// Starts the cloud server stand-in (stubs/server) on a free port with two accounts and an analyzer
+    /// that reports progress, then writes files; the setting beside the program points at it.
+    /// </summary>
+    public sealed class SshServer : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "oblevan-server-" + Guid.NewGuid().ToString("N"));
+        static readonly string Scripts = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/server"));
+
+        public SshServer()
+        {
+            Directory.CreateDirectory(Root);
+            File.WriteAllText(Path.Combine(Root, "accounts.txt"),
+                $"doctor@clinic.example\t{Sha256("right")}\tok\nnew@clinic.example\t{Sha256("first")}\tchange\n");
+            string analyzer = Path.Combine(Root, "analyzer.sh");
+            File.WriteAllText(analyzer, "#!/bin/sh\necho 'STAT: 40'\nsleep 3\nmkdir -p resultMeshes\necho '{}' > solverOutput.json\necho mesh > resultMeshes/resultMeshes.dmesh\necho 'WARN: thin cortex'\n");
+            Run("chmod", $"755 {analyzer}");
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string address = Run("bash", $"{Scripts}/start.sh {Root} {port} {analyzer}").Trim();
+            Directory.CreateDirectory(Path.GetDirectoryName(PathUtility.GetIPPortFilePath()));
+            File.WriteAllText(PathUtility.GetIPPortFilePath(), address);
+        }
+
+        static string Sha256(string text)
+            => string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
+
+        static string Run(string file, string args)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        public void Dispose()
+        {
+            Run("bash", $"{Scripts}/stop.sh {Root}");
+            Directory.Delete(Root, true);
+        }
+    }
+
+    public class SshConnectionTests : IClassFixture<SshServer>
+    {
+        static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
+        readonly SshServer server;
+        readonly SshConnection ssh;
+
+        public SshConnectionTests(SshServer server)
+        {
+            this.server = server;
+            typeof(PathUtility).GetMethod("Awake", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(new PathUtility(), null);
+            ProductManager.customerID = "board-1";
+            LoginController.hashedUsername = "hash1";
+            PathUtility.CreateWorkingDirectory(Guid.NewGuid().ToString("N"));
+            ssh = new SshConnection(string.Empty, "solver/Solver.exe", UnityEngine.Application.persistentDataPath, UnityEngine.Application.dataPath);
+        }
+
+        static T Await<T>(Action<Action<T>> call)
+        {
+            TaskCompletionSource<T> result = new TaskCompletionSource<T>();
+            call(result.SetResult);
+            Assert.True(result.Task.Wait(Wait), "no reply");
+            return result.Task.Result;
+        }
+
+        (bool, string) Login(string user, string password)
+        {
+            LoginController.username = user;
+            LoginController.password = password;
+            return Await<(bool, string)>(done => ssh.TryLogin((s, m) => done((s, m))));
+        }
+
+        (bool, string, int) License()
+            => Await<(bool, string, int)>(done => ssh.CheckLicense((s, m, products, update, url, change) => done((s, m, products.Length))));
+
+        [Fact]
+        public void Login_WrongThenRight_LicenceRefused()
+        {
+            Assert.Equal((false, "Mismatch"), Login("doctor@clinic.example", "wrong"));
+            Assert.Equal((true, ""), Login("doctor@clinic.example", "right"));
+            Assert.Equal((false, "NoValidLicense", 0), License());
+        }
+
+        [Fact]
+        public void ForcedPasswordChange_ThenLicenceRefused()
+        {
+            Assert.Equal((true, "UpdatePassword"), Login("new@clinic.example", "first"));
+            Assert.True(Await<bool>(done => ssh.ChangePassword((s, m) => done(s), "first", "second")));
+            LoginController.password = "second";
+            Assert.Equal((false, "NoValidLicense", 0), License());
+            Assert.Equal((true, ""), Login("new@clinic.example", "second"));
+        }
+
+        /// <summary>Uploads the case and the job file and monitors the analyzer, as FlowController and RemoteStandaloneSolver do.</summary>
+        (List<string> status, List<string> queue, List<string> messages, (bool, bool) finished) RunAnalysis(bool stop)
+        {
+            string work = PathUtility.GetLocalWorkingDirectory();
+            File.WriteAllText(Path.Combine(work, "solverInput.json"), "{}");
+            File.WriteAllBytes(Path.Combine(work, "image.lz4"), new byte[300000]);
+            List<int> progress = new List<int>();
+            Assert.True(Await<bool>(done => ssh.UploadFiles(new[] { Path.Combine(work, "solverInput.json"), Path.Combine(work, "image.lz4") },
+                PathUtility.GetCustomerLinuxCaseFolder(), (s, m) => done(s), p => progress.Add(p))));
+            Assert.Equal(100, progress.Last());
+            File.WriteAllText(PathUtility.GetJobFilePath(), "{\"pathToCaseFolder\": " + Newtonsoft.Json.JsonConvert.ToString(PathUtility.GetCustomerLinuxCaseNetworkFolder()) + "}");
+            Assert.True(Await<bool>(done => ssh.UploadFiles(new[] { PathUtility.GetJobFilePath() }, PathUtility.GetLinuxJobFolder(), (s, m) => done(s))));
+
+            List<string> status = new List<string>(), queue = null, messages = null;
+            var finished = Await<(bool, bool)>(done => ssh.MonitorSolverProgress(PathUtility.GetCurrentCaseRemoteLogFile(),
+                (s, t) => done((s, t)), (q, m) => { queue = q; messages = m; },
+                s => { lock (status) { status.Add(s); if (stop && status.Count == 1) SshConnection.TerminateComputations(); } }));
+            return (status, queue, messages, finished);
+        }
+
+        [Fact]
+        public void CloudAnalysis_UploadMonitorDownload()
+        {
+            var run = RunAnalysis(stop: false);
+            Assert.Equal((true, false), run.finished);
+            Assert.Contains("40", run.status);
+            Assert.Contains("solverOutput.json", run.queue);
+            Assert.Contains("WARN: thin cortex", run.messages);
+            Assert.True(Await<bool>(done => ssh.DownloadFiles(PathUtility.GetLocalWorkingDirectory(), run.queue.ToArray(), Array.Empty<string>(), (s, m) => done(s))));
+            Assert.Equal("mesh\n", File.ReadAllText(Path.Combine(PathUtility.GetLocalWorkingDirectory(), "resultMeshes/resultMeshes.dmesh")));
+        }
+
+        [Fact]
+        public void CloudAnalysis_Stopped_ReportsTerminated()
+        {
+            Assert.Equal((false, true), RunAnalysis(stop: true).finished);
+        }
+
+        [Fact]
+        public void IssueReport_UploadedAndRelayed_ThenQuitDeletesCaseFolder()
+        {
+            string email = Path.Combine(PathUtility.GetLocalWorkingDirectory(), "email.json");
+            File.WriteAllText(email, "{\"subject\": \"Bonelogic Issue Report\"}");
+            Assert.True(Await<bool>(done => ssh.UploadFiles(new[] { email }, PathUtility.GetCustomerLinuxCaseFolder(), (s, m) => done(s))));
+            Assert.True(Await<bool>(done => ssh.SendEmail("/" + PathUtility.GetCustomerLinuxCaseFolder() + "/email.json", (s, m) => done(s))));
+            Assert.Contains(Directory.GetFiles(Path.Combine(server.Root, "outbox")), f => File.ReadAllText(f).Contains("Bonelogic Issue Report"));
+
+            string caseFolder = Path.Combine(server.Root, PathUtility.GetCustomerLinuxCaseFolder());
+            Assert.True(Directory.Exists(caseFolder));
+            Assert.True(Await<bool>(done => ssh.DeleteFiles("/" + PathUtility.GetCustomerLinuxCaseFolder(), (s, m) => done(s))));
+            Assert.False(Directory.Exists(caseFolder));
+        }
+    }
+}
