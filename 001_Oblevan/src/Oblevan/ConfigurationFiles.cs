@@ -1,8 +1,8 @@
 namespace Oblevan
 {
     /// <summary>
-    /// Imported with `using static` by MedicalImageCallback.cs, IFlowController.cs and LicenseChecker.cs;
-    /// none of them uses a member of it.
+    /// Named by `using static` in LicenseChecker.cs, MedicalImageCallback.cs and IFlowController.cs; none of
+    /// its members is used there.
     /// </summary>
     public static class ConfigurationFiles
     {
