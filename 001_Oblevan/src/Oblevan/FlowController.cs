@@ -594,7 +594,7 @@ namespace Oblevan
             jobFile = new JobFile
             {
                 product = ProductManager.productName.ToString(),
-                pathToSolverExe = sshConnection.remoteSolverPath,
+                pathToSolverExe = sshConnection?.remoteSolverPath,
                 pathToCaseFolder = PathUtility.GetCustomerLinuxCaseNetworkFolder(),
                 pathToSolverInfo = "solverInput.json",
                 pathToImage = "image.lz4",
