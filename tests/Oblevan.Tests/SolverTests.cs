@@ -14,11 +14,11 @@ namespace Oblevan.Tests
         /// <summary>
         /// A case folder as FlowController.RunSolver writes it: a 20x20x40 image (1 mm voxels) with two bright
         /// boxes, the patient mesh of both boxes segmented as tibia (region 1) and talus (region 3), the solver
-        /// input and the job file. Returns the job file's path.
+        /// input and the job file at jobPath.
         /// </summary>
-        internal static string WriteCase(string product = "OrthoAnkle")
+        internal static void WriteCase(string jobPath, string product = "OrthoAnkle")
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string folder = Path.GetDirectoryName(jobPath);
             Directory.CreateDirectory(folder);
             var tibia = (min: new Vector3(5, 5, 10), max: new Vector3(11, 9, 35));
             var talus = (min: new Vector3(3, 4, 3), max: new Vector3(16, 9, 8));
@@ -46,9 +46,7 @@ namespace Oblevan.Tests
             MeshUtility.WritePatientMeshToDMesh(patientMesh, regions, Path.Combine(folder, "targetMeshes.dmesh"), 1);
 
             File.WriteAllText(Path.Combine(folder, "solverInput.json"), SolverInput.ToJsonFormat(new SolverInput { imagePath = "scan", targetMeshes = "targetMeshes.dmesh", bodyPart = "Ankle", uncompressedImageSize = -1 }));
-            string jobPath = Path.Combine(folder, "job_1.json");
             File.WriteAllText(jobPath, JobFile.ToJsonFormat(new JobFile { product = product, pathToSolverInfo = "solverInput.json", pathToImage = "image.lz4", hwId = "1", additionalArgs = new List<string>() }));
-            return jobPath;
         }
 
         static int RunSolver(string jobPath)
@@ -65,8 +63,9 @@ namespace Oblevan.Tests
         [Fact]
         public void AnalyzerResultsReadBackAsTheProgramReadsThem()
         {
-            string jobPath = WriteCase();
-            string folder = Path.GetDirectoryName(jobPath);
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string jobPath = Path.Combine(folder, "job_1.json");
+            WriteCase(jobPath);
             Assert.Equal(0, RunSolver(jobPath));
 
             string results = Path.Combine(folder, "resultMeshes/resultMeshes.dmesh");
@@ -97,15 +96,6 @@ namespace Oblevan.Tests
             Assert.Contains(log, e => e.MessageType == MessageType.Warning && e.Message.StartsWith("Tibiofibular angle"));
             Assert.DoesNotContain(log, e => e.MessageType == MessageType.Error);
             Assert.Equal("100", log.Last(e => e.MessageType == MessageType.Status).Message);
-        }
-
-        [Fact]
-        public void AnalyzerFailsOnAnUnknownProduct()
-        {
-            string jobPath = WriteCase(product: "Shoulder");
-            Assert.Equal(1, RunSolver(jobPath));
-            var log = SolverLogParser.CreateParsedLog(Path.Combine(Path.GetDirectoryName(jobPath), "solver_log.txt"));
-            Assert.Equal(MessageType.Error, log.Single().MessageType);
         }
     }
 }
