@@ -112,17 +112,8 @@ namespace Oblevan.Tests
             }
         }
 
-        /// <summary>Oblevan_Data beside 001's build output, where the build places the decoder.</summary>
-        public static string DataPath
-        {
-            get
-            {
-                string folder = AppDomain.CurrentDomain.BaseDirectory;
-                string configuration = new DirectoryInfo(folder).Parent.Parent.Name == "bin" ? new DirectoryInfo(folder).Parent.Name : "Debug";
-                while (!File.Exists(Path.Combine(folder, "Oblevan.slnx"))) folder = Path.GetDirectoryName(folder);
-                return Path.Combine(folder, "001_Oblevan", "bin", configuration, "net48", "Oblevan_Data");
-            }
-        }
+        /// <summary>The tests' dataPath, where the build places the decoder.</summary>
+        public static string DataPath => UnityEngine.Application.dataPath;
 
         public static string Decoder => Path.Combine(DataPath, "Plugins", "Decoder", "Decoder.exe");
     }

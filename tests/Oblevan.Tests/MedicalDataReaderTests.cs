@@ -8,13 +8,8 @@ namespace Oblevan.Tests
 {
     public class MedicalDataReaderTests
     {
-        /// <summary>Wakes PathUtility as the player would, with dataPath at 001's build output where the decoder is placed.</summary>
-        static void WakePathUtility()
-        {
-            Environment.SetEnvironmentVariable("OBLEVAN_DATA_PATH", DicomSeries.DataPath);
-            try { typeof(PathUtility).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new PathUtility(), null); }
-            finally { Environment.SetEnvironmentVariable("OBLEVAN_DATA_PATH", null); }
-        }
+        /// <summary>Wakes PathUtility as the player would.</summary>
+        static void WakePathUtility() => typeof(PathUtility).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new PathUtility(), null);
 
         [Fact]
         public void MedicalImageDecoderReturnsTheDecodedSeries()
