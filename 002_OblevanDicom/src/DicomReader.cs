@@ -468,7 +468,7 @@ namespace Oblevan.Dicom
             }
             else
             {
-                comparison = (int slice) => { return slice < fileCount - 1; };
+                comparison = (int slice) => { return slice < fileCount; };
             }
 
             // if the orientation is positive, the i value is redued instead of increased
@@ -669,7 +669,7 @@ namespace Oblevan.Dicom
                     }
                     else
                     {
-                        comparison = (int slice) => { return slice < fileCount - 1; };
+                        comparison = (int slice) => { return slice < fileCount; };
                     }
                 }
 

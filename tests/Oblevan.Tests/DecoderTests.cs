@@ -27,10 +27,10 @@ namespace Oblevan.Tests
             return voxels;
         }
 
-        /// <summary>HU of the slices in position order; the reader walks the sorted slices up to the one before the last.</summary>
+        /// <summary>HU of the slices in position order.</summary>
         static void AssertSlices(short[] voxels, int slices, int slope = 1)
         {
-            for (int z = 0; z < slices - 1; z++)
+            for (int z = 0; z < slices; z++)
                 for (int i = 0; i < 64; i++)
                     Assert.Equal(slope * DicomSeries.Raw(z, i) - 1024, voxels[z * 64 + i]);
         }

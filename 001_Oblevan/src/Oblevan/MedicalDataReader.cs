@@ -139,7 +139,7 @@ namespace Oblevan
             // the last file back to the first, so the volume is filled in reverse file order. A
             // zero or negative value walks forward from index 0.
             int sliceIncrementBegin = (int)(dicomOrientation > 0 ? fileCount - 1 : 0);
-            Func<int, bool> sliceValidationFunction = dicomOrientation > 0 ? slice => slice >= 0 : slice => slice < fileCount - 1;
+            Func<int, bool> sliceValidationFunction = dicomOrientation > 0 ? slice => slice >= 0 : slice => slice < fileCount;
             int sliceIncrement = (int)(dicomOrientation > 0 ? -1 : 1);
 
             short minimumPixelData = 0;
@@ -405,14 +405,12 @@ namespace Oblevan
 
                 int sliceIncrementBegin = (int)(dicomOrientation > 0 ? fileCount - 1 : 0);
                 Func<int, bool> sliceValidationFunction;
-                // In the forward direction a single file needs its own bound so that index 0 is
-                // still visited.
                 if (dicomOrientation > 0)
                     sliceValidationFunction = slice => slice >= 0;
                 else if (fileCount == 1)
                     sliceValidationFunction = slice => slice < fileCount;
                 else
-                    sliceValidationFunction = slice => slice < fileCount - 1;
+                    sliceValidationFunction = slice => slice < fileCount;
 
                 int sliceIncrement = (int)(dicomOrientation > 0 ? -1 : 1);
 
