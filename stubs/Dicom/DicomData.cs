@@ -125,7 +125,7 @@ namespace Dicom
         public static readonly DicomTag PixelData = new DicomTag(0x7FE0, 0x0010, "OW");
     }
 
-    public sealed class DicomUID
+    public sealed partial class DicomUID
     {
         public string UID { get; }
         public DicomUID(string uid) { UID = uid; }

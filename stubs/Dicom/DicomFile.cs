@@ -54,7 +54,7 @@ namespace Dicom
 
     public class DicomFile
     {
-        const string ImplementationClassUID = "2.25.173394187145410399180409823786411251723";
+        internal const string ImplementationClassUID = "2.25.173394187145410399180409823786411251723";
 
         public DicomFileMetaInformation FileMetaInfo { get; protected set; } = new DicomFileMetaInformation();
         public DicomDataset Dataset { get; protected set; }
