@@ -53,6 +53,7 @@ namespace Dicom.Network
     public enum DicomRejectResult { Permanent = 1 }
     public enum DicomRejectSource { ServiceUser = 1 }
     public enum DicomRejectReason { CalledAENotRecognized = 7 }
+    // The abort source and reason are passed on as the A-ABORT carries them.
     public enum DicomAbortSource { }
     public enum DicomAbortReason { }
 
