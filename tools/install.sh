@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs what this machine needs from Debian to build, run and test the project.
 # libgdcm-tools: gdcmconv decodes compressed DICOM for the fo-dicom 5 stand-in (Decoder.exe);
-# dcmtk: the tests compress DICOM files and build a DICOMDIR with it.
+# dcmtk: the tests compress DICOM files, build a DICOMDIR and try the DICOM network jobs (storescp, echoscu, storescu) with it.
 set -euo pipefail
 packages=(mono-complete xvfb xauth xdotool fonts-roboto-unhinted gcc make libc6-dev libgdcm-tools dcmtk openssh-server python3)
 missing=()

@@ -15,6 +15,9 @@ namespace Oblevan.Tests
     /// <summary>The DICOM network jobs against Debian's dcmtk: the report sent to storescp, echoscu and storescu against the receiver.</summary>
     public class DicomNetworkTests
     {
+        /// <summary>dcmtk's connection, association and message timeouts, so that a hanging peer fails the test.</summary>
+        const string Timeouts = "-to 10 -ta 10 -td 10";
+
         static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -95,9 +98,9 @@ namespace Oblevan.Tests
             try
             {
                 WaitForListener(port);
-                Assert.Contains("Called AE Title Not Recognized", DicomSeries.Run("echoscu", $"-aec oblevan 127.0.0.1 {port}").output);
-                Assert.Equal(0, DicomSeries.Run("echoscu", $"-aec OBLEVAN 127.0.0.1 {port}").exitCode);
-                var (exitCode, output) = DicomSeries.Run("storescu", $"-aec OBLEVAN +sd 127.0.0.1 {port} {series}");
+                Assert.Contains("Called AE Title Not Recognized", DicomSeries.Run("echoscu", $"{Timeouts} -aec oblevan 127.0.0.1 {port}").output);
+                Assert.Equal(0, DicomSeries.Run("echoscu", $"{Timeouts} -aec OBLEVAN 127.0.0.1 {port}").exitCode);
+                var (exitCode, output) = DicomSeries.Run("storescu", $"{Timeouts} -aec OBLEVAN +sd 127.0.0.1 {port} {series}");
                 Assert.True(exitCode == 0, output);
             }
             finally
