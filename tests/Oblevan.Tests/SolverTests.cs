@@ -49,7 +49,7 @@ namespace Oblevan.Tests
             File.WriteAllText(jobPath, JobFile.ToJsonFormat(new JobFile { product = product, pathToSolverInfo = "solverInput.json", pathToImage = "image.lz4", hwId = "1", additionalArgs = new List<string>() }));
         }
 
-        static int RunSolver(string jobPath)
+        internal static int RunSolver(string jobPath)
         {
             var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Solver.exe"), "\"" + jobPath + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
             using (var solver = Process.Start(start))
