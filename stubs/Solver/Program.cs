@@ -1,6 +1,7 @@
 // Stand-in for the maker's analyzer (Solver.exe), which can't be had here. It is started with the job
 // file that FlowController.RunSolver wrote into the case folder, reads the job, solverInput.json,
-// image.dimage and the segmented target meshes there, and writes what the program reads back, all
+// image.dimage and the segmented target meshes there (remote runs: image.lz4 and no target meshes; the
+// bones are then segmented from the image's seeds), and writes what the program reads back, all
 // computed from those inputs: one mesh per segmented bone with its principal axes, points and the
 // measurements its analysis templates name (resultMeshes/resultMeshes.dmesh), the templates and
 // options (jsonFiles.dmesh), a label map (labels.dimage), plain volume meshes
@@ -68,11 +69,16 @@ namespace Solver
                 throw new InvalidDataException($"No bones are known for the product '{job.product}'");
             Log("INFO", $"Analyzing {input.bodyPart} ({product})");
 
-            MedicalImage<short> image = Reader.ReadImage(File.ReadAllBytes(Path.Combine(caseFolder, "image.dimage")));
+            // Remote runs send the image LZ4-compressed, its uncompressed size in the solver input.
+            string imagePath = Path.Combine(caseFolder, "image.dimage");
+            byte[] imageBytes = File.Exists(imagePath) ? File.ReadAllBytes(imagePath)
+                : LZ4.LZ4Decoder.Decompress(File.ReadAllBytes(Path.Combine(caseFolder, "image.lz4")), 0, 0, (int)input.uncompressedImageSize);
+            MedicalImage<short> image = Reader.ReadImage(imageBytes);
             Vector3Int dimensions = image.voxelDimensions;
             if (image.data == null || image.data.Length == 0 || image.data.Length != dimensions.x * dimensions.y * dimensions.z)
                 throw new InvalidDataException("The image has no usable voxels");
-            Oblevan.DMesh.Mesh target = Reader.ReadMeshes(Path.Combine(caseFolder, input.targetMeshes))?.FirstOrDefault();
+            Oblevan.DMesh.Mesh target = string.IsNullOrEmpty(input.targetMeshes) ? SegmentFromSeeds(image, Reader.ReadSeedCoords(imageBytes))
+                : Reader.ReadMeshes(Path.Combine(caseFolder, input.targetMeshes))?.FirstOrDefault();
             if (target == null || target.regions == null || target.regions.Length * 3 != target.triangles.Length)
                 throw new InvalidDataException("The target meshes hold no segmented mesh");
             Log("STAT", "10");
@@ -184,6 +190,32 @@ namespace Solver
                     return MathUtility.RelativeDistance(points[names[0]].point, points[names[1]].point, points[names[2]].point);
             }
             return null;
+        }
+
+        /// <summary>
+        /// The bone surface at the image's threshold (marching cubes, as the program builds its patient mesh) in
+        /// the exchange frame, segmented as the program segments it: the triangle nearest to each seed takes
+        /// the seed's region, random walks give the others theirs. Seeds are four floats each: region, then
+        /// x, y, z in the exchange frame.
+        /// </summary>
+        static Oblevan.DMesh.Mesh SegmentFromSeeds(MedicalImage<short> image, float[] seeds)
+        {
+            if (seeds == null || seeds.Length < 4)
+                throw new InvalidDataException("The image holds no seed points");
+            MeshData surface = CommonAlgorithms.MarchingCubes(image, image.meshHU);
+            Vector3[] vertices = MeshUtility.FlipHandednessXY(surface.vertices);
+            int[] triangles = MeshUtility.FlipElementOrder(surface.triangles);
+            Vector3[] centres = Enumerable.Range(0, triangles.Length / 3)
+                .Select(t => (vertices[triangles[t * 3]] + vertices[triangles[t * 3 + 1]] + vertices[triangles[t * 3 + 2]]) / 3).ToArray();
+            int[] seeded = new int[centres.Length];
+            for (int s = 0; s + 3 < seeds.Length; s += 4)
+            {
+                var seed = new Vector3(seeds[s + 1], seeds[s + 2], seeds[s + 3]);
+                seeded[Enumerable.Range(0, centres.Length).Aggregate((a, b) => (centres[a] - seed).sqrMagnitude <= (centres[b] - seed).sqrMagnitude ? a : b)] = (int)seeds[s];
+            }
+            int[] regions = null;
+            RandomWalks.Run(triangles, vertices, seeded, Enumerable.Repeat(true, seeded.Length).ToArray(), result => regions = result);
+            return new Oblevan.DMesh.Mesh { vertices = vertices, triangles = triangles, regions = regions };
         }
 
         static Vector3 Direction(Oblevan.DMesh.Axis axis) => (axis.end - axis.start).normalized;

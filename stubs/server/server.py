@@ -8,9 +8,9 @@
 #     email PATH                   -> stores the e-mail (JSON) in outbox/
 #     delete FOLDER / terminate FOLDER
 #   Accounts: accounts.txt, one `user<TAB>sha256(password)<TAB>ok|change` a line.
-# - `server.py watch ROOT SOLVER ACCOUNT`: runs `[mono] SOLVER <case folder>` for each job file in home/jobfiles, its
-#   output going to the case's progressLog.txt, followed by `FILE <name>` for each file it wrote and
-#   DONE, FAILED or TERMINATED.
+# - `server.py watch ROOT SOLVER ACCOUNT`: moves each job file in home/jobfiles into the case folder it names and
+#   runs `[mono] SOLVER <job file>` there, its output going to the case's progressLog.txt, followed by
+#   `FILE <name>` for each file it wrote and DONE, FAILED or TERMINATED.
 import hashlib, json, os, shlex, shutil, subprocess, sys, time
 
 
@@ -65,15 +65,15 @@ def request(root, args):
 def run_job(root, path, solver):
     with open(path, encoding='utf-8-sig') as f:
         job = json.load(f)
-    os.remove(path)
     # The job names the case folder as a network share: \\LINUXSERVER\data\<hash>\<timestamp>
     case = os.path.join(root, 'home', *job['pathToCaseFolder'].strip('\\').split('\\')[1:])
+    path = shutil.move(path, case)
     before = {os.path.join(d, n) for d, _, names in os.walk(case) for n in names}
     with open(os.path.join(case, 'progressLog.txt'), 'a') as log:
         if not os.path.exists(solver):
             log.write('ERR: The analyzer is not installed on the server\nFAILED\n')
             return
-        process = subprocess.Popen((['mono'] if solver.endswith('.exe') else []) + [solver, case], cwd=case, stdout=log, stderr=subprocess.STDOUT)
+        process = subprocess.Popen((['mono'] if solver.endswith('.exe') else []) + [solver, path], cwd=case, stdout=log, stderr=subprocess.STDOUT)
         while process.poll() is None:
             if os.path.exists(os.path.join(case, '.terminate')):
                 process.kill()

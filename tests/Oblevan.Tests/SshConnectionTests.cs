@@ -14,8 +14,8 @@ using Xunit;
 namespace Oblevan.Tests
 {
     /// <summary>
-    /// Starts the cloud server stand-in (stubs/server) on a free port with two accounts and an analyzer
-    /// that reports progress, then writes files; the setting beside the program points at it.
+    /// Starts the cloud server stand-in (stubs/server) on a free port with two accounts and the analyzer
+    /// stand-in; the setting beside the program points at it.
     /// </summary>
     public sealed class SshServer : IDisposable
     {
@@ -27,14 +27,11 @@ namespace Oblevan.Tests
             Directory.CreateDirectory(Root);
             File.WriteAllText(Path.Combine(Root, "accounts.txt"),
                 $"doctor@clinic.example\t{Sha256("right")}\tok\nnew@clinic.example\t{Sha256("first")}\tchange\n");
-            string analyzer = Path.Combine(Root, "analyzer.sh");
-            File.WriteAllText(analyzer, "#!/bin/sh\necho 'STAT: 40'\nsleep 3\nmkdir -p resultMeshes\necho '{}' > solverOutput.json\necho mesh > resultMeshes/resultMeshes.dmesh\necho 'WARN: thin cortex'\n");
-            Run("chmod", $"755 {analyzer}");
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            string address = Run("bash", $"{Scripts}/start.sh {Root} {port} {analyzer}").Trim();
+            string address = Run("bash", $"{Scripts}/start.sh {Root} {port} {UnityEngine.Application.dataPath}/Solver/Solver.exe").Trim();
             Directory.CreateDirectory(Path.GetDirectoryName(PathUtility.GetIPPortFilePath()));
             File.WriteAllText(PathUtility.GetIPPortFilePath(), address);
         }
@@ -111,24 +108,42 @@ namespace Oblevan.Tests
             Assert.Equal((true, ""), Login("new@clinic.example", "second"));
         }
 
-        /// <summary>Uploads the case and the job file and monitors the analyzer, as FlowController and RemoteStandaloneSolver do.</summary>
+        /// <summary>
+        /// Uploads the case as FlowController.RunSolver writes it for a remote run (the image with its seeds
+        /// LZ4-compressed, no target meshes) and the job file, and monitors the analyzer, as RemoteStandaloneSolver
+        /// does; a stop is asked for before the job file goes up, so that it comes before the analyzer ends.
+        /// </summary>
         (List<string> status, List<string> queue, List<string> messages, (bool, bool) finished) RunAnalysis(bool stop)
         {
             string work = PathUtility.GetLocalWorkingDirectory();
-            File.WriteAllText(Path.Combine(work, "solverInput.json"), "{}");
-            File.WriteAllBytes(Path.Combine(work, "image.lz4"), new byte[300000]);
+            SolverTests.WriteCase(PathUtility.GetJobFilePath());
+            MedicalImage<short> image = DMesh.Reader.ReadImage(File.ReadAllBytes(Path.Combine(work, "image.dimage")));
+            // Seeds in the tibia (region 1) and the talus (region 3): region, then x and y swapped, z.
+            byte[] imageBytes = DMesh.DMeshConvert.ToByteArray(image.ToDMeshObject(new float[] { 1, 7, 7, 20, 3, 6, 9, 5 }, 1));
+            File.WriteAllBytes(Path.Combine(work, "image.lz4"), imageBytes.CompressBytes());
+            File.WriteAllText(PathUtility.GetSolverInputFilePath(), SolverInput.ToJsonFormat(new SolverInput { imagePath = "scan", targetMeshes = "", bodyPart = "Ankle", uncompressedImageSize = imageBytes.Length }));
+            File.WriteAllText(PathUtility.GetJobFilePath(), JobFile.ToJsonFormat(new JobFile { product = "OrthoAnkle", pathToSolverExe = ssh.remoteSolverPath,
+                pathToCaseFolder = PathUtility.GetCustomerLinuxCaseNetworkFolder(), pathToSolverInfo = "solverInput.json", pathToImage = "image.lz4", hwId = ProductManager.customerID, additionalArgs = new List<string>() }));
+
             List<int> progress = new List<int>();
-            Assert.True(Await<bool>(done => ssh.UploadFiles(new[] { Path.Combine(work, "solverInput.json"), Path.Combine(work, "image.lz4") },
+            Assert.True(Await<bool>(done => ssh.UploadFiles(new[] { PathUtility.GetSolverInputFilePath(), Path.Combine(work, "image.lz4") },
                 PathUtility.GetCustomerLinuxCaseFolder(), (s, m) => done(s), p => progress.Add(p))));
             Assert.Equal(100, progress.Last());
-            File.WriteAllText(PathUtility.GetJobFilePath(), "{\"pathToCaseFolder\": " + Newtonsoft.Json.JsonConvert.ToString(PathUtility.GetCustomerLinuxCaseNetworkFolder()) + "}");
-            Assert.True(Await<bool>(done => ssh.UploadFiles(new[] { PathUtility.GetJobFilePath() }, PathUtility.GetLinuxJobFolder(), (s, m) => done(s))));
 
             List<string> status = new List<string>(), queue = null, messages = null;
-            var finished = Await<(bool, bool)>(done => ssh.MonitorSolverProgress(PathUtility.GetCurrentCaseRemoteLogFile(),
-                (s, t) => done((s, t)), (q, m) => { queue = q; messages = m; },
-                s => { lock (status) { status.Add(s); if (stop && status.Count == 1) SshConnection.TerminateComputations(); } }));
-            return (status, queue, messages, finished);
+            TaskCompletionSource<(bool, bool)> finished = new TaskCompletionSource<(bool, bool)>();
+            Action upload = () => Assert.True(Await<bool>(done => ssh.UploadFiles(new[] { PathUtility.GetJobFilePath() }, PathUtility.GetLinuxJobFolder(), (s, m) => done(s))));
+            if (!stop)
+                upload();
+            ssh.MonitorSolverProgress(PathUtility.GetCurrentCaseRemoteLogFile(), (s, t) => finished.SetResult((s, t)), (q, m) => { queue = q; messages = m; },
+                s => { lock (status) status.Add(s); });
+            if (stop)
+            {
+                SshConnection.TerminateComputations();
+                upload();
+            }
+            Assert.True(finished.Task.Wait(Wait), "no reply");
+            return (status, queue, messages, finished.Task.Result);
         }
 
         [Fact]
@@ -136,11 +151,13 @@ namespace Oblevan.Tests
         {
             var run = RunAnalysis(stop: false);
             Assert.Equal((true, false), run.finished);
-            Assert.Contains("40", run.status);
-            Assert.Contains("solverOutput.json", run.queue);
-            Assert.Contains("WARN: thin cortex", run.messages);
-            Assert.True(Await<bool>(done => ssh.DownloadFiles(PathUtility.GetLocalWorkingDirectory(), run.queue.ToArray(), Array.Empty<string>(), (s, m) => done(s))));
-            Assert.Equal("mesh\n", File.ReadAllText(Path.Combine(PathUtility.GetLocalWorkingDirectory(), "resultMeshes/resultMeshes.dmesh")));
+            Assert.Contains("100", run.status);
+            Assert.Contains("resultMeshes/resultMeshes.dmesh", run.queue);
+            Assert.Contains("INFO: Bones: tibia, talus", run.messages);
+            string work = PathUtility.GetLocalWorkingDirectory();
+            Assert.True(Await<bool>(done => ssh.DownloadFiles(work, run.queue.ToArray(), Array.Empty<string>(), (s, m) => done(s))));
+            Assert.True(File.Exists(Path.Combine(work, "solverOutput.json")));
+            Assert.Equal(new[] { "tibia", "talus" }, DMesh.Reader.ReadMeshes(Path.Combine(work, "resultMeshes/resultMeshes.dmesh")).Select(m => m.name));
         }
 
         [Fact]
