@@ -2,8 +2,9 @@
 # Installs what this machine needs from Debian to build, run and test the project.
 # libgdcm-tools: gdcmconv decodes compressed DICOM for the fo-dicom 5 stand-in (Decoder.exe);
 # dcmtk: the tests compress DICOM files and build a DICOMDIR with it.
+# openssh-server, python3, openssl, ca-certificates-mono: the cloud server and mail stand-ins (stubs/server, stubs/smtp).
 set -euo pipefail
-packages=(mono-complete xvfb xauth xdotool fonts-roboto-unhinted gcc make libc6-dev libgdcm-tools dcmtk openssh-server python3)
+packages=(mono-complete xvfb xauth xdotool fonts-roboto-unhinted gcc make libc6-dev libgdcm-tools dcmtk openssh-server python3 openssl ca-certificates-mono)
 missing=()
 for p in "${packages[@]}"; do
   dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")
