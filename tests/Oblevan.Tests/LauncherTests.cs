@@ -70,10 +70,14 @@ namespace Oblevan.Tests
         {
             Program.RegisterScenes(Launcher.CustomerProduct());
             SceneManager.LoadScene(Launcher.SceneName);
+            const string shown = "text \"THE SERVER COULD NOT BE REACHED; PLEASE CHECK THE INTERNET CONNECTION\"";
             string listed = Play.Run("type Canvas/LoginWindow/emailInput user@example.org", "type Canvas/LoginWindow/passwordInput secret",
-                "click Canvas/LoginWindow/loginButton", "list Canvas/Notifications");
+                "click Canvas/LoginWindow/loginButton");
+            // The connection answers on its own thread; the answer is shown in a later frame.
+            for (int i = 0; i < 200 && !listed.Contains(shown); i++)
+                listed = Play.Run("frames 3", "list Canvas/Notifications");
 
-            Assert.Contains("text \"THE SERVER COULD NOT BE REACHED; PLEASE CHECK THE INTERNET CONNECTION\"", listed);
+            Assert.Contains(shown, listed);
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 namespace Oblevan
 {
     /// <summary>
-    /// Named by "using static" in several files; none of its members is used.
+    /// Named by `using static` in LicenseChecker.cs, MedicalImageCallback.cs and IFlowController.cs; none of
+    /// its members is used there.
     /// </summary>
     public static class ConfigurationFiles
     {
