@@ -26,5 +26,29 @@ namespace Oblevan.Tests
             Assert.Equal(DicomSeries.Raw(1, 5) - 1024, image.data[64 + 5]);
             Assert.Equal("P1", image.metadata.patientID);
         }
+
+        [Fact]
+        public void FolderAndDicomDirGiveTheSeriesAndItLoadsInHounsfieldUnits()
+        {
+            string folder = DicomSeries.WriteSeries(4);
+            Series series = MedicalDataReader.ParseDicomFilesInFolder(folder).patientList[0].studyList[0].seriesList[0];
+            Assert.Equal("1.2.3.1", series.seriesInstanceID);
+            Assert.Equal(4, series.files.Count);
+
+            string dicomDir = Path.Combine(folder, "DICOMDIR");
+            var (exitCode, log) = DicomSeries.Run("dcmmkdir", $"--invent +id \"{folder}\" +D \"{dicomDir}\" IM0000 IM0001 IM0002 IM0003");
+            Assert.True(exitCode == 0, log);
+            Patient patient = Assert.Single(MedicalDataReader.ParseDicomDirInfo(dicomDir).patientList);
+            Assert.Equal(4, patient.studyList[0].seriesList[0].files.Count);
+
+            MedicalImage<short> image = null;
+            var loaded = new System.Threading.ManualResetEventSlim();
+            MedicalDataReader.LoadDicomImagesFromPathInThread(dicomDir, result => { image = result; loaded.Set(); }, 0, 0, 0);
+            Assert.True(loaded.Wait(TimeSpan.FromSeconds(30)));
+            // The first slice (lowest instance number) is dropped when a series is loaded.
+            Assert.Equal(new Vector3Int(8, 8, 3), image.voxelDimensions);
+            for (int z = 0; z < 3; z++)
+                Assert.Equal(DicomSeries.Raw(z + 1, 9) - 1024, image.data[z * 64 + 9]);
+        }
     }
 }
