@@ -33,4 +33,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
 }
 
-
+namespace UnityEngine.Assertions
+{
+    /// <summary>Named by the scripts' usings; none of its members is called.</summary>
+    public static class Assert { }
+}

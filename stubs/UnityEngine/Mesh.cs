@@ -14,17 +14,20 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        Vector3[] m_Vertices = new Vector3[0];
-        Vector3[] m_Normals = new Vector3[0];
-        Color[] m_Colors = new Color[0];
-        Vector2[] m_UV = new Vector2[0];
-        int[] m_Triangles = new int[0];
+        [SerializeField] Vector3[] m_Vertices = new Vector3[0];
+        [SerializeField] Vector3[] m_Normals = new Vector3[0];
+        [SerializeField] Color[] m_Colors = new Color[0];
+        [SerializeField] Vector2[] m_UV = new Vector2[0];
+        [SerializeField] int[] m_Triangles = new int[0];
+        [SerializeField] IndexFormat m_IndexFormat = IndexFormat.UInt16;
+        [SerializeField] Bounds m_Bounds;
+        [SerializeField] int m_SubMeshCount = 1;
 
         public Mesh() { name = ""; }
-        public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public Bounds bounds { get; set; }
+        public IndexFormat indexFormat { get => m_IndexFormat; set => m_IndexFormat = value; }
+        public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
         public int vertexCount => m_Vertices.Length;
-        public int subMeshCount { get; set; } = 1;
+        public int subMeshCount { get => m_SubMeshCount; set => m_SubMeshCount = value; }
         public Vector3[] vertices
         {
             get => (Vector3[])m_Vertices.Clone();
@@ -68,7 +71,7 @@ namespace UnityEngine
         public void UploadMeshData(bool markNoLongerReadable) { }
         public void Optimize() { }
         public void RecalculateTangents() { }
-        public void RecalculateUVDistributionMetrics() { }
+        public void RecalculateUVDistributionMetrics(float tolerance = 1e-9f) { }
         public void RecalculateBounds()
         {
             if (m_Vertices.Length == 0) { bounds = default; return; }

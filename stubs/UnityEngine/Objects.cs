@@ -23,10 +23,17 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool m_IsActive = true;
+        public int layer;
         /// <summary>Part of a prefab asset: outside the scene, never active, no lifecycle calls.</summary>
         internal bool isAsset;
 
+        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
+        public GameObject(string name, params Type[] components) : this(name, true)
+        {
+            foreach (Type type in components)
+                if (GetComponent(type) == null) AddComponent(type);
+        }
         internal GameObject(string name, bool sceneRoot)
         {
             this.name = name;
@@ -174,6 +181,31 @@ namespace UnityEngine
         public Vector3 lossyScale => m_Parent != null ? Vector3.Scale(m_Parent.lossyScale, m_LocalScale) : m_LocalScale;
 
         public void LookAt(Vector3 worldPosition, Vector3 worldUp) => rotation = Quaternion.LookRotation(worldPosition - position, worldUp);
+
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+
+        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint(p);
+        public Vector3 InverseTransformPoint(Vector3 p) => localToWorldMatrix.inverse.MultiplyPoint(p);
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+
+        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) => Rotate(Quaternion.Euler(eulers), relativeTo);
+        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) => Rotate(Quaternion.AngleAxis(angle, axis), relativeTo);
+        void Rotate(Quaternion q, Space relativeTo)
+        {
+            if (relativeTo == Space.Self) localRotation = localRotation * q;
+            else rotation = q * rotation;
+        }
+
+        /// <summary>Turns the position about the world point and the orientation by the angle about the world axis.</summary>
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            Quaternion q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
     }
 
     public sealed class RectTransform : Transform
@@ -211,6 +243,8 @@ namespace UnityEngine
         internal bool stretched => anchorMin == Vector2.zero && anchorMax == Vector2.one;
     }
 
+    public enum Space { World, Self }
+
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
@@ -222,6 +256,12 @@ namespace UnityEngine
     }
 
     public class YieldInstruction { }
+
+    /// <summary>Done at once.</summary>
+    public class AsyncOperation : YieldInstruction
+    {
+        public bool isDone => true;
+    }
 
     public sealed class WaitForSeconds : YieldInstruction
     {

@@ -225,7 +225,11 @@ namespace UnityEngine
         internal static Object Instantiate(Object original, Transform parent, bool worldPositionStays)
         {
             if (!(original is Component) && !(original is GameObject))
-                return Serialization.Copy(original, new Dictionary<Object, Object>());
+            {
+                Object copy = Serialization.Copy(original, new Dictionary<Object, Object>());
+                copy.name += "(Clone)";
+                return copy;
+            }
             GameObject source = original is Component c ? c.gameObject : (GameObject)original;
             var map = new Dictionary<Object, Object>();
             GameObject clone = Serialization.CloneTree(source, map);
@@ -402,6 +406,7 @@ namespace UnityEngine
         /// <summary>Handlers may refuse the quit, as in Unity.</summary>
         public static event Func<bool> wantsToQuit;
         public static void Quit() => Player.quitRequested = true;
+        public static bool isEditor => false;
 
         internal static bool WantsToQuit() =>
             wantsToQuit == null || wantsToQuit.GetInvocationList().Cast<Func<bool>>().Select(f => f()).ToList().All(ok => ok);
@@ -414,11 +419,14 @@ namespace UnityEngine
         }
     }
 
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+
     public static class Screen
     {
         public static int width { get; private set; } = 1024;
         public static int height { get; private set; } = 768;
         public static bool fullScreen { get; private set; }
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         public static void SetResolution(int width, int height, bool fullscreen)
         {
             Screen.width = width;
@@ -429,26 +437,62 @@ namespace UnityEngine
 
     public static class Resources
     {
+        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
         /// <summary>Scene objects (inactive ones too) and prefab assets.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
             Player.Components(true).Concat(Player.AssetComponents()).OfType<T>().ToArray();
     }
 
-    public enum KeyCode { None = 0, Return = 13, KeypadEnter = 271, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325 }
+    public enum KeyCode
+    {
+        None = 0, Return = 13, Alpha1 = 49, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        R = 114, Y = 121, Z = 122, KeypadEnter = 271, RightShift = 303, LeftShift = 304, RightControl = 305,
+        LeftControl = 306, RightAlt = 307, LeftAlt = 308, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325
+    }
 
-    /// <summary>Keys come from the console's "key" command and are down for the next frame.</summary>
+    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
+
+    public struct Touch
+    {
+        public Vector2 position { get; set; }
+        public Vector2 deltaPosition { get; set; }
+        public TouchPhase phase { get; set; }
+    }
+
+    /// <summary>
+    /// Keys come from the console's "key" command: down for the next frame, up the frame after. There is
+    /// no touch screen and the mouse does not move by itself.
+    /// </summary>
     public static class Input
     {
-        static HashSet<KeyCode> pressed = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
+        static HashSet<KeyCode> pressed = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         public static Vector3 mousePosition { get; internal set; }
+        public static bool anyKeyDown => down.Count > 0;
+        public static int touchCount => 0;
+        public static Touch GetTouch(int index) => throw new ArgumentException("Index out of bounds.");
+        public static float GetAxis(string axisName) => 0f;
+        public static bool GetKey(KeyCode key) => down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => down.Contains(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
         internal static void Press(KeyCode key) => pressed.Add(key);
         internal static void NextFrame()
         {
+            up = down;
             down = pressed;
             pressed = new HashSet<KeyCode>();
         }
+    }
+
+    public enum CursorMode { Auto, ForceSoftware }
+
+    /// <summary>There is no screen: the cursor keeps its settings.</summary>
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
     }
 }
 

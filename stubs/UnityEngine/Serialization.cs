@@ -63,7 +63,7 @@ namespace UnityEngine
 
         static GameObject Build(GameObject source, Dictionary<Object, Object> map, List<(Component, Component)> pairs)
         {
-            var go = new GameObject(source.name, false) { m_IsActive = source.m_IsActive };
+            var go = new GameObject(source.name, false) { m_IsActive = source.m_IsActive, layer = source.layer };
             map[source] = go;
             foreach (Component component in source.components)
             {

@@ -65,6 +65,8 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+        /// <summary>There is no pointer over the UI: the console's screen clicks reach the scene.</summary>
+        public bool IsPointerOverGameObject() => false;
         protected override void OnEnable() => current = this;
     }
 
@@ -73,44 +75,112 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public Vector2 position { get; set; }
+        public InputButton button { get; set; }
     }
 
     public interface IEventSystemHandler { }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
+
+    public enum EventTriggerType { PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerUp = 3, PointerClick = 4 }
+
+    /// <summary>Entries of callbacks by event; the pointer events of the screen are not raised (there is no pointer).</summary>
+    public class EventTrigger : MonoBehaviour
+    {
+        [Serializable] public class TriggerEvent : UnityEvent<BaseEventData> { }
+        [Serializable]
+        public class Entry
+        {
+            public EventTriggerType eventID = EventTriggerType.PointerClick;
+            public TriggerEvent callback = new TriggerEvent();
+        }
+        public List<Entry> triggers = new List<Entry>();
+    }
 }
 
 namespace UnityEngine
 {
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
     public sealed class Canvas : Behaviour
     {
+        public RenderMode renderMode;
+        public Camera worldCamera;
         /// <summary>Layout is not computed: nothing to update.</summary>
         public static void ForceUpdateCanvases() { }
     }
 
+    /// <summary>
+    /// Projects between the world and its pixel rectangle (perspective or orthographic); it renders nothing,
+    /// so its target texture stays blank.
+    /// </summary>
     public sealed class Camera : Behaviour
     {
         public float fieldOfView = 60f;
+        public bool orthographic;
+        public float orthographicSize = 5f;
+        public float depth;
+        public RenderTexture targetTexture;
+        [SerializeField] Rect m_PixelRect;
 
-        /// <summary>Perspective projection onto the screen: pixels from the bottom left, z the depth.</summary>
+        /// <summary>The whole screen (or target texture) until set.</summary>
+        public Rect pixelRect
+        {
+            get => m_PixelRect.width > 0 ? m_PixelRect : targetTexture != null ? new Rect(0, 0, targetTexture.width, targetTexture.height) : new Rect(0, 0, Screen.width, Screen.height);
+            set => m_PixelRect = value;
+        }
+        public float aspect => pixelRect.width / pixelRect.height;
+
+        /// <summary>Pixels per world unit at depth 1 (perspective) or at any depth (orthographic).</summary>
+        float Scale => orthographic ? pixelRect.height / 2f / orthographicSize : pixelRect.height / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
+
+        /// <summary>Pixels from the bottom left, z the depth.</summary>
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 p = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float f = Screen.height / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
-            return new Vector3(Screen.width / 2f + p.x * f / p.z, Screen.height / 2f + p.y * f / p.z, p.z);
+            float f = orthographic ? Scale : Scale / p.z;
+            return new Vector3(pixelRect.center.x + p.x * f, pixelRect.center.y + p.y * f, p.z);
         }
+
+        /// <summary>The point at depth z below the screen point.</summary>
+        public Vector3 ScreenToWorldPoint(Vector3 position)
+        {
+            float f = orthographic ? Scale : Scale / position.z;
+            var p = new Vector3((position.x - pixelRect.center.x) / f, (position.y - pixelRect.center.y) / f, position.z);
+            return transform.position + transform.rotation * p;
+        }
+
+        public Ray ScreenPointToRay(Vector3 position)
+        {
+            if (orthographic) return new Ray(ScreenToWorldPoint(new Vector3(position.x, position.y, 0)), transform.rotation * Vector3.forward);
+            return new Ray(transform.position, ScreenToWorldPoint(new Vector3(position.x, position.y, 1)) - transform.position);
+        }
+
+        public Ray ViewportPointToRay(Vector3 position) =>
+            ScreenPointToRay(new Vector3(pixelRect.x + position.x * pixelRect.width, pixelRect.y + position.y * pixelRect.height, 0));
     }
 
     public static class RectTransformUtility
     {
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam != null ? cam.WorldToScreenPoint(worldPoint) : worldPoint;
-    }
 
-    public class Renderer : Component { }
+        /// <summary>The screen point in the rectangle's own space (an overlay canvas: screen and world agree).</summary>
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            Ray ray = cam != null ? cam.ScreenPointToRay(screenPoint) : new Ray((Vector3)screenPoint - Vector3.forward, Vector3.forward);
+            var plane = new Plane(rect.rotation * Vector3.back, rect.position);
+            if (!plane.Raycast(ray, out float enter)) { localPoint = Vector2.zero; return false; }
+            localPoint = rect.InverseTransformPoint(ray.GetPoint(enter));
+            return true;
+        }
+    }
 
     public class SpriteRenderer : Renderer
     {
         public Color color = Color.white;
+        public Sprite sprite;
     }
 
     [Serializable]
@@ -143,6 +213,8 @@ namespace UnityEngine
     public class RectOffset
     {
         public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
     }
 }
 
@@ -181,6 +253,19 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic { }
 
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture;
+        public Material material;
+    }
+
+    [Serializable]
+    public struct Navigation
+    {
+        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public Mode mode;
+    }
+
     public class Text : MaskableGraphic
     {
         [SerializeField] string m_Text = string.Empty;
@@ -198,6 +283,8 @@ namespace UnityEngine.UI
         [SerializeField] Transition m_Transition = Transition.ColorTint;
         [SerializeField] Graphic m_TargetGraphic;
         [SerializeField] bool m_Interactable = true;
+        [SerializeField] Navigation m_Navigation = new Navigation { mode = Navigation.Mode.Automatic };
+        public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
 
         public ColorBlock colors { get => m_Colors; set { m_Colors = value; Transit(); } }
         public Transition transition { get => m_Transition; set => m_Transition = value; }
@@ -318,6 +405,8 @@ namespace UnityEngine.UI
         [NonSerialized] internal readonly List<Toggle> toggles = new List<Toggle>();
         public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
 
+        public void RegisterToggle(Toggle toggle) => Register(toggle);
+
         internal void Register(Toggle toggle)
         {
             if (!toggles.Contains(toggle)) toggles.Add(toggle);
@@ -342,6 +431,7 @@ namespace UnityEngine.UI
         [SerializeField] float m_MinValue, m_MaxValue = 1f, m_Value;
         [SerializeField] bool m_WholeNumbers;
         public SliderEvent onValueChanged = new SliderEvent();
+        public RectTransform handleRect;
 
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value); } }
@@ -468,8 +558,16 @@ namespace TMPro
         [SerializeField] string m_text = string.Empty;
         public virtual string text { get => m_text; set => m_text = value ?? string.Empty; }
         public float fontSize = 36f;
+        public TMP_FontAsset font;
+        public bool richText = true, enableCulling;
+        public FontStyles fontStyle;
+        public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         internal override string Describe() => "text \"" + m_text + "\"";
     }
+
+    public class TMP_FontAsset : Object { }
+    public enum TextAlignmentOptions { TopLeft = 257, Left = 513, Center = 514 }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
 
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text { }

@@ -114,7 +114,7 @@ namespace Oblevan
         private void Update()
         {
             if (targetCursor != null)
-                targetCursor.enabled = controls.action != CameraControlAction.NoAction; // visible only while a control action is active
+                targetCursor.enabled = controls.action != CameraControlAction.None; // visible only while a control action is active
 
             // smart zoom has priority over other camera touch controls
             // checking for input touchCount first so pinch gestures don't mess with mouse-based zooming

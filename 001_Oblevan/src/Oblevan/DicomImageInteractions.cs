@@ -155,7 +155,7 @@ namespace Oblevan
 
                 diViewer.MouseHover(x, y, brushSize);
             }
-            else if (interactionType == InteractionType.Segmentation)
+            else if (interactionType == InteractionType.SmartTool)
             {
                 if (Input.GetMouseButton(0))
                 {

@@ -1,6 +1,3 @@
-using Oblevan.Analysis;
-using Oblevan.CrossSectionalView;
-using Oblevan.Segmentation;
 using System;
 using System.Collections;
 using System.Collections.Generic;

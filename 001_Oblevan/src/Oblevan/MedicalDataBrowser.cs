@@ -1,7 +1,6 @@
 using Dicom;
 using Dicom.Imaging;
 using Newtonsoft.Json;
-using NiftiComponent;
 using System.Collections;
 using System.Collections.Generic;
 using TMPro;

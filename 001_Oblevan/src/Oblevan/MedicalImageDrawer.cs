@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Oblevan.StorageHelper;
 using UnityEngine;
 
 namespace Oblevan
@@ -129,7 +128,7 @@ namespace Oblevan
             ComputePartialArraysInThread(image);
         }
 
-        public void BuildRoentgenDrawer(MedicalImage<short> image, Action onBuiltCallback, short[] labelMap = null)
+        public void BuildRoentgenDrawer(MedicalImage<short> image, Action onBuiltCallback = null, short[] labelMap = null)
         {
             var roentgenData = GenerateRoentgenData(image, labelMap);
             buildCompleteCallback = onBuiltCallback;
@@ -503,9 +502,9 @@ namespace Oblevan
 
                 var computeBuffer = new ComputeBuffer(resultLength, sizeof(float));
                 computeBuffer.SetData(roentgenArray);
-                // Subtractive uses the kernel bound to the unmasked volume buffers. Any other type
+                // Full uses the kernel bound to the unmasked volume buffers. Any other type
                 // uses the selective kernel bound to the masked roentgen buffers.
-                var kernel = options.type == ProjectionType.Subtractive ? roentgenKernel : roentgenSelectiveKernel;
+                var kernel = options.type == RoentgenType.Full ? roentgenKernel : roentgenSelectiveKernel;
                 computeShader.SetBuffer(kernel, roentgenValuesId, computeBuffer);
 
                 computeShader.Dispatch(kernel, target.width / roentgenThreadGroups.x, target.width / roentgenThreadGroups.y, 1);
@@ -514,7 +513,7 @@ namespace Oblevan
                 computeBuffer.GetData(roentgenArray);
                 // The values are read back to the CPU and normalized, and their min and max are
                 // passed so the shader can map them into display range.
-                var normalized = roentgenArray.NormalizeRenderTextureValues(256);
+                var normalized = RenderTextureExtensions.NormalizeRenderTextureValues(roentgenArray, 256);
                 var normalizationComputeBuffer = new ComputeBuffer(normalized.Length, sizeof(float));
                 normalizationComputeBuffer.SetData(normalized);
                 computeShader.SetBuffer(roentgenNormalizationKernel, roentgenNormalizedValuesId, normalizationComputeBuffer);

@@ -10,10 +10,10 @@ using TMPro;
 using Ionic.Zip;
 using UnityEngine.Assertions;
 using Dicom;
-using PdfSharp;
-using PdfSharp.Pdf;
-using PdfSharp.Drawing;
-using MigraDoc.Rendering;
+using PdfSharpCore;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Drawing;
+using MigraDocCore.Rendering;
 
 using Oblevan.UI;
 using Oblevan.DMesh;

@@ -89,8 +89,8 @@ namespace Oblevan
         ModelType activeModels = ModelType.Analyzed;
 
         float measurementUpdateInterval = 0.1f;
-        Dictionary<string, Axis> measurementAxes = new Dictionary<string, Axis>();
-        Dictionary<string, Point> measurementPoints = new Dictionary<string, Point>();
+        Dictionary<string, DMesh.Axis> measurementAxes = new Dictionary<string, DMesh.Axis>();
+        Dictionary<string, DMesh.Point> measurementPoints = new Dictionary<string, DMesh.Point>();
         Dictionary<string, float> measurementResults = new Dictionary<string, float>();
         Dictionary<string, float> originalMeasurementResults = new Dictionary<string, float>();
 

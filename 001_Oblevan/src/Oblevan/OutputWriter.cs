@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using Newtonsoft.Json;
-using PdfSharp.Pdf;
-using PdfSharpOrigin = PdfSharp;
+using PdfSharpCore.Pdf;
+using PdfSharpOrigin = PdfSharpCore;
 using System.Text.RegularExpressions;
 using Oblevan.UI;
 

@@ -408,7 +408,7 @@ namespace Oblevan
             // camera. Yaw (rotation.y) and pitch (rotation.x) form a unit view direction: yaw 0
             // and pitch 0 give (0, 0, 1), and yaw 90 gives (1, 0, 0). A positive pitch points the
             // direction downward.
-            if (cameraControllerOrientator.controls.action != ViewControls.Action.Nothing)
+            if (cameraControllerOrientator.controls.action != CameraControlAction.None)
             {
                 CameraTransform cameraTransform = cameraControllerOrientator.GetCameraTransform();
                 float x = Mathf.Sin(cameraTransform.rotation.y * Mathf.Deg2Rad) * Mathf.Cos(cameraTransform.rotation.x * Mathf.Deg2Rad);

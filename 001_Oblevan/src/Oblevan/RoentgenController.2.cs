@@ -1,4 +1,3 @@
-using Dicom.Serialization;
 using UnityEngine;
 
 namespace Oblevan

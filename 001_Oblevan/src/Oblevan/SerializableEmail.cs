@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Ionic.Zip;
 using Ionic.Zlib;
-using PdfSharp;
+using PdfSharpCore;
 
 
 namespace Oblevan

@@ -90,8 +90,8 @@ namespace Oblevan
             // a control action is in progress.
             OrientAndMovePlane();
 
-            // If default voxel array updates or ApexPlaneAction is not Default, then the entire plane is redrawn.
-            if (dicomControls.changed || controls.action != SlicePlaneControlAction.Default)
+            // If default voxel array updates or ApexPlaneAction is not None, then the entire plane is redrawn.
+            if (dicomControls.changed || controls.action != SlicePlaneControlAction.None)
                 DrawApexPlane();
         }
 
