@@ -287,7 +287,7 @@ namespace Oblevan
             };
         }
 
-        public void InitializeBounds(Bounds targetBounds, float maxDistanceMultiplier)
+        public void InitializeBounds(Bounds targetBounds, float maxDistanceMultiplier = 1.5f)
         {
             basePosition = targetBounds.center;
             // Distance scales with the bounds' half-diagonal: extents (3,4,0) with multiplier 2

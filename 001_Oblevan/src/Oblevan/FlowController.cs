@@ -639,7 +639,7 @@ namespace Oblevan
                 },
                 ProductManager.isInternalBuild && !useAutomatedWorkflow, null, null);
 
-            mainView.SetAnalyzerButtonState(isLocalDataLoaded: true, isRemoteDataGeneratorRunning: true);
+            mainView.SetAnalyzerButtonState(isRunning: true, isStoppable: true);
         }
 
         private void StopSolver()
@@ -701,13 +701,13 @@ namespace Oblevan
                 {
                     ThreadSyncUtility.Synchronize(OnDownloadStarted);
                 });
-                mainView.SetAnalyzerButtonState(isLocalDataLoaded: true, isRemoteDataGeneratorRunning: true);
+                mainView.SetAnalyzerButtonState(isRunning: true, isStoppable: true);
             }
             else
             {
                 NotificationUtility.IssueInformation(uploadMessage);
                 StatusDisplay.SetStatus(null);
-                mainView.SetAnalyzerButtonState(isLocalDataLoaded: false, isRemoteDataGeneratorRunning: false);
+                mainView.SetAnalyzerButtonState(isRunning: false, isStoppable: false);
             }
         }
 
@@ -890,7 +890,7 @@ namespace Oblevan
 
 		private void OnSolverComplete(bool success, bool terminated, List<string> solverMessages = null)
         {
-            mainView.SetAnalyzerButtonState(isLocalDataLoaded: false, isRemoteDataGeneratorRunning: false);
+            mainView.SetAnalyzerButtonState(isRunning: false, isStoppable: false);
 			if (success)
             {
                 StatusDisplay.SetStatus("Setting up virtual osteotomy");

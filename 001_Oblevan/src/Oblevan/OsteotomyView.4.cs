@@ -176,11 +176,11 @@ public partial class OsteotomyView : MonoBehaviour, ITabView {
 			selectedMeshObject.useSecondaryAxis = !selectedMeshObject.useSecondaryAxis;
 			selectedMeshObject.axis.SetVisible(true);
 
-			UpdateSelectedAxisPerpendicular();
+			ResetSelectedOsteotomyState();
 		});
 		// Osteotomy states reset
 		resetOsteotomyStateButton.onClick.AddListener(delegate {
-			UpdateSelectedAxisPerpendicular();
+			ResetSelectedOsteotomyState();
 		});
 		resetBoneButton.onClick.AddListener(delegate {
 			// The bone's pose is cleared first. Attached bones are then re-derived from it, and
@@ -358,7 +358,7 @@ public partial class OsteotomyView : MonoBehaviour, ITabView {
 				meshObjects[index].PointToWorldSpace(meshObjects[index].parentObject.transform.localPosition) - meshObjects[index].PointToWorldSpace(Vector3.zero);
 			// This applies the parent's rotation relative to its rest rotation, pivoting about the
 			// parent's moved origin.
-			RotateTransformAround(
+			RotateAroundPivot(
 				bmo.parentObject.transform,
 				meshObjects[index].PointToWorldSpace(meshObjects[index].parentObject.transform.localPosition),
 				meshObjects[index].RotationToWorldSpace(meshObjects[index].parentObject.transform.localRotation) *

@@ -307,6 +307,11 @@ namespace Oblevan
             text = "\"" + text + "\"";
         }
 
+        internal static void StripCommas(ref string text)
+        {
+            text = text.Replace(",", "");
+        }
+
         internal static void RotateAroundPivot(Transform transform, Vector3 pivotPoint, Quaternion rot)
         {
             // Rotates the position about the pivot and then adds the same rotation to the

@@ -694,9 +694,9 @@ namespace Oblevan
 
                     if (axis != null)
                     {
-                        meshObject.mainAxis = new Axis(axis).BuildLocalAxisDisplay(orthoObjs.transform, Color.red, orthoObjs.transform.right);
-                        meshObject.splitAxis0 = new Axis(axis) { name = "Split Axis 0" }.BuildLocalAxisDisplay(orthoObjs.transform, Color.red, orthoObjs.transform.right);
-                        meshObject.splitAxis1 = new Axis(axis) { name = "Split Axis 1" }.BuildLocalAxisDisplay(orthoObjs.transform, Color.red, orthoObjs.transform.right);
+                        meshObject.mainAxis = AxisUtility.BuildLocalAxisDisplay(new Axis(axis), orthoObjs.transform, Color.red, orthoObjs.transform.right);
+                        meshObject.splitAxis0 = AxisUtility.BuildLocalAxisDisplay(new Axis(axis) { name = "Split Axis 0" }, orthoObjs.transform, Color.red, orthoObjs.transform.right);
+                        meshObject.splitAxis1 = AxisUtility.BuildLocalAxisDisplay(new Axis(axis) { name = "Split Axis 1" }, orthoObjs.transform, Color.red, orthoObjs.transform.right);
                         meshObject.distalTip = new PointDisplaySlot(new Point(), orthoObjs.transform, distalTipMaterial);
                         meshObject.proximalEnd = new PointDisplaySlot(new Point(), orthoObjs.transform, proximalEndMaterial);
 

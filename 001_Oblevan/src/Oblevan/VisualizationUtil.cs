@@ -12,6 +12,11 @@ namespace Oblevan
     public enum ProductName { Common, CMF, Bonelogic, OrthoAnkle, OrthoWrist, Osteotomy, Leg, Shoulder }
     public enum RoentgenType { Full, Selective }
     /// <summary>
+    /// The mesh shader's _UseTransparency modes, as the views write them: 0 clips at the slice plane,
+    /// 1 draws opaque (2, written as a literal, draws transparent).
+    /// </summary>
+    public enum TransparencyCategory { Clip = 0, Opaque = 1 }
+    /// <summary>
     /// Numbering starts at 1, so default(VerbosityLevel) is 0 and matches no named member. Check
     /// for that before using the value as a level.
     /// </summary>
