@@ -34,42 +34,29 @@ namespace UnityEngine
     public class Renderer : Component
     {
         [SerializeField] bool m_Enabled = true;
-        [SerializeField] Material[] m_Materials = new Material[0];
-        [NonSerialized] Material[] m_Instances;
+        [SerializeField] Material m_Material;
+        [NonSerialized] Material m_Instance;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public Material sharedMaterial
-        {
-            get => m_Materials.Length > 0 ? m_Materials[0] : null;
-            set { m_Materials = new[] { value }; m_Instances = null; }
-        }
-        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])value.Clone(); m_Instances = null; } }
+        public Material sharedMaterial { get => m_Material; set => m_Material = value; }
 
-        /// <summary>The renderer's own copies of the shared materials, made at the first use, as in Unity.</summary>
-        public Material[] materials
+        /// <summary>The renderer's own copy of the shared material, made at the first use, as in Unity.</summary>
+        public Material material
         {
             get
             {
-                if (m_Instances == null || m_Instances.Length != m_Materials.Length)
-                {
-                    m_Instances = m_Materials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray();
-                    m_Materials = (Material[])m_Instances.Clone();
-                }
-                return (Material[])m_Instances.Clone();
+                if (m_Material != null && m_Material != m_Instance)
+                    m_Material = m_Instance = new Material(m_Material) { name = m_Material.name + " (Instance)" };
+                return m_Material;
             }
-            set => sharedMaterials = value;
-        }
-        public Material material
-        {
-            get => m_Materials.Length > 0 ? materials[0] : null;
-            set { m_Materials = new[] { value }; m_Instances = (Material[])m_Materials.Clone(); }
+            set { m_Material = value; m_Instance = value; }
         }
     }
 
     public class MeshRenderer : Renderer { }
 
     [Flags]
-    public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
+    public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8 }
 
     public abstract class Collider : Component
     {
@@ -98,7 +85,7 @@ namespace UnityEngine
     {
         [SerializeField] Mesh m_SharedMesh;
         public Mesh sharedMesh { get => m_SharedMesh; set => m_SharedMesh = value; }
-        public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
+        public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices;
 
         /// <summary>Möller–Trumbore against every triangle; both faces count.</summary>
         internal override bool LocalRaycast(Vector3 origin, Vector3 direction, out float t, out int triangle, out Vector3 normal)
@@ -195,10 +182,8 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Raycast(ray, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Raycast(ray, out hitInfo, maxDistance, DefaultRaycastLayers);
+        /// <summary>All layers but "Ignore Raycast".</summary>
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Raycast(ray, out hitInfo, float.PositiveInfinity, ~(1 << 2));
 
         /// <summary>The nearest hit among the enabled colliders of active objects in the layers of the mask.</summary>
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)

@@ -419,7 +419,7 @@ namespace UnityEngine
         }
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { FullScreenWindow = 1, Windowed = 3 }
 
     public static class Screen
     {
@@ -450,13 +450,10 @@ namespace UnityEngine
         LeftControl = 306, RightAlt = 307, LeftAlt = 308, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325
     }
 
-    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
-
     public struct Touch
     {
         public Vector2 position { get; set; }
         public Vector2 deltaPosition { get; set; }
-        public TouchPhase phase { get; set; }
     }
 
     /// <summary>
@@ -486,7 +483,7 @@ namespace UnityEngine
         }
     }
 
-    public enum CursorMode { Auto, ForceSoftware }
+    public enum CursorMode { Auto }
 
     /// <summary>There is no screen: the cursor keeps its settings.</summary>
     public static class Cursor

@@ -13,19 +13,19 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Vulkan = 21 }
+    public enum TextureDimension { Tex2D = 2 }
+    public enum GraphicsDeviceType { Null = 4 }
 }
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 8, R32G32B32A32_SFloat = 51 }
+    public enum GraphicsFormat { R32G32B32A32_SFloat = 51 }
 }
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum TextureFormat { ARGB32 = 5, RGBAFloat = 20 }
 
     public class Shader : Object
     {
@@ -84,10 +84,9 @@ namespace UnityEngine
             return p;
         }
 
-        public bool HasProperty(string name) => Find(name, false) != null;
         public void SetVector(string name, Vector4 value) => Find(name, true).value = value;
         public void SetVector(int id, Vector4 value) => SetVector(Shader.Name(id), value);
-        public Vector4 GetVector(string name) => Find(name, false)?.value ?? default;
+        Vector4 GetVector(string name) => Find(name, false)?.value ?? default;
         public void SetColor(string name, Color value) => SetVector(name, value);
         public void SetColor(int id, Color value) => SetVector(id, value);
         public Color GetColor(string name) => GetVector(name);
@@ -99,7 +98,7 @@ namespace UnityEngine
         public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => Find(name, true).texture = value;
         public void SetTexture(int id, Texture value) => SetTexture(Shader.Name(id), value);
-        public Texture GetTexture(string name) => Find(name, false)?.texture;
+        Texture GetTexture(string name) => Find(name, false)?.texture;
     }
 
     public abstract class Texture : Object
@@ -117,8 +116,6 @@ namespace UnityEngine
         [SerializeField] TextureFormat m_Format;
         [SerializeField] Color[] m_Pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             m_Width = width;
@@ -144,11 +141,8 @@ namespace UnityEngine
             if (colors.Length != m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data in the texture");
             m_Pixels = (Color[])colors.Clone();
         }
-        public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
-        public Color32[] GetPixels32() => m_Pixels.Select(c => (Color32)c).ToArray();
         /// <summary>The pixels are held on the CPU only: nothing to upload.</summary>
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
 
         /// <summary>Reads the active render target, which is blank (transparent black).</summary>
         public void ReadPixels(Rect source, int destX, int destY)
@@ -215,7 +209,7 @@ namespace UnityEngine
 
     public struct RenderTextureDescriptor
     {
-        public int width, height, volumeDepth, msaaSamples, depthBufferBits;
+        public int width, height, volumeDepth, msaaSamples;
         public bool enableRandomWrite;
         public GraphicsFormat graphicsFormat;
         public TextureDimension dimension;
@@ -227,25 +221,21 @@ namespace UnityEngine
         [SerializeField] int m_Width, m_Height;
         public static RenderTexture active { get; set; }
         public bool enableRandomWrite { get; set; }
-        public int depth { get; set; }
 
-        public RenderTexture(int width, int height, int depth) { m_Width = width; m_Height = height; this.depth = depth; }
-        public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, desc.depthBufferBits) { enableRandomWrite = desc.enableRandomWrite; }
+        public RenderTexture(int width, int height, int depth) { m_Width = width; m_Height = height; }
+        public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, 0) { enableRandomWrite = desc.enableRandomWrite; }
         RenderTexture() { }
 
         public override int width { get => m_Width; set => m_Width = value; }
         public override int height { get => m_Height; set => m_Height = value; }
         public bool Create() => true;
         public void Release() { }
-        public bool IsCreated() => true;
     }
 
-    public class ComputeBuffer : IDisposable
+    public class ComputeBuffer
     {
         Array data;
-        public int count { get; }
-        public int stride { get; }
-        public ComputeBuffer(int count, int stride) { this.count = count; this.stride = stride; }
+        public ComputeBuffer(int count, int stride) { }
         public void SetData(Array data) => this.data = (Array)data.Clone();
         /// <summary>What was set: the kernels are not run.</summary>
         public void GetData(Array data)
@@ -253,7 +243,6 @@ namespace UnityEngine
             if (this.data != null) Array.Copy(this.data, data, Math.Min(this.data.Length, data.Length));
         }
         public void Release() => data = null;
-        public void Dispose() => Release();
     }
 
     /// <summary>Kernels are found by name and accept their parameters; they are not run.</summary>
@@ -314,10 +303,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
     }
 
     /// <summary>Colour and alpha keys, interpolated linearly between them.</summary>
@@ -326,8 +312,6 @@ namespace UnityEngine
     {
         [SerializeField] GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) };
         [SerializeField] GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) };
-        public GradientColorKey[] colorKeys { get => m_ColorKeys; set => m_ColorKeys = value.OrderBy(k => k.time).ToArray(); }
-        public GradientAlphaKey[] alphaKeys { get => m_AlphaKeys; set => m_AlphaKeys = value.OrderBy(k => k.time).ToArray(); }
 
         public Color Evaluate(float time)
         {

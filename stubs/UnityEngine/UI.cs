@@ -76,7 +76,6 @@ namespace UnityEngine.EventSystems
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
         public Vector2 position { get; set; }
-        public InputButton button { get; set; }
     }
 
     public interface IEventSystemHandler { }
@@ -84,7 +83,7 @@ namespace UnityEngine.EventSystems
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
 
-    public enum EventTriggerType { PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerUp = 3, PointerClick = 4 }
+    public enum EventTriggerType { PointerEnter = 0, PointerExit = 1, PointerClick = 4 }
 
     /// <summary>Entries of callbacks by event; the pointer events of the screen are not raised (there is no pointer).</summary>
     public class EventTrigger : MonoBehaviour
@@ -107,7 +106,6 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode;
-        public Camera worldCamera;
         /// <summary>Layout is not computed: nothing to update.</summary>
         public static void ForceUpdateCanvases() { }
     }
@@ -262,7 +260,7 @@ namespace UnityEngine.UI
     [Serializable]
     public struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public enum Mode { None = 0, Automatic = 3 }
         public Mode mode;
     }
 

@@ -256,6 +256,7 @@ namespace Oblevan
 
             manualCorrectionView.updateMeshes += UpdateMeshesFromManualCorrection;
             manualCorrectionView.saveSegmentedSTLs += SaveSegmentedSTLs;
+            osteotomyView.GetMeshes += UpdateOsteotomyMeshes;
 
             saveReportButton.onClick.AddListener(() => { SaveReport(); });
             saveCaseButton?.onClick.AddListener(() => { SaveCaseToFolder(); });
