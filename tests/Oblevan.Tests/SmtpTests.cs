@@ -2,17 +2,16 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Mail;
 using Xunit;
 
 namespace Oblevan.Tests
 {
     /// <summary>
-    /// The password-reset mail of ProductController.SendPasswordResetRequest, sent with its settings (it is not in
-    /// the build yet) to the mail stand-in, which stubs/smtp/start.sh serves on port 587 under the host name the code
-    /// sends to (an /etc/hosts entry and a certificate trusted for this HOME, both removed by stop.sh).
+    /// The launcher's password-reset mail (ProductController.SendPasswordResetRequest) to the mail stand-in, which
+    /// stubs/smtp/start.sh serves on port 587 under the host name the code sends to (an /etc/hosts entry and a
+    /// certificate trusted for this HOME, both removed by stop.sh).
     /// </summary>
+    [Collection("Player")]
     public class SmtpTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "oblevan-smtp-" + Guid.NewGuid().ToString("N"));
@@ -32,37 +31,23 @@ namespace Oblevan.Tests
                 process.WaitForExit();
         }
 
-        static void SendPasswordResetRequest(string address, string hashedAddress)
+        /// <summary>Types the address into the launcher's login window and asks for a password reset.</summary>
+        static string RequestPasswordReset(string address)
         {
-            using (SmtpClient smtpServer = new SmtpClient())
-            {
-                smtpServer.Host = "smtp.office365.com";
-                smtpServer.Port = 587;
-                smtpServer.EnableSsl = true;
-                smtpServer.UseDefaultCredentials = false;
-                smtpServer.Credentials = new NetworkCredential("supportinfo@company.example", "<SMTP_PASSWORD>");
-                using (MailMessage msg = new MailMessage())
-                {
-                    msg.From = new MailAddress("supportinfo@company.example");
-                    msg.Subject = "Bonelogic Account Password Reset Request";
-                    msg.Body = "Title: Password reset request" + "\n\n" +
-                              "Request sent from: " + ProductManager.customerID + "\n\n" +
-                              "Username: " + address + " / " + hashedAddress;
-                    msg.To.Add("support@company.example");
-                    smtpServer.Send(msg);
-                }
-            }
+            Program.RegisterScenes(Launcher.CustomerProduct());
+            UnityEngine.SceneManagement.SceneManager.LoadScene(Launcher.SceneName);
+            return Play.Run("type Canvas/LoginWindow/emailInput " + address, "click Canvas/LoginWindow/resetPasswordButton", "frames 2", "list Canvas/Notifications");
         }
 
         [Fact]
         public void PasswordResetRequest_Received()
         {
-            ProductManager.customerID = "board-1";
-            SendPasswordResetRequest("doctor@clinic.example", "hash1");
+            string shown = RequestPasswordReset("doctor@clinic.example");
             string mail = File.ReadAllText(Directory.GetFiles(Path.Combine(root, "mail")).Single());
             Assert.Contains("Subject: Bonelogic Account Password Reset Request", mail);
-            Assert.Contains("Request sent from: board-1", mail);
-            Assert.Contains("Username: doctor@clinic.example / hash1", mail);
+            Assert.Contains("Request sent from: " + ProductManager.customerID, mail);
+            Assert.Contains("Username: doctor@clinic.example / " + LicenseCheck.CreateHashedUsername("doctor@clinic.example"), mail);
+            Assert.Contains("A PASSWORD RESET REQUEST WAS SENT TO SUPPORT", shown);
         }
 
         [Fact]
@@ -73,7 +58,7 @@ namespace Oblevan.Tests
                 server.Kill();
                 server.WaitForExit();
             }
-            Assert.Throws<SmtpException>(() => SendPasswordResetRequest("doctor@clinic.example", "hash1"));
+            Assert.Contains("THE PASSWORD RESET REQUEST COULD NOT BE SENT", RequestPasswordReset("doctor@clinic.example"));
         }
     }
 }
