@@ -14,9 +14,8 @@ namespace Oblevan.Tests
         [Fact]
         public void RotatedBoneAxisChangesTheRemeasuredAngle()
         {
-            Environment.SetEnvironmentVariable("OBLEVAN_PERSISTENT_PATH", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
             typeof(PathUtility).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new PathUtility(), null);
-            PathUtility.CreateWorkingDirectory("24-01-02-03-04-05");
+            PathUtility.CreateWorkingDirectory(Guid.NewGuid().ToString("N"));
             SolverTests.WriteCase(PathUtility.GetJobFilePath());
             Assert.Equal(0, SolverTests.RunSolver(PathUtility.GetJobFilePath()));
             string results = Path.Combine(PathUtility.GetLocalWorkingDirectory(), "resultMeshes/resultMeshes.dmesh");

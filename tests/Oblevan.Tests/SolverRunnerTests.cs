@@ -16,9 +16,8 @@ namespace Oblevan.Tests
         /// </summary>
         static (bool success, bool terminated, List<string> messages, bool volumeMeshed) Run(string product, bool stop = false)
         {
-            Environment.SetEnvironmentVariable("OBLEVAN_PERSISTENT_PATH", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
             typeof(PathUtility).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new PathUtility(), null);
-            PathUtility.CreateWorkingDirectory("24-01-02-03-04-05");
+            PathUtility.CreateWorkingDirectory(Guid.NewGuid().ToString("N"));
             SolverTests.WriteCase(PathUtility.GetJobFilePath(), product);
 
             var result = (success: false, terminated: false, messages: (List<string>)null, volumeMeshed: false);
