@@ -80,34 +80,6 @@ namespace Oblevan.Tests
             return result.Task.Result;
         }
 
-        (bool, string) Login(string user, string password)
-        {
-            LoginController.username = user;
-            LoginController.password = password;
-            return Await<(bool, string)>(done => ssh.TryLogin((s, m) => done((s, m))));
-        }
-
-        (bool, string, int) License()
-            => Await<(bool, string, int)>(done => ssh.CheckLicense((s, m, products, update, url, change) => done((s, m, products.Length))));
-
-        [Fact]
-        public void Login_WrongThenRight_LicenceRefused()
-        {
-            Assert.Equal((false, "Mismatch"), Login("doctor@clinic.example", "wrong"));
-            Assert.Equal((true, ""), Login("doctor@clinic.example", "right"));
-            Assert.Equal((false, "NoValidLicense", 0), License());
-        }
-
-        [Fact]
-        public void ForcedPasswordChange_ThenLicenceRefused()
-        {
-            Assert.Equal((true, "UpdatePassword"), Login("new@clinic.example", "first"));
-            Assert.True(Await<bool>(done => ssh.ChangePassword((s, m) => done(s), "first", "second")));
-            LoginController.password = "second";
-            Assert.Equal((false, "NoValidLicense", 0), License());
-            Assert.Equal((true, ""), Login("new@clinic.example", "second"));
-        }
-
         /// <summary>
         /// Uploads the case as FlowController.RunSolver writes it for a remote run (the image with its seeds
         /// LZ4-compressed, no target meshes) and the job file, and monitors the analyzer, as RemoteStandaloneSolver

@@ -1,0 +1,55 @@
+using Xunit;
+
+namespace Oblevan.Tests
+{
+    /// <summary>The launcher's login window against the cloud server stand-in, which always refuses the licence.</summary>
+    [Collection("Player")]
+    public class LoginTests : IClassFixture<SshServer>
+    {
+        const string login = "Canvas/LoginWindow/";
+        const string refusal = "text \"NO VALID LICENCE WAS FOUND FOR THIS ACCOUNT\"";
+
+        public LoginTests(SshServer server) { }
+
+        static string Start()
+        {
+            Program.RegisterScenes(Launcher.CustomerProduct());
+            UnityEngine.SceneManagement.SceneManager.LoadScene(Launcher.SceneName);
+            return Play.Run();
+        }
+
+        /// <summary>Runs the commands, then frames until the listing shows the text (the server answers on its own thread).</summary>
+        static string Until(string text, params string[] commands)
+        {
+            string listed = Play.Run(commands);
+            for (int i = 0; i < 300 && !listed.Contains(text); i++)
+                listed = Play.Run("frames 3", "list");
+            Assert.Contains(text, listed);
+            return listed;
+        }
+
+        [Fact]
+        public void WrongThenRightCredentialsEndInTheRefusedLicence()
+        {
+            Start();
+            Until("text \"Incorrect e-mail or password\"", "type " + login + "emailInput doctor@clinic.example",
+                "type " + login + "passwordInput wrong", "click " + login + "loginButton");
+
+            string refused = Until(refusal, "type " + login + "passwordInput right", "click " + login + "loginButton");
+            Assert.Contains(Play.Button("footAndAnkle") + "/Disabler", refused);
+            Assert.Contains(Play.Button("handAndWrist") + "/Disabler", refused);
+            Assert.Contains("covered by Disabler", Play.Run("click " + Play.Button("footAndAnkle")));
+        }
+
+        [Fact]
+        public void ForcedPasswordChangeThenTheLicenceIsRefused()
+        {
+            Start();
+            Until(login + "PasswordUpdatePanel", "type " + login + "emailInput new@clinic.example",
+                "type " + login + "passwordInput first", "click " + login + "loginButton");
+
+            Until(refusal, "type " + login + "PasswordUpdatePanel/newPasswordInput second", "click " + login + "PasswordUpdatePanel/updatePasswordButton");
+            Assert.Equal("second", LoginController.password);
+        }
+    }
+}
