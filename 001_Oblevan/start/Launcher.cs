@@ -59,6 +59,12 @@ namespace Oblevan
             Player.Set(login, "newPasswordInput", Input(passwordUpdate, "newPasswordInput", "New password"));
             Player.Set(login, "updatePasswordButton", Button(passwordUpdate, "updatePasswordButton", "Change password"));
 
+            Overlays(canvas);
+        }
+
+        /// <summary>The status line, the notification banners and the popups, which every scene holds.</summary>
+        internal static void Overlays(Canvas canvas)
+        {
             StatusDisplay status = Player.Child<StatusDisplay>(canvas, "StatusDisplay");
             Player.Child<TextMeshProUGUI>(status, "Text");
             Player.Child<RectTransform>(Player.Child<AnimatedLoadingIcon>(status, "LoadingIcon"), "Bar");
@@ -91,21 +97,21 @@ namespace Oblevan
                 popup.gameObject.SetActive(false);
         }
 
-        private static TextMeshProUGUI Text(Component parent, string name, string text)
+        internal static TextMeshProUGUI Text(Component parent, string name, string text)
         {
             TextMeshProUGUI label = Player.Child<TextMeshProUGUI>(parent, name);
             label.text = text;
             return label;
         }
 
-        private static Button Button(GameObject parent, string name, string text)
+        internal static Button Button(GameObject parent, string name, string text)
         {
             Button button = Player.Child<Button>(parent, name);
             button.GetComponentInChildren<TextMeshProUGUI>().text = text;
             return button;
         }
 
-        private static TMP_InputField Input(GameObject parent, string name, string placeholder)
+        internal static TMP_InputField Input(GameObject parent, string name, string placeholder)
         {
             TMP_InputField input = Player.Child<TMP_InputField>(parent, name);
             input.placeholder.GetComponent<TextMeshProUGUI>().text = placeholder;
@@ -122,7 +128,7 @@ namespace Oblevan
         /// <summary>
         /// A full-size image over the target that catches its clicks, as a disabling cover does.
         /// </summary>
-        private static GameObject Cover(Component target)
+        internal static GameObject Cover(Component target)
         {
             Image cover = Player.Child<Image>(target, "Disabler");
             cover.rectTransform.anchorMin = Vector2.zero;
@@ -130,14 +136,14 @@ namespace Oblevan
             return cover.gameObject;
         }
 
-        private static Banner Banner(string name)
+        internal static Banner Banner(string name)
         {
             Banner banner = Player.Prefab<Banner>(name);
             banner.gameObject.AddComponent<Image>();
             return banner;
         }
 
-        private static GameObject Row(string name)
+        internal static GameObject Row(string name)
         {
             RectTransform row = Player.Prefab<RectTransform>(name);
             Player.Child<TextMeshProUGUI>(row, "Text");
@@ -147,7 +153,7 @@ namespace Oblevan
         /// <summary>
         /// Two toggles of one group, so that one side is chosen at a time.
         /// </summary>
-        private static void Toggles(Component popup, string first, string second)
+        internal static void Toggles(Component popup, string first, string second)
         {
             ToggleGroup group = popup.gameObject.AddComponent<ToggleGroup>();
             foreach (string field in new[] { first, second })

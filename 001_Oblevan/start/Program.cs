@@ -19,12 +19,13 @@ namespace Oblevan
         }
 
         /// <summary>
-        /// The scenes by name, each with the product the build is made for; the program scenes join
-        /// them as they are built.
+        /// The scenes by name (the launcher and the program scenes), each with the product the build is made for.
         /// </summary>
         public static void RegisterScenes(ProductInformation product)
         {
             Player.RegisterScene(Launcher.SceneName, () => Launcher.Build(product));
+            Player.RegisterScene(ProgramScene.Ankle, () => ProgramScene.BuildAnkle(product));
+            Player.RegisterScene(ProgramScene.Wrist, () => ProgramScene.BuildWrist(product));
         }
     }
 }

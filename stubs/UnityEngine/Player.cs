@@ -18,6 +18,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> roots = new List<GameObject>();
         static readonly List<GameObject> assets = new List<GameObject>();
         static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
+        static readonly Dictionary<Type, Component> sources = new Dictionary<Type, Component>();
         static readonly List<Object> destroyQueue = new List<Object>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<(MonoBehaviour owner, string method, float time)> invokes = new List<(MonoBehaviour, string, float)>();
@@ -61,6 +62,20 @@ namespace UnityEngine
             var go = new GameObject(name, false) { isAsset = true };
             assets.Add(go);
             return (T)Carry(go, typeof(T));
+        }
+
+        /// <summary>
+        /// The scene's objects of the prefab's type that the start leaves to the player are instances of
+        /// the prefab (as a scene's prefab instances are), each named after the field that holds it.
+        /// </summary>
+        public static void InstancesOf(Component prefab) => sources[prefab.GetType()] = prefab;
+
+        internal static Component Instance(GameObject parent, string name, Type type)
+        {
+            if (!sources.TryGetValue(type, out Component prefab)) return null;
+            Component instance = (Component)Instantiate(prefab, parent.transform, false);
+            instance.name = name;
+            return instance;
         }
 
         internal static Component Child(GameObject parent, string name, Type type)
@@ -381,6 +396,7 @@ namespace UnityEngine
             pendingScene = null;
             foreach (GameObject root in roots.ToList()) DestroyNow(root);
             foreach (GameObject asset in assets.ToList()) DestroyNow(asset);
+            sources.Clear();
             coroutines.Clear();
             invokes.Clear();
             destroyQueue.Clear();

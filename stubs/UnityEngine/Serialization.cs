@@ -3,8 +3,9 @@
 // Instantiate copies it: references inside the copied hierarchy point at the copies, and event listeners
 // added at run time are not copied. The scene loader fills what the program's start left empty, as a scene
 // file would hold it: a project component gets the scene's one object of its type where there is one,
-// else a new child GameObject named after the field and carrying the component (UI widgets always a new
-// child); an asset gets a new instance; strings, arrays, lists and serializable classes get empty values.
+// else a new child GameObject named after the field and carrying the component, or an instance of the
+// prefab that the start names for the type (UI widgets always a new one); an asset (material, texture,
+// mesh, shader …) gets a new instance; strings, arrays, lists and serializable classes get empty values.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -122,17 +123,24 @@ namespace UnityEngine
 
         internal static void Fill(Component component, int depth)
         {
-            if (component.GetType().Assembly == engine || depth > 8) return;
-            foreach (FieldInfo f in Fields(component.GetType()))
+            if (component.GetType().Assembly != engine && depth <= 8) Fill(component, component, string.Empty, depth);
+        }
+
+        /// <summary>The fields of the component, or of a serializable class inside it (named by prefix).</summary>
+        static void Fill(object target, Component owner, string prefix, int depth)
+        {
+            foreach (FieldInfo f in Fields(target.GetType()))
             {
                 if (f.DeclaringType.Assembly == engine) continue;
-                object value = f.GetValue(component);
+                object value = f.GetValue(target);
                 if (typeof(Object).IsAssignableFrom(f.FieldType))
                 {
-                    if (!(value is Object o && o)) f.SetValue(component, Reference(component, f.Name, f.FieldType, depth));
+                    if (!(value is Object o && o)) f.SetValue(target, Reference(owner, prefix + f.Name, f.FieldType, depth));
                 }
                 else if (value == null)
-                    f.SetValue(component, Empty(f.FieldType));
+                    f.SetValue(target, value = Empty(f.FieldType));
+                if (value != null && !f.FieldType.IsValueType && !(value is string) && !(value is IEnumerable) && !(value is UnityEventBase) && f.FieldType.Assembly != engine)
+                    Fill(value, owner, prefix + f.Name + ".", depth);
             }
         }
 
@@ -140,7 +148,9 @@ namespace UnityEngine
         {
             if (type == typeof(GameObject)) return Player.Child(owner.gameObject, field, typeof(Transform)).gameObject;
             if (typeof(ScriptableObject).IsAssignableFrom(type)) return type.IsAbstract ? null : ScriptableObject.CreateInstance(type);
-            if (!typeof(Component).IsAssignableFrom(type)) return null;
+            if (!typeof(Component).IsAssignableFrom(type))
+                return type.Assembly == engine && !type.IsAbstract && type.GetConstructor(Declared & ~BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null) != null
+                    ? (Object)Activator.CreateInstance(type, true) : null;
             if (type.Assembly != engine && !typeof(UIBehaviour).IsAssignableFrom(type))
             {
                 var found = Player.Components(true).Where(type.IsInstanceOfType).Take(2).ToList();
@@ -150,8 +160,8 @@ namespace UnityEngine
                 : type == typeof(Selectable) ? typeof(Button)
                 : type == typeof(TMPro.TMP_Text) ? typeof(TMPro.TextMeshProUGUI) : type;
             if (concrete.IsAbstract || concrete == typeof(Component) || concrete == typeof(Behaviour) || concrete == typeof(MonoBehaviour)) return null;
-            Component component = Player.Child(owner.gameObject, field, concrete);
-            Fill(component, depth + 1);
+            Component component = Player.Instance(owner.gameObject, field, concrete) ?? Player.Child(owner.gameObject, field, concrete);
+            foreach (Component part in component.GetComponentsInChildren<Component>(true)) Fill(part, depth + 1);
             return component;
         }
 

@@ -1,0 +1,166 @@
+using System.Linq;
+using Oblevan.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Oblevan
+{
+    /// <summary>
+    /// The program scenes, AnkleProgram and WristProgram, as their scene files would hold them: the flow
+    /// controller with its views, each view with the controls and camera controllers beside it, the helper
+    /// skeleton of the body part, and the values of the anatomy. The two scenes differ in their values only.
+    /// References left empty here are filled by the player (the scene's one object of the type, else a new
+    /// child or an instance of the prefab named for the type).
+    /// </summary>
+    public static class ProgramScene
+    {
+        public const string Ankle = "AnkleProgram", Wrist = "WristProgram";
+
+        /// <summary>The CT image types that the data browser lists (as the decoder's DicomReader.cs).</summary>
+        static readonly ImageType[] ctImages =
+        {
+            new ImageType { Name = "CT Image Storage", SOPClassUID = "1.2.840.10008.5.1.4.1.1.2" },
+            new ImageType { Name = "Enhanced CT Image Storage", SOPClassUID = "1.2.840.10008.5.1.4.1.1.2.1" },
+            new ImageType { Name = "Legacy Converted Enhanced CT Image Storage", SOPClassUID = "1.2.840.10008.5.1.4.1.1.2.2" },
+        };
+
+        /// <summary>The bones of the helper skeleton, in the order of the segmentation regions (as DebugUtility names them).</summary>
+        public static void BuildAnkle(ProductInformation product) => Build(product, ProductName.OrthoAnkle, "Ankle", 300, new Vector3(0.5f, 0.5f, 1f),
+            "tibia TIB", "fibula FIB", "talus TAL", "calcaneus CAL", "navicular NAV", "cuboid CUB", "medial_cuneiform MCU",
+            "intermediate_cuneiform ICU", "lateral_cuneiform LCU", "metatarsal_1 MT1", "metatarsal_2 MT2", "metatarsal_3 MT3",
+            "metatarsal_4 MT4", "metatarsal_5 MT5");
+
+        public static void BuildWrist(ProductInformation product) => Build(product, ProductName.OrthoWrist, "Wrist", 250, new Vector3(0.4f, 0.4f, 0.6f),
+            "radius RAD", "ulna ULN", "scaphoid SCA", "lunate LUN", "triquetrum TRI", "pisiform PIS", "hamate HAM", "capitate CAP",
+            "trapezoid TPD", "trapezium TPM", "metacarpal_1 MC1", "metacarpal_2 MC2", "metacarpal_3 MC3", "metacarpal_4 MC4", "metacarpal_5 MC5");
+
+        static void Build(ProductInformation product, ProductName productName, string bodyPart, short defaultHU, Vector3 recommendedVoxelSize, params string[] bones)
+        {
+            Player.Root<ProductManager>("ProductManager").productInformation = product;
+            Player.Root<ThreadSyncUtility>("ThreadSyncUtility");
+            Player.Root<PathUtility>("PathUtility");
+            Player.Root<EventSystem>("EventSystem");
+            Canvas canvas = Player.Root<Canvas>("Canvas");
+            Launcher.Overlays(canvas);
+            Player.InstancesOf(PanelBox());
+            Player.InstancesOf(Player.Prefab<DicomImageInteractions>("DicomImageViewer").gameObject.AddComponent<DicomImageViewer>());
+            Player.InstancesOf(Hidden(Player.Prefab<Canvas>("SideNotations").gameObject).AddComponent<SlicePlaneSideNotation>());
+            Player.InstancesOf(Dropdown());
+            Player.InstancesOf(Shaded(Player.Prefab<Cursor3D>("Cursor3D")));
+
+            FlowController flow = Player.Child<FlowController>(canvas, "FlowController");
+            Player.Set(flow, "bodyPart", bodyPart);
+            Player.Set(flow, "productName", productName);
+            Player.Set(flow, "programName", "Oblevan " + bodyPart);
+            Player.Set(flow, "executableName", "Oblevan");
+            Player.Set(flow, "caseFileExtension", "." + bodyPart.ToLowerInvariant());
+            Player.Set(flow, "analysisTemplateNames", new[] { bodyPart + "Analysis.json" });
+            Player.Set(flow, "projectionTemplatePath", "Templates/" + bodyPart + "Projections.json");
+            Player.Set(flow, "remoteSolverDir", "solvers");
+            Player.Set(flow, "remoteSolverDirInternal", "solvers-internal");
+            Player.Set(flow, "solverName", "Solver.exe");
+
+            MedicalDataBrowser browser = Player.Child<MedicalDataBrowser>(canvas, "MedicalDataBrowser");
+            browser.defaultHU = defaultHU;
+            browser.recommendedVoxelSize = recommendedVoxelSize;
+            Player.Set(browser, "supportedImageTypes", ctImages);
+
+            RectTransform tabs = Player.Child<RectTransform>(canvas, "Tabs");
+            UIManager ui = Player.Child<UIManager>(canvas, "UIManager");
+            Player.Set(ui, "tabPanel", tabs.gameObject);
+            // Each view with the controls and camera controllers that it finds beside it.
+            foreach (var (field, title, types) in new[] {
+                ("mainView", "3D View", new[] { typeof(Main3DView), typeof(CameraController), typeof(Main3DViewControls) }),
+                ("resultsView", "Results", new[] { typeof(ResultsView), typeof(ResultsViewControls), typeof(CameraController), typeof(CameraController) }),
+                ("manualCorrectionView", "Correction", new[] { typeof(ManualCorrectionView), typeof(CameraController), typeof(ViewerViewControls) }),
+                ("osteotomyView", "Osteotomy", new[] { typeof(OsteotomyView), typeof(CameraController), typeof(OsteotomyViewControls) }),
+                ("helpView", "Help", new[] { typeof(HelpView) }),
+                ("settingsView", "Settings", new[] { typeof(SettingsView) }) })
+            {
+                GameObject view = Player.Child<RectTransform>(canvas, field).gameObject;
+                foreach (System.Type type in types)
+                    view.AddComponent(type);
+                Player.Set(flow, field, view.GetComponent(types[0]));
+                // The 3D scene that the view's cameras look at lies outside the UI.
+                foreach (string aligned in new[] { "alignedTransform", "alignedTransformOrientator" })
+                    if (types.Length > 1 && (aligned == "alignedTransform" || field == "resultsView"))
+                        Player.Set(view.GetComponent(types[0]), aligned, Player.Root<Transform>(field + "World"));
+                TabButton tab = Player.Child<TabButton>(tabs, field + "Tab");
+                tab.GetComponentInChildren<TextMeshProUGUI>().text = title;
+                Player.Set(tab, "_view", view);
+            }
+            RectTransform exit = Player.Child<RectTransform>(canvas, "ExitPanel");
+            foreach (var (field, text) in new[] { ("saveReportButton", "Save report"), ("saveCaseButton", "Save case"), ("exitProgramButton", "Exit") })
+            {
+                Button button = Launcher.Button(exit.gameObject, field, text);
+                Player.Set(flow, field, button);
+                if (field != "exitProgramButton")
+                    Player.Set(flow, field + "Disabler", Launcher.Cover(button));
+            }
+
+            // The helper skeleton: the "None" mesh, then one blank placeholder mesh per bone.
+            SegmentationHelper helper = Player.Root<SegmentationHelper>("SegmentationHelper");
+            Player.Child<Camera>(helper, "Camera");
+            Player.Set(helper, "meshes", new[] { "None NONE" }.Concat(bones).Select(bone => Bone(helper, bone.Split(' ')[0])).ToArray());
+            Player.Set(helper, "nameAbbreviations", new[] { "None NONE" }.Concat(bones).Select(bone => bone.Split(' ')[1]).ToList());
+            Player.Set(canvas.transform.Find("mainView").GetComponent<Main3DView>(), "segmentationHelper", helper);
+
+            ColorSettings colors = ScriptableObject.CreateInstance<ColorSettings>();
+            Player.Set(colors, "_segmentationBoneColors", Enumerable.Range(0, bones.Length + 1).Select(i => (Color32)Color.Lerp(Color.yellow, Color.blue, i / (float)bones.Length)).ToArray());
+            Player.Set(colors, "_otherColor", (Color32)Color.gray);
+            foreach (string view in new[] { "mainView", "manualCorrectionView" })
+                Player.Set(canvas.transform.Find(view).GetComponent<MonoBehaviour>(), "colorSettings", colors);
+        }
+
+        /// <summary>A header button with its collapse icon over the content, each with its disabling cover (hidden).</summary>
+        static PanelBox PanelBox()
+        {
+            PanelBox box = Player.Prefab<PanelBox>("PanelBox");
+            box.isEnabled = true;
+            Button header = Player.Child<Button>(box, "header");
+            Player.Set(box, "header", header.gameObject);
+            Player.Set(box, "collapsibleIcon", Player.Child<Image>(header, "collapsibleIcon"));
+            Player.Set(box, "headerDisabler", Hidden(Launcher.Cover(header)));
+            GameObject content = Player.Child<RectTransform>(box, "content").gameObject;
+            Player.Set(box, "content", content);
+            Player.Set(box, "contentDisabler", Hidden(Launcher.Cover(content.transform)));
+            return box;
+        }
+
+        /// <summary>A label button with its icon over the hidden content where the entries (buttons with a status icon) go.</summary>
+        static CustomDropdown Dropdown()
+        {
+            CustomDropdown dropdown = Player.Prefab<CustomDropdown>("Dropdown");
+            Player.Child<RectTransform>(Player.Child<Button>(dropdown, "Label"), "Icon");
+            Hidden(Player.Child<HorizontalLayoutGroup>(dropdown, "Content").gameObject);
+            Player.Set(dropdown, "valuesPerColumn", 8);
+            ColorIconButton value = Player.Prefab<ColorIconButton>("Value");
+            Player.Set(value, "statusIcon", Player.Child<Image>(value, "statusIcon"));
+            Player.Set(dropdown, "valuePrefab", value.gameObject);
+            return dropdown;
+        }
+
+        /// <summary>A bone of the helper skeleton: a blank placeholder mesh, shaded, that rays hit.</summary>
+        static MeshFilter Bone(Component helper, string name)
+        {
+            MeshFilter bone = Shaded(Player.Child<MeshCollider>(helper, name).gameObject.AddComponent<MeshFilter>());
+            bone.sharedMesh = new Mesh { name = name };
+            return bone;
+        }
+
+        /// <summary>The component's renderer gets its material.</summary>
+        static T Shaded<T>(T component) where T : Component
+        {
+            (component.GetComponent<MeshRenderer>() ?? component.gameObject.AddComponent<MeshRenderer>()).sharedMaterial = new Material((Shader)null) { name = component.name };
+            return component;
+        }
+
+        static GameObject Hidden(GameObject target)
+        {
+            target.SetActive(false);
+            return target;
+        }
+    }
+}
