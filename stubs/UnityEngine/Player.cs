@@ -18,7 +18,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> roots = new List<GameObject>();
         static readonly List<GameObject> assets = new List<GameObject>();
         static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
-        static readonly Dictionary<Type, Component> sources = new Dictionary<Type, Component>();
+        internal static readonly Dictionary<Type, Component> sources = new Dictionary<Type, Component>();
         static readonly List<Object> destroyQueue = new List<Object>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<(MonoBehaviour owner, string method, float time)> invokes = new List<(MonoBehaviour, string, float)>();
@@ -114,6 +114,8 @@ namespace UnityEngine
             foreach (Object obj in destroyQueue.ToList()) DestroyNow(obj);
             destroyQueue.Clear();
             if (quitRequested) { quitRequested = false; quit = Application.WantsToQuit(); }
+            // On quit the scene's objects are destroyed (OnDisable, OnDestroy), as Unity does.
+            if (quit) foreach (GameObject root in roots.ToList()) DestroyNow(root);
         }
 
         /// <summary>Frames follow Application.targetFrameRate (60 when unset) in real time and in Time.</summary>

@@ -2,9 +2,9 @@
 // (public and [SerializeField] fields of serializable types, as Unity's serializer sees them).
 // Instantiate copies it: references inside the copied hierarchy point at the copies, and event listeners
 // added at run time are not copied. The scene loader fills what the program's start left empty, as a scene
-// file would hold it: a project component gets the scene's one object of its type where there is one,
-// else a new child GameObject named after the field and carrying the component, or an instance of the
-// prefab that the start names for the type (UI widgets always a new one); an asset (material, texture,
+// file would hold it: a new instance of the prefab that the start names for the type, else for a project
+// component the scene's one object of its type where there is one, else a new child GameObject named after
+// the field and carrying the component (UI widgets always a new one); an asset (material, texture,
 // mesh, shader …) gets a new instance; strings, arrays, lists and serializable classes get empty values.
 using System;
 using System.Collections;
@@ -136,8 +136,9 @@ namespace UnityEngine
                 if (typeof(Object).IsAssignableFrom(f.FieldType))
                 {
                     if (!(value is Object o && o)) f.SetValue(target, Reference(owner, prefix + f.Name, f.FieldType, depth));
+                    continue;
                 }
-                else if (value == null)
+                if (value == null)
                     f.SetValue(target, value = Empty(f.FieldType));
                 if (value != null && !f.FieldType.IsValueType && !(value is string) && !(value is IEnumerable) && !(value is UnityEventBase) && f.FieldType.Assembly != engine)
                     Fill(value, owner, prefix + f.Name + ".", depth);
@@ -151,7 +152,7 @@ namespace UnityEngine
             if (!typeof(Component).IsAssignableFrom(type))
                 return type.Assembly == engine && !type.IsAbstract && type.GetConstructor(Declared & ~BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null) != null
                     ? (Object)Activator.CreateInstance(type, true) : null;
-            if (type.Assembly != engine && !typeof(UIBehaviour).IsAssignableFrom(type))
+            if (type.Assembly != engine && !typeof(UIBehaviour).IsAssignableFrom(type) && !Player.sources.ContainsKey(type))
             {
                 var found = Player.Components(true).Where(type.IsInstanceOfType).Take(2).ToList();
                 if (found.Count == 1) return found[0];
