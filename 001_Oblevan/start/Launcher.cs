@@ -97,7 +97,7 @@ namespace Oblevan
                 popup.gameObject.SetActive(false);
         }
 
-        internal static TextMeshProUGUI Text(Component parent, string name, string text)
+        private static TextMeshProUGUI Text(Component parent, string name, string text)
         {
             TextMeshProUGUI label = Player.Child<TextMeshProUGUI>(parent, name);
             label.text = text;
@@ -111,7 +111,7 @@ namespace Oblevan
             return button;
         }
 
-        internal static TMP_InputField Input(GameObject parent, string name, string placeholder)
+        private static TMP_InputField Input(GameObject parent, string name, string placeholder)
         {
             TMP_InputField input = Player.Child<TMP_InputField>(parent, name);
             input.placeholder.GetComponent<TextMeshProUGUI>().text = placeholder;
@@ -136,14 +136,14 @@ namespace Oblevan
             return cover.gameObject;
         }
 
-        internal static Banner Banner(string name)
+        private static Banner Banner(string name)
         {
             Banner banner = Player.Prefab<Banner>(name);
             banner.gameObject.AddComponent<Image>();
             return banner;
         }
 
-        internal static GameObject Row(string name)
+        private static GameObject Row(string name)
         {
             RectTransform row = Player.Prefab<RectTransform>(name);
             Player.Child<TextMeshProUGUI>(row, "Text");
@@ -153,7 +153,7 @@ namespace Oblevan
         /// <summary>
         /// Two toggles of one group, so that one side is chosen at a time.
         /// </summary>
-        internal static void Toggles(Component popup, string first, string second)
+        private static void Toggles(Component popup, string first, string second)
         {
             ToggleGroup group = popup.gameObject.AddComponent<ToggleGroup>();
             foreach (string field in new[] { first, second })

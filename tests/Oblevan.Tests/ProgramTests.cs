@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+namespace Oblevan.Tests
+{
+    /// <summary>The jobs of the program scenes, opened as the start builds them, behind the licence check.</summary>
+    [Collection("Player")]
+    public class ProgramTests
+    {
+        static string SettingsFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "OblevanAnalytics", "Bonelogic", "settings.ini");
+        static string Log => Path.Combine(Application.persistentDataPath, "Player.log");
+        static string Home => Environment.GetEnvironmentVariable("HOME");
+
+        static string ReadLog(long from)
+        {
+            using (var stream = new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                stream.Position = from;
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+
+        /// <summary>The ankle program with the default settings (no DICOM server at start).</summary>
+        static void OpenAnkle()
+        {
+            if (File.Exists(SettingsFile)) File.Delete(SettingsFile);
+            Try.Try.Open(ProgramScene.Ankle, Launcher.CustomerProduct(), new[] { ProductName.OrthoAnkle });
+            Play.Run("frames 2");
+        }
+
+        [Fact]
+        public void AnkleProgramOpensFromTheLauncherWithItsStartupTabs()
+        {
+            if (File.Exists(SettingsFile)) File.Delete(SettingsFile);
+            Try.Try.Open(Launcher.SceneName, Launcher.CustomerProduct(), new[] { ProductName.OrthoAnkle });
+            long start = new FileInfo(Log).Length;
+
+            string listed = Play.Run("click " + Play.Button("footAndAnkle"), "frames 3", "list Canvas/Tabs");
+            Assert.Equal("Canvas/Tabs/mainViewTab  button", Play.Line(listed, "Canvas/Tabs/mainViewTab"));
+            Assert.Equal("Canvas/Tabs/helpViewTab  button", Play.Line(listed, "Canvas/Tabs/helpViewTab"));
+            Assert.Equal("Canvas/Tabs/settingsViewTab  button", Play.Line(listed, "Canvas/Tabs/settingsViewTab"));
+            Assert.DoesNotContain("resultsViewTab", listed);
+            Assert.Equal(ProductName.OrthoAnkle, ProductManager.productName);
+            Assert.DoesNotContain("Exception", ReadLog(start));
+        }
+
+        [Fact]
+        public void NetworkingFieldsAreSavedAndReadBackAtTheNextStart()
+        {
+            OpenAnkle();
+            Play.Run("click Canvas/Tabs/settingsViewTab", "type Canvas/settingsView/outIPInputField 127.0.0.1",
+                "type Canvas/settingsView/outPortInputField 4242");
+            Assert.Contains("OutIP=127.0.0.1", File.ReadAllLines(SettingsFile));
+
+            Try.Try.Open(ProgramScene.Wrist, Launcher.CustomerProduct(), new[] { ProductName.OrthoWrist });
+            string listed = Play.Run("click Canvas/Tabs/settingsViewTab", "list Canvas/settingsView");
+            Assert.Equal("Canvas/settingsView/outPortInputField  input \"4242\"", Play.Line(listed, "Canvas/settingsView/outPortInputField"));
+        }
+
+        /// <summary>
+        /// The folder dialog (Windows Forms under Xvfb) is driven with the mouse by xdotool: the third entry of
+        /// its tree is the home folder, then OK (Cancel if it is still open).
+        /// </summary>
+        [Fact]
+        public void SaveLogsCopiesThePlayerAndAnalyzerLogsToTheChosenFolder()
+        {
+            OpenAnkle();
+            foreach (string file in new[] { "Player.log", "solver_log.txt" })
+                File.Delete(Path.Combine(Home, file));
+            PathUtility.CreateWorkingDirectoryRoot();
+            File.WriteAllText(PathUtility.GetSolverLogPath(), "INFO: Bones: tibia\n");
+            Play.Run("click Canvas/Tabs/helpViewTab");
+
+            const string pick = "for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Browse For Folder$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
+                + "xdotool mousemove --window $W 65 106 click 1 sleep 1 mousemove --window $W 175 296 click 1 sleep 3; "
+                + "xdotool search --onlyvisible --name '^Browse For Folder$' >/dev/null && xdotool mousemove --window $W 267 296 click 1; exit 0";
+            string script = Path.Combine(Path.GetTempPath(), "pick-home-folder.sh");
+            File.WriteAllText(script, pick);
+            using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
+            {
+                Play.Run("click Canvas/helpView/saveLogsButton");
+                driver.WaitForExit();
+            }
+            Assert.Contains("Customer ID", File.ReadAllText(Path.Combine(Home, "Player.log")));
+            Assert.Equal("INFO: Bones: tibia\n", File.ReadAllText(Path.Combine(Home, "solver_log.txt")));
+        }
+
+        /// <summary>The program quits in its own process: the cloud build's quit handler ends it after cleaning up.</summary>
+        [Fact]
+        public void ExitConfirmedQuitsAndEmptiesTheReceivedFolder()
+        {
+            string persistent = Path.Combine(Path.GetTempPath(), "oblevan-exit-" + Guid.NewGuid().ToString("N"));
+            string received = Path.Combine(persistent, "WORKING_DIRECTORY", "RECEIVED_DICOM");
+            Directory.CreateDirectory(Path.Combine(received, "series"));
+            File.WriteAllText(Path.Combine(received, "series", "image.dcm"), string.Empty);
+            var start = new ProcessStartInfo("mono", "Oblevan.Try.exe WristProgram OrthoWrist")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+            };
+            start.EnvironmentVariables["OBLEVAN_PERSISTENT_PATH"] = persistent;
+            using (Process program = Process.Start(start))
+            {
+                // Input stays open: the program ends by the exit button, not by the end of input.
+                program.StandardInput.WriteLine("click Canvas/ExitPanel/exitProgramButton\nframes 2\nclick Canvas/Popups/ExitPopup/confirmButton\nframes 2");
+                program.StandardInput.Flush();
+                bool exited = program.WaitForExit(30000);
+                if (!exited) program.Kill();
+                Assert.True(exited);
+            }
+            Assert.Empty(Directory.GetFileSystemEntries(received));
+            Directory.Delete(persistent, true);
+        }
+    }
+}
