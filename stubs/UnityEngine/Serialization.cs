@@ -140,8 +140,8 @@ namespace UnityEngine
                 }
                 if (value == null)
                     f.SetValue(target, value = Empty(f.FieldType));
-                if (value != null && !f.FieldType.IsValueType && !(value is string) && !(value is IEnumerable) && !(value is UnityEventBase) && f.FieldType.Assembly != engine)
-                    Fill(value, owner, prefix + f.Name + ".", depth);
+                if (value != null && depth < 8 && !f.FieldType.IsValueType && !(value is string) && !(value is IEnumerable) && !(value is UnityEventBase) && f.FieldType.Assembly != engine)
+                    Fill(value, owner, prefix + f.Name + ".", depth + 1);
             }
         }
 
