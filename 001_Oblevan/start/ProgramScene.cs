@@ -11,8 +11,8 @@ namespace Oblevan
     /// The program scenes, AnkleProgram and WristProgram, as their scene files would hold them: the flow
     /// controller with its views, each view with the controls and camera controllers beside it, the helper
     /// skeleton of the body part, and the values of the anatomy. The two scenes differ in their values only.
-    /// References left empty here are filled by the player (the scene's one object of the type, else a new
-    /// child or an instance of the prefab named for the type).
+    /// References left empty here are filled by the player (an instance of the prefab named for the type, else
+    /// the scene's one object of the type, else a new child).
     /// </summary>
     public static class ProgramScene
     {
@@ -26,7 +26,10 @@ namespace Oblevan
             new ImageType { Name = "Legacy Converted Enhanced CT Image Storage", SOPClassUID = "1.2.840.10008.5.1.4.1.1.2.2" },
         };
 
-        /// <summary>The bones of the helper skeleton, in the order of the segmentation regions (as DebugUtility names them).</summary>
+        /// <summary>
+        /// The ankle's values: default HU, recommended voxel size and the helper skeleton's bones ("name abbreviation"),
+        /// in the order of the segmentation regions, named as DebugUtility's tables (and the analyzer) name them.
+        /// </summary>
         public static void BuildAnkle(ProductInformation product) => Build(product, ProductName.OrthoAnkle, "Ankle", 300, new Vector3(0.5f, 0.5f, 1f),
             "tibia TIB", "fibula FIB", "talus TAL", "calcaneus CAL", "navicular NAV", "cuboid CUB", "medial_cuneiform MCU",
             "intermediate_cuneiform ICU", "lateral_cuneiform LCU", "metatarsal_1 MT1", "metatarsal_2 MT2", "metatarsal_3 MT3",
