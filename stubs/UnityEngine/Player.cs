@@ -87,6 +87,7 @@ namespace UnityEngine
             if (pendingScene != null) LoadPendingScene();
             PaceFrame();
             Input.NextFrame();
+            MouseEvents.Send();
             foreach (MonoBehaviour b in Behaviours())
                 if (!b.started && b.onEnabled && b.gameObject.activeInHierarchy) { b.started = true; Call(b, "Start"); }
             foreach (MonoBehaviour b in Behaviours())
@@ -454,33 +455,6 @@ namespace UnityEngine
     {
         public Vector2 position { get; set; }
         public Vector2 deltaPosition { get; set; }
-    }
-
-    /// <summary>
-    /// Keys come from the console's "key" command: down for the next frame, up the frame after. There is
-    /// no touch screen and the mouse does not move by itself.
-    /// </summary>
-    public static class Input
-    {
-        static HashSet<KeyCode> pressed = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
-        public static Vector3 mousePosition { get; internal set; }
-        public static bool anyKeyDown => down.Count > 0;
-        public static int touchCount => 0;
-        public static Touch GetTouch(int index) => throw new ArgumentException("Index out of bounds.");
-        public static float GetAxis(string axisName) => 0f;
-        public static bool GetKey(KeyCode key) => down.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
-        internal static void Press(KeyCode key) => pressed.Add(key);
-        internal static void NextFrame()
-        {
-            up = down;
-            down = pressed;
-            pressed = new HashSet<KeyCode>();
-        }
     }
 
     public enum CursorMode { Auto }

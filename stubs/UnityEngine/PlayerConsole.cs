@@ -4,10 +4,19 @@
 //   click <path>           click the button or toggle at path (refused when inactive, not interactable or covered)
 //   type <path> <text>     type text into the input field at path (replacing its text) and end the edit
 //   pick <path> <entry>    open the dropdown at path by its first button, then click its entry of that name
-//   key <KeyCode>          press a key for the next frame (Return, KeypadEnter, Mouse0 …)
+//   key <keys>             press a key for the next frame, up the frame after (Return, R, Ctrl+Z, Shift+R …)
+//   press <button> <x> <y> move the pointer to the screen point and press a mouse button (left, right, middle;
+//                          with modifiers held until its release: Shift+left, Ctrl+left, Alt+left)
+//   move <x> <y>           move the pointer
+//   release <button>       release the mouse button where the pointer is (Ctrl+left: and the modifier)
+//   mouse <button> <x> <y> a click at the screen point: press, a frame, release
+//   drag <button> <x1> <y1> <x2> <y2> [steps]   press at the first point, move to the second in steps
+//                          (5 by default, a frame each), release
+//   wheel <notches> [<x> <y>]   turn the mouse wheel (up is positive) for a frame, where the pointer is or at x y
 //   frames <n>             run n frames
 //   quit                   Application.Quit()
-// Each command but list runs one frame after it. Paths are object names from a root: Canvas/Login/loginButton.
+// Each command but list runs one frame after it (the mouse commands one after each step). Paths are object
+// names from a root: Canvas/Login/loginButton. Screen points are pixels from the bottom left.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,7 +39,13 @@ namespace UnityEngine
                 ["click"] = (path, rest) => Click(path),
                 ["type"] = Type,
                 ["pick"] = Pick,
-                ["key"] = Key,
+                ["key"] = (keys, rest) => Keys(keys, Input.Tap),
+                ["press"] = (button, point) => Press(button, point) ? 1 : 0,
+                ["move"] = (x, y) => Point(x + " " + y, out Vector2 p) ? Move(p) : 0,
+                ["release"] = (button, rest) => Keys(button, Input.Release),
+                ["mouse"] = (button, point) => Press(button, point) ? Step() + Keys(button, Input.Release) : 0,
+                ["drag"] = Drag,
+                ["wheel"] = Wheel,
                 ["frames"] = (count, rest) => int.TryParse(count, out int n) && n > 0 ? n : Fail("frames needs a number"),
                 ["quit"] = (path, rest) => { Application.Quit(); return 1; },
             };
@@ -106,10 +121,71 @@ namespace UnityEngine
             return item == null ? Fail("no entry " + entry + " in " + path) : Click(Player.PathOf(item));
         }
 
-        int Key(string name, string rest)
+        /// <summary>Keys like Ctrl+Z or Shift+left: the modifiers and the key or mouse button, each handed to act.</summary>
+        int Keys(string keys, Action<KeyCode> act)
         {
-            if (!Enum.TryParse(name, out KeyCode key)) return Fail("unknown key " + name);
-            Input.Press(key);
+            var codes = new List<KeyCode>();
+            foreach (string name in keys.Split('+'))
+            {
+                string code = name == "Shift" ? "LeftShift" : name == "Ctrl" ? "LeftControl" : name == "Alt" ? "LeftAlt"
+                    : name == "left" ? "Mouse0" : name == "right" ? "Mouse1" : name == "middle" ? "Mouse2" : name;
+                if (!Enum.TryParse(code, out KeyCode key)) return Fail("unknown key " + name);
+                codes.Add(key);
+            }
+            codes.ForEach(act);
+            return 1;
+        }
+
+        bool Point(string text, out Vector2 point)
+        {
+            string[] xy = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            point = default;
+            if (xy.Length == 2 && float.TryParse(xy[0], out point.x) && float.TryParse(xy[1], out point.y)) return true;
+            Fail("a screen point needs x and y");
+            return false;
+        }
+
+        int Move(Vector2 point)
+        {
+            Input.mousePosition = point;
+            return 1;
+        }
+
+        bool Press(string button, string point) => Point(point, out Vector2 p) && Move(p) == 1 && Keys(button, Input.Press) == 1;
+
+        /// <summary>A frame within a command.</summary>
+        static int Step()
+        {
+            Player.Frame();
+            return 0;
+        }
+
+        int Drag(string button, string rest)
+        {
+            string[] words = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            int steps = 5;
+            if (words.Length < 4 || words.Length > 5 || !Point(words[2] + " " + words[3], out Vector2 to) || words.Length == 5 && !int.TryParse(words[4], out steps) || steps < 1)
+                return Fail("drag needs a button, two screen points and a number of steps");
+            if (!Press(button, words[0] + " " + words[1])) return 0;
+            Step();
+            Vector2 from = Input.mousePosition;
+            for (int i = 1; i <= steps; i++)
+            {
+                Move(Vector2.Lerp(from, to, (float)i / steps));
+                Step();
+            }
+            return Keys(button, Input.Release);
+        }
+
+        int Wheel(string notches, string point)
+        {
+            if (!float.TryParse(notches, out float n)) return Fail("wheel needs a number of notches");
+            if (point.Length > 0)
+            {
+                if (!Point(point, out Vector2 p)) return 0;
+                Move(p);
+            }
+            Input.Scroll(n);
             return 1;
         }
     }

@@ -65,9 +65,14 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-        /// <summary>There is no pointer over the UI: the console's screen clicks reach the scene.</summary>
-        public bool IsPointerOverGameObject() => false;
+        /// <summary>Over a UI graphic that takes raycasts (Input.cs).</summary>
+        public bool IsPointerOverGameObject() => PointerEvents.UnderPointer() != null;
         protected override void OnEnable() => current = this;
+        /// <summary>The input module's work: the pointer events of the frame.</summary>
+        void Update()
+        {
+            if (current == this) PointerEvents.Process();
+        }
     }
 
     public class BaseEventData { }
@@ -76,6 +81,7 @@ namespace UnityEngine.EventSystems
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
         public Vector2 position { get; set; }
+        public InputButton button { get; set; }
     }
 
     public interface IEventSystemHandler { }
@@ -83,9 +89,9 @@ namespace UnityEngine.EventSystems
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
 
-    public enum EventTriggerType { PointerEnter = 0, PointerExit = 1, PointerClick = 4 }
+    public enum EventTriggerType { PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerClick = 4 }
 
-    /// <summary>Entries of callbacks by event; the pointer events of the screen are not raised (there is no pointer).</summary>
+    /// <summary>Entries of callbacks by event, raised by the event system's pointer events (Input.cs).</summary>
     public class EventTrigger : MonoBehaviour
     {
         [Serializable] public class TriggerEvent : UnityEvent<BaseEventData> { }
