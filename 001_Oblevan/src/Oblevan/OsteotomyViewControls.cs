@@ -236,6 +236,12 @@ namespace Oblevan
 					cameraMoveDelta *= -1;
 				}
 			}
+
+			// R resets the camera, as in the 3D tab.
+			if (Input.GetKeyDown(KeyCode.R))
+			{
+				ResetCamera?.Invoke();
+			}
 		}
 
 		public void Enable()

@@ -137,6 +137,12 @@ namespace Oblevan
 					cameraAction = CameraControlAction.OrbitTumble;
 					break;
 			}
+
+			// R resets the camera, as in the 3D tab.
+			if (Input.GetKeyDown(KeyCode.R))
+			{
+				ResetCamera?.Invoke();
+			}
 		}
 	}
 }
