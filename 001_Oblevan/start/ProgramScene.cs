@@ -91,6 +91,14 @@ namespace Oblevan
                 tab.GetComponentInChildren<TextMeshProUGUI>().text = title;
                 Player.Set(tab, "_view", view);
             }
+            // The 3D tab's view covers the screen (layout is not computed), and the views' cameras zoom to a 90° field of view.
+            Transform main = canvas.transform.Find("mainView");
+            RectTransform viewTarget = Player.Child<RectTransform>(main, "viewTarget");
+            viewTarget.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f);
+            viewTarget.sizeDelta = new Vector2(Screen.width, Screen.height);
+            Player.Set(main.GetComponent<Main3DView>(), "_viewTarget", viewTarget);
+            foreach (CameraController cameraController in canvas.GetComponentsInChildren<CameraController>())
+                cameraController.maxZoom = 90;
             RectTransform exit = Player.Child<RectTransform>(canvas, "ExitPanel");
             foreach (var (field, text) in new[] { ("saveReportButton", "Save report"), ("saveCaseButton", "Save case"), ("exitProgramButton", "Exit") })
             {

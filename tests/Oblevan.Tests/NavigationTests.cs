@@ -1,10 +1,71 @@
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
 namespace Oblevan.Tests
 {
-    public class NavigationRulesTests
+    /// <summary>The 3D tab of the ankle program with a small image loaded through the flow controller's own path.</summary>
+    static class PatientIn3D
     {
+        public static Main3DView Load()
+        {
+            Try.Try.Open(ProgramScene.Ankle, Launcher.CustomerProduct(), new[] { ProductName.OrthoAnkle });
+            Play.Run();
+            var dimensions = new Vector3Int(24, 24, 24);
+            var data = new short[24 * 24 * 24];
+            for (int i = 0; i < data.Length; i++)
+                data[i] = (short)(new[] { i % 24, i / 24 % 24, i / 576 }.All(c => c >= 6 && c < 18) ? 1000 : -1000);
+            var image = new MedicalImage<short>(data, dimensions, new Vector3(0.5f, 0.5f, 1f), Matrix4x4.identity, "A1", "Doe^Jane", "P1", "ANKLE", "R", "1", false, null);
+            FlowController flow = Object.FindObjectOfType<FlowController>();
+            typeof(FlowController).GetMethod("OnReceiveImage", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(flow, new object[] { image });
+            Main3DView view = Object.FindObjectOfType<Main3DView>();
+            for (int i = 0; i < 100 && !view.GetComponent<CameraController>().enabled; i++) Play.Run();
+            Play.Run("move 600 400");
+            return view;
+        }
+    }
+
+    [Collection("Player")]
+    public class NavigationTests
+    {
+        [Fact]
+        public void DragsOrbitAndPanTheWheelZoomsAndRResets()
+        {
+            CameraController camera = PatientIn3D.Load().GetComponent<CameraController>();
+            CameraTransform start = camera.GetCameraTransform();
+
+            Play.Run("drag left 600 400 700 380", "frames 2");
+            CameraTransform orbited = camera.GetCameraTransform();
+            Assert.Equal(0f, Mathf.DeltaAngle(start.rotation.y + 100, orbited.rotation.y), 2);
+            Assert.Equal(0f, Mathf.DeltaAngle(start.rotation.x + 20, orbited.rotation.x), 2);
+
+            Play.Run("drag right 600 400 610 400", "frames 2");
+            Assert.Equal(10f, Vector3.Distance(start.position, camera.GetCameraTransform().position), 2);
+
+            Play.Run("wheel 2 600 400", "frames 2");
+            Assert.Equal(start.zoom - 0.2f, camera.GetCameraTransform().zoom, 2);
+
+            Play.Run("key R", "frames 2");
+            CameraTransform reset = camera.GetCameraTransform();
+            Assert.Equal((start.position, start.rotation, start.zoom), (reset.position, reset.rotation, reset.zoom));
+        }
+
+        [Fact]
+        public void CameraStaysWithinItsPanBoundsAndZoomLimits()
+        {
+            CameraController camera = PatientIn3D.Load().GetComponent<CameraController>();
+            Vector3 start = camera.GetCameraTransform().position;
+
+            // The image's extents are (6, 6, 12): the pan stops at 5 times the larger of x and y.
+            Play.Run("drag right 600 400 700 400", "frames 2");
+            Assert.Equal(30f, Vector3.Distance(start, camera.GetCameraTransform().position), 2);
+            Play.Run("wheel -1000 600 400", "frames 2");
+            Assert.Equal(camera.maxZoom, camera.GetCameraTransform().zoom);
+            Play.Run("wheel 1000 600 400", "frames 2");
+            Assert.Equal(1f, camera.GetCameraTransform().zoom);
+        }
+
         [Fact]
         public void TwoStageValuesClampTheAppliedPartAndTheReadTotal()
         {
