@@ -46,7 +46,10 @@ namespace Oblevan
             Launcher.Overlays(canvas);
             Player.InstancesOf(PanelBox());
             Player.InstancesOf(Player.Prefab<DicomImageInteractions>("DicomImageViewer").gameObject.AddComponent<DicomImageViewer>());
-            Player.InstancesOf(Hidden(Player.Prefab<Canvas>("SideNotations").gameObject).AddComponent<SlicePlaneSideNotation>());
+            // The side notations wake with the scene; the slice plane controller enables them once it has a plane.
+            SlicePlaneSideNotation notation = Player.Prefab<Canvas>("SideNotations").gameObject.AddComponent<SlicePlaneSideNotation>();
+            notation.enabled = false;
+            Player.InstancesOf(notation);
             Player.InstancesOf(Dropdown());
             Player.InstancesOf(Shaded(Player.Prefab<Cursor3D>("Cursor3D")));
 
@@ -97,6 +100,10 @@ namespace Oblevan
             viewTarget.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f);
             viewTarget.sizeDelta = new Vector2(Screen.width, Screen.height);
             Player.Set(main.GetComponent<Main3DView>(), "_viewTarget", viewTarget);
+            // The slice plane is a shaded plane that shows the slice texture.
+            SlicePlaneController slicePlane = Player.Child<SlicePlaneController>(main, "slicePlaneController");
+            Player.Set(slicePlane, "_planeTransform", Shaded(Player.Child<MeshFilter>(slicePlane, "plane")).transform);
+            Player.Set(main.GetComponent<Main3DView>(), "slicePlaneController", slicePlane);
             foreach (CameraController cameraController in canvas.GetComponentsInChildren<CameraController>())
                 cameraController.maxZoom = 90;
             RectTransform exit = Player.Child<RectTransform>(canvas, "ExitPanel");

@@ -452,6 +452,7 @@ namespace UnityEngine.UI
         }
 
         internal override string Describe() => $"slider {value} [{m_MinValue}..{m_MaxValue}]" + State();
+        internal override void Dress() { base.Dress(); if (!handleRect) handleRect = Player.Child<Image>(this, "Handle").rectTransform; }
     }
 
     /// <summary>What InputField and TMP_InputField share: the text, its events and the focus.</summary>

@@ -20,7 +20,7 @@ namespace Oblevan.Tests
             FlowController flow = Object.FindObjectOfType<FlowController>();
             typeof(FlowController).GetMethod("OnReceiveImage", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(flow, new object[] { image });
             Main3DView view = Object.FindObjectOfType<Main3DView>();
-            for (int i = 0; i < 100 && !view.GetComponent<CameraController>().enabled; i++) Play.Run();
+            for (int i = 0; i < 100 && !Object.FindObjectOfType<SlicePlaneController>().enabled; i++) Play.Run();
             Play.Run("move 600 400");
             return view;
         }
@@ -49,6 +49,37 @@ namespace Oblevan.Tests
             Play.Run("key R", "frames 2");
             CameraTransform reset = camera.GetCameraTransform();
             Assert.Equal((start.position, start.rotation, start.zoom), (reset.position, reset.rotation, reset.zoom));
+        }
+
+        [Fact]
+        public void SlicePlaneOrientsMovesAndTiltsWithItsSideNotation()
+        {
+            PatientIn3D.Load();
+            SlicePlaneController plane = Object.FindObjectOfType<SlicePlaneController>();
+            Play.Run("click Canvas/FlowController/mainView.slicePlaneVisibilityToggle");
+            Vector3 Normal(SlicePlaneOrientation orientation) => plane.baseTransform.TransformDirection(orientation.GetNormalVector());
+
+            Play.Run("click Canvas/mainView/orientSlicePlaneToCoronalButton", "frames 1");
+            SlicePlaneSideNotation notation = Object.FindObjectOfType<SlicePlaneSideNotation>();
+            Assert.True(Vector3.Angle(Normal(SlicePlaneOrientation.Coronal_Posterior), plane.planeTransform.up) < 0.1f);
+            Assert.True(notation.enabled && Quaternion.Angle(Quaternion.Euler(0, 90, 0), notation.transform.rotation) < 0.1f);
+            Play.Run("click Canvas/mainView/orientSlicePlaneToSagittalButton", "frames 1");
+            Assert.True(Vector3.Angle(Normal(SlicePlaneOrientation.Sagittal_Left), plane.planeTransform.up) < 0.1f);
+            Assert.False(notation.enabled);
+            Play.Run("click Canvas/mainView/orientSlicePlaneToAxialButton", "frames 1");
+            Vector3 axial = Normal(SlicePlaneOrientation.Axial_Up), center = plane.planeTransform.position;
+            Assert.True(Vector3.Angle(axial, plane.planeTransform.up) < 0.1f);
+            Assert.True(notation.enabled && Quaternion.Angle(Quaternion.identity, notation.transform.rotation) < 0.1f);
+
+            // Shift drag moves the plane by the drag's x + y along its normal; Ctrl drag tilts it by a fifth of that.
+            Play.Run("drag Shift+left 600 400 610 405", "frames 2");
+            Assert.True(Vector3.Distance(center + axial * 15, plane.planeTransform.position) < 0.01f);
+            Play.Run("drag Ctrl+left 600 400 640 410", "frames 2");
+            Assert.Equal(10f, Vector3.Angle(axial, plane.planeTransform.up), 1);
+            Play.Run("key Ctrl+R", "frames 1");
+            Assert.True(Vector3.Angle(axial, plane.planeTransform.up) < 0.1f);
+            Play.Run("key Shift+R", "frames 1");
+            Assert.True(Vector3.Distance(center, plane.planeTransform.position) < 0.01f);
         }
 
         [Fact]
