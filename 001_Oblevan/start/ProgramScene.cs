@@ -49,7 +49,10 @@ namespace Oblevan
             Launcher.Overlays(canvas);
             Player.InstancesOf(PanelBox());
             Player.InstancesOf(Player.Prefab<DicomImageInteractions>("DicomImageViewer").gameObject.AddComponent<DicomImageViewer>());
-            Player.InstancesOf(Hidden(Player.Prefab<Canvas>("SideNotations").gameObject).AddComponent<SlicePlaneSideNotation>());
+            // The side notations wake with the scene; the slice plane controller enables them once it has a plane.
+            SlicePlaneSideNotation notation = Player.Prefab<Canvas>("SideNotations").gameObject.AddComponent<SlicePlaneSideNotation>();
+            notation.enabled = false;
+            Player.InstancesOf(notation);
             Player.InstancesOf(Dropdown());
             Player.InstancesOf(Shaded(Player.Prefab<Cursor3D>("Cursor3D")));
 
@@ -94,6 +97,18 @@ namespace Oblevan
                 tab.GetComponentInChildren<TextMeshProUGUI>().text = title;
                 Player.Set(tab, "_view", view);
             }
+            // The 3D tab's view covers the screen (layout is not computed), and the views' cameras zoom to a 90° field of view.
+            Transform main = canvas.transform.Find("mainView");
+            RectTransform viewTarget = Player.Child<RectTransform>(main, "viewTarget");
+            viewTarget.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f);
+            viewTarget.sizeDelta = new Vector2(Screen.width, Screen.height);
+            Player.Set(main.GetComponent<Main3DView>(), "_viewTarget", viewTarget);
+            // The slice plane is a shaded plane that shows the slice texture.
+            SlicePlaneController slicePlane = Player.Child<SlicePlaneController>(main, "slicePlaneController");
+            Player.Set(slicePlane, "_planeTransform", Shaded(Player.Child<MeshFilter>(slicePlane, "plane")).transform);
+            Player.Set(main.GetComponent<Main3DView>(), "slicePlaneController", slicePlane);
+            foreach (CameraController cameraController in canvas.GetComponentsInChildren<CameraController>())
+                cameraController.maxZoom = 90;
             RectTransform exit = Player.Child<RectTransform>(canvas, "ExitPanel");
             foreach (var (field, text) in new[] { ("saveReportButton", "Save report"), ("saveCaseButton", "Save case"), ("exitProgramButton", "Exit") })
             {
