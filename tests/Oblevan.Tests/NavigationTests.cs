@@ -21,7 +21,8 @@ namespace Oblevan.Tests
             typeof(FlowController).GetMethod("OnReceiveImage", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(flow, new object[] { image });
             Main3DView view = Object.FindObjectOfType<Main3DView>();
             for (int i = 0; i < 100 && !Object.FindObjectOfType<SlicePlaneController>().enabled; i++) Play.Run();
-            Play.Run("move 600 400");
+            // Points stay inside the 700 x 500 window that the launcher sets (nothing maximises it here).
+            Play.Run("move 300 200");
             return view;
         }
     }
@@ -35,15 +36,15 @@ namespace Oblevan.Tests
             CameraController camera = PatientIn3D.Load().GetComponent<CameraController>();
             CameraTransform start = camera.GetCameraTransform();
 
-            Play.Run("drag left 600 400 700 380", "frames 2");
+            Play.Run("drag left 300 200 400 180", "frames 2");
             CameraTransform orbited = camera.GetCameraTransform();
             Assert.Equal(0f, Mathf.DeltaAngle(start.rotation.y + 100, orbited.rotation.y), 2);
             Assert.Equal(0f, Mathf.DeltaAngle(start.rotation.x + 20, orbited.rotation.x), 2);
 
-            Play.Run("drag right 600 400 610 400", "frames 2");
+            Play.Run("drag right 300 200 310 200", "frames 2");
             Assert.Equal(10f, Vector3.Distance(start.position, camera.GetCameraTransform().position), 2);
 
-            Play.Run("wheel 2 600 400", "frames 2");
+            Play.Run("wheel 2 300 200", "frames 2");
             Assert.Equal(start.zoom - 0.2f, camera.GetCameraTransform().zoom, 2);
 
             Play.Run("key R", "frames 2");
@@ -56,7 +57,7 @@ namespace Oblevan.Tests
         {
             PatientIn3D.Load();
             SlicePlaneController plane = Object.FindObjectOfType<SlicePlaneController>();
-            Play.Run("click Canvas/FlowController/mainView.slicePlaneVisibilityToggle");
+            Play.Run("click Canvas/mainView/slicePlaneVisibilityToggle");
             Vector3 Normal(SlicePlaneOrientation orientation) => plane.baseTransform.TransformDirection(orientation.GetNormalVector());
 
             Play.Run("click Canvas/mainView/orientSlicePlaneToCoronalButton", "frames 1");
@@ -72,9 +73,9 @@ namespace Oblevan.Tests
             Assert.True(notation.enabled && Quaternion.Angle(Quaternion.identity, notation.transform.rotation) < 0.1f);
 
             // Shift drag moves the plane by the drag's x + y along its normal; Ctrl drag tilts it by a fifth of that.
-            Play.Run("drag Shift+left 600 400 610 405", "frames 2");
+            Play.Run("drag Shift+left 300 200 310 205", "frames 2");
             Assert.True(Vector3.Distance(center + axial * 15, plane.planeTransform.position) < 0.01f);
-            Play.Run("drag Ctrl+left 600 400 640 410", "frames 2");
+            Play.Run("drag Ctrl+left 300 200 340 210", "frames 2");
             Assert.Equal(10f, Vector3.Angle(axial, plane.planeTransform.up), 1);
             Play.Run("key Ctrl+R", "frames 1");
             Assert.True(Vector3.Angle(axial, plane.planeTransform.up) < 0.1f);
@@ -89,11 +90,11 @@ namespace Oblevan.Tests
             Vector3 start = camera.GetCameraTransform().position;
 
             // The image's extents are (6, 6, 12): the pan stops at 5 times the larger of x and y.
-            Play.Run("drag right 600 400 700 400", "frames 2");
+            Play.Run("drag right 300 200 400 200", "frames 2");
             Assert.Equal(30f, Vector3.Distance(start, camera.GetCameraTransform().position), 2);
-            Play.Run("wheel -1000 600 400", "frames 2");
+            Play.Run("wheel -1000 300 200", "frames 2");
             Assert.Equal(camera.maxZoom, camera.GetCameraTransform().zoom);
-            Play.Run("wheel 1000 600 400", "frames 2");
+            Play.Run("wheel 1000 300 200", "frames 2");
             Assert.Equal(1f, camera.GetCameraTransform().zoom);
         }
 
