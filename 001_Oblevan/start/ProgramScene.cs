@@ -1,6 +1,7 @@
 using System.Linq;
 using Oblevan.UI;
 using TMPro;
+using UI.Tables;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -44,16 +45,28 @@ namespace Oblevan
             Player.Root<ProductManager>("ProductManager").productInformation = product;
             Player.Root<ThreadSyncUtility>("ThreadSyncUtility");
             Player.Root<PathUtility>("PathUtility");
+            Player.Root<AxisUtility>("AxisUtility");
             Player.Root<EventSystem>("EventSystem");
             Canvas canvas = Player.Root<Canvas>("Canvas");
             Launcher.Overlays(canvas);
             Player.InstancesOf(PanelBox());
-            Player.InstancesOf(Player.Prefab<DicomImageInteractions>("DicomImageViewer").gameObject.AddComponent<DicomImageViewer>());
+            // The slice viewer shows its slice as a sprite on the target, whose collider takes the clicks.
+            DicomImageViewer viewer = Player.Prefab<DicomImageInteractions>("DicomImageViewer").gameObject.AddComponent<DicomImageViewer>();
+            Player.Set(viewer, "target", Player.Child<SpriteRenderer>(viewer, "target").gameObject.AddComponent<BoxCollider2D>().gameObject);
+            Player.InstancesOf(viewer);
+            // A seed's label is a world-space canvas with its text.
+            SegmentationLabel label = Player.Prefab<Canvas>("SegmentationLabel").gameObject.AddComponent<SegmentationLabel>();
+            Player.Child<TextMeshPro>(label, "Text");
+            Player.InstancesOf(label);
             // The side notations wake with the scene; the slice plane controller enables them once it has a plane.
             SlicePlaneSideNotation notation = Player.Prefab<Canvas>("SideNotations").gameObject.AddComponent<SlicePlaneSideNotation>();
             notation.enabled = false;
             Player.InstancesOf(notation);
             Player.InstancesOf(Dropdown());
+            // A tree view's item: its divider line is an image.
+            TreeItem treeItem = Player.Prefab<TreeItem>("TreeItem");
+            Player.Set(treeItem, "divider", Player.Child<Image>(treeItem, "divider").gameObject);
+            Player.InstancesOf(treeItem);
             Player.InstancesOf(Shaded(Player.Prefab<Cursor3D>("Cursor3D")));
 
             FlowController flow = Player.Child<FlowController>(canvas, "FlowController");
@@ -97,6 +110,19 @@ namespace Oblevan
                 tab.GetComponentInChildren<TextMeshProUGUI>().text = title;
                 Player.Set(tab, "_view", view);
             }
+            // The results tab makes its tables from a three-column table; its Full/Selective switches are toggle pairs.
+            ResultsView results = canvas.transform.Find("resultsView").GetComponent<ResultsView>();
+            TableLayout resultTable = Player.Prefab<TableLayout>("ResultTable");
+            resultTable.ColumnWidths.AddRange(new float[] { 0, 0, 0 });
+            Player.Set(results, "resultTablePrefab", resultTable.gameObject);
+            foreach (string panel in new[] { "measurements", "projections" })
+            {
+                ToggleGroup types = Player.Child<ToggleGroup>(results, panel + "ProjectionTypeToggles");
+                Player.Set(results, panel + "ProjectionTypeToggles", types.gameObject);
+                foreach (string type in new[] { "Full", "Selective" })
+                    Player.Child<Toggle>(types, panel + type + "Toggle").group = types;
+                Player.Set(results, panel + "FullToggle", types.transform.Find(panel + "FullToggle").GetComponent<Toggle>());
+            }
             // The 3D tab's view covers the screen (layout is not computed), and the views' cameras zoom to a 90° field of view.
             Transform main = canvas.transform.Find("mainView");
             RectTransform viewTarget = Player.Child<RectTransform>(main, "viewTarget");
@@ -107,6 +133,18 @@ namespace Oblevan
             SlicePlaneController slicePlane = Player.Child<SlicePlaneController>(main, "slicePlaneController");
             Player.Set(slicePlane, "_planeTransform", Shaded(Player.Child<MeshFilter>(slicePlane, "plane")).transform);
             Player.Set(main.GetComponent<Main3DView>(), "slicePlaneController", slicePlane);
+            // The analyzer's buttons, each with its disabling cover: stopping is covered until the analyzer runs.
+            foreach (string field in new[] { "runSolverButton", "stopSolverButton" })
+            {
+                GameObject cover = Launcher.Cover(Player.Child<Button>(main, field));
+                Player.Set(main.GetComponent<Main3DView>(), field, cover.transform.parent.GetComponent<Button>());
+                Player.Set(main.GetComponent<Main3DView>(), field + "Disabler", field == "runSolverButton" ? Hidden(cover) : cover);
+            }
+            // The analyzer's message badge shows each count in its group's text.
+            AnalysisMessageViewer messages = Player.Child<AnalysisMessageViewer>(main, "analysisMessageViewer");
+            foreach (string group in new[] { "errorCountGroup", "warningCountGroup" })
+                Player.Set(messages, group, Player.Child<TextMeshProUGUI>(Player.Child<RectTransform>(messages, group), "Count").transform.parent.gameObject);
+            Player.Set(main.GetComponent<Main3DView>(), "analysisMessageViewer", messages);
             foreach (CameraController cameraController in canvas.GetComponentsInChildren<CameraController>())
                 cameraController.maxZoom = 90;
             RectTransform exit = Player.Child<RectTransform>(canvas, "ExitPanel");
