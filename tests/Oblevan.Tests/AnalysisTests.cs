@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Oblevan.UI;
 using Xunit;
@@ -42,6 +44,33 @@ namespace Oblevan.Tests
             Assert.DoesNotContain(Table, stopped);
             AnalysedCase.Run();
             Assert.Contains(Table + "Tibia length", Play.Run("list Canvas/resultsView"));
+        }
+
+        /// <summary>
+        /// The save dialog (Windows Forms under Xvfb) offers the preset's name; xdotool puts the folder before it.
+        /// The projection is drawn by the GPU stand-in (blank), the PNG is encoded for real.
+        /// </summary>
+        [Fact]
+        public void ChosenProjectionPresetSavesAsPng()
+        {
+            AnalysedCase.Seeded();
+            AnalysedCase.Run();
+            string chosen = Play.Run("click Canvas/resultsView/projectionsPanel/header", "pick Canvas/resultsView/projectionsDropdown AP",
+                "click Canvas/resultsView/projectionsProjectionTypeToggles/projectionsSelectiveToggle", "frames 2", "list Canvas/resultsView/projectionsDropdown");
+            Assert.Contains("Canvas/resultsView/projectionsDropdown/Label/Text  text \"AP\"", chosen);
+
+            string folder = Path.Combine(Path.GetTempPath(), "oblevan-projection-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string script = Path.Combine(folder, "save.sh");
+            File.WriteAllText(script, "for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Save Image$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
+                + "sleep 1; xdotool windowfocus $W key Home type '" + folder + "/'; xdotool key Return; exit 0");
+            using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
+            {
+                Play.Run("click Canvas/resultsView/saveProjectionImageButton");
+                driver.WaitForExit();
+            }
+            byte[] png = File.ReadAllBytes(Path.Combine(folder, "AP.png"));
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
         }
 
         [Fact]
