@@ -55,6 +55,11 @@ namespace Oblevan
             Player.InstancesOf(notation);
             Player.InstancesOf(Dropdown());
             Player.InstancesOf(Shaded(Player.Prefab<Cursor3D>("Cursor3D")));
+            // A segmentation label is a world-space canvas with its 3D text.
+            Canvas label = Player.Prefab<Canvas>("SegmentationLabel");
+            label.renderMode = RenderMode.WorldSpace;
+            Player.Child<TextMeshPro>(label, "Text");
+            Player.InstancesOf(label.gameObject.AddComponent<SegmentationLabel>());
 
             FlowController flow = Player.Child<FlowController>(canvas, "FlowController");
             Player.Set(flow, "bodyPart", bodyPart);
