@@ -54,10 +54,6 @@ namespace Oblevan
             DicomImageViewer viewer = Player.Prefab<DicomImageInteractions>("DicomImageViewer").gameObject.AddComponent<DicomImageViewer>();
             Player.Set(viewer, "target", Player.Child<SpriteRenderer>(viewer, "target").gameObject.AddComponent<BoxCollider2D>().gameObject);
             Player.InstancesOf(viewer);
-            // A seed's label is a world-space canvas with its text.
-            SegmentationLabel label = Player.Prefab<Canvas>("SegmentationLabel").gameObject.AddComponent<SegmentationLabel>();
-            Player.Child<TextMeshPro>(label, "Text");
-            Player.InstancesOf(label);
             // The side notations wake with the scene; the slice plane controller enables them once it has a plane.
             SlicePlaneSideNotation notation = Player.Prefab<Canvas>("SideNotations").gameObject.AddComponent<SlicePlaneSideNotation>();
             notation.enabled = false;

@@ -15,7 +15,7 @@ namespace Oblevan.Tests
         [Fact]
         public void AnalyzerResultsFillTheResultsTabAndTheLogPopupListsItsWarnings()
         {
-            AnalysedCase.Seeded();
+            AnalysedCase.Marked();
             AnalysedCase.Run();
 
             string listed = Play.Run("list Canvas/resultsView", "list Canvas/Popups/SolverLogPopup");
@@ -31,7 +31,7 @@ namespace Oblevan.Tests
         [Fact]
         public void StoppedAnalyzerEndsWithoutFailureAndRunsAgain()
         {
-            AnalysedCase.Seeded();
+            AnalysedCase.Marked();
             Play.Run(AnalysedCase.RunButton, AnalysedCase.Confirm);
             // The stop button is uncovered once the analyzer runs.
             for (int i = 0; i < 500 && Play.Run("click Canvas/mainView/stopSolverButton").Contains("covered"); i++)
@@ -53,7 +53,7 @@ namespace Oblevan.Tests
         [Fact]
         public void ChosenProjectionPresetSavesAsPng()
         {
-            AnalysedCase.Seeded();
+            AnalysedCase.Marked();
             AnalysedCase.Run();
             string chosen = Play.Run("click Canvas/resultsView/projectionsPanel/header", "pick Canvas/resultsView/projectionsDropdown AP",
                 "click Canvas/resultsView/projectionsProjectionTypeToggles/projectionsSelectiveToggle", "frames 2", "list Canvas/resultsView/projectionsDropdown");
@@ -76,7 +76,7 @@ namespace Oblevan.Tests
         [Fact]
         public void WithTheOsteotomyLicenceTheOsteotomyTabGetsTheBones()
         {
-            AnalysedCase.Seeded(ProductName.Osteotomy);
+            AnalysedCase.Marked(ProductName.Osteotomy);
             AnalysedCase.Run();
 
             string listed = Play.Run("click Canvas/Tabs/osteotomyViewTab", "list Canvas/osteotomyView/meshParent");
@@ -88,7 +88,7 @@ namespace Oblevan.Tests
         [Fact]
         public void FailingAnalyzerShowsTheAnalysisFailedMessage()
         {
-            AnalysedCase.Seeded();
+            AnalysedCase.Marked();
             string templates = Path.Combine(UnityEngine.Application.dataPath, "Solver/templates/OrthoAnkle");
             Directory.Move(templates, templates + ".away");
             try

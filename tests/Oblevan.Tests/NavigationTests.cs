@@ -10,12 +10,17 @@ namespace Oblevan.Tests
     {
         public static Main3DView Load()
         {
-            Try.Try.Open(ProgramScene.Ankle, Launcher.CustomerProduct(), new[] { ProductName.OrthoAnkle });
-            Play.Run();
-            var dimensions = new Vector3Int(24, 24, 24);
             var data = new short[24 * 24 * 24];
             for (int i = 0; i < data.Length; i++)
                 data[i] = (short)(new[] { i % 24, i / 24 % 24, i / 576 }.All(c => c >= 6 && c < 18) ? 1000 : -1000);
+            return Load(Launcher.CustomerProduct(), new[] { ProductName.OrthoAnkle }, data, new Vector3Int(24, 24, 24));
+        }
+
+        /// <summary>The image's voxels (y fastest, then x, then z) of 0.5 x 0.5 x 1 mm in the ankle program of the product with the licences.</summary>
+        public static Main3DView Load(ProductInformation product, ProductName[] licences, short[] data, Vector3Int dimensions)
+        {
+            Try.Try.Open(ProgramScene.Ankle, product, licences);
+            Play.Run();
             var image = new MedicalImage<short>(data, dimensions, new Vector3(0.5f, 0.5f, 1f), Matrix4x4.identity, "A1", "Doe^Jane", "P1", "ANKLE", "R", "1", false, null);
             FlowController flow = Object.FindObjectOfType<FlowController>();
             typeof(FlowController).GetMethod("OnReceiveImage", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(flow, new object[] { image });

@@ -10,12 +10,15 @@ namespace Oblevan.Tests
     /// <summary>The 3D tab in marking mode: a loaded patient, the start of the segmentation pressed.</summary>
     class Marking
     {
-        public readonly Main3DView view = PatientIn3D.Load();
+        public readonly Main3DView view;
         public readonly MeshSegmentation segmentation;
         public readonly Mesh mesh;
 
-        public Marking()
+        public Marking() : this(PatientIn3D.Load()) { }
+
+        public Marking(Main3DView view)
         {
+            this.view = view;
             Play.Run("click Canvas/mainView/startSegmentationButton", "frames 2");
             segmentation = view.GetPatientSegmentation();
             mesh = segmentation.GetComponent<MeshFilter>().sharedMesh;
