@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Oblevan.UI;
 using UnityEngine;
@@ -31,6 +32,10 @@ namespace Oblevan.Tests
                 data[i] = (short)(tibia || talus ? 1000 : -1000);
             }
             var marking = new Marking(PatientIn3D.Load(product, licences.Append(ProductName.OrthoAnkle).ToArray(), data, new Vector3Int(24, 24, 40)));
+            // Seeds flood along the triangle adjacency, which is built on a worker thread.
+            FieldInfo adjacency = typeof(MeshSegmentation).GetField("triangleNeighbors", BindingFlags.Instance | BindingFlags.NonPublic);
+            for (int i = 0; i < 500 && adjacency.GetValue(marking.segmentation) == null; i++)
+                Thread.Sleep(10);
             Play.Run(marking.Click(1), "pick Canvas/mainView/segmentationDropdown talus", marking.Click(-1));
             return marking;
         }
