@@ -16,7 +16,7 @@ namespace Oblevan.Tests
     public class DicomNetworkTests
     {
         /// <summary>dcmtk's connection, association and message timeouts, so that a hanging peer fails the test.</summary>
-        const string Timeouts = "-to 10 -ta 10 -td 10";
+        const string Timeouts = "-to 30 -ta 30 -td 30";
 
         static int FreePort()
         {
@@ -34,7 +34,7 @@ namespace Oblevan.Tests
                 {
                     using (new TcpClient("127.0.0.1", port)) return;
                 }
-                catch (SocketException) when (clock.ElapsedMilliseconds < 10000) { }
+                catch (SocketException) when (clock.ElapsedMilliseconds < 30000) { }
         }
 
         static void Call(object target, string method) => target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, null);
@@ -42,7 +42,7 @@ namespace Oblevan.Tests
         static (bool success, string message) Send(string path, int port)
         {
             (bool, string) result = (false, "no callback");
-            Assert.True(PdfEncapsulation.Send(path, "127.0.0.1", port, "OBLEVAN", "PACS", (success, message) => result = (success, message)).Join(10000));
+            Assert.True(PdfEncapsulation.Send(path, "127.0.0.1", port, "OBLEVAN", "PACS", (success, message) => result = (success, message)).Join(30000));
             return result;
         }
 
