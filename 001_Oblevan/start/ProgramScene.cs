@@ -146,6 +146,7 @@ namespace Oblevan
             foreach (string group in new[] { "errorCountGroup", "warningCountGroup" })
                 Player.Set(messages, group, Player.Child<TextMeshProUGUI>(Player.Child<RectTransform>(messages, group), "Count").transform.parent.gameObject);
             Player.Set(main.GetComponent<Main3DView>(), "analysisMessageViewer", messages);
+            ManualMeasurements(main.GetComponent<Main3DView>());
             foreach (CameraController cameraController in canvas.GetComponentsInChildren<CameraController>())
                 cameraController.maxZoom = 90;
             RectTransform exit = Player.Child<RectTransform>(canvas, "ExitPanel");
@@ -169,6 +170,42 @@ namespace Oblevan
             Player.Set(colors, "_otherColor", (Color32)Color.gray);
             foreach (string view in new[] { "mainView", "manualCorrectionView" })
                 Player.Set(canvas.transform.Find(view).GetComponent<MonoBehaviour>(), "colorSettings", colors);
+        }
+
+        /// <summary>
+        /// The 3D tab's manual measurements: the measure buttons in their panel (shown once there are analyzed
+        /// objects), the tools writing to the tab's label; the length tool casts from the tab's camera onto the
+        /// model, the angle tool's object is its overlay, and the tool casts from its own camera (which its Awake
+        /// puts at z -20000) onto its screen-space-camera canvas, laid out as Unity lays it 100 units before that
+        /// camera, whose box collider takes the clicks.
+        /// </summary>
+        static void ManualMeasurements(Main3DView view)
+        {
+            PanelBox panel = Object.Instantiate(PanelBox(), view.transform);
+            panel.name = "manualMeasurementsPanel";
+            Player.Set(view, "manualMeasurementsPanel", panel);
+            foreach (string field in new[] { "measureLengthButton", "measureAngleButton" })
+                Player.Set(view, field, Player.Child<Button>(panel.transform.Find("content"), field));
+            TextMeshProUGUI label = Player.Child<TextMeshProUGUI>(view, "typeOfValueTmPro");
+            Player.Set(view, "typeOfValueTmPro", label);
+            Camera camera = Player.Child<Camera>(view, "camera");
+            Player.Set(view.GetComponent<CameraController>(), "camera", camera);
+
+            MeasurementTool length = Player.Child<MeasurementTool>(view, "measurementToolFor3DView");
+            Player.Set(length, "cameraView", camera);
+            Player.Set(length, "typeOfValueTmPro", label);
+            Player.Set(view, "measurementToolFor3DView", length);
+
+            AngleMeasurementTool angle = Player.Child<AngleMeasurementTool>(view, "angleMeasurementToolFor3DView");
+            Player.Set(angle, "typeOfValueTmPro", label);
+            Player.Set(view, "angleMeasurementToolFor3DView", angle);
+            Player.Set(view, "canvasAngleMeasurementTool", angle.gameObject);
+            Canvas canvas = Player.Child<Canvas>(angle, "canvasAngle");
+            canvas.renderMode = RenderMode.ScreenSpaceCamera;
+            canvas.transform.localPosition = new Vector3(0, 0, -20000 + 100);
+            canvas.transform.localScale = Vector3.one * (2 * 100 * Mathf.Tan(30 * Mathf.Deg2Rad) / Screen.height);
+            canvas.gameObject.AddComponent<BoxCollider>().size = new Vector3(Screen.width, Screen.height, 0);
+            Player.Set(angle, "canvasAngle", canvas);
         }
 
         /// <summary>A header button with its collapse icon over the content, each with its disabling cover (hidden).</summary>

@@ -63,6 +63,8 @@ namespace UnityEngine
             var component = (Component)Activator.CreateInstance(type, true);
             component.m_GameObject = this;
             components.Add(component);
+            // As Unity does, a mesh collider added beside a mesh filter takes the filter's mesh.
+            if (component is MeshCollider collider) collider.sharedMesh = GetComponent<MeshFilter>()?.sharedMesh;
             Player.Added(component);
             return component;
         }
