@@ -48,7 +48,10 @@ namespace Oblevan
             Canvas canvas = Player.Root<Canvas>("Canvas");
             Launcher.Overlays(canvas);
             Player.InstancesOf(PanelBox());
-            Player.InstancesOf(Player.Prefab<DicomImageInteractions>("DicomImageViewer").gameObject.AddComponent<DicomImageViewer>());
+            // The slice viewer shows the slice as a sprite under its collider.
+            DicomImageViewer sliceViewer = Player.Prefab<DicomImageInteractions>("DicomImageViewer").gameObject.AddComponent<DicomImageViewer>();
+            Player.Set(sliceViewer, "target", Player.Child<SpriteRenderer>(sliceViewer, "target").gameObject.AddComponent<BoxCollider2D>().gameObject);
+            Player.InstancesOf(sliceViewer);
             // The side notations wake with the scene; the slice plane controller enables them once it has a plane.
             SlicePlaneSideNotation notation = Player.Prefab<Canvas>("SideNotations").gameObject.AddComponent<SlicePlaneSideNotation>();
             notation.enabled = false;
@@ -72,6 +75,12 @@ namespace Oblevan
             browser.defaultHU = defaultHU;
             browser.recommendedVoxelSize = recommendedVoxelSize;
             Player.Set(browser, "supportedImageTypes", ctImages);
+            Button load = Player.Child<Button>(browser, "loadButton");
+            Player.Set(browser, "loadButton", load);
+            Player.Set(browser, "loadButtonDisabler", Launcher.Cover(load));
+            // The tables lie in the browser's layout, which sizes them.
+            foreach (string table in new[] { "patientEntryTable", "studyEntryTable", "seriesEntryTable" })
+                Player.Set(browser, table, Player.Child<LayoutElement>(browser, table).gameObject.AddComponent<global::UI.Tables.TableLayout>());
 
             RectTransform tabs = Player.Child<RectTransform>(canvas, "Tabs");
             UIManager ui = Player.Child<UIManager>(canvas, "UIManager");
@@ -103,6 +112,11 @@ namespace Oblevan
             viewTarget.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f);
             viewTarget.sizeDelta = new Vector2(Screen.width, Screen.height);
             Player.Set(main.GetComponent<Main3DView>(), "_viewTarget", viewTarget);
+            // The bone threshold slider spans the CT range until an image's bounds narrow it.
+            Slider threshold = Player.Child<Slider>(main, "boneThresholdSlider");
+            threshold.minValue = -1024;
+            threshold.maxValue = 3071;
+            Player.Set(main.GetComponent<Main3DView>(), "boneThresholdSlider", threshold);
             // The slice plane is a shaded plane that shows the slice texture.
             SlicePlaneController slicePlane = Player.Child<SlicePlaneController>(main, "slicePlaneController");
             Player.Set(slicePlane, "_planeTransform", Shaded(Player.Child<MeshFilter>(slicePlane, "plane")).transform);
