@@ -122,5 +122,22 @@ namespace Oblevan.Tests
             Assert.Contains("Generating 3D model\n", log);
             Assert.DoesNotContain("Exception", log);
         }
+
+        [Fact]
+        public void CompressedSeriesGoesThroughTheDecoderToTheSameMesh()
+        {
+            string folder = WriteSeries(8), compressed = DicomSeries.NewFolder();
+            foreach (string file in Directory.GetFiles(folder))
+                DicomSeries.Run("dcmcjpeg", $"\"{file}\" \"{Path.Combine(compressed, Path.GetFileName(file))}\"");
+            Open();
+            Vector3[] uncompressed = Load(folder).vertices;
+
+            long start = Open();
+            Mesh mesh = Load(compressed);
+            string log = ReadLog(start);
+            Assert.Contains("Decompressing DICOM images\n", log);
+            Assert.Contains("Decoding and loading DICOM images took", log);
+            Assert.Equal(uncompressed, mesh.vertices);
+        }
     }
 }
