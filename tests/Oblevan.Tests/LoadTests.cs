@@ -139,5 +139,22 @@ namespace Oblevan.Tests
             Assert.Contains("Decoding and loading DICOM images took", log);
             Assert.Equal(uncompressed, mesh.vertices);
         }
+
+        [Fact]
+        public void FolderWithoutDicomAndSingleSliceShowTheBrowsersMessages()
+        {
+            string folder = DicomSeries.NewFolder();
+            File.WriteAllText(Path.Combine(folder, "notes.txt"), "no images here");
+            long start = Open();
+            Assert.Contains("displayText  text \"NO PATIENTS WERE FOUND\"", Browse(folder));
+
+            Open();
+            Browse(WriteSeries(1));
+            string listed = Play.Run("click " + browser + "seriesEntryTable/Row", "click " + browser + "loadButton", "list Canvas");
+            Assert.Contains("displayText  text \"THE DICOM IMAGES ARE NOT SUITABLE FOR ANALYSIS\"", listed);
+            Assert.Contains("displayText  text \"THE SERIES HOLDS A SINGLE SLICE AND CANNOT BE ANALYSED\"", listed);
+            Assert.Contains(browser + "loadButton  button", listed);
+            Assert.DoesNotContain("Exception", ReadLog(start));
+        }
     }
 }
