@@ -156,5 +156,19 @@ namespace Oblevan.Tests
             Assert.Contains(browser + "loadButton  button", listed);
             Assert.DoesNotContain("Exception", ReadLog(start));
         }
+
+        [Fact]
+        public void RecreatingTheMeshAtAHigherThresholdMakesItSmaller()
+        {
+            Open();
+            Mesh first = Load(WriteSeries(8));
+            // The slider is set as a drag would set it (layout is not computed); the spongy bone lies below 700 HU.
+            GameObject.Find("Canvas/mainView/boneThresholdSlider").GetComponent<UnityEngine.UI.Slider>().value = 700;
+            Play.Run("click Canvas/mainView/recreateMeshButton");
+            Mesh mesh = WaitForMesh(first);
+
+            AssertEncloses(mesh, 3);
+            Assert.True(mesh.triangles.Length < first.triangles.Length);
+        }
     }
 }
