@@ -2,7 +2,8 @@
 // stands in for screen, mouse and keyboard. One typed command a line, read between frames:
 //   list [path]            the active objects (under path) with their widgets' texts and states
 //   click <path>           click the button or toggle at path (refused when inactive, not interactable or covered)
-//   type <path> <text>     type text into the input field at path (replacing its text) and end the edit
+//   type <path> <text>     type text into the input field at path (replacing its text) and end the edit;
+//                          a number typed at a slider is its new value, as a drag of its handle there sets it
 //   pick <path> <entry>    open the dropdown at path by its first button, then click its entry of that name
 //   key <keys>             press a key for the next frame, up the frame after (Return, R, Ctrl+Z, Shift+R …)
 //   press <button> <x> <y> move the pointer to the screen point and press a mouse button (left, right, middle;
@@ -104,7 +105,14 @@ namespace UnityEngine
 
         int Type(string path, string text)
         {
-            InputFieldBase field = Player.Find(path, true)?.GetComponent<InputFieldBase>();
+            GameObject go = Player.Find(path, true);
+            if (go?.GetComponent<Slider>() is Slider slider && float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float value))
+            {
+                if (slider.Blocked() is string blocked) return Fail(path + " " + blocked);
+                slider.value = value;
+                return 1;
+            }
+            InputFieldBase field = go?.GetComponent<InputFieldBase>();
             if (field == null) return Fail("no input field at " + path);
             if (field.Blocked() is string reason) return Fail(path + " " + reason);
             field.Type(text);

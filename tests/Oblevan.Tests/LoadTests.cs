@@ -162,9 +162,8 @@ namespace Oblevan.Tests
         {
             Open();
             Mesh first = Load(WriteSeries(8));
-            // The slider is set as a drag would set it (layout is not computed); the spongy bone lies below 700 HU.
-            GameObject.Find("Canvas/mainView/boneThresholdSlider").GetComponent<UnityEngine.UI.Slider>().value = 700;
-            Play.Run("click Canvas/mainView/recreateMeshButton");
+            // The spongy bone lies below 700 HU.
+            Play.Run("type Canvas/mainView/boneThresholdSlider 700", "click Canvas/mainView/recreateMeshButton");
             Mesh mesh = WaitForMesh(first);
 
             AssertEncloses(mesh, 3);
