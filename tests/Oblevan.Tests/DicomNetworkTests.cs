@@ -92,6 +92,8 @@ namespace Oblevan.Tests
             string series = DicomSeries.WriteSeries(3);
 
             var server = new DicomServer();
+            // The stop flag is the process's: the program scenes of earlier tests set it when they were destroyed.
+            typeof(DicomServer).GetField("stop", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             Call(server, "Start");
             (bool success, string folder) released = (false, null);
             server.RunDicomServer((success, folder) => released = (success, folder));
