@@ -11,13 +11,15 @@ namespace Oblevan.Tests
         public static Main3DView Load()
         {
             Try.Try.Open(ProgramScene.Ankle, Launcher.CustomerProduct(), new[] { ProductName.OrthoAnkle });
-            Play.Run();
+            Play.Run("frames 2");
             var dimensions = new Vector3Int(24, 24, 24);
             var data = new short[24 * 24 * 24];
             for (int i = 0; i < data.Length; i++)
                 data[i] = (short)(new[] { i % 24, i / 24 % 24, i / 576 }.All(c => c >= 6 && c < 18) ? 1000 : -1000);
             var image = new MedicalImage<short>(data, dimensions, new Vector3(0.5f, 0.5f, 1f), Matrix4x4.identity, "A1", "Doe^Jane", "P1", "ANKLE", "R", "1", false, null);
             FlowController flow = Object.FindObjectOfType<FlowController>();
+            // As the data browser does before it hands on an image: the scene cleared, a new working folder.
+            typeof(FlowController).GetMethod("OnDicomLoading", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(flow, new object[] { false });
             typeof(FlowController).GetMethod("OnReceiveImage", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(flow, new object[] { image });
             Main3DView view = Object.FindObjectOfType<Main3DView>();
             for (int i = 0; i < 100 && !Object.FindObjectOfType<SlicePlaneController>().enabled; i++) Play.Run();
