@@ -11,8 +11,9 @@ namespace Oblevan.Try
     /// granted by this program's own call, as ProductController.Initialize receives them after a
     /// successful check, and with the build flavour flags that the try names; then standard input goes
     /// to the player's console.
-    /// Usage: Oblevan.Try.exe [scene] [licence …] [--internal] [--demo] [--limited] [--release-candidate] [--local]
-    /// (scene: Launcher by default; licences: OrthoAnkle, OrthoWrist, Osteotomy …; --local: not the cloud build).
+    /// Usage: Oblevan.Try.exe [scene] [licence …] [--internal] [--demo] [--limited] [--release-candidate] [--local] [program arguments]
+    /// (scene: Launcher by default; licences: OrthoAnkle, OrthoWrist, Osteotomy …; --local: not the cloud build; the program's
+    /// own arguments, +in &lt;path&gt; +out &lt;path&gt; … and a case file, are left to the scene, which reads Environment.GetCommandLineArgs()).
     /// </summary>
     public static class Try
     {
@@ -21,8 +22,9 @@ namespace Oblevan.Try
             ProductInformation product = Launcher.CustomerProduct();
             string scene = Launcher.SceneName;
             var licences = new List<ProductName>();
-            foreach (string arg in args)
+            for (int i = 0; i < args.Length; i++)
             {
+                string arg = args[i];
                 switch (arg)
                 {
                     case "--internal": product.internalBuild = true; break;
@@ -31,8 +33,10 @@ namespace Oblevan.Try
                     case "--release-candidate": product.releaseCandidate = true; break;
                     case "--local": product.cloudBuild = false; break;
                     default:
-                        if (Enum.TryParse(arg, out ProductName licence)) licences.Add(licence);
-                        else scene = arg;
+                        // The program's own arguments (+in <path> …, a case file) are the scene's: it reads them from the command line.
+                        if (arg.StartsWith("+")) i++;
+                        else if (Enum.TryParse(arg, out ProductName licence)) licences.Add(licence);
+                        else if (Path.GetExtension(arg) == string.Empty) scene = arg;
                         break;
                 }
             }

@@ -801,6 +801,14 @@ namespace Oblevan
             mesh.RecalculateNormals();
             Quaternion imageRotation = Quaternion.LookRotation(Vector3.right, Vector3.forward);
 
+            if (useAutomatedWorkflow)
+            {
+                // Automated seeding must wait until triangle adjacency is built. The handler is
+                // kept in a field so it can unsubscribe itself.
+                triangleAdjacencyHandler = () => ThreadSyncUtility.Synchronize(SetAutomationSegmentationSeedPoints);
+                mainView.GetPatientSegmentation().TriangleAdjacencyBuilt += triangleAdjacencyHandler;
+            }
+
             mainView.SetPatient(mesh, image, imageRotation);
             mainView.InitializeHelperLaterality((LeftOrRight)this.bodyPartLaterality);
             mainView.SetVisible(true);
@@ -831,14 +839,6 @@ namespace Oblevan
 
             uiManager.SetActiveTab(mainView);
             uiManager.ActivateTab(manualCorrectionView);
-
-            if (useAutomatedWorkflow)
-            {
-                // Automated seeding must wait until triangle adjacency is built. The handler is
-                // kept in a field so it can unsubscribe itself.
-                triangleAdjacencyHandler = () => ThreadSyncUtility.Synchronize(SetAutomationSegmentationSeedPoints);
-                mainView.GetPatientSegmentation().TriangleAdjacencyBuilt += triangleAdjacencyHandler;
-            }
         }
 
         private void OnMedicalImageDrawerBuilt(short[] labelMap = null)
