@@ -346,6 +346,8 @@ namespace Oblevan
 
             resultsView.SetVisible(false);
             uiManager.SetActiveTab(mainView);
+            // The 3D tab, hidden until now, runs its Start (its regions) in the next frame; a case load clears them.
+            yield return null;
             isRecreateMesh = false;
             if (argsCasePath != null && File.Exists(argsCasePath))
             {

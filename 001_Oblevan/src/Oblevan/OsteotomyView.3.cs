@@ -30,6 +30,7 @@ namespace Oblevan
                     osteotomyStates[i].sawRotation = new Quaternion(osteotomyData[i].virtualSawRotation[0], osteotomyData[i].virtualSawRotation[1], osteotomyData[i].virtualSawRotation[2], osteotomyData[i].virtualSawRotation[3]);
 
                     //Saw parameters
+                    osteotomyStates[i].virtualSawDepth = osteotomyData[i].virtualSawDepth;
                     osteotomyStates[i].virtualSawCutOpening = osteotomyData[i].virtualSawCutOpening;
                     osteotomyStates[i].virtualSawCutOpeningAngle = osteotomyData[i].virtualSawCutOpeningAngle;
                     osteotomyStates[i].virtualSawCutPanAngle = osteotomyData[i].virtualSawCutPanAngle;

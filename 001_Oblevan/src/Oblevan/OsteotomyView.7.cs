@@ -607,6 +607,7 @@ namespace Oblevan
                 osteotomyData[i].virtualSawPosition = osteotomyStates[i].sawPosition.ToFloatArray();
                 osteotomyData[i].virtualSawRotation = new float[] { osteotomyStates[i].sawRotation.x, osteotomyStates[i].sawRotation.y, osteotomyStates[i].sawRotation.z, osteotomyStates[i].sawRotation.w };
 
+                osteotomyData[i].virtualSawDepth = osteotomyStates[i].virtualSawDepth;
                 osteotomyData[i].virtualSawCutOpening = osteotomyStates[i].virtualSawCutOpening;
                 osteotomyData[i].virtualSawCutOpeningAngle = osteotomyStates[i].virtualSawCutOpeningAngle;
                 osteotomyData[i].virtualSawCutPanAngle = osteotomyStates[i].virtualSawCutPanAngle;
