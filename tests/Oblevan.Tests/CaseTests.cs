@@ -144,6 +144,23 @@ namespace Oblevan.Tests
         }
 
         [Fact]
+        public void CaseDataWrittenForAnImageIsReadBackByTheTemplate()
+        {
+            new GameObject("PathUtility").AddComponent<PathUtility>();
+            PathUtility.CreateWorkingDirectory(Guid.NewGuid().ToString("N"));
+            var image = new MedicalImage<short>(new short[1], Vector3Int.one, Vector3.one, Matrix4x4.identity, "A1", "Doe^Jane", "P1", "ANKLE", "R", "1", false, null) { uncompressedImageSize = 123 };
+            var messages = new System.Collections.Generic.List<ParsedLogEntry> { new ParsedLogEntry { MessageType = MessageType.Warning, VerbosityLevel = VerbosityLevel.Level2, Message = "WARNING: x" } };
+            var osteotomies = new[] { new OsteotomyData { name = "tibia", modelType = ModelType.Corrected, virtualSawDepth = 3, virtualSawPosition = new float[] { 1, 2, 3 } } };
+            image.CreateCaseData(messages, 2, osteotomies, new[] { 4, 5 });
+
+            CaseDataJsonTemplate.Data data = CaseDataJsonTemplate.Deserialize(File.ReadAllText(Path.Combine(PathUtility.GetLocalWorkingDirectory(), "caseData.json")));
+            Assert.Equal(("Doe^Jane", "A1", "ANKLE", "R", 2, 123L), (data.patientName, data.accessionNumber, data.bodyPart, data.laterality, data.analyzedLaterality, data.uncompressedImageSize));
+            Assert.Equal(messages, data.analysisMessages);
+            Assert.Equal(Newtonsoft.Json.JsonConvert.SerializeObject(osteotomies), Newtonsoft.Json.JsonConvert.SerializeObject(data.osteotomyStates));
+            Assert.Equal(new[] { 4, 5 }, data.editedIndexes);
+        }
+
+        [Fact]
         public void AFileThatIsNotACaseIsReportedCorrupted()
         {
             Try.Try.Open(ProgramScene.Ankle, Launcher.CustomerProduct(), new[] { ProductName.OrthoAnkle });
