@@ -8,8 +8,8 @@
 #     email PATH                   -> stores the e-mail (JSON) in outbox/
 #     delete FOLDER / terminate FOLDER
 #   Accounts: accounts.txt, one `user<TAB>sha256(password)<TAB>ok|change` a line.
-# - `server.py watch ROOT SOLVER ACCOUNT`: moves each job file in home/jobfiles into the case folder it names and
-#   runs `[mono] SOLVER <job file>` there, its output going to the case's progressLog.txt, followed by
+# - `server.py watch ROOT ACCOUNT`: moves each job file in home/jobfiles into the case folder it names and
+#   runs `[mono] ROOT/<the job's pathToSolverExe> <job file>` there, its output going to the case's progressLog.txt, followed by
 #   `FILE <name>` for each file it wrote and DONE, FAILED or TERMINATED.
 import hashlib, json, os, shlex, shutil, subprocess, sys, time
 
@@ -62,15 +62,16 @@ def request(root, args):
     return 'false UnknownRequest'
 
 
-def run_job(root, path, solver):
+def run_job(root, path):
     with open(path, encoding='utf-8-sig') as f:
         job = json.load(f)
+    solver = os.path.normpath(os.path.join(root, job['pathToSolverExe'].replace('\\', '/')))
     # The job names the case folder as a network share: \\LINUXSERVER\data\<hash>\<timestamp>
     case = os.path.join(root, 'home', *job['pathToCaseFolder'].strip('\\').split('\\')[1:])
     path = shutil.move(path, case)
     before = {os.path.join(d, n) for d, _, names in os.walk(case) for n in names}
     with open(os.path.join(case, 'progressLog.txt'), 'a') as log:
-        if not os.path.exists(solver):
+        if not solver.startswith(root + '/') or not os.path.exists(solver):
             log.write('ERR: The analyzer is not installed on the server\nFAILED\n')
             return
         process = subprocess.Popen((['mono'] if solver.endswith('.exe') else []) + [solver, path], cwd=case, stdout=log, stderr=subprocess.STDOUT)
@@ -87,13 +88,13 @@ def run_job(root, path, solver):
         log.write(''.join('FILE ' + w + '\n' for w in written) + ('DONE\n' if process.returncode == 0 else 'FAILED\n'))
 
 
-def watch(root, solver, account):
+def watch(root, account):
     jobs = os.path.join(root, 'home', 'jobfiles')
     while True:
         for name in sorted(os.listdir(jobs)):
             if name.endswith('.json'):
                 try:
-                    run_job(root, os.path.join(jobs, name), solver)
+                    run_job(root, os.path.join(jobs, name))
                 except Exception as e:
                     print('job', name, 'failed:', e, file=sys.stderr)
                 # The analyzer runs as root: the account gets its outputs, so it can download and delete them.
@@ -103,7 +104,7 @@ def watch(root, solver, account):
 
 if __name__ == '__main__':
     if sys.argv[1] == 'watch':
-        watch(sys.argv[2], sys.argv[3], sys.argv[4])
+        watch(os.path.realpath(sys.argv[2]), sys.argv[3])
     else:
         try:
             print(request(os.getcwd(), shlex.split(sys.argv[2])))

@@ -2,15 +2,18 @@
 # Stand-in for the maker's cloud server (not rebuilt): Debian's OpenSSH server on a local port. Its account
 # `oblevan` logs in without a password (the customers' credentials are checked by server.py, its login
 # shell, against ROOT/accounts.txt); SFTP starts in ROOT, which holds home/data/<hash>/<timestamp>,
-# home/jobfiles and outbox/. A job watcher runs the analyzer SOLVER on each job file.
-# Usage (as root): start.sh ROOT [PORT] [SOLVER]; stop.sh ROOT stops it.
+# home/jobfiles and outbox/. A job watcher runs the analyzer that each job file names (below ROOT); the
+# analyzer's folder SOLVER is installed at ROOT/AS (solvers/2.1.0: the customer build's remoteSolverPath).
+# Usage (as root): start.sh ROOT [PORT] [SOLVER [AS]]; stop.sh ROOT stops it.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-root=$(realpath -m "${1:?usage: start.sh ROOT [PORT] [SOLVER]}")
+root=$(realpath -m "${1:?usage: start.sh ROOT [PORT] [SOLVER [AS]]}")
 port=${2:-2222}
-solver=$(realpath -m "${3:-$here/../../001_Oblevan/bin/Debug/net48/Oblevan_Data/Solver/Solver.exe}")
+solver=$(realpath -m "${3:-$here/../../001_Oblevan/bin/Debug/net48/Oblevan_Data/Solver}")
+installed=$root/${4:-solvers/2.1.0}
 account=oblevan
-mkdir -p "$root/home/data" "$root/home/jobfiles" "$root/outbox" "$root/etc"
+mkdir -p "$root/home/data" "$root/home/jobfiles" "$root/outbox" "$root/etc" "$(dirname "$installed")"
+ln -sfn "$solver" "$installed"
 chmod 755 "$root"
 touch "$root/accounts.txt"
 # The account must reach its shell: a copy in ROOT, not in a folder it may not enter.
@@ -36,6 +39,6 @@ Subsystem sftp internal-sftp -d $root
 CONF
 mkdir -p /run/sshd
 /usr/sbin/sshd -f "$root/etc/sshd_config" -E "$root/etc/sshd.log"
-nohup python3 "$root/etc/server.py" watch "$root" "$solver" "$account" >>"$root/etc/watcher.log" 2>&1 &
+nohup python3 "$root/etc/server.py" watch "$root" "$account" >>"$root/etc/watcher.log" 2>&1 &
 echo $! > "$root/etc/watcher.pid"
 echo "$account@127.0.0.1:$port"

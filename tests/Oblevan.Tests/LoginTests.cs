@@ -6,8 +6,8 @@ namespace Oblevan.Tests
     [Collection("Player")]
     public class LoginTests : IClassFixture<SshServer>
     {
-        const string login = "Canvas/LoginWindow/";
-        const string refusal = "text \"NO VALID LICENCE WAS FOUND FOR THIS ACCOUNT\"";
+        internal const string login = "Canvas/LoginWindow/";
+        internal const string refusal = "text \"NO VALID LICENCE WAS FOUND FOR THIS ACCOUNT\"";
 
         public LoginTests(SshServer server) { }
 
@@ -19,7 +19,7 @@ namespace Oblevan.Tests
         }
 
         /// <summary>Runs the commands, then frames until the listing shows the text (the server answers on its own thread).</summary>
-        static string Until(string text, params string[] commands)
+        internal static string Until(string text, params string[] commands)
         {
             string listed = Play.Run(commands);
             for (int i = 0; i < 300 && !listed.Contains(text); i++)

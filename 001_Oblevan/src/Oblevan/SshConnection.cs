@@ -23,7 +23,8 @@ namespace Oblevan
         private ConnectionInfo connectionInfo;
         /// <summary>The remote folder of the case being monitored, where the results are downloaded from.</summary>
         private string caseFolder;
-        private static SshConnection monitoring;
+        /// <summary>The connection made last: the program scene's, whose case TerminateComputations stops.</summary>
+        private static SshConnection current;
 
         public SshConnection(string remoteBaseDir, string remoteSolverPath, string persistentDataPath, string dataPath)
         {
@@ -34,6 +35,7 @@ namespace Oblevan
             {
                 Timeout = TimeSpan.FromSeconds(10)
             };
+            current = this;
         }
 
         /// <summary>Checks LoginController's credentials: "UpdatePassword" with success when the password must change.</summary>
@@ -119,7 +121,6 @@ namespace Oblevan
         public void MonitorSolverProgress(string remoteLogFile, Action<bool, bool> finished, Action<List<string>, List<string>> fileQueueFinished, Action<string> status)
         {
             caseFolder = RemotePath(remoteLogFile.Substring(0, remoteLogFile.LastIndexOf('/')));
-            monitoring = this;
             new Thread(() =>
             {
                 SftpClient sftp = null;
@@ -150,8 +151,6 @@ namespace Oblevan
                     }
                 }
                 sftp.Dispose();
-                if (monitoring == this)
-                    monitoring = null;
                 if (lines.Last() == "DONE")
                     fileQueueFinished(lines.Where(l => l.StartsWith("FILE ")).Select(l => l.Substring(5)).ToList(), lines.Where(l => l.Contains(":")).ToList());
                 finished(lines.Last() == "DONE", lines.Last() == "TERMINATED");
@@ -196,15 +195,18 @@ namespace Oblevan
             }, () => callback(false, "ServerUnreachable"));
         }
 
-        /// <summary>Stops the analysis being monitored; its monitor then reports it terminated.</summary>
+        /// <summary>
+        /// Stops the analysis of the current case (PathUtility's case folder), whether its job waits or runs;
+        /// its monitor then reports it terminated.
+        /// </summary>
         public static void TerminateComputations()
         {
-            SshConnection connection = monitoring;
-            if (connection == null)
+            string caseFolder = PathUtility.GetCustomerLinuxCaseFolder();
+            if (current == null || caseFolder == null)
                 return;
             try
             {
-                connection.Request("terminate", connection.caseFolder);
+                current.Request("terminate", current.RemotePath(caseFolder));
             }
             catch (Exception e)
             {

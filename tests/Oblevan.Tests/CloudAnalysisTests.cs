@@ -1,0 +1,91 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Oblevan.UI;
+using UnityEngine;
+using Xunit;
+
+namespace Oblevan.Tests
+{
+    /// <summary>
+    /// The cloud build (the customer product) against the server stand-in: the customer logs in through the
+    /// launcher, which sets the hashed user name of the remote paths (the server refuses the licence), then
+    /// the program scene opens behind the licence check through the try program.
+    /// </summary>
+    [Collection("Player")]
+    public class CloudAnalysisTests : IClassFixture<SshServer>
+    {
+        readonly SshServer server;
+
+        public CloudAnalysisTests(SshServer server) => this.server = server;
+
+        internal static void LogIn()
+        {
+            Program.RegisterScenes(Launcher.CustomerProduct());
+            UnityEngine.SceneManagement.SceneManager.LoadScene(Launcher.SceneName);
+            LoginTests.Until(LoginTests.refusal, "type " + LoginTests.login + "emailInput doctor@clinic.example",
+                "type " + LoginTests.login + "passwordInput right", "click " + LoginTests.login + "loginButton");
+        }
+
+        /// <summary>The log that the player wrote since the position.</summary>
+        internal static string Log(long from = 0)
+        {
+            using (var log = new FileStream(Path.Combine(Application.persistentDataPath, "Player.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                log.Position = from;
+                return new StreamReader(log).ReadToEnd();
+            }
+        }
+
+        /// <summary>The case folder on the server.</summary>
+        string CaseFolder => Path.Combine(server.Root, PathUtility.GetCustomerLinuxCaseFolder());
+
+        /// <summary>A logged-in customer's two bones seeded by clicks and segmented, then the analyzer started through the laterality popup.</summary>
+        static Marking Start(out long logged)
+        {
+            LogIn();
+            logged = new FileInfo(Path.Combine(Application.persistentDataPath, "Player.log")).Length;
+            var marking = new Marking();
+            Play.Run(marking.Click(1), marking.Click(-1), "click Canvas/mainView/doSegmentButton");
+            for (int i = 0; i < 100 && !marking.Region(1).IsSegmented; i++) Play.Run();
+            Play.Run("click Canvas/mainView/runSolverButton", "click Canvas/Popups/LateralityPopup/confirmButton");
+            return marking;
+        }
+
+        /// <summary>Frames until the server's progress log has ended and the status line is empty again; returns the log.</summary>
+        string Finish()
+        {
+            string progress = Path.Combine(CaseFolder, "progressLog.txt");
+            for (int i = 0; i < 1500 && !(File.Exists(progress) && Regex.IsMatch(File.ReadAllText(progress), "(DONE|FAILED|TERMINATED)\n$") && string.IsNullOrEmpty(StatusDisplay.GetStatus(0))); i++)
+                Play.Run();
+            return File.ReadAllText(progress);
+        }
+
+        [Fact]
+        public void TheAnalyzerRunsOnTheServerAndItsResultsComeBack()
+        {
+            Start(out long logged);
+            Assert.EndsWith("DONE\n", Finish());
+
+            // The status line showed the upload's and the analyzer's progress.
+            string log = Log(logged);
+            Assert.Matches(new Regex(@"Upload progress \d+%"), log);
+            Assert.Matches(new Regex(@"Running analyzer \d+%\n(.*\n)*Downloading results"), log);
+            // The server ran the analyzer that the job file names (else FAILED) on the uploaded image and its seeds.
+            Assert.Subset(Directory.GetFiles(CaseFolder).Select(Path.GetFileName).ToHashSet(),
+                new[] { "image.lz4", "solverInput.json", "job_" + PathUtility.Timestamp + ".json" }.ToHashSet());
+            // Its results came down into the working folder.
+            Assert.Equal(new[] { "tibia", "fibula" }, DMesh.Reader.ReadMeshes(Path.Combine(PathUtility.GetLocalWorkingDirectory(), "resultMeshes/resultMeshes.dmesh")).Select(m => m.name));
+        }
+
+        [Fact]
+        public void StopEndsTheRunOnTheServer()
+        {
+            Start(out _);
+            for (int i = 0; i < 500 && Play.Run("click Canvas/mainView/stopSolverButton").Contains("covered"); i++) { }
+            Assert.EndsWith("TERMINATED\n", Finish());
+            Assert.DoesNotContain("THE ANALYSIS FAILED", Play.Run("list Canvas"));
+            Assert.False(File.Exists(Path.Combine(PathUtility.GetLocalWorkingDirectory(), "resultMeshes/resultMeshes.dmesh")));
+        }
+    }
+}
