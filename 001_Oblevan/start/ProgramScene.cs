@@ -122,6 +122,14 @@ namespace Oblevan
                 if (field != "exitProgramButton")
                     Player.Set(flow, field + "Disabler", Launcher.Cover(button));
             }
+            // The Help tab's send buttons, each with its disabling cover.
+            HelpView help = canvas.transform.Find("helpView").GetComponent<HelpView>();
+            foreach (string field in new[] { "sendReportButton", "sendImageButton" })
+            {
+                Button button = Player.Child<Button>(help, field);
+                Player.Set(help, field, button);
+                Player.Set(help, field + "Disabler", Launcher.Cover(button));
+            }
 
             // The helper skeleton: the "None" mesh, then one blank placeholder mesh per bone.
             SegmentationHelper helper = Player.Root<SegmentationHelper>("SegmentationHelper");

@@ -11,7 +11,8 @@ root=$(realpath -m "${1:?usage: start.sh ROOT [PORT] [SOLVER [AS]]}")
 port=${2:-2222}
 solver=$(realpath -m "${3:-$here/../../001_Oblevan/bin/Debug/net48/Oblevan_Data/Solver}")
 installed=$root/${4:-solvers/2.1.0}
-account=oblevan
+# One account per server (the account's home and shell name its ROOT), so that servers on other ports don't meet.
+account=oblevan${2:+$port}
 mkdir -p "$root/home/data" "$root/home/jobfiles" "$root/outbox" "$root/etc" "$(dirname "$installed")"
 ln -sfn "$solver" "$installed"
 chmod 755 "$root"
@@ -41,4 +42,5 @@ mkdir -p /run/sshd
 /usr/sbin/sshd -f "$root/etc/sshd_config" -E "$root/etc/sshd.log"
 nohup python3 "$root/etc/server.py" watch "$root" "$account" >>"$root/etc/watcher.log" 2>&1 &
 echo $! > "$root/etc/watcher.pid"
+echo "$account" > "$root/etc/account"
 echo "$account@127.0.0.1:$port"

@@ -82,7 +82,9 @@ namespace Oblevan.Tests
         public void StopEndsTheRunOnTheServer()
         {
             Start(out _);
-            for (int i = 0; i < 500 && Play.Run("click Canvas/mainView/stopSolverButton").Contains("covered"); i++) { }
+            // The case is on the server and its job on the way.
+            for (int i = 0; i < 500 && StatusDisplay.GetStatus(0) != "Running analyzer"; i++) Play.Run();
+            Play.Run("click Canvas/mainView/stopSolverButton");
             Assert.EndsWith("TERMINATED\n", Finish());
             Assert.DoesNotContain("THE ANALYSIS FAILED", Play.Run("list Canvas"));
             Assert.False(File.Exists(Path.Combine(PathUtility.GetLocalWorkingDirectory(), "resultMeshes/resultMeshes.dmesh")));

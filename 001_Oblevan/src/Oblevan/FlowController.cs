@@ -1773,7 +1773,7 @@ namespace Oblevan
                 StatusDisplay.SetStatus("Preparing image");
                 string fileName = Regex.Replace(currentImage.metadata.patientID + "_" + PathUtility.Timestamp, "[^a-zA-Z0-9_.]+", "") + caseFileExtension;
                 string localImagePath = Path.Combine(PathUtility.GetLocalWorkingDirectory(), fileName);
-                string remoteImagePath = "/" + PathUtility.GetCustomerLinuxCaseFolder() + "TBA/" + fileName;
+                string remoteImagePath = "/" + PathUtility.GetCustomerLinuxCaseFolder() + "-TBA/" + fileName;
 
                 SerializableEmail serializableEmail = new SerializableEmail();
                 serializableEmail.customerID = ProductManager.customerID;
