@@ -76,6 +76,10 @@ namespace Oblevan.Tests
                 new[] { "image.lz4", "solverInput.json", "job_" + PathUtility.Timestamp + ".json" }.ToHashSet());
             // Its results came down into the working folder.
             Assert.Equal(new[] { "tibia", "fibula" }, DMesh.Reader.ReadMeshes(Path.Combine(PathUtility.GetLocalWorkingDirectory(), "resultMeshes/resultMeshes.dmesh")).Select(m => m.name));
+            // The results tab shows them as after a local run.
+            string listed = Play.Run("list Canvas/resultsView");
+            Assert.Matches("Tibiofibular angle/Cell/Text  text \"[0-9.]+°\"", listed);
+            Assert.Contains("Canvas/resultsView/Analyzed Meshes Slot/fibula", listed);
         }
 
         [Fact]

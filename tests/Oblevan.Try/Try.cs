@@ -11,7 +11,7 @@ namespace Oblevan.Try
     /// granted by this program's own call, as ProductController.Initialize receives them after a
     /// successful check, and with the build flavour flags that the try names; then standard input goes
     /// to the player's console.
-    /// Usage: Oblevan.Try.exe [scene] [licence …] [--internal] [--demo] [--limited] [--release-candidate] [--local]
+    /// Usage: Oblevan.Try.exe [scene] [licence …] [customer e-mail] [--internal] [--demo] [--limited] [--release-candidate] [--local]
     /// (scene: Launcher by default; licences: OrthoAnkle, OrthoWrist, Osteotomy …; --local: not the cloud build).
     /// </summary>
     public static class Try
@@ -32,6 +32,8 @@ namespace Oblevan.Try
                     case "--local": product.cloudBuild = false; break;
                     default:
                         if (Enum.TryParse(arg, out ProductName licence)) licences.Add(licence);
+                        // The customer whose login the try stands for: the remote paths name its hashed user name, as AppController.TryLogin sets it.
+                        else if (arg.Contains("@")) LoginController.hashedUsername = LicenseCheck.CreateHashedUsername(LoginController.username = arg);
                         else scene = arg;
                         break;
                 }
