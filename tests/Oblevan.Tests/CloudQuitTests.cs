@@ -42,13 +42,19 @@ namespace Oblevan.Tests
             {
                 program.OutputDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
                 program.BeginOutputReadLine();
+                // Input to a program that has just ended goes nowhere.
+                void Send(string command)
+                {
+                    try { program.StandardInput.WriteLine(command); }
+                    catch (IOException) when (program.HasExited) { }
+                }
                 // Frames run while the test waits for the text in the program's log.
                 void Until(string text, params string[] commands)
                 {
-                    foreach (string command in commands) program.StandardInput.WriteLine(command);
+                    foreach (string command in commands) Send(command);
                     for (int i = 0; i < 600 && !program.HasExited && !output.ToString().Contains(text); i++)
                     {
-                        program.StandardInput.WriteLine("frames 6");
+                        Send("frames 6");
                         Thread.Sleep(100);
                     }
                     Assert.Contains(text, output.ToString());
@@ -59,7 +65,7 @@ namespace Oblevan.Tests
                     + "sleep 1; xdotool windowfocus $W type '" + casePath + "'; xdotool key Return; exit 0");
                 using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
                 {
-                    program.StandardInput.WriteLine("frames 5\nclick Canvas/mainView/loadCaseButton");
+                    Send("frames 5\nclick Canvas/mainView/loadCaseButton");
                     driver.WaitForExit();
                 }
                 // The seeds are set once the model's triangle adjacency is built.
@@ -69,7 +75,7 @@ namespace Oblevan.Tests
                 Until("Deleting remote data", "click Canvas/ExitPanel/exitProgramButton", "frames 2", "click Canvas/Popups/ExitPopup/confirmButton");
                 for (int i = 0; i < 100 && !program.HasExited; i++)
                 {
-                    program.StandardInput.WriteLine("frames 6");
+                    Send("frames 6");
                     Thread.Sleep(100);
                 }
                 bool exited = program.HasExited;
