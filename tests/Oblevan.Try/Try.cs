@@ -11,7 +11,7 @@ namespace Oblevan.Try
     /// granted by this program's own call, as ProductController.Initialize receives them after a
     /// successful check, and with the build flavour flags that the try names; then standard input goes
     /// to the player's console.
-    /// Usage: Oblevan.Try.exe [scene] [licence …] [--internal] [--demo] [--limited] [--release-candidate] [--local] [program arguments]
+    /// Usage: Oblevan.Try.exe [scene] [licence …] [customer e-mail] [--internal] [--demo] [--limited] [--release-candidate] [--local] [program arguments]
     /// (scene: Launcher by default; licences: OrthoAnkle, OrthoWrist, Osteotomy …; --local: not the cloud build; the program's
     /// own arguments, +in &lt;path&gt; +out &lt;path&gt; … and a case file, are left to the scene, which reads Environment.GetCommandLineArgs()).
     /// </summary>
@@ -36,6 +36,8 @@ namespace Oblevan.Try
                         // The program's own arguments (+in <path> …, a case file) are the scene's: it reads them from the command line.
                         if (arg.StartsWith("+")) i++;
                         else if (Enum.TryParse(arg, out ProductName licence)) licences.Add(licence);
+                        // The customer whose login the try stands for: the remote paths name its hashed user name, as AppController.TryLogin sets it.
+                        else if (arg.Contains("@")) LoginController.hashedUsername = LicenseCheck.CreateHashedUsername(LoginController.username = arg);
                         else if (Path.GetExtension(arg) == string.Empty) scene = arg;
                         break;
                 }
