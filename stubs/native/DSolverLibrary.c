@@ -576,20 +576,24 @@ static double nearest(const Grid *g, const Mesh *m, const float *x)
     int c[3];
     for (int d = 0; d < 3; d++) c[d] = (int)floorf((x[d] - g->lo[d]) / g->cell);
     double best = DBL_MAX;
-    int maxShell = 0;
+    int maxShell = 0, firstShell = 0;
     for (int d = 0; d < 3; d++)
     {
         int a = abs(c[d]), b = abs(c[d] - (g->dim[d] - 1));
         if (a > maxShell) maxShell = a;
         if (b > maxShell) maxShell = b;
+        /* shells nearer than the grid's box hold no cells */
+        int outside = c[d] < 0 ? -c[d] : c[d] - (g->dim[d] - 1);
+        if (outside > firstShell) firstShell = outside;
     }
-    for (int s = 0; s <= maxShell; s++)
+    for (int s = firstShell; s <= maxShell; s++)
     {
         double reach = (s - 1) * (double)g->cell;
         if (s > 0 && reach > 0 && best < reach * reach) break;
-        for (int i = c[0] - s; i <= c[0] + s; i++)
-            for (int j = c[1] - s; j <= c[1] + s; j++)
-                for (int k = c[2] - s; k <= c[2] + s; k++)
+        /* only the shell's cells inside the grid: between its two faces in k, just those faces */
+        for (int i = c[0] - s < 0 ? 0 : c[0] - s; i <= c[0] + s && i < g->dim[0]; i++)
+            for (int j = c[1] - s < 0 ? 0 : c[1] - s; j <= c[1] + s && j < g->dim[1]; j++)
+                for (int k = c[2] - s; k <= c[2] + s; k += abs(i - c[0]) == s || abs(j - c[1]) == s || s == 0 ? 1 : 2 * s)
                 {
                     if (abs(i - c[0]) != s && abs(j - c[1]) != s && abs(k - c[2]) != s) continue;
                     if (i < 0 || j < 0 || k < 0 || i >= g->dim[0] || j >= g->dim[1] || k >= g->dim[2]) continue;
