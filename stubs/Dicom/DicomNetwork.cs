@@ -407,6 +407,7 @@ namespace Dicom.Network
                 }
                 catch (SocketException) { } // the listener was stopped
                 catch (ObjectDisposedException) { }
+                catch (InvalidOperationException) { } // stopped before the first accept
             }
 
             public void Dispose() => listener.Stop();
