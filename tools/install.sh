@@ -4,8 +4,9 @@
 # dcmtk: the tests compress DICOM files, build a DICOMDIR and try the DICOM network jobs (storescp, echoscu, storescu) with it.
 # openssh-server, python3, openssl, ca-certificates-mono: the cloud server and mail stand-ins (stubs/server, stubs/smtp).
 # xdg-utils: Application.OpenURL hands files and links on to xdg-open (the instructions PDF).
+# poppler-utils: the tests read the saved report PDF (pdftotext, pdfimages).
 set -euo pipefail
-packages=(mono-complete xvfb xauth xdotool fonts-roboto-unhinted gcc make libc6-dev libgdcm-tools dcmtk openssh-server python3 openssl ca-certificates-mono xdg-utils)
+packages=(mono-complete xvfb xauth xdotool fonts-roboto-unhinted gcc make libc6-dev libgdcm-tools dcmtk openssh-server python3 openssl ca-certificates-mono xdg-utils poppler-utils)
 missing=()
 for p in "${packages[@]}"; do
   dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using Oblevan.UI;
@@ -16,10 +17,17 @@ namespace Oblevan.Tests
         public const string RunButton = "click Canvas/mainView/runSolverButton", Confirm = "click Canvas/Popups/LateralityPopup/confirmButton";
 
         /// <summary>The ankle program with the licences and a marked two-bone model in the 3D tab.</summary>
-        public static Marking Marked(params ProductName[] licences)
+        public static Marking Marked(params ProductName[] licences) => Marked(false, false, licences);
+
+        /// <summary>
+        /// The same in the internal build, or (fromDicom) with the image written as a CT series and read back by
+        /// MedicalDataReader as AutomaticPatientLoader reads it: the image carries its DICOM dataset.
+        /// </summary>
+        public static Marking Marked(bool internalBuild, bool fromDicom, params ProductName[] licences)
         {
             ProductInformation product = Launcher.CustomerProduct();
             product.cloudBuild = false;
+            product.internalBuild = internalBuild;
             // In a 24 x 24 x 40 image, a tibia (voxels x 8..13, y 7..16, z 14..35: longest along z, then y) stands on
             // a talus (x 6..15, y 2..21, z 4..9: longest along y).
             var data = new short[24 * 24 * 40];
@@ -30,9 +38,26 @@ namespace Oblevan.Tests
                 bool talus = x >= 6 && x <= 15 && y >= 2 && y <= 21 && z >= 4 && z <= 9;
                 data[i] = (short)(tibia || talus ? 1000 : -1000);
             }
-            var marking = new Marking(PatientIn3D.Load(product, licences.Append(ProductName.OrthoAnkle).ToArray(), data, new Vector3Int(24, 24, 40)));
+            licences = licences.Append(ProductName.OrthoAnkle).ToArray();
+            var marking = new Marking(fromDicom ? PatientIn3D.Load(product, licences, ReadAsDicom(data)) : PatientIn3D.Load(product, licences, data, new Vector3Int(24, 24, 40)));
             Play.Run(marking.Click(1), "pick Canvas/mainView/segmentationDropdown talus", marking.Click(-1));
             return marking;
+        }
+
+        /// <summary>
+        /// The slices as a CT series of 0.5 x 0.7 mm pixels 1 mm apart (a copy of the first slice before them, which
+        /// the reader drops: the lowest instance number), read by MedicalDataReader.
+        /// </summary>
+        static MedicalImage<short> ReadAsDicom(short[] data)
+        {
+            string folder = DicomSeries.NewFolder();
+            for (int z = 0; z <= 40; z++)
+                DicomSeries.Write(folder, DicomSeries.Slice(z, position: z, pixels: data.Skip(576 * Math.Max(z - 1, 0)).Take(576).Select(hu => (short)(hu + 1024)).ToArray()), $"IM{z:D4}");
+            MedicalImage<short> image = null;
+            var loaded = new ManualResetEventSlim();
+            MedicalDataReader.LoadDicomImagesFromPathInThread(folder, read => { image = read; loaded.Set(); }, 0, 0, 0);
+            loaded.Wait(30000);
+            return image;
         }
 
         /// <summary>Runs the commands (by default: run, confirm the laterality) and frames until the analyzer's run has ended; returns the console's output.</summary>

@@ -25,8 +25,8 @@ namespace Oblevan.Tests
         /// <summary>The stored value of pixel i of slice z.</summary>
         public static short Raw(int z, int i) => (short)(100 * z + i);
 
-        /// <summary>Slice z of the series: 8x8 pixels at 2 mm steps, 0.5 x 0.7 mm pixels, HU = slope * raw - 1024.</summary>
-        public static DicomDataset Slice(int z, double position = double.NaN, double spacing = 0.5, int slope = 1, bool withPosition = true)
+        /// <summary>Slice z of the series: 8x8 pixels (or the square of raw pixels given) at 2 mm steps, 0.5 x 0.7 mm pixels, HU = slope * raw - 1024.</summary>
+        public static DicomDataset Slice(int z, double position = double.NaN, double spacing = 0.5, int slope = 1, bool withPosition = true, short[] pixels = null)
         {
             const string series = "1.2.3.1";
             var dataset = new DicomDataset();
@@ -44,7 +44,7 @@ namespace Oblevan.Tests
             dataset.Add(DicomTag.SliceThickness, 2);
             dataset.Add(DicomTag.RescaleIntercept, -1024);
             dataset.Add(DicomTag.RescaleSlope, slope);
-            AddPixels(dataset, Enumerable.Range(0, Size * Size).Select(i => Raw(z, i)).ToArray());
+            AddPixels(dataset, pixels ?? Enumerable.Range(0, Size * Size).Select(i => Raw(z, i)).ToArray());
             return dataset;
         }
 
@@ -69,8 +69,9 @@ namespace Oblevan.Tests
 
         public static void AddPixels(DicomDataset dataset, params short[][] frames)
         {
-            dataset.Add(DicomTag.Rows, (ushort)Size);
-            dataset.Add(DicomTag.Columns, (ushort)Size);
+            var size = (ushort)Math.Sqrt(frames[0].Length);
+            dataset.Add(DicomTag.Rows, size);
+            dataset.Add(DicomTag.Columns, size);
             dataset.Add(DicomTag.BitsAllocated, (ushort)16);
             dataset.Add(DicomTag.PhotometricInterpretation, "MONOCHROME2");
             DicomPixelData pixelData = DicomPixelData.Create(dataset, true);

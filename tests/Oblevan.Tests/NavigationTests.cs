@@ -17,11 +17,13 @@ namespace Oblevan.Tests
         }
 
         /// <summary>The image's voxels (y fastest, then x, then z) of 0.5 x 0.5 x 1 mm in the ankle program of the product with the licences.</summary>
-        public static Main3DView Load(ProductInformation product, ProductName[] licences, short[] data, Vector3Int dimensions)
+        public static Main3DView Load(ProductInformation product, ProductName[] licences, short[] data, Vector3Int dimensions) =>
+            Load(product, licences, new MedicalImage<short>(data, dimensions, new Vector3(0.5f, 0.5f, 1f), Matrix4x4.identity, "A1", "Doe^Jane", "P1", "ANKLE", "R", "1", false, null));
+
+        public static Main3DView Load(ProductInformation product, ProductName[] licences, MedicalImage<short> image)
         {
             Try.Try.Open(ProgramScene.Ankle, product, licences);
             Play.Run();
-            var image = new MedicalImage<short>(data, dimensions, new Vector3(0.5f, 0.5f, 1f), Matrix4x4.identity, "A1", "Doe^Jane", "P1", "ANKLE", "R", "1", false, null);
             FlowController flow = Object.FindObjectOfType<FlowController>();
             typeof(FlowController).GetMethod("OnReceiveImage", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(flow, new object[] { image });
             Main3DView view = Object.FindObjectOfType<Main3DView>();

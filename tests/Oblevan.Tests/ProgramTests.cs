@@ -61,9 +61,24 @@ namespace Oblevan.Tests
         }
 
         /// <summary>
-        /// The folder dialog (Windows Forms under Xvfb) is driven with the mouse by xdotool: the third entry of
-        /// its tree is the home folder, then OK (Cancel if it is still open).
+        /// Runs the command that opens the folder dialog (Windows Forms under Xvfb) while xdotool drives it with the
+        /// mouse: the third entry of its tree is the home folder, then OK (Cancel if it is still open).
         /// </summary>
+        internal static string PickHomeFolder(string command)
+        {
+            const string pick = "for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Browse For Folder$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
+                + "xdotool mousemove --window $W 65 106 click 1 sleep 1 mousemove --window $W 175 296 click 1 sleep 3; "
+                + "xdotool search --onlyvisible --name '^Browse For Folder$' >/dev/null && xdotool mousemove --window $W 267 296 click 1; exit 0";
+            string script = Path.Combine(Path.GetTempPath(), "pick-home-folder.sh");
+            File.WriteAllText(script, pick);
+            using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
+            {
+                string output = Play.Run(command);
+                driver.WaitForExit();
+                return output;
+            }
+        }
+
         [Fact]
         public void SaveLogsCopiesThePlayerAndAnalyzerLogsToTheChosenFolder()
         {
@@ -73,17 +88,7 @@ namespace Oblevan.Tests
             PathUtility.CreateWorkingDirectoryRoot();
             File.WriteAllText(PathUtility.GetSolverLogPath(), "INFO: Bones: tibia\n");
             Play.Run("click Canvas/Tabs/helpViewTab");
-
-            const string pick = "for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Browse For Folder$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
-                + "xdotool mousemove --window $W 65 106 click 1 sleep 1 mousemove --window $W 175 296 click 1 sleep 3; "
-                + "xdotool search --onlyvisible --name '^Browse For Folder$' >/dev/null && xdotool mousemove --window $W 267 296 click 1; exit 0";
-            string script = Path.Combine(Path.GetTempPath(), "pick-home-folder.sh");
-            File.WriteAllText(script, pick);
-            using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
-            {
-                Play.Run("click Canvas/helpView/saveLogsButton");
-                driver.WaitForExit();
-            }
+            PickHomeFolder("click Canvas/helpView/saveLogsButton");
             Assert.Contains("Customer ID", File.ReadAllText(Path.Combine(Home, "Player.log")));
             Assert.Equal("INFO: Bones: tibia\n", File.ReadAllText(Path.Combine(Home, "solver_log.txt")));
         }
