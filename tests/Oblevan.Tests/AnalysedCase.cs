@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Oblevan.UI;
 using UnityEngine;
@@ -40,6 +41,10 @@ namespace Oblevan.Tests
             }
             licences = licences.Append(ProductName.OrthoAnkle).ToArray();
             var marking = new Marking(fromDicom ? PatientIn3D.Load(product, licences, ReadAsDicom(data)) : PatientIn3D.Load(product, licences, data, new Vector3Int(24, 24, 40)));
+            // Seeds flood along the triangle adjacency, which is built on a worker thread.
+            FieldInfo adjacency = typeof(MeshSegmentation).GetField("triangleNeighbors", BindingFlags.Instance | BindingFlags.NonPublic);
+            for (int i = 0; i < 500 && adjacency.GetValue(marking.segmentation) == null; i++)
+                Thread.Sleep(10);
             Play.Run(marking.Click(1), "pick Canvas/mainView/segmentationDropdown talus", marking.Click(-1));
             return marking;
         }

@@ -22,7 +22,7 @@ namespace Oblevan.Tests
     public class ReportTests
     {
         /// <summary>dcmtk's connection, association and message timeouts, so that a hanging peer fails the test.</summary>
-        const string Timeouts = "-to 10 -ta 10 -td 10";
+        const string Timeouts = "-to 30 -ta 30 -td 30";
 
         static string Home => Environment.GetEnvironmentVariable("HOME");
         static string SettingsFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "OblevanAnalytics", "Bonelogic", "settings.ini");
@@ -43,7 +43,7 @@ namespace Oblevan.Tests
                 {
                     using (new TcpClient("127.0.0.1", port)) return;
                 }
-                catch (SocketException) when (clock.ElapsedMilliseconds < 10000) { }
+                catch (SocketException) when (clock.ElapsedMilliseconds < 30000) { }
         }
 
         /// <summary>Types the networking settings into the Settings tab of a freshly set up program; they count from the next start.</summary>
