@@ -50,10 +50,18 @@ namespace Oblevan
             Canvas canvas = Player.Root<Canvas>("Canvas");
             Launcher.Overlays(canvas);
             Player.InstancesOf(PanelBox());
-            // The slice viewer shows its slice as a sprite on the target, whose collider takes the clicks.
-            DicomImageViewer viewer = Player.Prefab<DicomImageInteractions>("DicomImageViewer").gameObject.AddComponent<DicomImageViewer>();
-            Player.Set(viewer, "target", Player.Child<SpriteRenderer>(viewer, "target").gameObject.AddComponent<BoxCollider2D>().gameObject);
-            Player.InstancesOf(viewer);
+            // The slice viewer shows its slice as a sprite on the target (under a parent that the viewer puts before
+            // its camera), whose collider takes the clicks; its orthographic camera draws into the view target's rect.
+            DicomImageInteractions interactions = Player.Prefab<DicomImageInteractions>("DicomImageViewer");
+            DicomImageViewer viewer = interactions.gameObject.AddComponent<DicomImageViewer>();
+            SpriteRenderer sprite = Player.Child<SpriteRenderer>(Player.Child<Transform>(viewer, "image"), "target");
+            Player.Set(viewer, "target", sprite.gameObject.AddComponent<BoxCollider2D>().gameObject);
+            Player.Set(interactions, "dicomImageTargetTransform", sprite.transform);
+            Camera sliceCamera = Player.Child<Camera>(viewer, "dicomCamera");
+            sliceCamera.orthographic = true;
+            Player.Set(viewer, "dicomCamera", sliceCamera);
+            Player.Set(interactions, "dicomCamera", sliceCamera);
+            Player.Set(viewer, "viewTarget", Player.Child<RawImage>(viewer, "viewTarget").rectTransform);
             // The side notations wake with the scene; the slice plane controller enables them once it has a plane.
             SlicePlaneSideNotation notation = Player.Prefab<Canvas>("SideNotations").gameObject.AddComponent<SlicePlaneSideNotation>();
             notation.enabled = false;
@@ -110,6 +118,39 @@ namespace Oblevan
                 TabButton tab = Player.Child<TabButton>(tabs, field + "Tab");
                 tab.GetComponentInChildren<TextMeshProUGUI>().text = title;
                 Player.Set(tab, "_view", view);
+            }
+            // The correction tab's slice viewers side by side, with the brush size slider they share; an event trigger
+            // on each view target tells the viewer's interactions when the pointer enters and leaves it.
+            Transform correction = canvas.transform.Find("manualCorrectionView");
+            Slider brushSize = Player.Child<Slider>(correction, "brushSizeSlider");
+            brushSize.minValue = 1;
+            brushSize.maxValue = 9;
+            brushSize.wholeNumbers = true;
+            // The new annotation menu holds the name field and its create and cancel buttons.
+            RectTransform newAnnotation = Player.Child<RectTransform>(correction, "newAnnotationMenu");
+            Player.Set(correction.GetComponent<ManualCorrectionView>(), "newAnnotationMenu", newAnnotation.gameObject);
+            Player.Set(correction.GetComponent<ManualCorrectionView>(), "newAnnotationNameInputField", Player.Child<TMP_InputField>(newAnnotation, "newAnnotationNameInputField"));
+            foreach (var (field, text) in new[] { ("createButton", "Create"), ("cancelButton", "Cancel") })
+                Player.Set(correction.GetComponent<ManualCorrectionView>(), field, Launcher.Button(newAnnotation.gameObject, field, text));
+            foreach (var (plane, x) in new[] { (DicomImageViewer.CutPlane.Axial, 120), (DicomImageViewer.CutPlane.Coronal, 350), (DicomImageViewer.CutPlane.Sagittal, 580) })
+            {
+                DicomImageViewer view = Object.Instantiate(viewer, correction);
+                view.name = plane.ToString().ToLowerInvariant() + "View";
+                Player.Set(view, "selectedPlane", plane);
+                Player.Set(view.GetComponent<DicomImageInteractions>(), "brushSizeSlider", brushSize);
+                Player.Set(correction.GetComponent<ManualCorrectionView>(), view.name, view);
+                RectTransform target = view.transform.Find("viewTarget").GetComponent<RectTransform>();
+                target.localPosition = new Vector3(x, 360);
+                target.sizeDelta = new Vector2(200, 200);
+                EventTrigger trigger = target.gameObject.AddComponent<EventTrigger>();
+                foreach (var (type, call) in new (EventTriggerType, UnityEngine.Events.UnityAction<BaseEventData>)[] {
+                    (EventTriggerType.PointerEnter, _ => view.GetComponent<DicomImageInteractions>().OnPointerEnter()),
+                    (EventTriggerType.PointerExit, _ => view.GetComponent<DicomImageInteractions>().OnPointerExit()) })
+                {
+                    var entry = new EventTrigger.Entry { eventID = type };
+                    entry.callback.AddListener(call);
+                    trigger.triggers.Add(entry);
+                }
             }
             // The results tab makes its tables from a three-column table; its Full/Selective switches are toggle pairs.
             ResultsView results = canvas.transform.Find("resultsView").GetComponent<ResultsView>();
