@@ -94,6 +94,12 @@ namespace Oblevan
             browser.defaultHU = defaultHU;
             browser.recommendedVoxelSize = recommendedVoxelSize;
             Player.Set(browser, "supportedImageTypes", ctImages);
+            Button load = Player.Child<Button>(browser, "loadButton");
+            Player.Set(browser, "loadButton", load);
+            Player.Set(browser, "loadButtonDisabler", Launcher.Cover(load));
+            // The tables lie in the browser's layout, which sizes them.
+            foreach (string table in new[] { "patientEntryTable", "studyEntryTable", "seriesEntryTable" })
+                Player.Set(browser, table, Player.Child<LayoutElement>(browser, table).gameObject.AddComponent<TableLayout>());
 
             RectTransform tabs = Player.Child<RectTransform>(canvas, "Tabs");
             UIManager ui = Player.Child<UIManager>(canvas, "UIManager");
@@ -171,6 +177,11 @@ namespace Oblevan
             viewTarget.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f);
             viewTarget.sizeDelta = new Vector2(Screen.width, Screen.height);
             Player.Set(main.GetComponent<Main3DView>(), "_viewTarget", viewTarget);
+            // The bone threshold slider spans the CT range until an image's bounds narrow it.
+            Slider threshold = Player.Child<Slider>(main, "boneThresholdSlider");
+            threshold.minValue = -1024;
+            threshold.maxValue = 3071;
+            Player.Set(main.GetComponent<Main3DView>(), "boneThresholdSlider", threshold);
             // The slice plane is a shaded plane that shows the slice texture.
             SlicePlaneController slicePlane = Player.Child<SlicePlaneController>(main, "slicePlaneController");
             Player.Set(slicePlane, "_planeTransform", Shaded(Player.Child<MeshFilter>(slicePlane, "plane")).transform);
