@@ -132,6 +132,15 @@ namespace Oblevan
             brushSize.minValue = 1;
             brushSize.maxValue = 9;
             brushSize.wholeNumbers = true;
+            // The tool toggles are a group: one tool at a time.
+            ToggleGroup tools = Player.Child<ToggleGroup>(correction, "interactionTypeToggleGroup");
+            Player.Set(correction.GetComponent<ManualCorrectionView>(), "interactionTypeToggleGroup", tools);
+            foreach (string tool in new[] { "smartTool", "brush", "eraser", "move", "label", "zoom" })
+            {
+                Toggle toggle = Player.Child<Toggle>(tools, tool + "Toggle");
+                toggle.group = tools;
+                Player.Set(correction.GetComponent<ManualCorrectionView>(), tool + "Toggle", toggle);
+            }
             // The new annotation menu holds the name field and its create and cancel buttons.
             RectTransform newAnnotation = Player.Child<RectTransform>(correction, "newAnnotationMenu");
             Player.Set(correction.GetComponent<ManualCorrectionView>(), "newAnnotationMenu", newAnnotation.gameObject);
@@ -157,6 +166,14 @@ namespace Oblevan
                     entry.callback.AddListener(call);
                     trigger.triggers.Add(entry);
                 }
+            }
+            // The help tab's internal panels (shown in internal builds only) hold their buttons.
+            HelpView help = canvas.transform.Find("helpView").GetComponent<HelpView>();
+            foreach (string part in new[] { "saveWorkFolder", "saveSegmentedLabelMap" })
+            {
+                RectTransform panel = Player.Child<RectTransform>(help, part + "Panel");
+                Player.Set(help, part + "Panel", panel.gameObject);
+                Player.Set(help, part + "Button", Player.Child<Button>(panel, part + "Button"));
             }
             // The results tab makes its tables from a three-column table; its Full/Selective switches are toggle pairs.
             ResultsView results = canvas.transform.Find("resultsView").GetComponent<ResultsView>();

@@ -576,23 +576,25 @@ static double nearest(const Grid *g, const Mesh *m, const float *x)
     int c[3];
     for (int d = 0; d < 3; d++) c[d] = (int)floorf((x[d] - g->lo[d]) / g->cell);
     double best = DBL_MAX;
-    int maxShell = 0;
+    /* Shells before the first that reaches the grid hold no cells; each shell is searched inside the grid only. */
+    int firstShell = 0, maxShell = 0, lo[3], hi[3];
     for (int d = 0; d < 3; d++)
     {
-        int a = abs(c[d]), b = abs(c[d] - (g->dim[d] - 1));
+        int a = abs(c[d]), b = abs(c[d] - (g->dim[d] - 1)), out = c[d] < 0 ? -c[d] : c[d] - (g->dim[d] - 1);
         if (a > maxShell) maxShell = a;
         if (b > maxShell) maxShell = b;
+        if (out > firstShell) firstShell = out;
     }
-    for (int s = 0; s <= maxShell; s++)
+    for (int s = firstShell; s <= maxShell; s++)
     {
         double reach = (s - 1) * (double)g->cell;
         if (s > 0 && reach > 0 && best < reach * reach) break;
-        for (int i = c[0] - s; i <= c[0] + s; i++)
-            for (int j = c[1] - s; j <= c[1] + s; j++)
-                for (int k = c[2] - s; k <= c[2] + s; k++)
+        for (int d = 0; d < 3; d++) { lo[d] = c[d] - s < 0 ? 0 : c[d] - s; hi[d] = c[d] + s > g->dim[d] - 1 ? g->dim[d] - 1 : c[d] + s; }
+        for (int i = lo[0]; i <= hi[0]; i++)
+            for (int j = lo[1]; j <= hi[1]; j++)
+                for (int k = lo[2]; k <= hi[2]; k++)
                 {
                     if (abs(i - c[0]) != s && abs(j - c[1]) != s && abs(k - c[2]) != s) continue;
-                    if (i < 0 || j < 0 || k < 0 || i >= g->dim[0] || j >= g->dim[1] || k >= g->dim[2]) continue;
                     int64_t cell = i + (int64_t)g->dim[0] * (j + (int64_t)g->dim[1] * k);
                     for (int q = g->start[cell]; q < g->start[cell + 1]; q++)
                     {
@@ -633,12 +635,12 @@ void D_RecomputeTriangleMeshDistances(Mesh **meshes, void *options, int64_t *mas
 
 /* ---- images ---- */
 
+/* The image wraps the caller's voxels (not a copy): later edits of the label map reach the triangulation. */
 void *D_newImageInt16(const int16_t *data, const int64_t *sizes, int64_t n)
 {
     Image *im = calloc(1, sizeof(Image));
-    int64_t total = 1;
-    for (int d = 0; d < 3; d++) { im->size[d] = d < n ? sizes[d] : 1; total *= im->size[d]; }
-    im->data = copyOf(data, sizeof(int16_t) * total);
+    for (int d = 0; d < 3; d++) im->size[d] = d < n ? sizes[d] : 1;
+    im->data = (int16_t *)data;
     return im;
 }
 

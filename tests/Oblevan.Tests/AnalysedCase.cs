@@ -17,10 +17,14 @@ namespace Oblevan.Tests
         public const string RunButton = "click Canvas/mainView/runSolverButton", Confirm = "click Canvas/Popups/LateralityPopup/confirmButton";
 
         /// <summary>The ankle program with the licences and a marked two-bone model in the 3D tab.</summary>
-        public static Marking Marked(params ProductName[] licences)
+        public static Marking Marked(params ProductName[] licences) => Marked(false, licences);
+
+        /// <summary>The same in the internal build or not.</summary>
+        public static Marking Marked(bool internalBuild, params ProductName[] licences)
         {
             ProductInformation product = Launcher.CustomerProduct();
             product.cloudBuild = false;
+            product.internalBuild = internalBuild;
             // In a 24 x 24 x 40 image, a tibia (voxels x 8..13, y 7..16, z 14..35: longest along z, then y) stands on
             // a talus (x 6..15, y 2..21, z 4..9: longest along y).
             var data = new short[24 * 24 * 40];

@@ -1,6 +1,7 @@
 using Oblevan.DMesh;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -109,6 +110,9 @@ namespace Oblevan
                 {
 
                     MeshData meshData = DImageLibrary.TriangulateLabelImage(this.labelMapPointer, image, editedIndexes[i]);
+                    // A label no longer in the image (cleared or erased) has no surface, so no mesh.
+                    if (meshData == null)
+                        continue;
 
                     // TryGetValue writes null into the name when the label has no entry.
                     labelDictionary.TryGetValue(editedIndexes[i], out meshData.name);
@@ -117,7 +121,7 @@ namespace Oblevan
 
                 ThreadSyncUtility.Synchronize(() =>
                 {
-                    OnMeshBuilt(meshDatas, editedIndicesArr);
+                    OnMeshBuilt(meshDatas.Where(m => m != null).ToArray(), editedIndicesArr.Where((index, i) => meshDatas[i] != null).ToArray());
 
                 });
             }).Start();

@@ -1,0 +1,141 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+namespace Oblevan.Tests
+{
+    /// <summary>
+    /// The correction tab of an analysed case (its label map comes with the Osteotomy licence): the tibia (voxels
+    /// x 8..13, y 7..16) stands on the talus. The axial viewer shows slice z = 19, where its pixel (px, py) is the
+    /// voxel (23 - py, px): the tibia covers pixels px 7..16, py 10..15, soft tissue lies at px 4.
+    /// </summary>
+    [Collection("Player")]
+    public class CorrectionTests
+    {
+        const string View = "Canvas/manualCorrectionView/", Tools = View + "interactionTypeToggleGroup/";
+
+        /// <summary>The correction tab with the label picked and the tool chosen.</summary>
+        static AnnotationLabelMap Open(string label, string tool, bool internalBuild = false)
+        {
+            AnalysedCase.Marked(internalBuild, ProductName.Osteotomy);
+            AnalysedCase.Run();
+            Play.Run("click Canvas/Tabs/manualCorrectionViewTab", "pick " + View + "currentAnnotationDropDown " + label, "click " + Tools + tool + "Toggle");
+            return Object.FindObjectOfType<ManualCorrectionView>().annotationLabelMap;
+        }
+
+        /// <summary>The screen point of a pixel of the axial viewer's slice, as its camera shows it.</summary>
+        static string At(int px, int py)
+        {
+            Transform viewer = Object.FindObjectsOfType<DicomImageViewer>().Single(v => v.name == "axialView").transform;
+            Vector3 point = viewer.Find("dicomCamera").GetComponent<Camera>().WorldToScreenPoint(viewer.Find("image/target").TransformPoint(new Vector3(px + 0.5f, py + 0.5f, 0)));
+            return Mathf.RoundToInt(point.x) + " " + Mathf.RoundToInt(point.y);
+        }
+
+        static short Label(AnnotationLabelMap map, int px, int py) => map.data3D[23 - py, px, 19];
+
+        static short[] Stroke(AnnotationLabelMap map) => Enumerable.Range(10, 6).Select(py => Label(map, 4, py)).ToArray();
+
+        static string Hover() => Play.Line(Play.Run("list " + View + "axialView/mouseHoverText"), View + "axialView/mouseHoverText");
+
+        [Fact]
+        public void BrushPaintsTheEraserClearsAndUndoRedoStepThroughThem()
+        {
+            AnnotationLabelMap map = Open("tibia", "brush");
+            Play.Run("move " + At(4, 10), "drag left " + At(4, 10) + " " + At(4, 15));
+            Assert.Equal(new short[] { 1, 1, 1, 1, 1, 1 }, Stroke(map));
+            Assert.EndsWith("text \"tibia (cor = 8, sag = 4, ax = 19) HU: -1000\"", Hover());
+
+            Play.Run("click " + Tools + "eraserToggle", "move " + At(4, 12), "mouse left " + At(4, 12));
+            Assert.Equal(new short[] { 1, 1, 0, 1, 1, 1 }, Stroke(map));
+            Play.Run("key Ctrl+Z");
+            Assert.Equal(new short[] { 1, 1, 1, 1, 1, 1 }, Stroke(map));
+            Play.Run("frames 1", "key Ctrl+Z");
+            Assert.Equal(new short[6], Stroke(map));
+            Play.Run("frames 1", "key Ctrl+Y", "frames 1", "key Ctrl+Y");
+            Assert.Equal(new short[] { 1, 1, 0, 1, 1, 1 }, Stroke(map));
+        }
+
+        [Fact]
+        public void NewAnnotationIsPaintedAndAClearedAnnotationLeavesTheLabelMap()
+        {
+            AnnotationLabelMap map = Open("tibia", "brush");
+            Play.Run("click " + View + "newAnnotationButton", "type " + View + "newAnnotationMenu/newAnnotationNameInputField cyst",
+                "click " + View + "newAnnotationMenu/createButton", "pick " + View + "currentAnnotationDropDown cyst", "move " + At(12, 12), "mouse left " + At(12, 12));
+            Assert.Equal(4, Label(map, 12, 12));
+            Assert.EndsWith("text \"cyst (cor = 11, sag = 12, ax = 19) HU: 1000\"", Hover());
+
+            Play.Run("pick " + View + "currentAnnotationDropDown talus", "click " + View + "clearAnnotationButton");
+            Assert.DoesNotContain((short)3, map.data3D.Cast<short>());
+            Assert.Contains((short)1, map.data3D.Cast<short>());
+        }
+
+        /// <summary>The stroke below the tibia (voxels x 8..13, y 4, z 19) joins its corrected mesh (in voxel units).</summary>
+        [Fact]
+        public void UpdatedMeshesFollowThePaintedLabelMap()
+        {
+            Open("tibia", "brush");
+            Bounds analysed = GameObject.Find("tibia").GetComponent<MeshFilter>().sharedMesh.bounds;
+            Play.Run("move " + At(4, 10), "drag left " + At(4, 10) + " " + At(4, 15), "click " + View + "updateMeshesButton");
+            for (int i = 0; i < 500 && !string.IsNullOrEmpty(UI.StatusDisplay.GetStatus(0)); i++)
+            {
+                Thread.Sleep(10);
+                Play.Run();
+            }
+
+            Mesh corrected = Object.FindObjectOfType<ManualCorrectionView>().transform.Find("Corrected Objects Slot/tibia/tibia Mesh").GetComponent<MeshFilter>().sharedMesh;
+            var painted = new Vector3(10.5f, 4f, 19f);
+            Assert.False(analysed.Contains(painted));
+            Assert.True(corrected.bounds.Contains(painted));
+            Assert.Contains("Canvas/mainView/Corrected Objects Slot/tibia", Play.Run("click Canvas/Tabs/mainViewTab", "list Canvas/mainView"));
+        }
+
+        /// <summary>The smart tool's block (brush size 5) about the voxel (13, 12) holds tibia (x 11..13) and soft tissue (x 14, 15).</summary>
+        [Fact]
+        public void SmartToolLabelsTheBoneOfTheBlockAroundTheClick()
+        {
+            AnnotationLabelMap map = Open("talus", "smartTool");
+            Play.Run("move " + At(12, 10), "key Alpha5", "mouse left " + At(12, 10));
+
+            Assert.Equal(3, map.data3D[13, 12, 19]);
+            Assert.Equal(3, map.data3D[11, 10, 17]);
+            Assert.Equal(0, map.data3D[14, 12, 19]);
+            Assert.Equal(1, map.data3D[10, 12, 19]);
+            Assert.Equal(1200 + 75, map.data3D.Cast<short>().Count(label => label == 3));
+        }
+
+        /// <summary>Each folder dialog (Windows Forms under Xvfb) is driven as in ProgramTests: the home folder, then OK.</summary>
+        [Fact]
+        public void InternalBuildSavesTheSegmentedLabelMapAndArchivesTheWorkFolder()
+        {
+            AnnotationLabelMap map = Open("tibia", "brush", internalBuild: true);
+            string home = System.Environment.GetEnvironmentVariable("HOME"), saved = Path.Combine(home, "segmentedlabelmap.dimage");
+            string archive = Path.Combine(home, PathUtility.GetWorkFolderArchiveName());
+            File.Delete(saved);
+            File.Delete(archive);
+            Play.Run("click Canvas/Tabs/helpViewTab");
+            InHomeFolder("click Canvas/helpView/saveSegmentedLabelMapPanel/saveSegmentedLabelMapButton");
+            InHomeFolder("click Canvas/helpView/saveWorkFolderPanel/saveWorkFolderButton");
+
+            Assert.Equal(map.DataShort, DMesh.Reader.ReadLabelMap(saved));
+            using (var zip = Ionic.Zip.ZipFile.Read(archive))
+                Assert.Contains("labels.dimage", zip.EntryFileNames);
+        }
+
+        static void InHomeFolder(string command)
+        {
+            const string pick = "for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Browse For Folder$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
+                + "xdotool mousemove --window $W 65 106 click 1 sleep 1 mousemove --window $W 175 296 click 1 sleep 3; "
+                + "xdotool search --onlyvisible --name '^Browse For Folder$' >/dev/null && xdotool mousemove --window $W 267 296 click 1; exit 0";
+            string script = Path.Combine(Path.GetTempPath(), "pick-home-folder-" + System.Guid.NewGuid().ToString("N") + ".sh");
+            File.WriteAllText(script, pick);
+            using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
+            {
+                Play.Run(command);
+                driver.WaitForExit();
+            }
+        }
+    }
+}
