@@ -106,6 +106,63 @@ namespace Oblevan.Tests
             Assert.Equal(1200 + 75, map.data3D.Cast<short>().Count(label => label == 3));
         }
 
+        [Fact]
+        public void NewStrokeAfterAnUndoEmptiesTheRedoStack()
+        {
+            AnnotationLabelMap map = Open("tibia", "brush");
+            Play.Run("move " + At(4, 10), "mouse left " + At(4, 10), "key Ctrl+Z", "frames 1", "mouse left " + At(4, 15), "key Ctrl+Y");
+
+            Assert.Equal(new short[] { 0, 0, 0, 0, 0, 1 }, Stroke(map));
+            Assert.EndsWith("button (not interactable)", Play.Line(Play.Run("list " + View + "redoButton"), View + "redoButton"));
+        }
+
+        /// <summary>Key 5 sets the shared slider; a brush of 5 (voxels x 15..19, y 6 down to 2 from the pointer's) leaves out its corners.</summary>
+        [Fact]
+        public void BrushSizeKeySetsTheSliderAndTheBrushShape()
+        {
+            AnnotationLabelMap map = Open("talus", "brush");
+            Play.Run("move " + At(6, 8), "key Alpha5", "mouse left " + At(6, 8));
+
+            Assert.Equal(View + "brushSizeSlider  slider 5 [1..9]", Play.Line(Play.Run("list " + View + "brushSizeSlider"), View + "brushSizeSlider"));
+            short[,] square = new short[5, 5];
+            for (int row = 0; row < 5; row++)
+                for (int col = 0; col < 5; col++)
+                    square[row, col] = Label(map, 6 - row, 8 - col);
+            Assert.Equal(new short[,] { { 0, 3, 3, 3, 0 }, { 3, 3, 3, 3, 3 }, { 3, 3, 3, 3, 3 }, { 3, 3, 3, 3, 3 }, { 0, 3, 3, 3, 0 } }, square);
+        }
+
+        /// <summary>Painting marks the old and the new label for the rebuild (sorted, once each, never label 0); clearing marks its label.</summary>
+        [Fact]
+        public void EditsMarkTheLabelsWhoseMeshesAreRebuilt()
+        {
+            var image = new MedicalImage<short>(new short[8], new Vector3Int(2, 2, 2), Vector3.one, Matrix4x4.identity, "A1", "Doe^Jane", "P1", "ANKLE", "R", "1", false, null);
+            AnnotationLabelMap map = AnnotationLabelMap.FromAnnotationData(new short[] { 0, 5, 2, 2, 0, 0, 0, 0 }, string.Empty, image);
+            map.AddPoint(new DicomPoint(1, 0, 0, 3));
+            map.AddPoint(new DicomPoint(0, 1, 0, 3));
+            map.AddPoint(new DicomPoint(0, 0, 1, 3));
+            Assert.Equal(new[] { 2, 3, 5 }, map.editedIndexes);
+
+            map.ClearAnnotation(4);
+            Assert.Equal(new[] { 2, 3, 4, 5 }, map.editedIndexes);
+        }
+
+        /// <summary>A cleared bone has no surface left: the update rebuilds the others and ends (the analysed mesh stands for the cleared one).</summary>
+        [Fact]
+        public void UpdateAfterClearingAnAnnotationRebuildsTheRest()
+        {
+            Open("tibia", "brush");
+            Play.Run("move " + At(4, 10), "mouse left " + At(4, 10), "pick " + View + "currentAnnotationDropDown talus", "click " + View + "clearAnnotationButton",
+                "click " + View + "updateMeshesButton", "frames 5");
+            for (int i = 0; i < 500 && !string.IsNullOrEmpty(UI.StatusDisplay.GetStatus(0)); i++)
+            {
+                Thread.Sleep(10);
+                Play.Run();
+            }
+
+            Assert.Contains(View + "Corrected Objects Slot/tibia", Play.Run("list " + View));
+            Assert.Empty(UI.StatusDisplay.GetStatus(0));
+        }
+
         /// <summary>Each folder dialog (Windows Forms under Xvfb) is driven as in ProgramTests: the home folder, then OK.</summary>
         [Fact]
         public void InternalBuildSavesTheSegmentedLabelMapAndArchivesTheWorkFolder()
