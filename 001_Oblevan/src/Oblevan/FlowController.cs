@@ -346,6 +346,8 @@ namespace Oblevan
 
             resultsView.SetVisible(false);
             uiManager.SetActiveTab(mainView);
+            // The 3D tab, hidden until now, runs its Start (its regions) in the next frame; a case load clears them.
+            yield return null;
             isRecreateMesh = false;
             if (argsCasePath != null && File.Exists(argsCasePath))
             {
@@ -801,6 +803,14 @@ namespace Oblevan
             mesh.RecalculateNormals();
             Quaternion imageRotation = Quaternion.LookRotation(Vector3.right, Vector3.forward);
 
+            if (useAutomatedWorkflow)
+            {
+                // Automated seeding must wait until triangle adjacency is built. The handler is
+                // kept in a field so it can unsubscribe itself.
+                triangleAdjacencyHandler = () => ThreadSyncUtility.Synchronize(SetAutomationSegmentationSeedPoints);
+                mainView.GetPatientSegmentation().TriangleAdjacencyBuilt += triangleAdjacencyHandler;
+            }
+
             mainView.SetPatient(mesh, image, imageRotation);
             mainView.InitializeHelperLaterality((LeftOrRight)this.bodyPartLaterality);
             mainView.SetVisible(true);
@@ -831,14 +841,6 @@ namespace Oblevan
 
             uiManager.SetActiveTab(mainView);
             uiManager.ActivateTab(manualCorrectionView);
-
-            if (useAutomatedWorkflow)
-            {
-                // Automated seeding must wait until triangle adjacency is built. The handler is
-                // kept in a field so it can unsubscribe itself.
-                triangleAdjacencyHandler = () => ThreadSyncUtility.Synchronize(SetAutomationSegmentationSeedPoints);
-                mainView.GetPatientSegmentation().TriangleAdjacencyBuilt += triangleAdjacencyHandler;
-            }
         }
 
         private void OnMedicalImageDrawerBuilt(short[] labelMap = null)
