@@ -20,6 +20,9 @@ namespace Oblevan.Tests
         /// <summary>The ankle program with the licences and a marked two-bone model in the 3D tab.</summary>
         public static Marking Marked(params ProductName[] licences) => Marked(false, false, licences);
 
+        /// <summary>The same in the internal build or not.</summary>
+        public static Marking Marked(bool internalBuild, params ProductName[] licences) => Marked(internalBuild, false, licences);
+
         /// <summary>
         /// The same in the internal build, or (fromDicom) with the image written as a CT series and read back by
         /// MedicalDataReader as AutomaticPatientLoader reads it: the image carries its DICOM dataset.
