@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Oblevan.UI;
 using TMPro;
 using UI.Tables;
@@ -146,6 +147,28 @@ namespace Oblevan
             foreach (string group in new[] { "errorCountGroup", "warningCountGroup" })
                 Player.Set(messages, group, Player.Child<TextMeshProUGUI>(Player.Child<RectTransform>(messages, group), "Count").transform.parent.gameObject);
             Player.Set(main.GetComponent<Main3DView>(), "analysisMessageViewer", messages);
+            // The osteotomy tab's 3D handles take the mouse through their colliders: the arrows (billboards facing the
+            // view's camera) are small boxes, the rings flat discs twice as wide as the bone they are scaled to.
+            OsteotomyView osteotomy = canvas.transform.Find("osteotomyView").GetComponent<OsteotomyView>();
+            Camera osteotomyCamera = Player.Child<Camera>(osteotomy, "camera");
+            Player.Set(osteotomy.GetComponent<CameraController>(), "camera", osteotomyCamera);
+            foreach (FieldInfo field in typeof(OsteotomyView).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.Name.EndsWith("Handle")))
+            {
+                BoxCollider handle = Player.Child<BoxCollider>(osteotomy, field.Name);
+                Component button = handle.gameObject.AddComponent(field.FieldType);
+                handle.size = button is BillboardButton ? new Vector3(4, 4, 4) : new Vector3(25, 25, 0.1f);
+                if (button is BillboardButton arrow)
+                    arrow.camera = osteotomyCamera;
+                Player.Set(osteotomy, field.Name, button);
+            }
+            // The saw's width (mm) and thickness (mm) sliders.
+            foreach (var (field, min, max) in new[] { ("virtualSawWidthSlider", 1f, 20f), ("virtualSawThicknessSlider", 0.1f, 3f) })
+            {
+                Slider slider = Player.Child<Slider>(osteotomy, field);
+                slider.minValue = min;
+                slider.maxValue = max;
+                Player.Set(osteotomy, field, slider);
+            }
             foreach (CameraController cameraController in canvas.GetComponentsInChildren<CameraController>())
                 cameraController.maxZoom = 90;
             RectTransform exit = Player.Child<RectTransform>(canvas, "ExitPanel");
