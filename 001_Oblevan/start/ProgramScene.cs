@@ -125,7 +125,7 @@ namespace Oblevan
                     Player.Child<Toggle>(types, panel + type + "Toggle").group = types;
                 Player.Set(results, panel + "FullToggle", types.transform.Find(panel + "FullToggle").GetComponent<Toggle>());
             }
-            // The 3D tab's view covers the screen (layout is not computed), and the views' cameras zoom to a 90° field of view.
+            // The 3D and osteotomy tabs' views cover the screen (layout is not computed), and the views' cameras zoom to a 90° field of view.
             Transform main = canvas.transform.Find("mainView");
             RectTransform viewTarget = Player.Child<RectTransform>(main, "viewTarget");
             viewTarget.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f);
@@ -161,6 +161,12 @@ namespace Oblevan
                     arrow.camera = osteotomyCamera;
                 Player.Set(osteotomy, field.Name, button);
             }
+            // The tab's own bone tree.
+            Player.Set(osteotomy, "boneObjectsTreeView", Player.Child<TreeView>(osteotomy, "boneObjectsTreeView"));
+            RectTransform osteotomyTarget = Player.Child<RectTransform>(osteotomy, "viewTarget");
+            osteotomyTarget.localPosition = viewTarget.localPosition;
+            osteotomyTarget.sizeDelta = viewTarget.sizeDelta;
+            Player.Set(osteotomy, "viewTarget", osteotomyTarget);
             // The saw's width (mm) and thickness (mm) sliders.
             foreach (var (field, min, max) in new[] { ("virtualSawWidthSlider", 1f, 20f), ("virtualSawThicknessSlider", 0.1f, 3f) })
             {
