@@ -1,0 +1,117 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace Oblevan.Tests
+{
+    /// <summary>
+    /// The osteotomy tab of an analysed case (tibia on talus) as a user runs it in the program's 700 x 500 window:
+    /// buttons clicked, bones and 3D handles pointed at through the view's camera.
+    /// </summary>
+    static class Osteotomy
+    {
+        public const string View = "Canvas/osteotomyView/";
+
+        public static OsteotomyView Open()
+        {
+            Screen.SetResolution(700, 500, false);
+            AnalysedCase.Marked(ProductName.Osteotomy);
+            AnalysedCase.Run();
+            Play.Run("click Canvas/Tabs/osteotomyViewTab", "frames 3");
+            return Object.FindObjectOfType<OsteotomyView>();
+        }
+
+        static Camera Camera => Object.FindObjectOfType<OsteotomyView>().GetComponent<CameraController>()._camera;
+
+        public static Transform Bone(string bone) => Object.FindObjectOfType<OsteotomyView>().transform.Find("meshParent/" + bone + "/Orthonormalized Objects");
+
+        /// <summary>The screen point of the middle of the bone.</summary>
+        public static string At(string bone)
+        {
+            MeshCollider collider = Bone(bone).Find("Bone Click Emitter").GetComponent<MeshCollider>();
+            Vector3 p = Camera.WorldToScreenPoint(collider.transform.TransformPoint(collider.sharedMesh.bounds.center));
+            return $"{Mathf.RoundToInt(p.x)} {Mathf.RoundToInt(p.y)}";
+        }
+
+        /// <summary>Selects the bone by a click and zooms the view out so that the handles around it are on the screen.</summary>
+        public static void Select(string bone) => Play.Run("click " + View + "selectBoneButton", "mouse left " + At(bone), "frames 2", "wheel -3 350 250", "frames 3");
+
+        /// <summary>In saw placement, a drag on the middle of the selected bone places the saw there; the release cuts.</summary>
+        public static void Cut(string bone) => Play.Run("click " + View + "sawPlacementButton", "drag left " + At(bone) + " " + At(bone), "frames 3");
+
+        /// <summary>A drag (20 frames) from the screen point nearest the middle of the handle where the mouse meets it first.</summary>
+        public static string Drag(string handle, int dx, int dy)
+        {
+            BoxCollider box = Object.FindObjectOfType<OsteotomyView>().transform.Find(handle).GetComponent<BoxCollider>();
+            float[] steps = { 0, 0.1f, -0.1f, 0.2f, -0.2f, 0.3f, -0.3f, 0.4f, -0.4f };
+            Vector3 point = steps.SelectMany(u => steps.Select(v => Camera.WorldToScreenPoint(box.transform.TransformPoint(box.center + Vector3.Scale(box.size, new Vector3(u, v, 0))))))
+                .Select(p => new Vector3(Mathf.Round(p.x), Mathf.Round(p.y)))
+                .First(p => Physics.Raycast(Camera.ScreenPointToRay(p), out RaycastHit hit) && hit.collider == box);
+            return $"drag left {point.x} {point.y} {point.x + dx} {point.y + dy} 20";
+        }
+
+        public static string Text(string name) => Object.FindObjectOfType<OsteotomyView>().transform.Find(name).GetComponent<TMP_Text>().text;
+
+        public static Mesh Piece(string bone, int piece) => Bone(bone).Find("Split Mesh " + piece).GetComponent<MeshFilter>().sharedMesh;
+    }
+
+    [Collection("Player")]
+    public class OsteotomyTests
+    {
+        [Fact]
+        public void SawPlacedOnTheTibiaCutsItInTwoOnTheSawPlaneAndTheOpenedCutChangesTheMeasurements()
+        {
+            Osteotomy.Open();
+            Osteotomy.Select("tibia");
+            Osteotomy.Cut("tibia");
+
+            // Each piece lies on its side of the saw's plane (its up through its position); the cut's pieces close on it.
+            Transform saw = Osteotomy.Bone("tibia").Find("Virtual Saw");
+            float Side(int piece, System.Func<float[], float> pick)
+            {
+                Transform part = Osteotomy.Bone("tibia").Find("Split Mesh " + piece);
+                return pick(Osteotomy.Piece("tibia", piece).vertices.Select(v => Vector3.Dot(part.TransformPoint(v) - saw.position, saw.up)).ToArray());
+            }
+            Assert.True(Osteotomy.Piece("tibia", 0).triangles.Length > 0 && Osteotomy.Piece("tibia", 1).triangles.Length > 0);
+            Assert.True(Side(0, d => d.Max()) < 0.001f && Side(1, d => d.Min()) > -0.001f);
+
+            Play.Run("click " + Osteotomy.View + "editOpeningButton", "frames 2");
+            Play.Run(Osteotomy.Drag("cutOpeningHandle", 40, 40), "frames 10");
+            Match shown = Regex.Match(Osteotomy.Text("measurementsOverlay"), "Tibia length    21.70 mm<.*?</font><#00ffff> ([0-9.]+) mm");
+            Assert.True(shown.Success);
+            Assert.NotEqual("21.70", shown.Groups[1].Value);
+            Assert.NotEqual("0.0°", Osteotomy.Text("wedgeAngleText"));
+        }
+
+        [Fact]
+        public void HandlesMoveAndRotateTheBoneAndTheSplitPieceAndTheResetsUndoThem()
+        {
+            Osteotomy.Open();
+            Osteotomy.Select("tibia");
+            Osteotomy.Cut("tibia");
+            string View = Osteotomy.View;
+
+            Play.Run("click " + View + "positionBoneButton", "frames 2");
+            Play.Run(Osteotomy.Drag("boneParentVerticalHandle", 40, 30), "frames 2");
+            Assert.NotEqual("0.0 MM", Osteotomy.Text("boneXText"));
+            Play.Run("click " + View + "rotateBoneButton", "frames 2");
+            Play.Run(Osteotomy.Drag("boneRotationDepthHandle", 40, 30), "frames 2");
+            Assert.NotEqual("0.0°", Osteotomy.Text("boneRollText"));
+            Vector3 piece = Osteotomy.Bone("tibia").Find("Split Mesh 1").localPosition;
+            Play.Run("click " + View + "moveSplitMeshButton", "frames 2");
+            Play.Run(Osteotomy.Drag("splitMeshVerticalHandle", 40, 30), "frames 2");
+            Assert.NotEqual(piece, Osteotomy.Bone("tibia").Find("Split Mesh 1").localPosition);
+
+            Play.Run("click " + View + "resetBoneButton", "frames 2");
+            Assert.Equal(("0.0 MM", "0.0°"), (Osteotomy.Text("boneXText"), Osteotomy.Text("boneRollText")));
+            Assert.Equal((Vector3.zero, Quaternion.identity), (Osteotomy.Bone("tibia").localPosition, Osteotomy.Bone("tibia").localRotation));
+
+            string listed = Play.Run("click " + View + "resetOsteotomyStateButton", "frames 2", "list " + View + "boneObjectsTreeView/tibia");
+            Assert.Empty(Osteotomy.Piece("tibia", 1).vertices);
+            Assert.Equal(Osteotomy.Bone("tibia").Find("Bone Click Emitter").GetComponent<MeshCollider>().sharedMesh.vertexCount, Osteotomy.Piece("tibia", 0).vertexCount);
+            Assert.DoesNotContain("Cut Bone", listed);
+        }
+    }
+}
