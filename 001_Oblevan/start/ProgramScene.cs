@@ -161,8 +161,12 @@ namespace Oblevan
                     arrow.camera = osteotomyCamera;
                 Player.Set(osteotomy, field.Name, button);
             }
-            // The tab's own bone tree.
-            Player.Set(osteotomy, "boneObjectsTreeView", Player.Child<TreeView>(osteotomy, "boneObjectsTreeView"));
+            // Each view's trees are its own.
+            foreach (var (view, field) in new[] { ("mainView", "analyzedObjectsTreeView"), ("mainView", "correctedObjectsTreeView"), ("osteotomyView", "boneObjectsTreeView") })
+            {
+                MonoBehaviour owner = canvas.transform.Find(view).GetComponent<MonoBehaviour>();
+                Player.Set(owner, field, Player.Child<TreeView>(owner, field));
+            }
             RectTransform osteotomyTarget = Player.Child<RectTransform>(osteotomy, "viewTarget");
             osteotomyTarget.localPosition = viewTarget.localPosition;
             osteotomyTarget.sizeDelta = viewTarget.sizeDelta;
