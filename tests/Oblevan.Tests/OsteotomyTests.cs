@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
@@ -112,6 +113,41 @@ namespace Oblevan.Tests
             Assert.Empty(Osteotomy.Piece("tibia", 1).vertices);
             Assert.Equal(Osteotomy.Bone("tibia").Find("Bone Click Emitter").GetComponent<MeshCollider>().sharedMesh.vertexCount, Osteotomy.Piece("tibia", 0).vertexCount);
             Assert.DoesNotContain("Cut Bone", listed);
+        }
+            /// <summary>
+        /// The corrected tibia comes from the correction tab's label map: a voxel beside it relabelled (as the tab's brush
+        /// does through AnnotationLabelMap.AddPoint), then the tab's update of the 3D models.
+        /// </summary>
+        [Fact]
+        public void AttachedTalusMovesWithTheTibiaAndTheModelsChangeToTheCorrectedOnesAndBack()
+        {
+            OsteotomyView view = Osteotomy.Open();
+            string View = Osteotomy.View;
+            Osteotomy.Select("tibia");
+            Play.Run("click " + View + "attachBonesButton", "frames 2", "mouse left " + Osteotomy.At("talus"), "frames 2", "click " + View + "positionBoneButton", "frames 2");
+            Vector3 talus = Osteotomy.Bone("talus").position;
+            Play.Run(Osteotomy.Drag("boneParentVerticalHandle", 40, 30), "frames 2");
+            Assert.NotEqual(Vector3.zero, Osteotomy.Bone("tibia").localPosition);
+            Assert.Equal(0f, Vector3.Distance(Osteotomy.Bone("tibia").position - Osteotomy.Bone("tibia").parent.position, Osteotomy.Bone("talus").position - talus), 3);
+
+            Vector3 Size() => Osteotomy.Bone("tibia").Find("Bone Click Emitter").GetComponent<MeshCollider>().sharedMesh.bounds.size;
+            Vector3 analysed = Size();
+            AnnotationLabelMap labels = view.transform.parent.Find("manualCorrectionView").GetComponent<ManualCorrectionView>().annotationLabelMap;
+            int tibia = labels.labelDictionary.First(label => label.Value == "tibia").Key, i = System.Array.IndexOf(labels.DataShort, (short)tibia);
+            labels.AddPoint(new DicomPoint(i / 24 % 24 - 1, i % 24, i / 576, tibia));
+            Play.Run("click Canvas/Tabs/manualCorrectionViewTab", "frames 2", "click Canvas/manualCorrectionView/updateMeshesButton");
+            for (int k = 0; k < 500 && !view.correctedMeshesChanged; k++) { Thread.Sleep(10); Play.Run(); }
+
+            const string Popup = "Canvas/Popups/ModelChangePopup/";
+            Play.Run("click Canvas/Tabs/osteotomyViewTab", "frames 2", "click " + View + "changeModelsButton", "frames 3", "click " + Popup + "correctedModelsToggle", "click " + Popup + "confirmButton", "frames 3");
+            // The corrected bones are volume meshed on a thread.
+            for (int k = 0; k < 500 && view.correctedMeshesChanged; k++) { Thread.Sleep(10); Play.Run(); }
+            Assert.Equal((ModelType.Corrected, ModelType.Analyzed), (view.GetOsteotomyData()[0].modelType, view.GetOsteotomyData()[1].modelType));
+            Assert.NotEqual(analysed, Size());
+
+            Play.Run("click " + View + "changeModelsButton", "frames 3", "click " + Popup + "analyzedModelsToggle", "click " + Popup + "confirmButton", "frames 3");
+            Assert.Equal(ModelType.Analyzed, view.GetOsteotomyData()[0].modelType);
+            Assert.Equal(analysed, Size());
         }
     }
 }
