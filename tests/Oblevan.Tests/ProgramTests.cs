@@ -14,6 +14,11 @@ namespace Oblevan.Tests
         static string Log => Path.Combine(Application.persistentDataPath, "Player.log");
         static string Home => Environment.GetEnvironmentVariable("HOME");
 
+        /// <summary>The folder dialog's third tree entry (the home folder), then OK (Cancel if it is still open).</summary>
+        internal const string PickHomeFolder = "for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Browse For Folder$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
+            + "xdotool mousemove --window $W 65 106 click 1 sleep 1 mousemove --window $W 175 296 click 1 sleep 3; "
+            + "xdotool search --onlyvisible --name '^Browse For Folder$' >/dev/null && xdotool mousemove --window $W 267 296 click 1; exit 0";
+
         static string ReadLog(long from)
         {
             using (var stream = new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -74,11 +79,8 @@ namespace Oblevan.Tests
             File.WriteAllText(PathUtility.GetSolverLogPath(), "INFO: Bones: tibia\n");
             Play.Run("click Canvas/Tabs/helpViewTab");
 
-            const string pick = "for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Browse For Folder$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
-                + "xdotool mousemove --window $W 65 106 click 1 sleep 1 mousemove --window $W 175 296 click 1 sleep 3; "
-                + "xdotool search --onlyvisible --name '^Browse For Folder$' >/dev/null && xdotool mousemove --window $W 267 296 click 1; exit 0";
             string script = Path.Combine(Path.GetTempPath(), "pick-home-folder.sh");
-            File.WriteAllText(script, pick);
+            File.WriteAllText(script, PickHomeFolder);
             using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
             {
                 Play.Run("click Canvas/helpView/saveLogsButton");
