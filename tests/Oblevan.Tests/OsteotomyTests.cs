@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -53,18 +52,6 @@ namespace Oblevan.Tests
                 .Select(p => new Vector3(Mathf.Round(p.x), Mathf.Round(p.y)))
                 .First(p => Physics.Raycast(Camera.ScreenPointToRay(p), out RaycastHit hit) && hit.collider == box);
             return $"drag left {point.x} {point.y} {point.x + dx} {point.y + dy} 20";
-        }
-
-        /// <summary>Runs the console command while the bash script drives the dialog it opens (xdotool under Xvfb).</summary>
-        public static void WithDialog(string script, string command)
-        {
-            string file = Path.Combine(Path.GetTempPath(), "osteotomy-dialog.sh");
-            File.WriteAllText(file, script);
-            using (Process driver = Process.Start(new ProcessStartInfo("bash", file) { UseShellExecute = false }))
-            {
-                Play.Run(command);
-                driver.WaitForExit();
-            }
         }
 
         public static string Text(string name) => Object.FindObjectOfType<OsteotomyView>().transform.Find(name).GetComponent<TMP_Text>().text;
@@ -176,16 +163,15 @@ namespace Oblevan.Tests
             foreach (string file in new[] { "tibia_1.stl", "tibia_2.stl", "talus.stl" })
                 File.Delete(Path.Combine(home, file));
 
-            Osteotomy.WithDialog(ProgramTests.PickHomeFolder, "click " + View + "saveStlsButton");
+            ProgramTests.PickHomeFolder("click " + View + "saveStlsButton");
             // Binary STL: an 80 byte header, the triangle count, 50 bytes a triangle.
             foreach (var (file, piece) in new[] { ("tibia_1.stl", Osteotomy.Piece("tibia", 0)), ("tibia_2.stl", Osteotomy.Piece("tibia", 1)), ("talus.stl", Osteotomy.Piece("talus", 0)) })
                 Assert.Equal(84 + 50 * piece.triangles.Length / 3, new FileInfo(Path.Combine(home, file)).Length);
 
             string folder = Path.Combine(Path.GetTempPath(), "oblevan-osteotomy-" + System.Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            Osteotomy.WithDialog("for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Save Osteotomy Report$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
-                + "sleep 1; xdotool windowfocus $W key Home type '" + folder + "/'; xdotool key Return; exit 0", "click " + View + "saveCsvButton");
-            string[] report = File.ReadAllLines(Directory.GetFiles(folder, "P1_*_OsteotomyReport.csv").Single());
+            Case.WithFileDialog("Save Osteotomy Report", folder + "/report", "click " + View + "saveCsvButton");
+            string[] report = File.ReadAllLines(Path.Combine(folder, "report.csv"));
             // The tibia's row (vectors without their commas) under the header's 15 columns; then the changed measurements.
             Assert.Equal(15, report[0].Split(',').Length);
             string[] tibia = report[1].Split(',');
