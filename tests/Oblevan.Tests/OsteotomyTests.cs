@@ -180,5 +180,32 @@ namespace Oblevan.Tests
             Assert.Equal(new[] { "", "Measurement,Original Value,Changed Value" }, report.Skip(2).Take(2));
             Assert.Matches("^Tibia length \\( mm\\),21.7,22\\.[0-9]+$", report.First(line => line.StartsWith("Tibia length")));
         }
+            /// <summary>A case saved after a cut and an opening of the tibia, then opened in a new program: the cut comes back.</summary>
+        [Fact]
+        public void SavedCaseOpensWithTheOsteotomyStatesAndTheCutBone()
+        {
+            OsteotomyView view = Osteotomy.Open();
+            Osteotomy.Select("tibia");
+            Osteotomy.Cut("tibia");
+            Play.Run("click " + Osteotomy.View + "editOpeningButton", "frames 2");
+            Play.Run(Osteotomy.Drag("cutOpeningHandle", 40, 40), "frames 10");
+            string states = Newtonsoft.Json.JsonConvert.SerializeObject(view.GetOsteotomyData());
+            Vector3[] piece0 = Osteotomy.Piece("tibia", 0).vertices, piece1 = Osteotomy.Piece("tibia", 1).vertices;
+            string path = Case.NewPath();
+            Case.WithFileDialog("Save Case", path, "click Canvas/ExitPanel/saveCaseButton");
+            Assert.True(Case.Notified("THE CASE WAS SAVED"));
+
+            ProductInformation product = Launcher.CustomerProduct();
+            product.cloudBuild = false;
+            Try.Try.Open(ProgramScene.Ankle, product, new[] { ProductName.OrthoAnkle, ProductName.Osteotomy });
+            Play.Run("frames 2");
+            Case.WithFileDialog("Load case", path + ".ankle", "click Canvas/mainView/loadCaseButton");
+            for (int i = 0; i < 300 && !Play.Run("list Canvas/Tabs").Contains("osteotomyViewTab"); i++) Play.Run();
+            view = Object.FindObjectOfType<FlowController>().transform.parent.Find("osteotomyView").GetComponent<OsteotomyView>();
+            Play.Run("click Canvas/Tabs/osteotomyViewTab", "frames 2");
+            Assert.Equal(states, Newtonsoft.Json.JsonConvert.SerializeObject(view.GetOsteotomyData()));
+            Assert.Equal(piece0, Osteotomy.Piece("tibia", 0).vertices);
+            Assert.Equal(piece1, Osteotomy.Piece("tibia", 1).vertices);
+        }
     }
 }
