@@ -207,5 +207,24 @@ namespace Oblevan.Tests
             Assert.Equal(piece0, Osteotomy.Piece("tibia", 0).vertices);
             Assert.Equal(piece1, Osteotomy.Piece("tibia", 1).vertices);
         }
+            /// <summary>
+        /// The saw turned about its horizontal handle tilts against the bone's axis (the bone's forward) without panning:
+        /// the tilt shown is the blade's deviation from square, 90° less the angle between the saw's up and the axis.
+        /// </summary>
+        [Fact]
+        public void SawTurnedAboutItsHorizontalAxisShowsItsTiltAgainstTheBoneAxisAndNoPan()
+        {
+            Osteotomy.Open();
+            Osteotomy.Select("tibia");
+            Osteotomy.Cut("tibia");
+            Assert.Equal(("90.0°", "0.0°"), (Osteotomy.Text("sawTiltText"), Osteotomy.Text("sawPanText")));
+
+            Play.Run("click " + Osteotomy.View + "rotateSawButton", "frames 2");
+            Play.Run(Osteotomy.Drag("sawRotationHorizontalHandle", 30, 30), "frames 3");
+            Transform saw = Osteotomy.Bone("tibia").Find("Virtual Saw");
+            float angle = Vector3.Angle(saw.up, Osteotomy.Bone("tibia").forward);
+            Assert.InRange(angle, 1f, 89f);
+            Assert.Equal(($"{90f - angle:0.0}°", "0.0°"), (Osteotomy.Text("sawTiltText"), Osteotomy.Text("sawPanText")));
+        }
     }
 }
