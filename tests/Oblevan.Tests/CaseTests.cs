@@ -36,6 +36,24 @@ namespace Oblevan.Tests
             return false;
         }
 
+        /// <summary>
+        /// Saves the analysed case to the path through the exit panel, then opens it in a new ankle program (local
+        /// build, Osteotomy licence) through the 3D tab; returns the new program's flow controller once the case is in.
+        /// </summary>
+        public static FlowController SaveAndOpen(string path)
+        {
+            WithFileDialog("Save Case", path, "click Canvas/ExitPanel/saveCaseButton");
+            Assert.True(Notified("THE CASE WAS SAVED"));
+            ProductInformation product = Launcher.CustomerProduct();
+            product.cloudBuild = false;
+            Try.Try.Open(ProgramScene.Ankle, product, new[] { ProductName.OrthoAnkle, ProductName.Osteotomy });
+            Play.Run("frames 2");
+            WithFileDialog("Load case", path + ".ankle", "click Canvas/mainView/loadCaseButton");
+            FlowController flow = UnityEngine.Object.FindObjectOfType<FlowController>();
+            for (int i = 0; i < 300 && Field<MedicalImage<short>>(flow, "analyzedImage") == null; i++) Play.Run();
+            return flow;
+        }
+
         public static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 
         public static string NewPath() => Path.Combine(Path.GetTempPath(), "case-" + Guid.NewGuid().ToString("N"));
@@ -122,16 +140,7 @@ namespace Oblevan.Tests
             string bones = Bones(flow), osteotomies = Newtonsoft.Json.JsonConvert.SerializeObject(osteotomy.GetOsteotomyData());
             short[] labels = Case.Field<ManualCorrectionView>(flow, "manualCorrectionView").annotationLabelMap.DataShort;
             string path = Case.NewPath();
-            Case.WithFileDialog("Save Case", path, "click Canvas/ExitPanel/saveCaseButton");
-            Assert.True(Case.Notified("THE CASE WAS SAVED"));
-
-            ProductInformation product = Launcher.CustomerProduct();
-            product.cloudBuild = false;
-            Try.Try.Open(ProgramScene.Ankle, product, new[] { ProductName.OrthoAnkle, ProductName.Osteotomy });
-            Play.Run("frames 2");
-            Case.WithFileDialog("Load case", path + ".ankle", "click Canvas/mainView/loadCaseButton");
-            flow = UnityEngine.Object.FindObjectOfType<FlowController>();
-            for (int i = 0; i < 300 && Case.Field<MedicalImage<short>>(flow, "analyzedImage") == null; i++) Play.Run();
+            flow = Case.SaveAndOpen(path);
             Assert.Equal(tables, ResultTables(Play.Run("click Canvas/Tabs/resultsViewTab", "frames 2", "list Canvas/resultsView")));
             Assert.Equal(bones, Bones(flow));
             Assert.Equal(labels, Case.Field<ManualCorrectionView>(flow, "manualCorrectionView").annotationLabelMap.DataShort);

@@ -115,7 +115,8 @@ namespace Oblevan.Tests
             Assert.Equal(Osteotomy.Bone("tibia").Find("Bone Click Emitter").GetComponent<MeshCollider>().sharedMesh.vertexCount, Osteotomy.Piece("tibia", 0).vertexCount);
             Assert.DoesNotContain("Cut Bone", listed);
         }
-            /// <summary>
+
+        /// <summary>
         /// The corrected tibia comes from the correction tab's label map: a voxel beside it relabelled (as the tab's brush
         /// does through AnnotationLabelMap.AddPoint), then the tab's update of the 3D models.
         /// </summary>
@@ -150,7 +151,8 @@ namespace Oblevan.Tests
             Assert.Equal(ModelType.Analyzed, view.GetOsteotomyData()[0].modelType);
             Assert.Equal(analysed, Size());
         }
-            /// <summary>The STL models go to the home folder (the folder dialog), the report to a new folder (the save dialog).</summary>
+
+        /// <summary>The STL models go to the home folder (the folder dialog), the report to a new folder (the save dialog).</summary>
         [Fact]
         public void SavedStlModelsHoldBothPiecesOfTheCutBoneAndTheReportTheCutBoneAndTheChangedMeasurements()
         {
@@ -180,7 +182,8 @@ namespace Oblevan.Tests
             Assert.Equal(new[] { "", "Measurement,Original Value,Changed Value" }, report.Skip(2).Take(2));
             Assert.Matches("^Tibia length \\( mm\\),21.7,22\\.[0-9]+$", report.First(line => line.StartsWith("Tibia length")));
         }
-            /// <summary>A case saved after a cut and an opening of the tibia, then opened in a new program: the cut comes back.</summary>
+
+        /// <summary>A case saved after a cut and an opening of the tibia, then opened in a new program: the cut comes back.</summary>
         [Fact]
         public void SavedCaseOpensWithTheOsteotomyStatesAndTheCutBone()
         {
@@ -191,23 +194,14 @@ namespace Oblevan.Tests
             Play.Run(Osteotomy.Drag("cutOpeningHandle", 40, 40), "frames 10");
             string states = Newtonsoft.Json.JsonConvert.SerializeObject(view.GetOsteotomyData());
             Vector3[] piece0 = Osteotomy.Piece("tibia", 0).vertices, piece1 = Osteotomy.Piece("tibia", 1).vertices;
-            string path = Case.NewPath();
-            Case.WithFileDialog("Save Case", path, "click Canvas/ExitPanel/saveCaseButton");
-            Assert.True(Case.Notified("THE CASE WAS SAVED"));
-
-            ProductInformation product = Launcher.CustomerProduct();
-            product.cloudBuild = false;
-            Try.Try.Open(ProgramScene.Ankle, product, new[] { ProductName.OrthoAnkle, ProductName.Osteotomy });
-            Play.Run("frames 2");
-            Case.WithFileDialog("Load case", path + ".ankle", "click Canvas/mainView/loadCaseButton");
-            for (int i = 0; i < 300 && !Play.Run("list Canvas/Tabs").Contains("osteotomyViewTab"); i++) Play.Run();
-            view = Object.FindObjectOfType<FlowController>().transform.parent.Find("osteotomyView").GetComponent<OsteotomyView>();
+            view = Case.SaveAndOpen(Case.NewPath()).transform.parent.Find("osteotomyView").GetComponent<OsteotomyView>();
             Play.Run("click Canvas/Tabs/osteotomyViewTab", "frames 2");
             Assert.Equal(states, Newtonsoft.Json.JsonConvert.SerializeObject(view.GetOsteotomyData()));
             Assert.Equal(piece0, Osteotomy.Piece("tibia", 0).vertices);
             Assert.Equal(piece1, Osteotomy.Piece("tibia", 1).vertices);
         }
-            /// <summary>
+
+        /// <summary>
         /// The saw turned about its horizontal handle tilts against the bone's axis (the bone's forward) without panning:
         /// the tilt shown is the blade's deviation from square, 90° less the angle between the saw's up and the axis.
         /// </summary>
