@@ -37,7 +37,7 @@ namespace UnityEngine
             commands = new Dictionary<string, Func<string, string, int>>
             {
                 ["list"] = List,
-                ["click"] = (path, rest) => Click(path),
+                ["click"] = (path, rest) => Click((path + " " + rest).TrimEnd()),
                 ["type"] = Type,
                 ["pick"] = Pick,
                 ["key"] = (keys, rest) => Keys(keys, Input.Tap),

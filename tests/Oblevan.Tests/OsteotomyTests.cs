@@ -88,7 +88,7 @@ namespace Oblevan.Tests
         }
 
         [Fact]
-        public void HandlesMoveAndRotateTheBoneAndTheSplitPieceAndTheResetsUndoThem()
+        public void HandlesMoveAndRotateTheBoneAndTheSplitPieceTheTreeHidesItAndTheResetsUndoThem()
         {
             Osteotomy.Open();
             Osteotomy.Select("tibia");
@@ -105,6 +105,8 @@ namespace Oblevan.Tests
             Play.Run("click " + View + "moveSplitMeshButton", "frames 2");
             Play.Run(Osteotomy.Drag("splitMeshVerticalHandle", 40, 30), "frames 2");
             Assert.NotEqual(piece, Osteotomy.Bone("tibia").Find("Split Mesh 1").localPosition);
+            Play.Run("click " + View + "boneObjectsTreeView/tibia/childContainer/Cut Bone 2/visibilityToggle");
+            Assert.False(Osteotomy.Bone("tibia").Find("Split Mesh 1").GetComponent<MeshRenderer>().enabled);
 
             Play.Run("click " + View + "resetBoneButton", "frames 2");
             Assert.Equal(("0.0 MM", "0.0°"), (Osteotomy.Text("boneXText"), Osteotomy.Text("boneRollText")));
