@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Oblevan.UI;
 using TMPro;
 using UI.Tables;
@@ -188,7 +189,7 @@ namespace Oblevan
                     Player.Child<Toggle>(types, panel + type + "Toggle").group = types;
                 Player.Set(results, panel + "FullToggle", types.transform.Find(panel + "FullToggle").GetComponent<Toggle>());
             }
-            // The 3D tab's view covers the screen (layout is not computed), and the views' cameras zoom to a 90° field of view.
+            // The 3D and osteotomy tabs' views cover the screen (layout is not computed), and the views' cameras zoom to a 90° field of view.
             Transform main = canvas.transform.Find("mainView");
             RectTransform viewTarget = Player.Child<RectTransform>(main, "viewTarget");
             viewTarget.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f);
@@ -215,6 +216,38 @@ namespace Oblevan
             foreach (string group in new[] { "errorCountGroup", "warningCountGroup" })
                 Player.Set(messages, group, Player.Child<TextMeshProUGUI>(Player.Child<RectTransform>(messages, group), "Count").transform.parent.gameObject);
             Player.Set(main.GetComponent<Main3DView>(), "analysisMessageViewer", messages);
+            // The osteotomy tab's 3D handles take the mouse through their colliders: the arrows (billboards facing the
+            // view's camera) are small boxes, the rings flat discs twice as wide as the bone they are scaled to.
+            OsteotomyView osteotomy = canvas.transform.Find("osteotomyView").GetComponent<OsteotomyView>();
+            Camera osteotomyCamera = Player.Child<Camera>(osteotomy, "camera");
+            Player.Set(osteotomy.GetComponent<CameraController>(), "camera", osteotomyCamera);
+            foreach (FieldInfo field in typeof(OsteotomyView).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.Name.EndsWith("Handle")))
+            {
+                BoxCollider handle = Player.Child<BoxCollider>(osteotomy, field.Name);
+                Component button = handle.gameObject.AddComponent(field.FieldType);
+                handle.size = button is BillboardButton ? new Vector3(4, 4, 4) : new Vector3(25, 25, 0.1f);
+                if (button is BillboardButton arrow)
+                    arrow.camera = osteotomyCamera;
+                Player.Set(osteotomy, field.Name, button);
+            }
+            // Each view's trees are its own.
+            foreach (var (view, field) in new[] { ("mainView", "analyzedObjectsTreeView"), ("mainView", "correctedObjectsTreeView"), ("osteotomyView", "boneObjectsTreeView") })
+            {
+                MonoBehaviour owner = canvas.transform.Find(view).GetComponent<MonoBehaviour>();
+                Player.Set(owner, field, Player.Child<TreeView>(owner, field));
+            }
+            RectTransform osteotomyTarget = Player.Child<RectTransform>(osteotomy, "viewTarget");
+            osteotomyTarget.localPosition = viewTarget.localPosition;
+            osteotomyTarget.sizeDelta = viewTarget.sizeDelta;
+            Player.Set(osteotomy, "viewTarget", osteotomyTarget);
+            // The saw's width (mm) and thickness (mm) sliders.
+            foreach (var (field, min, max) in new[] { ("virtualSawWidthSlider", 1f, 20f), ("virtualSawThicknessSlider", 0.1f, 3f) })
+            {
+                Slider slider = Player.Child<Slider>(osteotomy, field);
+                slider.minValue = min;
+                slider.maxValue = max;
+                Player.Set(osteotomy, field, slider);
+            }
             ManualMeasurements(main.GetComponent<Main3DView>());
             foreach (CameraController cameraController in canvas.GetComponentsInChildren<CameraController>())
                 cameraController.maxZoom = 90;
