@@ -260,7 +260,6 @@ namespace Oblevan
                     Player.Set(flow, field + "Disabler", Launcher.Cover(button));
             }
             // The Help tab's send buttons, each with its disabling cover.
-            HelpView help = canvas.transform.Find("helpView").GetComponent<HelpView>();
             foreach (string field in new[] { "sendReportButton", "sendImageButton" })
             {
                 Button button = Player.Child<Button>(help, field);
