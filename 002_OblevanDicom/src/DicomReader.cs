@@ -1280,7 +1280,7 @@ namespace Oblevan.Dicom
         private static void RemoveNonuniformSlices(Series series)
         {
             // declare dictionary with key "pixelSpacing", value "count"
-            Dictionary<float[], int> pixelSpacingCount = new Dictionary<float[], int>(new Utilities.FloatArrayComparer());
+            Dictionary<float[], int> pixelSpacingCount = new Dictionary<float[], int>(new ArrayUtility.FloatArrayComparer());
 
             // declare a dictionary with key "row number", value "count"
             Dictionary<int, int> rowCount = new Dictionary<int, int>();

@@ -4,9 +4,6 @@ global using Vector3Int = UnityEngine.Vector3Int;
 global using Mathf = UnityEngine.Mathf;
 global using DicomFile = FellowOakDicom.DicomFile;
 
-using System.Collections.Generic;
-using System.Linq;
-
 namespace Oblevan.Dicom
 {
     /// <summary>
@@ -17,22 +14,6 @@ namespace Oblevan.Dicom
         public static System.Numerics.Vector3 Cross(System.Numerics.Vector3 left, System.Numerics.Vector3 right)
         {
             return System.Numerics.Vector3.Cross(left, right);
-        }
-
-        /// <summary>
-        /// Compares float arrays by content, so that equal pixel spacings count as one key.
-        /// </summary>
-        public class FloatArrayComparer : EqualityComparer<float[]>
-        {
-            public override bool Equals(float[] left, float[] right)
-            {
-                return left == right || (left != null && right != null && left.SequenceEqual(right));
-            }
-
-            public override int GetHashCode(float[] array)
-            {
-                return array.Aggregate(17, (hash, value) => hash * 23 + value.GetHashCode());
-            }
         }
     }
 }
