@@ -73,6 +73,7 @@ namespace Oblevan
             Player.Set(treeItem, "divider", Player.Child<Image>(treeItem, "divider").gameObject);
             Player.InstancesOf(treeItem);
             Player.InstancesOf(Shaded(Player.Prefab<Cursor3D>("Cursor3D")));
+            Player.InstancesOf(Shaded(Player.Prefab<AdvancedContour>("AdvancedContour")));
             // A segmentation label is a world-space canvas with its 3D text.
             Canvas label = Player.Prefab<Canvas>("SegmentationLabel");
             label.renderMode = RenderMode.WorldSpace;

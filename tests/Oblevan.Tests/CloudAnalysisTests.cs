@@ -48,6 +48,9 @@ namespace Oblevan.Tests
             var marking = new Marking();
             Play.Run(marking.Click(1), marking.Click(-1), "click Canvas/mainView/doSegmentButton");
             for (int i = 0; i < 100 && !marking.Region(1).IsSegmented; i++) Play.Run();
+            // A user takes more than a second: the run's new working folder (named to the second) is not the loaded
+            // case's, whose remote folder the run deletes while it uploads.
+            while (System.DateTime.Now.ToString("yy-MM-dd-HH-mm-ss") == PathUtility.Timestamp) System.Threading.Thread.Sleep(50);
             Play.Run("click Canvas/mainView/runSolverButton", "click Canvas/Popups/LateralityPopup/confirmButton");
             return marking;
         }
@@ -61,7 +64,22 @@ namespace Oblevan.Tests
             return File.ReadAllText(progress);
         }
 
-        [Fact(Skip = "Issue 14: since the merge of issues 9-13 the upload of the case does not reach the server stand-in in the full run; to be looked into")]
+        /// <summary>The login's user names the remote folders; there are none until a case has its working folder.</summary>
+        [Fact]
+        public void RemotePathsNameTheLoggedInUserAndExistOnlyForACase()
+        {
+            LogIn();
+            Assert.Null(PathUtility.GetCustomerLinuxCaseFolder());
+            Assert.Null(PathUtility.GetCurrentCaseRemoteLogFile());
+
+            PathUtility.CreateWorkingDirectory("24-01-02-03-04-05");
+            string user = LicenseCheck.CreateHashedUsername("doctor@clinic.example");
+            Assert.Equal("home/data/" + user + "/24-01-02-03-04-05", PathUtility.GetCustomerLinuxCaseFolder());
+            Assert.Equal(@"\\LINUXSERVER\data\" + user + @"\24-01-02-03-04-05", PathUtility.GetCustomerLinuxCaseNetworkFolder());
+            Assert.Equal("/home/data/" + user + "/24-01-02-03-04-05/progressLog.txt", PathUtility.GetCurrentCaseRemoteLogFile());
+        }
+
+        [Fact]
         public void TheAnalyzerRunsOnTheServerAndItsResultsComeBack()
         {
             Start(out long logged);
@@ -82,7 +100,7 @@ namespace Oblevan.Tests
             Assert.Contains("Canvas/resultsView/Analyzed Meshes Slot/fibula", listed);
         }
 
-        [Fact(Skip = "Issue 14: see TheAnalyzerRunsOnTheServerAndItsResultsComeBack")]
+        [Fact]
         public void StopEndsTheRunOnTheServer()
         {
             Start(out _);

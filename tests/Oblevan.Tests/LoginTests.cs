@@ -51,5 +51,22 @@ namespace Oblevan.Tests
             Until(refusal, "type " + login + "PasswordUpdatePanel/newPasswordInput second", "click " + login + "PasswordUpdatePanel/updatePasswordButton");
             Assert.Equal("second", LoginController.password);
         }
+
+        /// <summary>A granted licence with an update offers the download and opens the licensed product only; a refusal without a message shows nothing.</summary>
+        [Fact]
+        public void GrantedLicenceOffersTheUpdateAndASilentRefusalShowsNothing()
+        {
+            Start();
+            UnityEngine.Object.FindObjectOfType<AppController>().OnLicenseCheckReady(true, "ok", new[] { ProductName.OrthoWrist }, true, "https://update.invalid/", false);
+            string granted = Play.Run("frames 2", "list");
+            Assert.Contains("displayText  text \"A NEW VERSION IS AVAILABLE\"", granted);
+            Assert.Contains("actionButton/Text  text \"DOWNLOAD\"", granted);
+            Assert.Contains(Play.Button("footAndAnkle") + "/Disabler", granted);
+            Assert.DoesNotContain(Play.Button("handAndWrist") + "/Disabler", granted);
+
+            Start();
+            UnityEngine.Object.FindObjectOfType<AppController>().OnLicenseCheckReady(false, "", new ProductName[0], false, "", false);
+            Assert.DoesNotContain("Banner", Play.Run("frames 2", "list Canvas/Notifications"));
+        }
     }
 }
