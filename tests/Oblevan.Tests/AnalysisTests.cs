@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -61,14 +60,7 @@ namespace Oblevan.Tests
 
             string folder = Path.Combine(Path.GetTempPath(), "oblevan-projection-" + System.Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            string script = Path.Combine(folder, "save.sh");
-            File.WriteAllText(script, "for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Save Image$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
-                + "sleep 1; xdotool windowfocus $W key Home type '" + folder + "/'; xdotool key Return; exit 0");
-            using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
-            {
-                Play.Run("click Canvas/resultsView/saveProjectionImageButton");
-                driver.WaitForExit();
-            }
+            Dialog.Answer("Save Image", "xdotool windowfocus $W key Home type '" + folder + "/'; xdotool key Return", "click Canvas/resultsView/saveProjectionImageButton");
             byte[] png = File.ReadAllBytes(Path.Combine(folder, "AP.png"));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
         }

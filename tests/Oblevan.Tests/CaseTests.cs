@@ -16,17 +16,7 @@ namespace Oblevan.Tests
         /// title: the path typed into its file-name box, then Return.
         /// </summary>
         public static string WithFileDialog(string title, string path, params string[] commands)
-        {
-            string script = Path.Combine(Path.GetTempPath(), "answer-file-dialog.sh");
-            File.WriteAllText(script, $"for i in $(seq 150); do W=$(xdotool search --onlyvisible --name '^{title}$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
-                + $"sleep 1; xdotool windowfocus --sync $W; xdotool type --delay 20 '{path}'; xdotool key Return; exit 0");
-            using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
-            {
-                string output = Play.Run(commands);
-                driver.WaitForExit();
-                return output;
-            }
-        }
+            => Dialog.Answer(title, $"xdotool windowfocus --sync $W; xdotool type --delay 20 '{path}'; xdotool key Return", commands);
 
         /// <summary>Runs frames until the notification area shows the text (upper case, as the banner writes it).</summary>
         public static bool Notified(string text)

@@ -60,14 +60,7 @@ namespace Oblevan.Tests
                     Assert.Contains(text, output.ToString());
                 }
                 // The load-case dialog (Windows Forms under Xvfb) gets the case's path typed by xdotool.
-                string script = Path.Combine(folder, "open-case.sh");
-                File.WriteAllText(script, "for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Load case$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
-                    + "sleep 1; xdotool windowfocus $W type '" + casePath + "'; xdotool key Return; exit 0");
-                using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
-                {
-                    Send("frames 5\nclick Canvas/mainView/loadCaseButton");
-                    driver.WaitForExit();
-                }
+                Dialog.Answer("Load case", "xdotool windowfocus $W type '" + casePath + "'; xdotool key Return", () => Until("Loading analyzed case", "frames 5", "click Canvas/mainView/loadCaseButton"));
                 // The seeds are set once the model's triangle adjacency is built.
                 Until("Finished downloading analysis", "frames 60", "click Canvas/mainView/runSolverButton", "click Canvas/Popups/LateralityPopup/confirmButton");
                 Assert.Single(Directory.GetDirectories(userFolder));

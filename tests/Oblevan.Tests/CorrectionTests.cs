@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -163,7 +162,7 @@ namespace Oblevan.Tests
             Assert.Empty(UI.StatusDisplay.GetStatus(0));
         }
 
-        /// <summary>Each folder dialog (Windows Forms under Xvfb) is driven as in ProgramTests: the home folder, then OK.</summary>
+        /// <summary>Each folder dialog is driven as in ProgramTests: the home folder, then OK.</summary>
         [Fact]
         public void InternalBuildSavesTheSegmentedLabelMapAndArchivesTheWorkFolder()
         {
@@ -173,26 +172,12 @@ namespace Oblevan.Tests
             File.Delete(saved);
             File.Delete(archive);
             Play.Run("click Canvas/Tabs/helpViewTab");
-            InHomeFolder("click Canvas/helpView/saveSegmentedLabelMapPanel/saveSegmentedLabelMapButton");
-            InHomeFolder("click Canvas/helpView/saveWorkFolderPanel/saveWorkFolderButton");
+            ProgramTests.PickHomeFolder("click Canvas/helpView/saveSegmentedLabelMapPanel/saveSegmentedLabelMapButton");
+            ProgramTests.PickHomeFolder("click Canvas/helpView/saveWorkFolderPanel/saveWorkFolderButton");
 
             Assert.Equal(map.DataShort, DMesh.Reader.ReadLabelMap(saved));
             using (var zip = Ionic.Zip.ZipFile.Read(archive))
                 Assert.Contains("labels.dimage", zip.EntryFileNames);
-        }
-
-        static void InHomeFolder(string command)
-        {
-            const string pick = "for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Browse For Folder$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
-                + "xdotool mousemove --window $W 65 106 click 1 sleep 1 mousemove --window $W 175 296 click 1 sleep 3; "
-                + "xdotool search --onlyvisible --name '^Browse For Folder$' >/dev/null && xdotool mousemove --window $W 267 296 click 1; exit 0";
-            string script = Path.Combine(Path.GetTempPath(), "pick-home-folder-" + System.Guid.NewGuid().ToString("N") + ".sh");
-            File.WriteAllText(script, pick);
-            using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
-            {
-                Play.Run(command);
-                driver.WaitForExit();
-            }
         }
     }
 }

@@ -6,6 +6,36 @@ using Xunit;
 
 namespace Oblevan.Tests
 {
+    /// <summary>A Windows Forms dialog (under Xvfb) answered by xdotool.</summary>
+    static class Dialog
+    {
+        /// <summary>Runs the console commands while the dialog with the title is answered.</summary>
+        public static string Answer(string title, string actions, params string[] commands)
+        {
+            string output = null;
+            Answer(title, actions, () => output = Play.Run(commands));
+            return output;
+        }
+
+        /// <summary>
+        /// Once the dialog is up, the actions (xdotool commands on its window $W) are taken, again while open (which
+        /// returns when the dialog has closed) waits, as a first click may come before the dialog's contents; at last
+        /// Escape closes it, so that a missed answer fails the test instead of stalling it.
+        /// </summary>
+        public static void Answer(string title, string actions, Action open)
+        {
+            string script = Path.Combine(Path.GetTempPath(), "answer-dialog-" + Guid.NewGuid().ToString("N") + ".sh");
+            File.WriteAllText(script, "exec 2>/dev/null; for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^" + title + "$' | head -1); "
+                + "[ -n \"$W\" ] && break; sleep 0.2; done; for i in 1 2 3; do sleep 1; " + actions + "; sleep 2; done; xdotool windowfocus $W key Escape");
+            using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
+            {
+                open();
+                if (!driver.HasExited) driver.Kill();
+            }
+            File.Delete(script);
+        }
+    }
+
     /// <summary>The jobs of the program scenes, opened as the start builds them, behind the licence check.</summary>
     [Collection("Player")]
     public class ProgramTests
@@ -61,23 +91,11 @@ namespace Oblevan.Tests
         }
 
         /// <summary>
-        /// Runs the command that opens the folder dialog (Windows Forms under Xvfb) while xdotool drives it with the
-        /// mouse: the third entry of its tree is the home folder, then OK (Cancel if it is still open).
+        /// Runs the command that opens the folder dialog while xdotool drives it with the mouse: the third entry of
+        /// its tree is the home folder, then OK.
         /// </summary>
         internal static string PickHomeFolder(string command)
-        {
-            const string pick = "for i in $(seq 100); do W=$(xdotool search --onlyvisible --name '^Browse For Folder$' | head -1); [ -n \"$W\" ] && break; sleep 0.2; done; "
-                + "xdotool mousemove --window $W 65 106 click 1 sleep 1 mousemove --window $W 175 296 click 1 sleep 3; "
-                + "xdotool search --onlyvisible --name '^Browse For Folder$' >/dev/null && xdotool mousemove --window $W 267 296 click 1; exit 0";
-            string script = Path.Combine(Path.GetTempPath(), "pick-home-folder.sh");
-            File.WriteAllText(script, pick);
-            using (Process driver = Process.Start(new ProcessStartInfo("bash", script) { UseShellExecute = false }))
-            {
-                string output = Play.Run(command);
-                driver.WaitForExit();
-                return output;
-            }
-        }
+            => Dialog.Answer("Browse For Folder", "xdotool mousemove --window $W 65 106 click 1 sleep 1 mousemove --window $W 175 296 click 1", command);
 
         [Fact]
         public void SaveLogsCopiesThePlayerAndAnalyzerLogsToTheChosenFolder()
