@@ -122,7 +122,9 @@ namespace Oblevan.Tests
                 Assert.Equal(DicomUID.EncapsulatedPDFStorage.UID, stored.Get<string>(DicomTag.SOPClassUID));
                 Assert.Equal(new[] { "1.2.3", "N/A", "P1" }, new[] { DicomTag.StudyInstanceUID, DicomTag.StudyID, DicomTag.PatientID }.Select(t => stored.Get<string>(t)));
                 string pdf = Directory.GetFiles(PathUtility.GetLocalWorkingDirectory(), "Report_DoeJane_*.pdf").Single();
-                Assert.Equal(File.ReadAllBytes(pdf), stored.Get<byte[]>(DicomTag.EncapsulatedDocument));
+                // DICOM pads a value of odd length with a zero byte.
+                byte[] document = File.ReadAllBytes(pdf);
+                Assert.Equal(document.Concat(new byte[document.Length % 2]), stored.Get<byte[]>(DicomTag.EncapsulatedDocument));
                 Assert.Matches(@"Tibia length +\d+\.\d\d mm", DicomSeries.Run("pdftotext", $"-layout \"{pdf}\" -").output);
 
                 Play.Run("click Canvas/ExitPanel/saveReportButton", "frames 2", "click Canvas/Popups/ExportPopup/pacsButton");
