@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Oblevan.UI;
-using UnityEngine;
 using Xunit;
 
 namespace Oblevan.Tests
@@ -27,16 +26,6 @@ namespace Oblevan.Tests
                 "type " + LoginTests.login + "passwordInput right", "click " + LoginTests.login + "loginButton");
         }
 
-        /// <summary>The log that the player wrote since the position.</summary>
-        internal static string Log(long from = 0)
-        {
-            using (var log = new FileStream(Path.Combine(Application.persistentDataPath, "Player.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                log.Position = from;
-                return new StreamReader(log).ReadToEnd();
-            }
-        }
-
         /// <summary>The case folder on the server.</summary>
         string CaseFolder => Path.Combine(server.Root, PathUtility.GetCustomerLinuxCaseFolder());
 
@@ -44,7 +33,7 @@ namespace Oblevan.Tests
         static Marking Start(out long logged)
         {
             LogIn();
-            logged = new FileInfo(Path.Combine(Application.persistentDataPath, "Player.log")).Length;
+            logged = new FileInfo(Play.LogFile).Length;
             var marking = new Marking();
             Play.Run(marking.Click(1), marking.Click(-1), "click Canvas/mainView/doSegmentButton");
             for (int i = 0; i < 100 && !marking.Region(1).IsSegmented; i++) Play.Run();
@@ -86,7 +75,7 @@ namespace Oblevan.Tests
             Assert.EndsWith("DONE\n", Finish());
 
             // The status line showed the upload's and the analyzer's progress.
-            string log = Log(logged);
+            string log = Play.Log(logged);
             Assert.Matches(new Regex(@"Upload progress \d+%"), log);
             Assert.Matches(new Regex(@"Running analyzer \d+%\n(.*\n)*Downloading results"), log);
             // The server ran the analyzer that the job file names (else FAILED) on the uploaded image and its seeds.

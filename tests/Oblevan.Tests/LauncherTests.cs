@@ -27,6 +27,18 @@ namespace Oblevan.Tests
             output.Split('\n').Select(l => l.TrimEnd()).FirstOrDefault(l => l.StartsWith(path + "  ")) ?? string.Empty;
 
         public static string Button(string product) => window + product + "Button";
+
+        public static string LogFile => Path.Combine(Application.persistentDataPath, "Player.log");
+
+        /// <summary>What the player has logged since the position (it keeps the file open).</summary>
+        public static string Log(long from = 0)
+        {
+            using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                stream.Position = from;
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
     }
 
     [Collection("Player")]
@@ -41,9 +53,7 @@ namespace Oblevan.Tests
 
             Assert.Equal("Canvas/LoginWindow  [LoginController]", Play.Line(listed, "Canvas/LoginWindow"));
             Assert.Equal("Canvas/LoginWindow/loginButton  button", Play.Line(listed, "Canvas/LoginWindow/loginButton"));
-            string log;
-            using (var reader = new StreamReader(new FileStream(Path.Combine(Application.persistentDataPath, "Player.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                log = reader.ReadToEnd();
+            string log = Play.Log();
             Assert.Contains("Product: Bonelogic", log);
             Assert.Contains("Version: 2.1.0", log);
             Assert.Matches("Customer ID: [0-9a-f]{32}", log);

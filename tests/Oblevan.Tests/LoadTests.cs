@@ -42,17 +42,6 @@ namespace Oblevan.Tests
             return folder;
         }
 
-        static string Log => Path.Combine(Application.persistentDataPath, "Player.log");
-
-        static string ReadLog(long from)
-        {
-            using (var stream = new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                stream.Position = from;
-                return new StreamReader(stream).ReadToEnd();
-            }
-        }
-
         static FlowController Flow => UnityEngine.Object.FindObjectOfType<FlowController>();
 
         static Mesh PatientMesh => ((MeshManager)typeof(FlowController).GetField("meshManager", BindingFlags.Instance | BindingFlags.NonPublic)
@@ -107,7 +96,7 @@ namespace Oblevan.Tests
         static long Open()
         {
             Try.Try.Open(ProgramScene.Ankle, Launcher.CustomerProduct(), new[] { ProductName.OrthoAnkle });
-            return new FileInfo(Log).Length;
+            return new FileInfo(Play.LogFile).Length;
         }
 
         [Fact]
@@ -117,7 +106,7 @@ namespace Oblevan.Tests
             Mesh mesh = Load(WriteSeries(8));
 
             AssertEncloses(mesh, 6);
-            string log = ReadLog(start);
+            string log = Play.Log(start);
             Assert.Contains("Loading DICOM images\n", log);
             Assert.Contains("Generating 3D model\n", log);
             Assert.DoesNotContain("Exception", log);
@@ -134,7 +123,7 @@ namespace Oblevan.Tests
 
             long start = Open();
             Mesh mesh = Load(compressed);
-            string log = ReadLog(start);
+            string log = Play.Log(start);
             Assert.Contains("Decompressing DICOM images\n", log);
             Assert.Contains("Decoding and loading DICOM images took", log);
             Assert.Equal(uncompressed, mesh.vertices);
@@ -154,7 +143,7 @@ namespace Oblevan.Tests
             Assert.Contains("displayText  text \"THE DICOM IMAGES ARE NOT SUITABLE FOR ANALYSIS\"", listed);
             Assert.Contains("displayText  text \"THE SERIES HOLDS A SINGLE SLICE AND CANNOT BE ANALYSED\"", listed);
             Assert.Contains(browser + "loadButton  button", listed);
-            Assert.DoesNotContain("Exception", ReadLog(start));
+            Assert.DoesNotContain("Exception", Play.Log(start));
         }
 
         [Fact]

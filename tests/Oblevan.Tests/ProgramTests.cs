@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using UnityEngine;
 using Xunit;
 
 namespace Oblevan.Tests
@@ -41,17 +40,7 @@ namespace Oblevan.Tests
     public class ProgramTests
     {
         static string SettingsFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "OblevanAnalytics", "Bonelogic", "settings.ini");
-        static string Log => Path.Combine(Application.persistentDataPath, "Player.log");
         static string Home => Environment.GetEnvironmentVariable("HOME");
-
-        static string ReadLog(long from)
-        {
-            using (var stream = new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                stream.Position = from;
-                return new StreamReader(stream).ReadToEnd();
-            }
-        }
 
         /// <summary>The ankle program with the default settings (no DICOM server at start).</summary>
         static void OpenAnkle()
@@ -66,7 +55,7 @@ namespace Oblevan.Tests
         {
             if (File.Exists(SettingsFile)) File.Delete(SettingsFile);
             Try.Try.Open(Launcher.SceneName, Launcher.CustomerProduct(), new[] { ProductName.OrthoAnkle });
-            long start = new FileInfo(Log).Length;
+            long start = new FileInfo(Play.LogFile).Length;
 
             string listed = Play.Run("click " + Play.Button("footAndAnkle"), "frames 3", "list Canvas/Tabs");
             Assert.Equal("Canvas/Tabs/mainViewTab  button", Play.Line(listed, "Canvas/Tabs/mainViewTab"));
@@ -74,7 +63,7 @@ namespace Oblevan.Tests
             Assert.Equal("Canvas/Tabs/settingsViewTab  button", Play.Line(listed, "Canvas/Tabs/settingsViewTab"));
             Assert.DoesNotContain("resultsViewTab", listed);
             Assert.Equal(ProductName.OrthoAnkle, ProductManager.productName);
-            Assert.DoesNotContain("Exception", ReadLog(start));
+            Assert.DoesNotContain("Exception", Play.Log(start));
         }
 
         [Fact]
