@@ -369,11 +369,18 @@ namespace Dicom.Network
         }
     }
 
-    public interface IDicomServer : IDisposable { }
+    public interface IDicomServer : IDisposable
+    {
+        /// <summary>Why the server failed to listen, or null.</summary>
+        Exception Exception { get; }
+    }
 
     public static class DicomServer
     {
-        /// <summary>Listens on the port (all interfaces); each connection is served by a new T on its own thread.</summary>
+        /// <summary>
+        /// Listens on the port (all interfaces); each connection is served by a new T on its own thread. A port that
+        /// can't be listened on throws nothing: the server records why and does not listen.
+        /// </summary>
         public static IDicomServer Create<T>(int port) where T : DicomService, IDicomServiceProvider => new Listener(port, typeof(T));
 
         class NetworkStream : INetworkStream
@@ -387,10 +394,20 @@ namespace Dicom.Network
         {
             readonly TcpListener listener;
 
+            public Exception Exception { get; }
+
             internal Listener(int port, Type serviceType)
             {
-                listener = new TcpListener(IPAddress.Any, port);
-                listener.Start();
+                try
+                {
+                    listener = new TcpListener(IPAddress.Any, port);
+                    listener.Start();
+                }
+                catch (Exception e) when (e is ArgumentOutOfRangeException || e is SocketException)
+                {
+                    Exception = e;
+                    return;
+                }
                 new Thread(() => Accept(serviceType)) { IsBackground = true }.Start();
             }
 
@@ -410,7 +427,7 @@ namespace Dicom.Network
                 catch (InvalidOperationException) { } // stopped before the first accept
             }
 
-            public void Dispose() => listener.Stop();
+            public void Dispose() => listener?.Stop();
         }
     }
 

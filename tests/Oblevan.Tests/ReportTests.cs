@@ -169,6 +169,29 @@ namespace Oblevan.Tests
             }
         }
 
+        /// <summary>The program, in its own process as a user starts it, runs on when its receiver's port is taken.</summary>
+        [Fact]
+        public void ReceiverThatCannotListenLeavesTheProgramRunning()
+        {
+            int port = FreePort();
+            Configure("inPortInputField " + port);
+            Play.Run("click Canvas/settingsView/runDicomServerOnStartup");
+            // Another program listens on the receiver's port.
+            var holder = Process.Start(new ProcessStartInfo("storescp", $"-od {DicomSeries.NewFolder()} {port}") { UseShellExecute = false });
+            try
+            {
+                WaitForListener(port);
+                string output = Case.Program("AnkleProgram OrthoAnkle", "Started DICOM Server on port: " + port, "frames 30", "click Canvas/Tabs/helpViewTab", "list Canvas/helpView", "quit");
+                Assert.Contains("helpView/saveLogsButton", output);
+            }
+            finally
+            {
+                holder.Kill();
+                holder.WaitForExit();
+                File.Delete(SettingsFile);
+            }
+        }
+
         /// <summary>
         /// The STL button waits for the corrected models: the correction tab's update builds them (none edited here).
         /// The notification's "open folder" runs explorer.exe, which Mono does not find here (logged).
