@@ -130,6 +130,29 @@ namespace Oblevan.Tests
             Assert.Equal(new short[,] { { 0, 3, 3, 3, 0 }, { 3, 3, 3, 3, 3 }, { 3, 3, 3, 3, 3 }, { 3, 3, 3, 3, 3 }, { 0, 3, 3, 3, 0 } }, square);
         }
 
+        /// <summary>A brush of 9 (voxels x 3..11, y 20 down to 12) paints its 81 voxels less the 12 of its rounded corners, and not the image's corner voxel.</summary>
+        [Fact]
+        public void RoundedBrushPaintsOnlyTheVoxelsItCovers()
+        {
+            AnnotationLabelMap map = Open("talus", "brush");
+            short corner = map.data3D[0, 0, 0];
+            int painted = map.data3D.Cast<short>().Count(label => label == 3);
+            Play.Run("move " + At(20, 20), "key Alpha9", "mouse left " + At(20, 20));
+
+            Assert.Equal(painted + 69, map.data3D.Cast<short>().Count(label => label == 3));
+            Assert.Equal(corner, map.data3D[0, 0, 0]);
+        }
+
+        /// <summary>The axial viewer opens on slice 19 of 40: its slider shows that slice, and a wheel notch pages one slice.</summary>
+        [Fact]
+        public void SliceSliderShowsTheOpenedSliceAndAWheelNotchPagesOne()
+        {
+            Open("tibia", "brush");
+            Assert.EndsWith("slider 19 [0..39]", Play.Line(Play.Run("list " + View + "axialView/sliceSlider"), View + "axialView/sliceSlider"));
+            Play.Run("move " + At(4, 10), "wheel 1 " + At(4, 10));
+            Assert.Contains("ax = 20)", Hover());
+        }
+
         /// <summary>Painting marks the old and the new label for the rebuild (sorted, once each, never label 0); clearing marks its label.</summary>
         [Fact]
         public void EditsMarkTheLabelsWhoseMeshesAreRebuilt()

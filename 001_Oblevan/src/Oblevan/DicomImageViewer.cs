@@ -165,8 +165,8 @@ namespace Oblevan
             DestroyTexture();
             UpdateCurrentData(true);
             DrawAllSelectedPoints();
-            sliceSlider.value = currentSliceIndex;
-            initialSliceSliderValue = currentSliceIndex;
+            sliceSlider.value = sliceCount - 1 - currentSliceIndex;
+            initialSliceSliderValue = (int)sliceSlider.value;
 
             InitializeMouseHoverText();
             dicomCamera.transform.position = cameraInitialPosition;
@@ -636,8 +636,8 @@ namespace Oblevan
         /// </summary>
         private IntVector3[] GetBrushArea(IntVector3 sp, int brushSize)
         {
-            // The array is sized for a full square. The rounded shapes fill fewer entries, and the
-            // rest keep their default value.
+            // The array is sized for a full square. The rounded shapes fill fewer entries, so it is
+            // cut to the filled ones before it is returned.
             IntVector3[] ret = new IntVector3[brushSize * brushSize];
             int count = 0;
             int round = 0;
@@ -718,6 +718,7 @@ namespace Oblevan
                     }
                 }
             }
+            Array.Resize(ref ret, count);
             return ret;
         }
 
