@@ -83,6 +83,13 @@ namespace Oblevan.Tests
             Assert.Matches(@"Tibia length +21\.70 mm", text);
             Assert.Matches(@"Tibia length 21\.70 mm", text);
             Assert.Equal(4, Regex.Matches(DicomSeries.Run("pdfimages", $"-list \"{report}/Report_DoeJane_A1.pdf\"").output, @" image +1032 ").Count);
+            // The cover's title is white on the navy bar: its row, 3.4cm to 5.1cm from the top (67 to 100 pixels at 50 dpi),
+            // holds light pixels in its middle half (a gray map: "P5\n<width> <height>\n255\n", then a byte a pixel).
+            DicomSeries.Run("pdftoppm", $"-gray -r 50 -f 1 -l 1 -singlefile \"{report}/Report_DoeJane_A1.pdf\" \"{report}/cover\"");
+            byte[] cover = File.ReadAllBytes(Path.Combine(report, "cover.pgm"));
+            string[] head = System.Text.Encoding.ASCII.GetString(cover, 0, 20).Split('\n');
+            int width = int.Parse(head[1].Split(' ')[0]), start = head[0].Length + head[1].Length + head[2].Length + 3;
+            Assert.True(Enumerable.Range(67, 33).Sum(y => Enumerable.Range(width / 4, width / 2).Count(x => cover[start + y * width + x] > 200)) > 100);
 
             JObject manifest = JObject.Parse(File.ReadAllText(Path.Combine(report, "manifest.json")));
             Assert.Equal("Report_DoeJane_A1.pdf", (string)manifest["reportFilePath"]);

@@ -76,12 +76,15 @@ namespace Oblevan {
             h1.ParagraphFormat.SpaceBefore = wideMargin;
             h1.ParagraphFormat.SpaceAfter = normalMargin;
 
-            Style header = document.Styles.AddStyle("Header", "Heading1");
+            // Header and Footer are built in: AddStyle stores a copy in their place and returns the detached original.
+            document.Styles.AddStyle("Header", "Heading1");
+            Style header = document.Styles["Header"];
             header.Font.Color = MigraDocCore.DocumentObjectModel.Colors.White;            
             header.ParagraphFormat.SpaceBefore = thinMargin;
             header.ParagraphFormat.SpaceAfter = thinMargin;
 
-            Style footer = document.Styles.AddStyle("Footer", "Normal");
+            document.Styles.AddStyle("Footer", "Normal");
+            Style footer = document.Styles["Footer"];
             footer.Font.Size = 9;
             footer.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
