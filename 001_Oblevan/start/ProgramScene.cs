@@ -249,6 +249,28 @@ namespace Oblevan
                 slider.maxValue = max;
                 Player.Set(osteotomy, field, slider);
             }
+            // The osteotomy tab's mode buttons lie in its controls panel; those that need a selected bone lie in groups: the
+            // bone's, the saw's (with the placed saw's controls in it) and the excision's.
+            PanelBox controls = Object.Instantiate(PanelBox(), osteotomy.transform);
+            controls.name = "osteotomyControlsPanel";
+            Player.Set(osteotomy, "osteotomyControlsPanel", controls);
+            Transform content = controls.transform.Find("content");
+            foreach (var (group, fields) in new[] {
+                (content, new[] { "freeLookButton", "selectBoneButton", "resetOsteotomyStateButton" }),
+                (Player.Child<RectTransform>(content, "boneGroup"), new[] { "positionBoneButton", "rotateBoneButton", "attachBonesButton", "resetBoneButton" }),
+                (Player.Child<RectTransform>(content, "sawGroup"), new[] { "sawPlacementButton", "changeAxisButton" }),
+                (Player.Child<RectTransform>(content.Find("sawGroup"), "sawControlsGroup"), new[] { "moveSawButton", "rotateSawButton", "changeSideButton" }),
+                (Player.Child<RectTransform>(content, "excisionGroup"), new[] { "editOpeningButton", "moveSplitMeshButton" }) })
+                foreach (string field in fields)
+                    Player.Set(osteotomy, field, Player.Child<Button>(group, field));
+            // Each disabler covers its group (or button), drawn above all in it, and shows as the view's start leaves it (no
+            // bone selected: all but the saw controls' cover); the panel's cover shows while models are volume meshed.
+            foreach (string covered in new[] { "resetOsteotomyStateButton", "boneGroup", "sawGroup/sawControlsGroup", "sawGroup", "excisionGroup" })
+            {
+                GameObject cover = Launcher.Cover(content.Find(covered));
+                Player.Set(osteotomy, cover.transform.parent.name + "Disabler", covered.EndsWith("sawControlsGroup") ? Hidden(cover) : cover);
+            }
+            Player.Set(osteotomy, "osteotomyPanelDisabler", Hidden(Launcher.Cover(controls)));
             ManualMeasurements(main.GetComponent<Main3DView>());
             foreach (CameraController cameraController in canvas.GetComponentsInChildren<CameraController>())
                 cameraController.maxZoom = 90;

@@ -87,7 +87,10 @@ namespace UnityEngine
         public Mesh sharedMesh { get => m_SharedMesh; set => m_SharedMesh = value; }
         public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices;
 
-        /// <summary>Möller–Trumbore against every triangle; both faces count.</summary>
+        /// <summary>
+        /// Möller–Trumbore against every triangle, hit from its front only, as Unity's mesh colliders are
+        /// (Physics.queriesHitBackfaces is false): a front face winds clockwise seen from the front.
+        /// </summary>
         internal override bool LocalRaycast(Vector3 origin, Vector3 direction, out float t, out int triangle, out Vector3 normal)
         {
             t = float.MaxValue;
@@ -101,7 +104,7 @@ namespace UnityEngine
                 Vector3 a = v[tris[i]], e1 = v[tris[i + 1]] - a, e2 = v[tris[i + 2]] - a;
                 Vector3 p = Vector3.Cross(direction, e2);
                 float det = Vector3.Dot(e1, p);
-                if (Math.Abs(det) < 1e-12f) continue;
+                if (det < 1e-12f) continue;
                 Vector3 s = origin - a;
                 float u = Vector3.Dot(s, p) / det;
                 if (u < 0 || u > 1) continue;

@@ -318,14 +318,17 @@ namespace UnityEngine.UI
 
         /// <summary>
         /// Why a click does not reach this widget, or null: inactive, not interactable, or covered by an
-        /// overlay (an active, stretched child image that catches the ray, as a disabling cover does).
+        /// overlay (an active, stretched image that catches the ray, as a disabling cover does) drawn above it:
+        /// a child of the widget, or a later sibling of the widget or of one of its parents (a cover over a group).
         /// </summary>
         internal string Blocked()
         {
             if (!IsActive()) return "is not active";
             if (!IsInteractable()) return "is not interactable";
-            Transform cover = transform.children.FirstOrDefault(c => c.gameObject.activeSelf && ((RectTransform)c).stretched
-                && c.GetComponent<Image>() is Image i && i.enabled && i.raycastTarget);
+            Transform cover = null;
+            for (Transform t = transform, below = null; cover == null && t != null; below = t, t = t.parent)
+                cover = t.children.Skip(below == null ? 0 : below.GetSiblingIndex() + 1).FirstOrDefault(c => c.gameObject.activeSelf
+                    && ((RectTransform)c).stretched && c.GetComponent<Image>() is Image i && i.enabled && i.raycastTarget);
             return cover != null ? "is covered by " + cover.name : null;
         }
 

@@ -27,7 +27,13 @@ namespace Oblevan.Tests
         /// The same in the internal build, or (fromDicom) with the image written as a CT series and read back by
         /// MedicalDataReader as AutomaticPatientLoader reads it: the image carries its DICOM dataset.
         /// </summary>
-        public static Marking Marked(bool internalBuild, bool fromDicom, params ProductName[] licences)
+        public static Marking Marked(bool internalBuild, bool fromDicom, params ProductName[] licences) => Marked(internalBuild, fromDicom, 14, licences);
+
+        /// <summary>
+        /// The same with the tibia from the slice tibiaFrom up (from 10 it stands right on the talus: one surface, whose
+        /// tibia is open where it meets the talus).
+        /// </summary>
+        public static Marking Marked(bool internalBuild, bool fromDicom, int tibiaFrom, params ProductName[] licences)
         {
             ProductInformation product = Launcher.CustomerProduct();
             product.cloudBuild = false;
@@ -38,7 +44,7 @@ namespace Oblevan.Tests
             for (int i = 0; i < data.Length; i++)
             {
                 int y = i % 24, x = i / 24 % 24, z = i / 576;
-                bool tibia = x >= 8 && x <= 13 && y >= 7 && y <= 16 && z >= 14 && z <= 35;
+                bool tibia = x >= 8 && x <= 13 && y >= 7 && y <= 16 && z >= tibiaFrom && z <= 35;
                 bool talus = x >= 6 && x <= 15 && y >= 2 && y <= 21 && z >= 4 && z <= 9;
                 data[i] = (short)(tibia || talus ? 1000 : -1000);
             }

@@ -15,11 +15,15 @@ namespace Oblevan.Tests
     static class Osteotomy
     {
         public const string View = "Canvas/osteotomyView/";
+        /// <summary>The mode buttons' panel and its groups: the bone's, the saw's (with the placed saw's controls) and the excision's.</summary>
+        public const string Controls = View + "osteotomyControlsPanel/content/", BoneGroup = Controls + "boneGroup/", SawGroup = Controls + "sawGroup/",
+            SawControls = SawGroup + "sawControlsGroup/", ExcisionGroup = Controls + "excisionGroup/";
 
-        public static OsteotomyView Open()
+        /// <summary>The tab of the case (its tibia from the slice tibiaFrom up: see AnalysedCase).</summary>
+        public static OsteotomyView Open(int tibiaFrom = 14)
         {
             Screen.SetResolution(700, 500, false);
-            AnalysedCase.Marked(ProductName.Osteotomy);
+            AnalysedCase.Marked(false, false, tibiaFrom, ProductName.Osteotomy);
             AnalysedCase.Run();
             Play.Run("click Canvas/Tabs/osteotomyViewTab", "frames 3");
             return Object.FindObjectOfType<OsteotomyView>();
@@ -38,10 +42,10 @@ namespace Oblevan.Tests
         }
 
         /// <summary>Selects the bone by a click and zooms the view out so that the handles around it are on the screen.</summary>
-        public static void Select(string bone) => Play.Run("click " + View + "selectBoneButton", "mouse left " + At(bone), "frames 2", "wheel -3 350 250", "frames 3");
+        public static void Select(string bone) => Play.Run("click " + Controls + "selectBoneButton", "mouse left " + At(bone), "frames 2", "wheel -3 350 250", "frames 3");
 
         /// <summary>In saw placement, a drag on the middle of the selected bone places the saw there; the release cuts.</summary>
-        public static void Cut(string bone) => Play.Run("click " + View + "sawPlacementButton", "drag left " + At(bone) + " " + At(bone), "frames 3");
+        public static void Cut(string bone) => Play.Run("click " + SawGroup + "sawPlacementButton", "drag left " + At(bone) + " " + At(bone), "frames 3");
 
         /// <summary>A drag (20 frames) from the screen point nearest the middle of the handle where the mouse meets it first.</summary>
         public static string Drag(string handle, int dx, int dy)
@@ -79,7 +83,7 @@ namespace Oblevan.Tests
             Assert.True(Osteotomy.Piece("tibia", 0).triangles.Length > 0 && Osteotomy.Piece("tibia", 1).triangles.Length > 0);
             Assert.True(Side(0, d => d.Max()) < 0.001f && Side(1, d => d.Min()) > -0.001f);
 
-            Play.Run("click " + Osteotomy.View + "editOpeningButton", "frames 2");
+            Play.Run("click " + Osteotomy.ExcisionGroup + "editOpeningButton", "frames 2");
             Play.Run(Osteotomy.Drag("cutOpeningHandle", 40, 40), "frames 10");
             Match shown = Regex.Match(Osteotomy.Text("measurementsOverlay"), "Tibia length    21.70 mm<.*?</font><#00ffff> ([0-9.]+) mm");
             Assert.True(shown.Success);
@@ -95,24 +99,24 @@ namespace Oblevan.Tests
             Osteotomy.Cut("tibia");
             string View = Osteotomy.View;
 
-            Play.Run("click " + View + "positionBoneButton", "frames 2");
+            Play.Run("click " + Osteotomy.BoneGroup + "positionBoneButton", "frames 2");
             Play.Run(Osteotomy.Drag("boneParentVerticalHandle", 40, 30), "frames 2");
             Assert.NotEqual("0.0 MM", Osteotomy.Text("boneXText"));
-            Play.Run("click " + View + "rotateBoneButton", "frames 2");
+            Play.Run("click " + Osteotomy.BoneGroup + "rotateBoneButton", "frames 2");
             Play.Run(Osteotomy.Drag("boneRotationDepthHandle", 40, 30), "frames 2");
             Assert.NotEqual("0.0°", Osteotomy.Text("boneRollText"));
             Vector3 piece = Osteotomy.Bone("tibia").Find("Split Mesh 1").localPosition;
-            Play.Run("click " + View + "moveSplitMeshButton", "frames 2");
+            Play.Run("click " + Osteotomy.ExcisionGroup + "moveSplitMeshButton", "frames 2");
             Play.Run(Osteotomy.Drag("splitMeshVerticalHandle", 40, 30), "frames 2");
             Assert.NotEqual(piece, Osteotomy.Bone("tibia").Find("Split Mesh 1").localPosition);
             Play.Run("click " + View + "boneObjectsTreeView/tibia/childContainer/Cut Bone 2/visibilityToggle");
             Assert.False(Osteotomy.Bone("tibia").Find("Split Mesh 1").GetComponent<MeshRenderer>().enabled);
 
-            Play.Run("click " + View + "resetBoneButton", "frames 2");
+            Play.Run("click " + Osteotomy.BoneGroup + "resetBoneButton", "frames 2");
             Assert.Equal(("0.0 MM", "0.0°"), (Osteotomy.Text("boneXText"), Osteotomy.Text("boneRollText")));
             Assert.Equal((Vector3.zero, Quaternion.identity), (Osteotomy.Bone("tibia").localPosition, Osteotomy.Bone("tibia").localRotation));
 
-            string listed = Play.Run("click " + View + "resetOsteotomyStateButton", "frames 2", "list " + View + "boneObjectsTreeView/tibia");
+            string listed = Play.Run("click " + Osteotomy.Controls + "resetOsteotomyStateButton", "frames 2", "list " + View + "boneObjectsTreeView/tibia");
             Assert.Empty(Osteotomy.Piece("tibia", 1).vertices);
             Assert.Equal(Osteotomy.Bone("tibia").Find("Bone Click Emitter").GetComponent<MeshCollider>().sharedMesh.vertexCount, Osteotomy.Piece("tibia", 0).vertexCount);
             Assert.DoesNotContain("Cut Bone", listed);
@@ -128,7 +132,7 @@ namespace Oblevan.Tests
             OsteotomyView view = Osteotomy.Open();
             string View = Osteotomy.View;
             Osteotomy.Select("tibia");
-            Play.Run("click " + View + "attachBonesButton", "frames 2", "mouse left " + Osteotomy.At("talus"), "frames 2", "click " + View + "positionBoneButton", "frames 2");
+            Play.Run("click " + Osteotomy.BoneGroup + "attachBonesButton", "frames 2", "mouse left " + Osteotomy.At("talus"), "frames 2", "click " + Osteotomy.BoneGroup + "positionBoneButton", "frames 2");
             Vector3 talus = Osteotomy.Bone("talus").position;
             Play.Run(Osteotomy.Drag("boneParentVerticalHandle", 40, 30), "frames 2");
             Assert.NotEqual(Vector3.zero, Osteotomy.Bone("tibia").localPosition);
@@ -162,7 +166,7 @@ namespace Oblevan.Tests
             string View = Osteotomy.View, home = System.Environment.GetEnvironmentVariable("HOME");
             Osteotomy.Select("tibia");
             Osteotomy.Cut("tibia");
-            Play.Run("click " + View + "editOpeningButton", "frames 2");
+            Play.Run("click " + Osteotomy.ExcisionGroup + "editOpeningButton", "frames 2");
             Play.Run(Osteotomy.Drag("cutOpeningHandle", 40, 40), "frames 10");
             foreach (string file in new[] { "tibia_1.stl", "tibia_2.stl", "talus.stl" })
                 File.Delete(Path.Combine(home, file));
@@ -192,7 +196,7 @@ namespace Oblevan.Tests
             OsteotomyView view = Osteotomy.Open();
             Osteotomy.Select("tibia");
             Osteotomy.Cut("tibia");
-            Play.Run("click " + Osteotomy.View + "editOpeningButton", "frames 2");
+            Play.Run("click " + Osteotomy.ExcisionGroup + "editOpeningButton", "frames 2");
             Play.Run(Osteotomy.Drag("cutOpeningHandle", 40, 40), "frames 10");
             string states = Newtonsoft.Json.JsonConvert.SerializeObject(view.GetOsteotomyData());
             Vector3[] piece0 = Osteotomy.Piece("tibia", 0).vertices, piece1 = Osteotomy.Piece("tibia", 1).vertices;
@@ -201,6 +205,50 @@ namespace Oblevan.Tests
             Assert.Equal(states, Newtonsoft.Json.JsonConvert.SerializeObject(view.GetOsteotomyData()));
             Assert.Equal(piece0, Osteotomy.Piece("tibia", 0).vertices);
             Assert.Equal(piece1, Osteotomy.Piece("tibia", 1).vertices);
+        }
+
+        /// <summary>
+        /// Before a bone is selected the saw's group lies under its cover, as the bone's and the excision's do: the click
+        /// is refused, nothing is thrown and the guide text stays. A selected bone uncovers the saw's placement, not yet
+        /// the placed saw's controls.
+        /// </summary>
+        [Fact]
+        public void SawButtonBeforeABoneIsSelectedIsCoveredAndThrowsNothing()
+        {
+            Osteotomy.Open();
+            long logged = new FileInfo(Play.LogFile).Length;
+            string clicked = Play.Run("click " + Osteotomy.SawGroup + "sawPlacementButton", "frames 2");
+            Assert.Contains(Osteotomy.SawGroup + "sawPlacementButton is covered by Disabler", clicked);
+            Assert.DoesNotContain("Exception", Play.Log(logged));
+            Assert.Equal("SELECT MODE TO BEGIN", Osteotomy.Text("typeOfValueTmPro"));
+            string listed = Play.Run("list " + Osteotomy.Controls);
+            foreach (string button in new[] { Osteotomy.BoneGroup + "positionBoneButton", Osteotomy.SawControls + "rotateSawButton", Osteotomy.ExcisionGroup + "editOpeningButton", Osteotomy.Controls + "resetOsteotomyStateButton" })
+                Assert.Equal(button + "  button (covered by Disabler)", Play.Line(listed, button));
+            Assert.Equal(Osteotomy.Controls + "selectBoneButton  button", Play.Line(listed, Osteotomy.Controls + "selectBoneButton"));
+
+            Osteotomy.Select("tibia");
+            listed = Play.Run("list " + Osteotomy.Controls);
+            Assert.Equal(Osteotomy.SawGroup + "sawPlacementButton  button", Play.Line(listed, Osteotomy.SawGroup + "sawPlacementButton"));
+            Assert.Equal(Osteotomy.SawControls + "rotateSawButton  button (covered by Disabler)", Play.Line(listed, Osteotomy.SawControls + "rotateSawButton"));
+        }
+
+        /// <summary>
+        /// The tibia standing right on the talus is open where it meets it: the casts from the ends of its axis along the
+        /// axis meet no face of it from the front (as Unity's mesh colliders are hit), so the ends stay on the axis. After a
+        /// cut off its middle the distances from the axis's start and end differ and add up to the bone's length along its axis.
+        /// </summary>
+        [Fact]
+        public void DistancesFromTheAxisEndsOfACutOffTheMiddleDifferAndAddUpToTheBoneLength()
+        {
+            Osteotomy.Open(tibiaFrom: 10);
+            Osteotomy.Select("tibia");
+            Osteotomy.Cut("tibia");
+
+            float Shown(string text) => float.Parse(Osteotomy.Text(text).Replace(" MM", ""), System.Globalization.CultureInfo.InvariantCulture);
+            float start = Shown("distanceFromAxisStartValueText"), end = Shown("distanceFromAxisEndValueText");
+            float length = Osteotomy.Bone("tibia").Find("Bone Click Emitter").GetComponent<MeshCollider>().sharedMesh.bounds.size.z;
+            Assert.True(Mathf.Abs(start - end) > 1, $"{start} / {end}");
+            Assert.Equal(length, start + end, 0.15);
         }
 
         /// <summary>
@@ -215,7 +263,7 @@ namespace Oblevan.Tests
             Osteotomy.Cut("tibia");
             Assert.Equal(("90.0°", "0.0°"), (Osteotomy.Text("sawTiltText"), Osteotomy.Text("sawPanText")));
 
-            Play.Run("click " + Osteotomy.View + "rotateSawButton", "frames 2");
+            Play.Run("click " + Osteotomy.SawControls + "rotateSawButton", "frames 2");
             Play.Run(Osteotomy.Drag("sawRotationHorizontalHandle", 30, 30), "frames 3");
             Transform saw = Osteotomy.Bone("tibia").Find("Virtual Saw");
             float angle = Vector3.Angle(saw.up, Osteotomy.Bone("tibia").forward);
