@@ -292,7 +292,7 @@ public class AngleMeasurementTool : MonoBehaviour
             if (Vector3.Dot(radiusReferenceAxis, axis2.direction) < 0) // not the same, change axis, reverse it
             {
                 //Inverser les points de départs et d'arrivées 
-                var tempPoint = radiusStartPoint;
+                var tempPoint = radiusAnglePoint;
                 radiusAnglePoint = radiusLastPoint;
                 radiusLastPoint = tempPoint;
                 //Modifier l'axe
