@@ -321,6 +321,9 @@ public static class CommonAlgorithms
         matrix.m23 = dicomToPatientArrayPtr[14];
         matrix.m33 = dicomToPatientArrayPtr[15];
 
+        freeArrayMemory(huDataPtr);
+        freeArrayMemory(dicomToPatientArrayPtr);
+
         // Multiplying by identity leaves the matrix unchanged.
         Matrix4x4 dicomToTatient = matrix * Matrix4x4.identity;
 
