@@ -63,16 +63,17 @@ namespace Oblevan
             SetVisible(true);
             if(errorCount > 0)
             {
+                errorCountGroup.SetActive(true);
                 errorCountText.text = errorCount.ToString();
             }
             else
             {
-                // Groups switched off here are never switched back on, so they stay hidden after
-                // later calls where the count is above zero.
+                // Groups switched off here are switched back on by later calls where the count is above zero.
                 errorCountGroup.SetActive(false);
             }
             if(warningCount > 0)
             {
+                warningCountGroup.SetActive(true);
                 warningCountText.text = warningCount.ToString();
             }
             else
