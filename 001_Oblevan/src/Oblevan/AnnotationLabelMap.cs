@@ -58,7 +58,7 @@ namespace Oblevan
 
 
         /// <summary>
-        /// Builds all-zero arrays but no native image, so labelMapPointer stays zero here.
+        /// Builds all-zero arrays and a native image over the flat one.
         /// </summary>
         public AnnotationLabelMap(MedicalImage<short> image, string annotationName)
         {
@@ -69,6 +69,7 @@ namespace Oblevan
             this.hasChanged = false;
             this.voxelSize = image.voxelSize;
             this.editedIndexes = new List<int>();
+            this.labelMapPointer = DImageLibrary.NewImage(dataShort, new Vector3Int(image.voxelDimensions.x, image.voxelDimensions.y, image.voxelDimensions.z));
         }
 
         /// <summary>
@@ -109,13 +110,13 @@ namespace Oblevan
                 for (int i = 0; i < meshDatas.Length; i++)
                 {
 
-                    MeshData meshData = DImageLibrary.TriangulateLabelImage(this.labelMapPointer, image, editedIndexes[i]);
+                    MeshData meshData = DImageLibrary.TriangulateLabelImage(this.labelMapPointer, image, editedIndicesArr[i]);
                     // A label no longer in the image (cleared or erased) has no surface, so no mesh.
                     if (meshData == null)
                         continue;
 
                     // TryGetValue writes null into the name when the label has no entry.
-                    labelDictionary.TryGetValue(editedIndexes[i], out meshData.name);
+                    labelDictionary.TryGetValue(editedIndicesArr[i], out meshData.name);
                     meshDatas[i] = meshData;
                 }
 
