@@ -120,7 +120,7 @@ namespace Oblevan
             // checking for input touchCount first so pinch gestures don't mess with mouse-based zooming
             bool pinchGestureZoom = Input.touchCount == 2;
             // A two-finger pinch bypasses the orbit, pan and zoom actions for this frame, and it
-            // always writes fieldOfView even on an orthographic camera.
+            // writes the zoom through ApplyZoom for either camera type.
             if (pinchGestureZoom)
             {
                 // smart zoom for distance between two fingers
@@ -134,13 +134,13 @@ namespace Oblevan
 
                 float differenceInDistance = previousDistance - currentDistance;
 
-                // Fingers moving apart make differenceInDistance negative, so the field of view
+                // Fingers moving apart make differenceInDistance negative, so the zoom value
                 // shrinks and the view zooms in; with pinchZoomSpeed 10 a 20 pixel spread changes
                 // zoom by -2.
                 zoom.unApplied += differenceInDistance * pinchZoomSpeed *.01f;
                 zoom.Apply();
                 zoom.ClampApplied(1f, maxZoom);
-                camera.fieldOfView = zoom.GetClampedTotal(1f, maxZoom);
+                ApplyZoom();
             }
             else // normal camera touch controls
             {
