@@ -36,8 +36,7 @@ namespace Oblevan
             // before CreateCaseData writes the case data.
             image.uncompressedImageSize = imageBytes.Length;
             image.CreateCaseData(analysisMessages, analyzedLaterality, osteotomyData, editedIndexes);
-            // ArchiveFiles also copies resultMeshes.dmesh without checking it exists, so a save
-            // with no result meshes throws here instead of reporting through the callback.
+            // ArchiveFiles copies resultMeshes.dmesh only when it exists, like the other result files.
             ArchiveFiles(outputPath, callback);
         }
 
@@ -87,13 +86,14 @@ namespace Oblevan
                 var extractionPath = PathUtility.GetLocalWorkingDirectory();
                 try
                 {
-                    // Extraction errors are only logged, so reading continues with whatever files
-                    // are already in the working directory.
+                    // Extraction errors are logged and rethrown, so stale files in the working
+                    // directory are never read.
                     ZipUtility.Decompress(inputPath, extractionPath, true);
                 }
                 catch (Exception e)
                 {
                     Debug.LogError("Error extracting case archive: " + e);
+                    throw;
                 }
 
                 var caseData = CaseDataJsonTemplate.Deserialize(File.ReadAllText(extractionPath + "/caseData.json"));
@@ -118,13 +118,14 @@ namespace Oblevan
         public static void ArchiveFiles(string outputPath, SaveCaseCallback callback)
         {
             string extractionPath = PathUtility.GetLocalWorkingDirectory();
+            // File.Copy does not overwrite, so a temp folder left behind by an earlier failed run
+            // is removed first.
+            if (Directory.Exists(extractionPath + "/temp")) Directory.Delete(extractionPath + "/temp", true);
             DirectoryInfo temp = Directory.CreateDirectory(extractionPath + "/temp");
             DirectoryInfo temp2 = Directory.CreateDirectory(extractionPath + "/temp/resultMeshes");
-            // File.Copy does not overwrite, so a temp folder left behind by an earlier failed run
-            // makes these copies throw.
             File.Copy(extractionPath + "/image.lz4", temp.FullName + "/image.lz4");
             File.Copy(extractionPath + "/caseData.json", temp.FullName + "/caseData.json");
-            File.Copy(extractionPath + "/resultMeshes/resultMeshes.dmesh", temp2.FullName + "/resultMeshes.dmesh");
+            if (File.Exists(extractionPath + "/resultMeshes/resultMeshes.dmesh")) File.Copy(extractionPath + "/resultMeshes/resultMeshes.dmesh", temp2.FullName + "/resultMeshes.dmesh");
             if (File.Exists(extractionPath + "/jsonFiles.dmesh")) File.Copy(extractionPath + "/jsonFiles.dmesh", temp.FullName + "/jsonFiles.dmesh");
             if (File.Exists(extractionPath + "/correctedMeshes.dmesh")) File.Copy(extractionPath + "/correctedMeshes.dmesh", temp.FullName + "/correctedMeshes.dmesh");
             if (File.Exists(extractionPath + "/labels.dimage")) File.Copy(extractionPath + "/labels.dimage", temp.FullName + "/labels.dimage");
@@ -162,6 +163,7 @@ namespace Oblevan
         public static void ArchiveImage(string outputPath, SaveCaseCallback callback)
         {
             string extractionPath = PathUtility.GetLocalWorkingDirectory();
+            if (Directory.Exists(extractionPath + "/temp")) Directory.Delete(extractionPath + "/temp", true);
             DirectoryInfo temp = Directory.CreateDirectory(extractionPath + "/temp");
             
             File.Copy(extractionPath + "/image.lz4", temp.FullName + "/image.lz4");
