@@ -117,10 +117,10 @@ namespace Oblevan
                     case '}':
                         tabCount--;
                         result = result.Insert(i + 1, "\n" + new string('\t', tabCount));
-                        // The first insert goes after the brace and this one goes before it; i++
-                        // then steps back onto the brace so the loop moves past it.
+                        // The first insert goes after the brace and this one goes before it; i
+                        // then steps forward onto the brace so the loop moves past it.
                         result = result.Insert(i, "\n" + new string('\t', tabCount));
-                        i++;
+                        i += tabCount + 1;
                         break;
 
                     case ':':
