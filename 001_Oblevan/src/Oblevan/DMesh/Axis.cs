@@ -52,6 +52,7 @@ namespace Oblevan.DMesh
         public Axis(Axis axis)
         {
             name = axis.name;
+            parent = axis.parent;
             start = axis.start;
             end = axis.end;
             valid = axis.valid;
