@@ -28,6 +28,7 @@ namespace Oblevan.DMesh
         public Point(Point point)
         {
             this.name = point.name;
+            this.parent = point.parent;
             this.point = point.point;
             this.valid = point.valid;
             this.visible = point.visible;
