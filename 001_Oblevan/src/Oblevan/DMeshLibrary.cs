@@ -784,7 +784,7 @@ namespace Oblevan
 
         public static unsafe Vector3[] GetVertexNormals(IntPtr meshPtr)
         {
-            long l1 = D_numberOfMeshElements(meshPtr);
+            long l1 = D_numberOfMeshVertices(meshPtr);
             float[] normals = new float[l1 * 3];
 
             bool success;
@@ -810,10 +810,7 @@ namespace Oblevan
 
         public static unsafe void DeleteIntegerArray(int[] array)
         {
-            fixed (int* p = &array[0])
-            {
-                D_deleteIntegerArray(p);
-            }
+            // Managed arrays are owned by the garbage collector; there is no native memory to release.
         }
 
         public static unsafe void DeleteIntegerArray(int* arrayPtr)
@@ -823,10 +820,7 @@ namespace Oblevan
 
         public static unsafe void DeleteFloatArray(float[] array)
         {
-            fixed (float* p = &array[0])
-            {
-                D_deleteFloatArray(p);
-            }
+            // Managed arrays are owned by the garbage collector; there is no native memory to release.
         }
 
         public static unsafe void DeleteFloatArray(float* arrayPtr)
