@@ -214,9 +214,9 @@ namespace Oblevan
                 catch (Exception ex)
                 {
                     Debug.LogError($"Error saving file {outputFile}: {ex}");
-                    // A failed save is reported to the sender as a processing failure, but it does
-                    // not clear dicomReceivingSuccessful, so the release callback can still report
-                    // success.
+                    // A failed save is reported to the sender as a processing failure and clears
+                    // dicomReceivingSuccessful, so the release callback reports failure.
+                    dicomReceivingSuccessful = false;
                     return new DicomCStoreResponse(request, DicomStatus.ProcessingFailure);
                 }
 
