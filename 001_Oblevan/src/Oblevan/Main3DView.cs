@@ -1242,7 +1242,7 @@ namespace Oblevan
                     {
                         foreach (Transform child in analyzedObjectsParent)
                         {
-                            child.transform.GetChild(0).gameObject.GetComponent<MeshRenderer>().material = _patientMaterial;
+                            child.transform.GetChild(0).gameObject.GetComponent<MeshRenderer>().material = GetDefaultMaterial(child);
                         }
                     }
 
@@ -1250,7 +1250,7 @@ namespace Oblevan
                     {
                         foreach (Transform child in correctedObjectsParent)
                         {
-                            child.transform.GetChild(0).gameObject.GetComponent<MeshRenderer>().material = _patientMaterial;
+                            child.transform.GetChild(0).gameObject.GetComponent<MeshRenderer>().material = GetDefaultMaterial(child);
                         }
                     }
                     break;
@@ -1316,6 +1316,12 @@ namespace Oblevan
             }
         }
 
+
+        private Material GetDefaultMaterial(Transform child)
+        {
+            string meshName = child.GetChild(0).gameObject.GetComponent<MeshFilter>().sharedMesh.name;
+            return (meshName.StartsWith("Metal") || meshName.StartsWith("Screw")) ? metalMaterial : _patientMaterial;
+        }
 
         private void SetAnalyzedObjectsVisibility(bool value)
         {
@@ -1470,7 +1476,7 @@ namespace Oblevan
             SetAnalyzerButtonState(false, false);
 
             // Panels are expanded before being disabled so that a new load starts with them open.
-            if (!dicomLoadingPanel.isExpanded)
+            if (dicomLoadingPanel != null && !dicomLoadingPanel.isExpanded)
                 dicomLoadingPanel.Expand();
 
             if (!adjustThresholdPanel.isExpanded)
