@@ -62,7 +62,7 @@ namespace Oblevan.Tests
         {
             AnnotationLabelMap map = Open("tibia", "brush");
             Play.Run("click " + View + "newAnnotationButton", "type " + View + "newAnnotationMenu/newAnnotationNameInputField cyst",
-                "click " + View + "newAnnotationMenu/createButton", "pick " + View + "currentAnnotationDropDown cyst", "move " + At(12, 12), "mouse left " + At(12, 12));
+                "click " + View + "newAnnotationMenu/createButton", "move " + At(12, 12), "mouse left " + At(12, 12));
             Assert.Equal(4, Label(map, 12, 12));
             Assert.EndsWith("text \"cyst (cor = 11, sag = 12, ax = 19) HU: 1000\"", Hover());
 

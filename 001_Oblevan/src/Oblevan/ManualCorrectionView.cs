@@ -427,6 +427,7 @@ namespace Oblevan
             currentAnnotationDropDown.Clear();
             InitAnnotationDropdown();
             currentAnnotationDropDown.SetSelectedValue(name);
+            currentLabelMapIndex = annotationLabelMap.labelDictionary.Keys.Max();
             RefreshAllAnnotationViews();
             newAnnotationNameInputField.text = "";
             ShowNewAnnotationMenu();
