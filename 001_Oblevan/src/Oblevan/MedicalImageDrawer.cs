@@ -29,6 +29,9 @@ namespace Oblevan
         private int partialArrayCount;
         private int partialArraysComplete;
         private Action buildCompleteCallback;
+        private int roentgenPartialArrayCount;
+        private int roentgenPartialArraysComplete;
+        private Action roentgenBuildCompleteCallback;
         private bool isBuilding;
 
         private bool hasUserBeenNotified;
@@ -65,7 +68,7 @@ namespace Oblevan
         public void Build(MedicalImage<short> image, Action onBuiltCallback, HUBoundsCallback onBoundsCalculatedCallback)
         {
             // A second Build is ignored while parts from the first are still arriving. isBuilding
-            // is cleared only in OnPartialArrayComplete.
+            // is cleared in OnPartialArrayComplete, or when the volume is rejected.
             if (isBuilding)
                 return;
             isBuilding = true;
@@ -78,6 +81,7 @@ namespace Oblevan
             if (image.data.Length / DICOM_BUFFER_INDEX_LIMIT + 1 > dicomBufferNames.Length)
             {
                 Debug.LogError("Too big DICOM set. Change code to accept more.");
+                isBuilding = false;
                 return;
             }
             
@@ -131,7 +135,7 @@ namespace Oblevan
         public void BuildRoentgenDrawer(MedicalImage<short> image, Action onBuiltCallback = null, short[] labelMap = null)
         {
             var roentgenData = GenerateRoentgenData(image, labelMap);
-            buildCompleteCallback = onBuiltCallback;
+            roentgenBuildCompleteCallback = onBuiltCallback;
                 
             ReleaseRoentgenBuffers();
             ComputePartialRoentgenArraysInThread(roentgenData);
@@ -207,8 +211,8 @@ namespace Oblevan
         private void ComputePartialRoentgenArraysInThread(short[] data)
         {
             int count = Mathf.CeilToInt(data.Length / (float) DICOM_BUFFER_INDEX_LIMIT);
-            partialArrayCount = count;
-            partialArraysComplete = 0;
+            roentgenPartialArrayCount = count;
+            roentgenPartialArraysComplete = 0;
             if (count > roentgenBufferNames.Length)
             {
                 Debug.LogError("Too big DICOM set. Change code to accept more.");
@@ -257,11 +261,10 @@ namespace Oblevan
 
             // The build finishes when the last part arrives, whatever order the threads complete
             // in. The callback fires once, when the count matches.
-            ++partialArraysComplete;
-            if (partialArraysComplete == partialArrayCount)
+            ++roentgenPartialArraysComplete;
+            if (roentgenPartialArraysComplete == roentgenPartialArrayCount)
             {
-                buildCompleteCallback?.Invoke();
-                isBuilding = false;
+                roentgenBuildCompleteCallback?.Invoke();
             }
         }
         
@@ -448,6 +451,7 @@ namespace Oblevan
                 var bounds = options.bounds ?? imageBounds;
                 computeShader.SetVector(roentgenBoundsMinId, bounds.min);
                 computeShader.SetVector(roentgenBoundsMaxId, bounds.max);
+                var projectionSize = options.projectionSize;
 
                 var axes = AxesToLines(options.axesToDraw, viewTransform, options.projectionSize,
                     target.width, target.height, options.lineWidth);
@@ -472,13 +476,13 @@ namespace Oblevan
                     // we increase the array on both sides to account for thickness of lines
                     var heightDifference = (max.y - min.y + options.arcRadius * 4) / target.height;
                     var widthDifference = (max.x - min.x + options.arcRadius * 4) / target.width;
-                    // This changes options.projectionSize on the caller's options object, and the
-                    // lines are rebuilt later with the new size.
-                    options.projectionSize *= Mathf.Max(heightDifference, widthDifference);
+                    // This changes a local copy of the projection size, and the lines are rebuilt
+                    // later with the new size.
+                    projectionSize *= Mathf.Max(heightDifference, widthDifference);
                 }
                 // World units per pixel, based on height. The right and up vectors are then
                 // stretched by the on-screen size per texture pixel.
-                var projectionSizePerPixel = options.projectionSize / target.height;
+                var projectionSizePerPixel = projectionSize / target.height;
                 var roentgenTextureHorizontalStretch = options.actualSizeOnScreen.x / target.width;
                 var roentgenTextureVerticalStretch = options.actualSizeOnScreen.y / target.height;
                 // The rays start behind the volume, at the half-diagonal of the image bounds, so
@@ -528,12 +532,12 @@ namespace Oblevan
 
                 // The lines are rebuilt because projectionSize may have been enlarged above, and
                 // the overlay must match the final projection scale.
-                axes = AxesToLines(options.axesToDraw, viewTransform, options.projectionSize,
+                axes = AxesToLines(options.axesToDraw, viewTransform, projectionSize,
                     target.width, target.height, options.lineWidth);
                 lines = ArrayUtility.Combine(options.linesToDraw, axes);
                 // This adds the extension lines for each arc to `lines`, which is why the lines
                 // are drawn after the arcs.
-                var arcs = ArcsToGpuArcs(options.arcsToDraw, ref lines, viewTransform, options.projectionSize,
+                var arcs = ArcsToGpuArcs(options.arcsToDraw, ref lines, viewTransform, projectionSize,
                     target.width, target.height,
                     options.lineWidth, options.arcRadius);
                 
@@ -576,7 +580,7 @@ namespace Oblevan
                 
                 #region Point Drawing
                 // Points are drawn last, so they appear on top of both arcs and lines.
-                var points = PointsToGpuPoints(options.pointsToDraw, viewTransform, options.projectionSize, target.width, target.height, options.pointDiameter);
+                var points = PointsToGpuPoints(options.pointsToDraw, viewTransform, projectionSize, target.width, target.height, options.pointDiameter);
                 if (points != null)
                 {
                     computeShader.SetTexture(pointOverlayKernel, overlayTargetId, target);
