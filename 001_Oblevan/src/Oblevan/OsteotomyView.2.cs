@@ -309,6 +309,7 @@ namespace Oblevan
                         meshObject.splitMesh0Ptr = DMeshLibrary.NewTriangleMesh();
                         meshObject.splitMesh1Ptr = DMeshLibrary.NewTriangleMesh();
                         transformedMeshPtrs[meshObject.index] = meshObject.transformedMeshPtr;
+                        DMeshLibrary.DeleteTriangleMesh(ref meshPtr);
                         break;
                     }
 
@@ -318,6 +319,7 @@ namespace Oblevan
                         // The volume mesh is indexed the same way as the mesh array, so both
                         // arrays must share order.
                         SetupMesh(meshes[meshIndex], volumeMeshes[meshIndex], meshObjectIndex);
+                        DMeshLibrary.DeleteTriangleMesh(ref meshPtr);
                         break;
                     }
 
@@ -398,6 +400,7 @@ namespace Oblevan
                 DMeshLibrary.RefineMesh(meshPtr, tetraMeshPtr);
                 Vector3[] vertices = DMeshLibrary.GetVertices(meshPtr);
                 int[] elements = DMeshLibrary.GetElements(meshPtr);
+                DMeshLibrary.DeleteTriangleMesh(ref meshPtr);
                 
                 Color[] colors = new Color[vertices.Length];
                 // Every vertex gets the same semi-transparent bone colour.
