@@ -191,6 +191,10 @@ namespace Oblevan
 			// if canvas button, return
 			if (UnityEngine.EventSystems.EventSystem.current.IsPointerOverGameObject())
 			{
+				if (Input.GetMouseButtonUp(0) || Input.GetMouseButtonUp(1) || Input.GetMouseButtonUp(2))
+				{
+					clickedOnRect = false;
+				}
 				return;
 			}
 

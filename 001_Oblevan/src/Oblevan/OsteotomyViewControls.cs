@@ -117,6 +117,10 @@ namespace Oblevan
 			// unchanged.
 			if (EventSystem.current.IsPointerOverGameObject())
 			{
+				if (Input.GetMouseButtonUp(0))
+				{
+					clickedOnRect = false;
+				}
 				return;
 			}
 
