@@ -96,15 +96,22 @@ namespace Oblevan.Tests
             Program.RegisterScenes(Launcher.CustomerProduct());
             SceneManager.LoadScene(Launcher.SceneName);
             Play.Run();
-            bool? confirmed = null;
+            bool? confirmed = null, confirmedNext = null;
+            // Two popups asked for in one frame open one after the other, each with its own callback.
             PopupUtility.OpenExitPopup(exit => confirmed = exit, new[] { true, false }, new[] { "Exit?" });
+            PopupUtility.OpenExitPopup(exit => confirmedNext = exit, new[] { true, false }, new[] { "Exit now?", "Unsaved data is lost." });
 
             string open = Play.Run("frames 1", "list Canvas/Popups");
             Assert.Contains("Canvas/Popups/PopupBackground", open);
             Assert.Equal("Canvas/Popups/ExitPopup/title  text \"Exit?\"", Play.Line(open, "Canvas/Popups/ExitPopup/title"));
 
-            string closed = Play.Run("click Canvas/Popups/ExitPopup/cancelButton", "list Canvas/Popups");
+            string next = Play.Run("click Canvas/Popups/ExitPopup/cancelButton", "frames 1", "list Canvas/Popups");
             Assert.Equal(false, confirmed);
+            Assert.Null(confirmedNext);
+            Assert.Equal("Canvas/Popups/ExitPopup/description  text \"Unsaved data is lost.\"", Play.Line(next, "Canvas/Popups/ExitPopup/description"));
+
+            string closed = Play.Run("click Canvas/Popups/ExitPopup/cancelButton", "list Canvas/Popups");
+            Assert.Equal(false, confirmedNext);
             Assert.Equal("Canvas/Popups  [PopupUtility]", closed.Trim());
         }
     }

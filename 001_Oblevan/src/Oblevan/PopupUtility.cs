@@ -9,7 +9,7 @@ namespace Oblevan
         private static PopupUtility instance;
         /// <summary>
         /// Holds pending popups in request order. Only one is dequeued per request flag, so several
-        /// queued in one frame open one at a time, as each exit triggers nothing further here.
+        /// queued in one frame open one at a time, each exit requesting the next.
         /// </summary>
         private readonly Queue<Popup> popupQueue = new Queue<Popup>();
 
@@ -46,6 +46,7 @@ namespace Oblevan
             /// </summary>
             public bool[] args;
             public string[] labels;
+            public System.Action beforeOpen;
 
             public Popup(IPopup window, bool[] args = null, string[] labels = null)
             {
@@ -90,10 +91,10 @@ namespace Oblevan
             {
                 if (!popupBackground.activeInHierarchy)
                     popupBackground.SetActive(true);
-                instance.OpenNextPopup();
-                // Cleared after opening, so a request made during Open in this same frame is lost
-                // until another Open call sets it.
+                // Cleared before opening, so a popup that closes during its own Open still
+                // requests the next one.
                 instance.openPopup = false;
+                instance.OpenNextPopup();
             }
         }
 
@@ -105,6 +106,8 @@ namespace Oblevan
             if (popupQueue.Count > 0)
             {
                 Popup popup = popupQueue.Dequeue();
+                if (popup.beforeOpen != null)
+                    popup.beforeOpen();
                 popup.window.Open(popup.args, popup.labels);
             }
         }
@@ -118,6 +121,8 @@ namespace Oblevan
             // flicker between them.
             if (popupQueue.Count == 0)
                 popupBackground.SetActive(false);
+            else
+                openPopup = true;
         }
 
         /// <summary>
@@ -126,10 +131,11 @@ namespace Oblevan
         /// </summary>
         public static void OpenHUPopup(HUPopupCallback callback, bool[] args)
         {
-            // The callback lives on the shared popup object, so queueing the same popup type twice
-            // means both entries run the last callback given.
-            instance.huPopup.callback = callback;
-            instance.popupQueue.Enqueue(new Popup(instance.huPopup, args));
+            // The callback lives on the shared popup object, so it is assigned only when this
+            // entry is opened.
+            Popup popup = new Popup(instance.huPopup, args);
+            popup.beforeOpen = () => instance.huPopup.callback = callback;
+            instance.popupQueue.Enqueue(popup);
             instance.openPopup = true;
         }
 
@@ -139,8 +145,9 @@ namespace Oblevan
         /// </summary>
 		public static void OpenTextInputPopup(TextInputPopupCallback callback, bool[] args, string[] labels)
         {
-            instance.textInputPopup.callback = callback;
-            instance.popupQueue.Enqueue(new Popup(instance.textInputPopup, args, labels));
+            Popup popup = new Popup(instance.textInputPopup, args, labels);
+            popup.beforeOpen = () => instance.textInputPopup.callback = callback;
+            instance.popupQueue.Enqueue(popup);
             instance.openPopup = true;
         }
 
@@ -150,15 +157,17 @@ namespace Oblevan
         /// </summary>
         public static void OpenExitPopup(ExitPopupCallback callback, bool[] args, string[] labels)
         {
-            instance.exitPopup.callback = callback;
-            instance.popupQueue.Enqueue(new Popup(instance.exitPopup, args, labels));
+            Popup popup = new Popup(instance.exitPopup, args, labels);
+            popup.beforeOpen = () => instance.exitPopup.callback = callback;
+            instance.popupQueue.Enqueue(popup);
             instance.openPopup = true;
         }
 
         public static void OpenExportPopup(ExportPopupCallback callback)
         {
-            instance.exportPopup.callback = callback;
-            instance.popupQueue.Enqueue(new Popup(instance.exportPopup));
+            Popup popup = new Popup(instance.exportPopup);
+            popup.beforeOpen = () => instance.exportPopup.callback = callback;
+            instance.popupQueue.Enqueue(popup);
             instance.openPopup = true;
         }
 
@@ -168,8 +177,9 @@ namespace Oblevan
         /// </summary>
         public static void OpenLateralityPopup(LateralityPopupCallback callback, bool[] args, string[] labels)
         {
-            instance.lateralityPopup.callback = callback;
-            instance.popupQueue.Enqueue(new Popup(instance.lateralityPopup, args, labels));
+            Popup popup = new Popup(instance.lateralityPopup, args, labels);
+            popup.beforeOpen = () => instance.lateralityPopup.callback = callback;
+            instance.popupQueue.Enqueue(popup);
             instance.openPopup = true;
         }
 
@@ -191,8 +201,9 @@ namespace Oblevan
 
         public static void OpenModelChangePopup(ModelChangePopupCallback callback, params bool[] args) 
         {
-            instance.modelChangePopup.callback = callback;
-            instance.popupQueue.Enqueue(new Popup(instance.modelChangePopup, args));
+            Popup popup = new Popup(instance.modelChangePopup, args);
+            popup.beforeOpen = () => instance.modelChangePopup.callback = callback;
+            instance.popupQueue.Enqueue(popup);
             instance.openPopup = true; 
         }
     }
