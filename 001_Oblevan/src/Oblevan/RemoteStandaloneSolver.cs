@@ -89,6 +89,11 @@ namespace Oblevan
                     }
                 });
             }
+            else
+            {
+                NotificationUtility.IssueError("AnalysisFail");
+                this.analysisCallback.Invoke(false, false, null);
+            }
         }
 
         /// <summary>To be ran when the solver process has finished</summary>
