@@ -1219,12 +1219,12 @@ namespace Oblevan
 
         private void OrientCameraToProjection(Vector3 center, Vector3 forward)
         {
-            // The forward vector converts to yaw = atan2(x, z) and pitch = atan2(y, horizontal
+            // The forward vector converts to yaw = atan2(x, z) and pitch = atan2(-y, horizontal
             // length). Unity +X gives yaw 90, pitch 0.
             Vector3 direction = MathUtility.DicomToUnity(forward).normalized;
             Vector2 xzAxis = new Vector2(direction.x, direction.z);
             float x = Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg;
-            float y = Mathf.Atan2(direction.y, xzAxis.magnitude) * Mathf.Rad2Deg;
+            float y = Mathf.Atan2(-direction.y, xzAxis.magnitude) * Mathf.Rad2Deg;
             cameraControllerOrientator.OrientCamera(center - alignedTransformOrientator.position, new Vector3(y, x, 0f), cameraControllerOrientator.baseZoom / 1.25f);
         }
 
@@ -1294,6 +1294,7 @@ namespace Oblevan
                         FlipVerticallyOperation.FlipVertically(operations).Execute();
                         string filePath = Path.Combine(folderPath, entry.Key.Replace("/", " ") + ".png");
                         image.SaveAsPng(filePath);
+                        Destroy(image);
                         filePaths.Add(filePath);
                     }
                 }
