@@ -81,7 +81,7 @@ namespace Oblevan{
             if (title != null){
                 // The smallcaps tag opened here is closed at the end, so it covers the field lines
                 // as well.
-                result = string.Format("<line-height=150%><size=16>{0}</font>\n<line-height=100%>", title.ToUpper()+"<smallcaps>" );
+                result = string.Format("<line-height=150%><size=16>{0}</size>\n<line-height=100%>", title.ToUpper()+"<smallcaps>" );
             }
             if (textFields != null){
                 int i = 0;
