@@ -35,6 +35,11 @@ namespace Oblevan.Textures
 				// value is equal the range is zero.
 				range = max - min;
 
+				if (range == 0f)
+				{
+					return;
+				}
+
 				for (int i = 0; i < count; i++)
 				{
 					// Only the chosen channel is rescaled; the other channels are left unchanged.
