@@ -14,6 +14,7 @@ namespace Oblevan.UI
 		[SerializeField] private TextMeshProUGUI displayText;
 		[SerializeField] private Button confirmButton;
 		[SerializeField] private Button actionButton;
+		private Action currentAction;
 
 		protected virtual void Awake()
 		{
@@ -38,13 +39,19 @@ namespace Oblevan.UI
 			gameObject.SetActive(true);
 
 			// need to add an invoke to it
+			if (currentAction != null)
+			{
+				OnActionPressed -= currentAction;
+				currentAction = null;
+			}
 			if (notification.action != null)
 			{
 				actionButton.gameObject.SetActive(true);
 				actionButton.GetComponentInChildren<TextMeshProUGUI>().text = notification.actionName.ToUpper();
-				// Handlers add up across calls to Show and are never removed, so one press runs
-				// every action added so far.
-				OnActionPressed += notification.action;
+				// The previous notification's handler is removed above, so one press runs
+				// only the current action.
+				currentAction = notification.action;
+				OnActionPressed += currentAction;
 			}
 			else
 			{
