@@ -72,11 +72,12 @@ namespace Oblevan.UI
             if (labels.Length > 1)
             {
                 description.text = labels[1];
+                description.gameObject.SetActive(true);
             }
             else
             {
-                // The description is hidden but never shown again here, so a later Open with a
-                // description keeps it hidden.
+                // The description is hidden here and shown again by a later Open with a
+                // description.
                 description.gameObject.SetActive(false);
             }
 
