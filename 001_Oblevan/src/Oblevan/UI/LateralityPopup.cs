@@ -92,11 +92,14 @@ namespace Oblevan.UI
                 rightToggle.GetComponentInChildren<TextMeshProUGUI>().color = new Color32(255, 255, 255, 128);
             }
 
-            // Without a second label the description is hidden, and it stays hidden on later opens
-            // because nothing shows it again.
+            // Without a second label the description is hidden; a later open that passes one shows
+            // it again.
             title.text = labels.Length > 0 ? labels[0] : string.Empty;
             if (labels.Length > 1)
+            {
                 description.text = labels[1];
+                description.gameObject.SetActive(true);
+            }
             else
                 description.gameObject.SetActive(false);
 
