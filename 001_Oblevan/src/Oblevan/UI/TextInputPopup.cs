@@ -51,7 +51,10 @@ namespace Oblevan.UI
             // labels must have at least three entries, since indexes 0 to 2 are read directly.
             title.text = labels[0] != null ? labels[0] : string.Empty;
             if (labels[1] != null)
+            {
                 description.text = labels[1];
+                description.gameObject.SetActive(true);
+            }
             else
                 description.gameObject.SetActive(false);
 
