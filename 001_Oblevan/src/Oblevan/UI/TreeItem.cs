@@ -210,6 +210,7 @@ namespace Oblevan.UI
                         {
                             item.VisibilityToggled?.Invoke(true);
                             item.SetObjectsColor(Color.white);
+                            item.Show();
                         }
                         else
                             item.SetObjectsColor(new Color(1, 1, 1, 0.5f));
@@ -239,22 +240,7 @@ namespace Oblevan.UI
         private void Hide()
         {
             SetObjectsColor(new Color(1, 1, 1, 0.5f));
-
-            if (childItems != null)
-            {
-                foreach (var item in childItems)
-                {
-                    item.VisibilityToggled?.Invoke(false);
-                    item.header.interactable = false;
-                    item.deleteButton.interactable = false;
-                    item.visibilityToggle.interactable = false;
-
-                    if (item.IsVisible == true)
-                        item.SetObjectsColor(new Color(0.75f, 0.75f, 0.75f, 0.5f));
-                    else
-                        item.SetObjectsColor(new Color(0.5f, 0.5f, 0.5f, 0.5f));
-                }
-            }
+            HideChildItems();
             // The parent header dims only when no sibling is still visible, including this item
             // whose flag was already cleared.
             if (ParentItem != null)
@@ -265,6 +251,23 @@ namespace Oblevan.UI
                         return;
                 }
                 ParentItem.SetHeaderColor(new Color(1, 1, 1, 0.5f));
+            }
+        }
+
+        private void HideChildItems()
+        {
+            foreach (var item in childItems)
+            {
+                item.VisibilityToggled?.Invoke(false);
+                item.header.interactable = false;
+                item.deleteButton.interactable = false;
+                item.visibilityToggle.interactable = false;
+
+                if (item.IsVisible == true)
+                    item.SetObjectsColor(new Color(0.75f, 0.75f, 0.75f, 0.5f));
+                else
+                    item.SetObjectsColor(new Color(0.5f, 0.5f, 0.5f, 0.5f));
+                item.HideChildItems();
             }
         }
 
