@@ -75,6 +75,7 @@ public static class STLStream
         return new Mesh()
         {
             name = stlMeshName,
+            indexFormat = vertices.Length > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16,
             vertices = vertices,
             normals = normals,
             triangles = triangles
