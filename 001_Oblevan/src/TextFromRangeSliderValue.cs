@@ -53,14 +53,16 @@ public class TextFromRangeSliderValue : MonoBehaviour
     }
 
     /// <summary>
-    /// Enter or any mouse click closes the field. The click that opens it would close it again in
-    /// the same frame.
+    /// Enter or a mouse click closes the field, except a click in the frame in which the field was
+    /// opened.
     /// </summary>
     readonly KeyCode[] hideKeys = { KeyCode.Return, KeyCode.KeypadEnter, KeyCode.Mouse0, KeyCode.Mouse1 };
 
+    int shownFrame = -1;
+
     void Update()
     {
-        if (hideKeys.Any(Input.GetKeyDown))
+        if (hideKeys.Any(key => Input.GetKeyDown(key) && !(key >= KeyCode.Mouse0 && Time.frameCount == shownFrame)))
         {
             inputField.DeactivateInputField();
             inputField.gameObject.SetActive(false);
@@ -80,6 +82,7 @@ public class TextFromRangeSliderValue : MonoBehaviour
     public void ShowInputField()
     {
         inputField.gameObject.SetActive(true);
+        shownFrame = Time.frameCount;
         inputField.text = textFromSlider.text;
     }
 

@@ -22,8 +22,7 @@ namespace Oblevan.UI
         private string textFormat;
 
         /// <summary>
-        /// Any click counts, including the one that selects the field, so the field closes on every
-        /// mouse press.
+        /// Enter or a click closes the field, except a click in the frame in which the field was opened.
         /// </summary>
         private readonly KeyCode[] hideKeys = new KeyCode[]
         {
@@ -32,6 +31,8 @@ namespace Oblevan.UI
             KeyCode.Mouse0,
             KeyCode.Mouse1
         };
+
+        private int shownFrame = -1;
 
         private float currentValue = float.NaN;
 
@@ -55,7 +56,7 @@ namespace Oblevan.UI
         private void Update()
         {
             // clears the inputfield and deactivates it if enter or a mouse button is pressed
-            if (hideKeys.Any(value => Input.GetKeyDown(value)))
+            if (hideKeys.Any(value => Input.GetKeyDown(value) && !(value >= KeyCode.Mouse0 && Time.frameCount == shownFrame)))
             {
                 inputField.DeactivateInputField();
                 inputField.gameObject.SetActive(false);
@@ -114,6 +115,7 @@ namespace Oblevan.UI
         public void ShowInputField()
         {
             inputField.gameObject.SetActive(true);
+            shownFrame = Time.frameCount;
             inputField.text = slider.value.ToString();
         }
         public void HideInputField()
