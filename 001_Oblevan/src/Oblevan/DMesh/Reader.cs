@@ -616,14 +616,14 @@ namespace Oblevan.DMesh
             if (buffer.GetLong(0) == DMesh.DMESH_ID_SEQUENCE)
             {
                 // At this time our files can be only one of the following
-                var isResultCode = buffer.GetLong(8);
-                if ((0 > isResultCode || isResultCode > 2) == false)
+                var version = buffer.GetLong(8);
+                if ((0 > version || version > 2) == false)
                 {
                     var headerCount = buffer.GetLong(16);
                     long checksumShift = 24 + headerCount * 24;
-                    var writeMeshByte = BitConverter.ToUInt16(buffer.Slice(checksumShift, checksumShift + 2), 0);
-                    var mcsMesh = DMesh.ComputeChecksum(buffer, checksumShift);
-                    return writeMeshByte == mcsMesh ? buffer : null;
+                    var storedChecksum = BitConverter.ToUInt16(buffer.Slice(checksumShift, checksumShift + 2), 0);
+                    var computedChecksum = DMesh.ComputeChecksum(buffer, checksumShift);
+                    return storedChecksum == computedChecksum ? buffer : null;
                 }
             }
             return null;
