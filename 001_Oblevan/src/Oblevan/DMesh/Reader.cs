@@ -272,7 +272,7 @@ namespace Oblevan.DMesh
                 }
                 if (verts != null && verts.Length == 2)
                 {
-                    var slice = new Axis
+                    var axis = new Axis
                     {
                         name = name,
                         parent = parent,
@@ -286,7 +286,7 @@ namespace Oblevan.DMesh
                         unionType = unionType,
                         modelParams = modelParams
                     };
-                    axisList.Add(slice);
+                    axisList.Add(axis);
                 }
             }
             return axisList.ToArray();
