@@ -52,69 +52,69 @@ namespace Oblevan.DMesh
                 foreach (FieldInfo field in tryObjects[i].fields)
                 {
                     if (field.label == "name")
-                        name = GetString(buffer, byteShift + 32, field.count);
+                        name = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.count);
                     else if (field.label == "vertices")
                     {
                         int vertexCount = field.size == 4 ? field.count / 3 : (field.size == 12 ? field.count : -1);
                         if (vertexCount > 0)
                         {
                             vertices = new Vector3[vertexCount];
-                            CopyVectors(buffer, byteShift + 32, vertices, field.bufferLength);
+                            CopyVectors(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, vertices, field.bufferLength);
                         }
                     }
                     else if (field.label == "elements")
                     {
                         triangles = new int[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, triangles, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, triangles, 0, field.bufferLength);
                     }
                     else if (field.label == "regions")
                     {
                         regions = new int[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, regions, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, regions, 0, field.bufferLength);
                     }
                     else if (field.label == "landmarks")
                     {
                         landmarks = new int[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, landmarks, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, landmarks, 0, field.bufferLength);
                     }
                     else if (field.label == "rimlocations" && field.count > 0)
                     {
                         rimLocations = new Vector3[field.size == 4 ? field.count / 3 : (field.size == 12 ? field.count : -1)];
-                        CopyVectors(buffer, byteShift + 32, rimLocations, field.bufferLength);
+                        CopyVectors(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, rimLocations, field.bufferLength);
                     }
                     else if (field.label == "rimregions")
                     {
                         rimRegions = new int[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, rimRegions, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, rimRegions, 0, field.bufferLength);
                     }
                     else if (field.label == "patientID")
-                        patientID = GetString(buffer, byteShift + 32, field.count);
+                        patientID = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.count);
                     else if (field.label == "imageID")
-                        imageID = GetString(buffer, byteShift + 32, field.count);
+                        imageID = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.count);
                     else if (field.label == "maxRegionNumber")
-                        maxRegionNumber = GetInt(buffer, byteShift + 32);
+                        maxRegionNumber = GetInt(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
                     else if (field.label == "labelIndex")
-                        labelIndex = GetInt(buffer, byteShift + 32);
+                        labelIndex = GetInt(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
                     else if (field.label == "model state")
-                        modelState = (ModelState)GetLong(buffer, byteShift + 32);
+                        modelState = (ModelState)GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
                     else if (field.label == "valid")
-                        valid = Convert.ToBoolean(GetLong(buffer, byteShift + 32));
+                        valid = Convert.ToBoolean(GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH));
                     else if (field.label == "visible")
-                        visible = Convert.ToBoolean(GetLong(buffer, byteShift + 32));
+                        visible = Convert.ToBoolean(GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH));
 
                     else if (field.label == "huValues")
                     {
                         float[] huValues = new float[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, huValues, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, huValues, 0, field.bufferLength);
                         vertexFields.Add("huValues", huValues);
                     }
                     else if (field.label == "normal distance")
                     {
                         float[] normalDistance = new float[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, normalDistance, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, normalDistance, 0, field.bufferLength);
                         vertexFields.Add("normal distance", normalDistance);
                     }
-                    byteShift += 32 + field.bufferLength;
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
                 if (vertices != null && triangles != null && vertices.Length != 3)
                 {
@@ -171,28 +171,28 @@ namespace Oblevan.DMesh
                 foreach (FieldInfo field in tryObjects[i].fields)
                 {
                     if (field.label == "name")
-                        name = GetString(buffer, byteShift + 32, field.count);
+                        name = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.count);
                     else if (field.label == "vertices")
                     {
                         int vertexCount = field.size == 4 ? field.count / 3 : (field.size == 12 ? field.count : -1);
                         if (vertexCount > 0)
                         {
                             vertices = new Vector3[vertexCount];
-                            CopyVectors(buffer, byteShift + 32, vertices, field.bufferLength);
+                            CopyVectors(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, vertices, field.bufferLength);
                         }
                     }
                     else if (field.label == "elements")
                     {
                         elements = new int[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, elements, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, elements, 0, field.bufferLength);
                     }
                     else if (field.label == "regions")
                     {
                         regions = new int[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, regions, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, regions, 0, field.bufferLength);
                     }
 
-                    byteShift += 32 + field.bufferLength;
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
                 if (vertices != null && elements != null)
                 {
@@ -242,33 +242,33 @@ namespace Oblevan.DMesh
                 foreach (FieldInfo field in tryObjects[i].fields)
                 {
                     if (field.label == "name")
-                        name = GetString(buffer, byteShift + 32, field.bufferLength);
+                        name = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength);
                     else if (field.label == "parent")
-                        parent = GetString(buffer, byteShift + 32, field.bufferLength);
+                        parent = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength);
                     else if (field.label == "valid")
-                        valid = Convert.ToBoolean(GetLong(buffer, byteShift + 32));
+                        valid = Convert.ToBoolean(GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH));
                     else if (field.label == "vertices")
                     {
                         int vertexCount = field.size == 4 ? field.count / 3 : (field.size == 12 ? field.count : -1);
                         verts = new Vector3[vertexCount];
-                        CopyVectors(buffer, byteShift + 32, verts, field.bufferLength);
+                        CopyVectors(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, verts, field.bufferLength);
                     }
                     else if (field.label == "visible")
-                        visible = Convert.ToBoolean(GetLong(buffer, byteShift + 32));
+                        visible = Convert.ToBoolean(GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH));
                     else if (field.label == "fit type")
-                        fitType = (Axis.FitType)GetLong(buffer, byteShift + 32);
+                        fitType = (Axis.FitType)GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
                     else if (field.label == "trim mode")
-                        trimMode = (Axis.TrimMode)GetLong(buffer, byteShift + 32);
+                        trimMode = (Axis.TrimMode)GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
                     else if (field.label == "model state")
-                        modelState = (ModelState)GetLong(buffer, byteShift + 32);
+                        modelState = (ModelState)GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
                     else if (field.label == "union type")
-                        unionType = (Axis.UnionType)GetLong(buffer, byteShift + 32);
+                        unionType = (Axis.UnionType)GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
                     else if (field.label == "model param")
                     {
                         modelParams = new float[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, modelParams, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, modelParams, 0, field.bufferLength);
                     }
-                    byteShift += 32 + field.bufferLength;
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
                 if (verts != null && verts.Length == 2)
                 {
@@ -316,14 +316,14 @@ namespace Oblevan.DMesh
                 foreach (FieldInfo field in tryObjects[i].fields)
                 {
                     if (field.label == "name")
-                        name = GetString(buffer, byteShift + 32, field.bufferLength);
+                        name = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength);
                     else if (field.label == "landmarks" && field.count > 0)
                     {
                         var landmarks = new int[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, landmarks, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, landmarks, 0, field.bufferLength);
                         landmarkIndices.Add(name, landmarks);
                     }
-                    byteShift += 32 + field.bufferLength;
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
             }
             return landmarkIndices;
@@ -359,29 +359,29 @@ namespace Oblevan.DMesh
                 foreach (FieldInfo field in tryObjects[i].fields)
                 {
                     if (field.label == "name")
-                        name = GetString(buffer, byteShift + 32, field.bufferLength);
+                        name = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength);
                     else if (field.label == "parent")
-                        parent = GetString(buffer, byteShift + 32, field.bufferLength);
+                        parent = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength);
                     else if (field.label == "point")
                     {
                         float[] xyz = new float[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, xyz, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, xyz, 0, field.bufferLength);
                         point = new Vector3(xyz[0], xyz[1], xyz[2]);
                     }
                     else if (field.label == "fit type")
-                        fitType = (Point.FitType)GetLong(buffer, byteShift + 32);
+                        fitType = (Point.FitType)GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
                     else if (field.label == "model state")
-                        modelState = (ModelState)GetLong(buffer, byteShift + 32);
+                        modelState = (ModelState)GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
                     else if (field.label == "visible")
-                        visible = Convert.ToBoolean(GetLong(buffer, byteShift + 32));
+                        visible = Convert.ToBoolean(GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH));
                     else if (field.label == "valid")
-                        valid = Convert.ToBoolean(GetLong(buffer, byteShift + 32));
+                        valid = Convert.ToBoolean(GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH));
                     else if (field.label == "model param")
                     {
                         modelParams = new float[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, modelParams, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, modelParams, 0, field.bufferLength);
                     }
-                    byteShift += 32 + field.bufferLength;
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
                 points.Add(new Point
                 {
@@ -421,10 +421,10 @@ namespace Oblevan.DMesh
                 foreach (FieldInfo field in tryObjects[i].fields)
                 {
                     if (field.label == "name")
-                        name = GetString(buffer, byteShift + 32, field.bufferLength);
+                        name = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength);
                     else if (field.label == "value")
-                        val = GetFloat(buffer, byteShift + 32);
-                    byteShift += 32 + field.bufferLength;
+                        val = GetFloat(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
                 measurements.Add(name, val);
             }
@@ -453,12 +453,12 @@ namespace Oblevan.DMesh
                     if (field.label == "values")
                     {
                         var values = new float[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, values, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, values, 0, field.bufferLength);
                         boundingBox = (new Vector3(values[0], values[1], values[2]), new Vector3(values[3], values[4],
                             values[5]));
                         return true;
                     }
-                    byteShift += 32 + field.bufferLength;
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
             }
             return false;
@@ -482,16 +482,16 @@ namespace Oblevan.DMesh
                     if (field.label == "dimensions")
                     {
                         dim = new int[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, dim, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, dim, 0, field.bufferLength);
                     }
                     else if (field.label == "compressed")
-                        compressed = Convert.ToBoolean(GetLong(buffer, byteShift + 32));
+                        compressed = Convert.ToBoolean(GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH));
                     else if (field.label == "voxels")
                     {
                         if (compressed)
                         {
                             byte[] zippedBytes = new byte[field.count];
-                            Buffer.BlockCopy(buffer, byteShift + 32, zippedBytes, 0, field.bufferLength);
+                            Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, zippedBytes, 0, field.bufferLength);
                             shortArray = new short[dim[0] * dim[1] * dim[2]];
                             var bytes = DecompressBytes(zippedBytes, dim[0] * dim[1] * dim[2] * 2);
                             Buffer.BlockCopy(bytes, 0, shortArray, 0, bytes.Length);
@@ -499,10 +499,10 @@ namespace Oblevan.DMesh
                         else
                         {
                             shortArray = new short[field.count];
-                            Buffer.BlockCopy(buffer, byteShift + 32, shortArray, 0, field.bufferLength);
+                            Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, shortArray, 0, field.bufferLength);
                         }
                     }
-                    byteShift += 32 + field.bufferLength;
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
             }
             return shortArray;
@@ -527,10 +527,10 @@ namespace Oblevan.DMesh
                 foreach (FieldInfo field in tryObjects[i].fields)
                 {
                     if (field.label == "labelIndex")
-                        index = GetInt(buffer, byteShift + 32);
+                        index = GetInt(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
                     else if (field.label == "labelName")
-                        name = GetString(buffer, byteShift + 32, field.bufferLength);
-                    byteShift += 32 + field.bufferLength;
+                        name = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength);
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
                 if (index > -1 && name != null)
                     map.Add(index, name);
@@ -559,9 +559,9 @@ namespace Oblevan.DMesh
                     if (field.label == "seed coords")
                     {
                         floatArr = new float[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, floatArr, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, floatArr, 0, field.bufferLength);
                     }
-                    byteShift += 32 + field.bufferLength;
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
             }
             return floatArr;
@@ -586,10 +586,10 @@ namespace Oblevan.DMesh
                 foreach (FieldInfo field in tryObjects[i].fields)
                 {
                     if (field.label == "name")
-                        key = GetString(buffer, byteShift + 32, field.bufferLength);
+                        key = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength);
                     else if (field.label == "content")
-                        content = GetString(buffer, byteShift + 32, field.bufferLength);
-                    byteShift += 32 + field.bufferLength;
+                        content = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength);
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
                 if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(content))
                     jsons.Add(key, content);
@@ -651,7 +651,7 @@ namespace Oblevan.DMesh
                 for (int j = 0; j < fieldCount; j++)
                 {
                     fields[j] = buffer.GetFieldInfo(byteShift);
-                    byteShift += 32 + fields[j].bufferLength;
+                    byteShift += DMesh.FIELD_INFO_LENGTH + fields[j].bufferLength;
                 }
                 var obj = new ObjectInfo
                 {
@@ -729,24 +729,24 @@ namespace Oblevan.DMesh
                     if (field.label == "voxels")
                     {
                         shortArr = new short[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, shortArr, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, shortArr, 0, field.bufferLength);
                     }
                     else if (field.label == "dimensions")
                     {
                         int[] intArray = new int[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, intArray, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, intArray, 0, field.bufferLength);
                         dimensions = new Vector3Int(intArray[0], intArray[1], intArray[2]);
                     }
                     else if (field.label == "voxel size")
                     {
                         float[] floatArray = new float[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, floatArray, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, floatArray, 0, field.bufferLength);
                         voxelSize = new Vector3(floatArray[0], floatArray[1], floatArray[2]);
                     }
                     else if (field.label == "dicom to patient")
                     {
                         float[] floatArray = new float[field.count];
-                        Buffer.BlockCopy(buffer, byteShift + 32, floatArray, 0, field.bufferLength);
+                        Buffer.BlockCopy(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, floatArray, 0, field.bufferLength);
                         dicomToPatient = new Matrix4x4(new Vector4(floatArray[0], floatArray[1], floatArray[2], floatArray[3]),
                             new Vector4(floatArray[4], floatArray[5], floatArray[6], floatArray[7]),
                             new Vector4(floatArray[8], floatArray[9], floatArray[10], floatArray[11]),
@@ -754,14 +754,14 @@ namespace Oblevan.DMesh
                         );
                     }
                     else if (field.label == "hu threshold")
-                        meshHU = (short)GetLong(buffer, byteShift + 32);
+                        meshHU = (short)GetLong(buffer, byteShift + DMesh.FIELD_INFO_LENGTH);
                     else if (field.label == "patientID")
-                        patientID = GetString(buffer, byteShift + 32, field.bufferLength);
+                        patientID = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength);
                     else if (field.label == "imageID")
-                        imageID = GetString(buffer, byteShift + 32, field.bufferLength);
+                        imageID = GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength);
                     else if (field.label == "laterality")
-                        laterality = field.size == 1 ? GetString(buffer, byteShift + 32, field.bufferLength) : new[] { "", "L", "R" }[BitConverter.ToInt32(buffer, byteShift + 32)];
-                    byteShift += 32 + field.bufferLength;
+                        laterality = field.size == 1 ? GetString(buffer, byteShift + DMesh.FIELD_INFO_LENGTH, field.bufferLength) : new[] { "", "L", "R" }[BitConverter.ToInt32(buffer, byteShift + DMesh.FIELD_INFO_LENGTH)];
+                    byteShift += DMesh.FIELD_INFO_LENGTH + field.bufferLength;
                 }
             }
             string accessionString = caseData != null ? caseData.accessionNumber : string.Empty;
