@@ -616,12 +616,12 @@ namespace Oblevan.DMesh
             if (buffer.GetLong(0) == DMesh.DMESH_ID_SEQUENCE)
             {
                 // At this time our files can be only one of the following
-                var version = buffer.GetLong(8);
-                if ((0 > version || version > 2) == false)
+                var version = buffer.GetLong(DMesh.INT_SIZE);
+                if ((DMesh.LOWEST_SUPPORTED_VERSION > version || version > DMesh.CURRENT_VERSION) == false)
                 {
                     var headerCount = buffer.GetLong(16);
-                    long checksumShift = 24 + headerCount * 24;
-                    var storedChecksum = BitConverter.ToUInt16(buffer.Slice(checksumShift, checksumShift + 2), 0);
+                    long checksumShift = 24 + headerCount * DMesh.OBJECT_INFO_LENGTH;
+                    var storedChecksum = BitConverter.ToUInt16(buffer.Slice(checksumShift, checksumShift + DMesh.CHECKSUM_SIZE), 0);
                     var computedChecksum = DMesh.ComputeChecksum(buffer, checksumShift);
                     return storedChecksum == computedChecksum ? buffer : null;
                 }
