@@ -637,16 +637,16 @@ namespace Oblevan.DMesh
             for (int i = 0; i < count; i++)
             {
                 // Each object header entry is 24 bytes
-                var offset = 24 + i * 24;
+                var offset = 24 + i * DMesh.OBJECT_INFO_LENGTH;
 
                 // Each entry has a 16-byte string label followed by an 8-byte long offset
-                var label = buffer.GetString(offset, 16);
+                var label = buffer.GetString(offset, DMesh.LABEL_LENGTH);
                 if (label != labelToLookFor)
                     continue;
-                var byteShift = (int)buffer.GetLong(offset + 16);
+                var byteShift = (int)buffer.GetLong(offset + DMesh.LABEL_LENGTH);
 
                 int fieldCount = (int)buffer.GetLong(byteShift);
-                byteShift += 8;
+                byteShift += DMesh.INT_SIZE;
                 var fields = new FieldInfo[fieldCount];
                 for (int j = 0; j < fieldCount; j++)
                 {
@@ -656,7 +656,7 @@ namespace Oblevan.DMesh
                 var obj = new ObjectInfo
                 {
                     label = label,
-                    offset = 8 + (int)buffer.GetLong(offset + 16),
+                    offset = DMesh.INT_SIZE + (int)buffer.GetLong(offset + DMesh.LABEL_LENGTH),
                     fields = fields
                 };
                 objects.Add(obj);
@@ -700,9 +700,9 @@ namespace Oblevan.DMesh
         {
             return new FieldInfo
             {
-                label = buffer.GetString(offset, 16).Trim(),
-                count = (int)buffer.GetLong(offset + 16),
-                size = (int)buffer.GetLong(offset + 16 + 8)
+                label = buffer.GetString(offset, DMesh.LABEL_LENGTH).Trim(),
+                count = (int)buffer.GetLong(offset + DMesh.LABEL_LENGTH),
+                size = (int)buffer.GetLong(offset + DMesh.LABEL_LENGTH + DMesh.INT_SIZE)
             };
         }
         #endregion
