@@ -64,7 +64,7 @@ namespace Oblevan.DMesh
 
             // Write DMeshID and version
             destination.Insert(0, DMesh.DMESH_ID_SEQUENCE.ToBytes());
-            destination.Insert(8, DMesh.CURRENT_VERSION.ToBytes());
+            destination.Insert(DMesh.INT_SIZE, DMesh.CURRENT_VERSION.ToBytes());
 
             // Write number of objects
             destination.Insert(16, ((long)dObjects.Length).ToBytes());
