@@ -691,7 +691,7 @@ namespace Oblevan.DMesh
 
         private static unsafe void CopyVectors(byte[] buffer, int offset, Vector3[] destination, int length)
         {
-            if (length < 0 || (long)length > (long)destination.Length * sizeof(Vector3))
+            if (length < 0 || length > (long)destination.Length * sizeof(Vector3))
                 throw new ArgumentOutOfRangeException(nameof(length));
             fixed (void* x = &destination[0]) Marshal.Copy(buffer, offset, new IntPtr(x), length);
         }
