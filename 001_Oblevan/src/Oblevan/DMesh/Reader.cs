@@ -680,8 +680,7 @@ namespace Oblevan.DMesh
         {
             var temp = new byte[length];
             Array.Copy(buffer, offset, temp, 0, length);
-            var str = System.Text.Encoding.Default.GetString(temp);
-            return str;
+            return System.Text.Encoding.Default.GetString(temp);
         }
 
         private static float GetFloat(this byte[] buffer, int offset)
