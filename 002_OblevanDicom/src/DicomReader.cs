@@ -592,7 +592,7 @@ namespace Oblevan.Dicom
             string patientID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.PatientID, "N/A");
             string bodyPartExamined = files[0].Dataset.GetSingleValueOrDefault(DicomTag.BodyPartExamined, "N/A");
             string laterality = files[0].Dataset.GetSingleValueOrDefault(DicomTag.Laterality, "N/A");
-            string studyInstanceUID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.ImageID, "N/A");
+            string imageID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.ImageID, "N/A");
 
             // create the dimension vector
             Vector3Int dicomDimensions = new Vector3Int(height, width, fileCount);
@@ -600,7 +600,7 @@ namespace Oblevan.Dicom
             // compile the image data and metadata
             DicomImage<short> dicomImage = new DicomImage<short>(
                 pixels, dicomDimensions, dimensions, scalingTransform,
-                accessionNumber, name, patientID, bodyPartExamined, laterality, studyInstanceUID
+                accessionNumber, name, patientID, bodyPartExamined, laterality, imageID
             );
 
             // return the DICOM image data
@@ -827,12 +827,12 @@ namespace Oblevan.Dicom
                 string patientID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.PatientID, "N/A");
                 string bodyPartExamined = files[0].Dataset.GetSingleValueOrDefault(DicomTag.BodyPartExamined, "N/A");
                 string laterality = files[0].Dataset.GetSingleValueOrDefault(DicomTag.Laterality, "N/A");
-                string studyInstanceUID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.ImageID, "N/A");
+                string imageID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.ImageID, "N/A");
 
                 // compile the image data and metadata
                 DicomImage<short> dicomImage = new DicomImage<short>(
                     pixels, dicomDimensions, dimensions, scalingTransform,
-                    accessionNumber, name, patientID, bodyPartExamined, laterality, studyInstanceUID
+                    accessionNumber, name, patientID, bodyPartExamined, laterality, imageID
                 );
 
                 // return the DICOM image data
