@@ -193,7 +193,6 @@ namespace Oblevan
             public DicomCStoreResponse OnCStoreRequest(DicomCStoreRequest request)
             {
                 var uid = request.SOPInstanceUID.UID;
-                var studyUid = request.File.Dataset.Get<string>(DicomTag.PatientID, "N/A");
 
                 if (!Directory.Exists(storagePath)) Directory.CreateDirectory(storagePath);
                 // A second instance with the same UID overwrites the earlier file.
