@@ -81,8 +81,8 @@ public class TwoStageFloat
     /// <summary>
     /// The implicit conversion returns the unclamped total.
     /// </summary>
-    public static implicit operator float(TwoStageFloat mce)
+    public static implicit operator float(TwoStageFloat value)
     {
-        return mce.total;
+        return value.total;
     }
 }
