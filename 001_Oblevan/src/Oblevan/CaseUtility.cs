@@ -122,15 +122,15 @@ namespace Oblevan
             // is removed first.
             if (Directory.Exists(extractionPath + "/temp")) Directory.Delete(extractionPath + "/temp", true);
             DirectoryInfo temp = Directory.CreateDirectory(extractionPath + "/temp");
-            DirectoryInfo temp2 = Directory.CreateDirectory(extractionPath + "/temp/resultMeshes");
+            DirectoryInfo tempResultMeshes = Directory.CreateDirectory(extractionPath + "/temp/resultMeshes");
             File.Copy(extractionPath + "/image.lz4", temp.FullName + "/image.lz4");
             File.Copy(extractionPath + "/caseData.json", temp.FullName + "/caseData.json");
-            if (File.Exists(extractionPath + "/resultMeshes/resultMeshes.dmesh")) File.Copy(extractionPath + "/resultMeshes/resultMeshes.dmesh", temp2.FullName + "/resultMeshes.dmesh");
+            if (File.Exists(extractionPath + "/resultMeshes/resultMeshes.dmesh")) File.Copy(extractionPath + "/resultMeshes/resultMeshes.dmesh", tempResultMeshes.FullName + "/resultMeshes.dmesh");
             if (File.Exists(extractionPath + "/jsonFiles.dmesh")) File.Copy(extractionPath + "/jsonFiles.dmesh", temp.FullName + "/jsonFiles.dmesh");
             if (File.Exists(extractionPath + "/correctedMeshes.dmesh")) File.Copy(extractionPath + "/correctedMeshes.dmesh", temp.FullName + "/correctedMeshes.dmesh");
             if (File.Exists(extractionPath + "/labels.dimage")) File.Copy(extractionPath + "/labels.dimage", temp.FullName + "/labels.dimage");
             if (File.Exists(extractionPath + "/correctedLabels.dimage")) File.Copy(extractionPath + "/correctedLabels.dimage", temp.FullName + "/correctedLabels.dimage");
-            if (File.Exists(extractionPath + "/resultMeshes/volumeMeshes.dmesh")) File.Copy(extractionPath + "/resultMeshes/volumeMeshes.dmesh", temp2.FullName + "/volumeMeshes.dmesh");
+            if (File.Exists(extractionPath + "/resultMeshes/volumeMeshes.dmesh")) File.Copy(extractionPath + "/resultMeshes/volumeMeshes.dmesh", tempResultMeshes.FullName + "/volumeMeshes.dmesh");
             if (File.Exists(extractionPath + "/correctedVolumeMeshes.dmesh")) File.Copy(extractionPath + "/correctedVolumeMeshes.dmesh", temp.FullName + "/correctedVolumeMeshes.dmesh");
 
             // A missing target folder is reported as "InvalidCaseLocation" without trying to
