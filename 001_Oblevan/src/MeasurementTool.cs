@@ -224,9 +224,7 @@ public class MeasurementTool : MonoBehaviour
         //Check if pointer is over an object
         if (isHit && !EventSystem.current.IsPointerOverGameObject())
         {
-            Axis tmpRadiusAxis = null;
-
-            tmpRadiusAxis = new Axis()
+            Axis previewAxis = new Axis()
             {
                 start = hitInfo.point,
                 end = radiusStartPoint.point.point
@@ -239,7 +237,7 @@ public class MeasurementTool : MonoBehaviour
                 tempRadiusAxis.Destroy(true);
             }
 
-            tempRadiusAxis = AxisUtility.BuildAxisDisplay(tmpRadiusAxis, drawablesParent, axisColor, canvasLayerName);
+            tempRadiusAxis = AxisUtility.BuildAxisDisplay(previewAxis, drawablesParent, axisColor, canvasLayerName);
 
             lengthMeasured = tempRadiusAxis.length * scaleFactor;
 
