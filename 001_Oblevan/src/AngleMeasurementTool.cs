@@ -539,15 +539,14 @@ public class AngleMeasurementTool : MonoBehaviour
         if (Physics.Raycast(cameraView.ScreenPointToRay(Input.mousePosition), out result, Mathf.Infinity, LayerMask.GetMask(canvasLayerName)))
         {  
             //Axis to display
-            Axis axisTemp = null;
-            axisTemp = new Axis();
-            axisTemp.start = result.point;
-            axisTemp.end = pointToEnd.point.point;
-            axisTemp.name = "Temp Axis";
+            Axis previewAxis = new Axis();
+            previewAxis.start = result.point;
+            previewAxis.end = pointToEnd.point.point;
+            previewAxis.name = "Temp Axis";
             
             //Create the axis with AxisUtility
             if (tempRadiusAxis != null) tempRadiusAxis.Destroy(true);
-            tempRadiusAxis = AxisUtility.BuildAxisDisplay(axisTemp, canvasAngle.transform, axisColor, canvasLayerName); 
+            tempRadiusAxis = AxisUtility.BuildAxisDisplay(previewAxis, canvasAngle.transform, axisColor, canvasLayerName); 
 
             //Scale the axis
             foreach (Transform t in canvasAngle.transform)
@@ -566,7 +565,7 @@ public class AngleMeasurementTool : MonoBehaviour
             if (radiusAxis != null)
             {
                 //Calculate the angle
-                angleMeasured = Vector3.Angle(axis1.direction, -axisTemp.direction);
+                angleMeasured = Vector3.Angle(axis1.direction, -previewAxis.direction);
                
                 //Display it in the info button
                 textValueUiTmPro.text = angleMeasured.ToString("f2") + "°";
