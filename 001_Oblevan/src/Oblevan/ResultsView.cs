@@ -1024,14 +1024,14 @@ namespace Oblevan
             GameObject textObject = new GameObject("Text");
             textObject.transform.SetParent(parent);
             textObject.transform.position = new Vector3(textObject.transform.position.x, textObject.transform.position.y, 0f);
-            TextMeshProUGUI text2 = textObject.AddComponent<TextMeshProUGUI>();
-            text2.text = text;
+            TextMeshProUGUI textComponent = textObject.AddComponent<TextMeshProUGUI>();
+            textComponent.text = text;
             // Null colour and font fall back to the body defaults.
-            text2.color = color ?? normalFontColor;
-            text2.font = font ?? fontBody;
-            text2.fontSize = fontSize;
-            text2.alignment = alignment;
-            text2.rectTransform.localScale = new Vector3(1f, 1f, 1f);
+            textComponent.color = color ?? normalFontColor;
+            textComponent.font = font ?? fontBody;
+            textComponent.fontSize = fontSize;
+            textComponent.alignment = alignment;
+            textComponent.rectTransform.localScale = new Vector3(1f, 1f, 1f);
         }
 
         private void OnPointerEnterEntryRow(TableRow row)
