@@ -688,14 +688,14 @@ namespace Oblevan
         public static unsafe Vector3[] GetVertices(IntPtr meshPtr)
         {
             Vector3[] vertices = null;
-            long l1 = D_numberOfMeshVertices(meshPtr);
-            float[] v = new float[l1 * 3];
+            long length = D_numberOfMeshVertices(meshPtr);
+            float[] v = new float[length * 3];
 
             fixed (float* p = &v[0])
             {
-                if (D_getMeshVertices(meshPtr, &l1, p))
+                if (D_getMeshVertices(meshPtr, &length, p))
                 {
-                    vertices = new Vector3[l1 / 3];
+                    vertices = new Vector3[length / 3];
 
                     Parallel.For(0, vertices.Length, i =>
                     {
@@ -710,12 +710,12 @@ namespace Oblevan
         public static unsafe int[] GetElements(IntPtr meshPtr)
         {
             int[] elements = null;
-            long l1 = D_numberOfMeshElements(meshPtr);
-            elements = new int[l1 * 3];
+            long length = D_numberOfMeshElements(meshPtr);
+            elements = new int[length * 3];
 
             fixed (int* p = &elements[0])
             {
-                if (!D_getMeshElements(meshPtr, &l1, p))
+                if (!D_getMeshElements(meshPtr, &length, p))
                 {
                     return null;
                 }
@@ -726,12 +726,12 @@ namespace Oblevan
 
         public static unsafe int[] GetTetraElements(IntPtr tetraMeshPtr)
         {
-            long l1 = D_numberOfMeshElements(tetraMeshPtr);
-            int[] elements = new int[l1 * 4];
+            long length = D_numberOfMeshElements(tetraMeshPtr);
+            int[] elements = new int[length * 4];
 
             fixed (int* p = &elements[0])
             {
-                if (!D_getMeshElements(tetraMeshPtr, &l1, p))
+                if (!D_getMeshElements(tetraMeshPtr, &length, p))
                 {
                     return null;
                 }
@@ -742,12 +742,12 @@ namespace Oblevan
 
         public static unsafe int[] GetElementRegions(IntPtr meshPtr)
         {
-            long l1 = D_numberOfMeshElements(meshPtr);
-            int[] regions = new int[l1];
+            long length = D_numberOfMeshElements(meshPtr);
+            int[] regions = new int[length];
 
             fixed (int* p = &regions[0])
             {
-                if (!D_getMeshElementRegions(meshPtr, &l1, p))
+                if (!D_getMeshElementRegions(meshPtr, &length, p))
                 {
                     return null;
                 }
@@ -758,20 +758,20 @@ namespace Oblevan
 
         public static unsafe Vector3[] GetElementNormals(IntPtr meshPtr)
         {
-            long l1 = D_numberOfMeshElements(meshPtr);
-            float[] normals = new float[l1 * 3];
+            long length = D_numberOfMeshElements(meshPtr);
+            float[] normals = new float[length * 3];
 
             bool success;
 
             fixed (float* p = &normals[0])
             {
-                success = D_getMeshElementNormals(meshPtr, &l1, p);
+                success = D_getMeshElementNormals(meshPtr, &length, p);
             }
 
             if (success)
             {
-                Vector3[] elementNormals = new Vector3[l1];
-                for (int i = 0, j = 0; i < l1; i++, j += 3)
+                Vector3[] elementNormals = new Vector3[length];
+                for (int i = 0, j = 0; i < length; i++, j += 3)
                 {
                     elementNormals[i] = new Vector3(normals[j + 0], normals[j + 1], normals[j + 2]);
                 }
@@ -784,20 +784,20 @@ namespace Oblevan
 
         public static unsafe Vector3[] GetVertexNormals(IntPtr meshPtr)
         {
-            long l1 = D_numberOfMeshVertices(meshPtr);
-            float[] normals = new float[l1 * 3];
+            long length = D_numberOfMeshVertices(meshPtr);
+            float[] normals = new float[length * 3];
 
             bool success;
 
             fixed (float* p = &normals[0])
             {
-                success = D_getMeshVertexNormals(meshPtr, &l1, p);
+                success = D_getMeshVertexNormals(meshPtr, &length, p);
             }
 
             if (success)
             {
-                Vector3[] vertexNormals = new Vector3[l1];
-                for (int i = 0, j = 0; i < l1; i++, j += 3)
+                Vector3[] vertexNormals = new Vector3[length];
+                for (int i = 0, j = 0; i < length; i++, j += 3)
                 {
                     vertexNormals[i] = new Vector3(normals[j + 0], normals[j + 1], normals[j + 2]);
                 }
