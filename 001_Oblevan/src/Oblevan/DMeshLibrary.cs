@@ -74,16 +74,16 @@ namespace Oblevan
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.I1)]
-        private static extern bool D_addToMapAxis(IntPtr am, IntPtr axisPtr);
+        private static extern bool D_addToMapAxis(IntPtr axisMapPtr, IntPtr axisPtr);
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
-        private static extern IntPtr D_getMapAxisFromMapByName(IntPtr am, [MarshalAs(UnmanagedType.LPStr)] string namePtr);
+        private static extern IntPtr D_getMapAxisFromMapByName(IntPtr axisMapPtr, [MarshalAs(UnmanagedType.LPStr)] string namePtr);
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
-        private static extern IntPtr D_getAxisFromMapByIndex(IntPtr am, long index);
+        private static extern IntPtr D_getAxisFromMapByIndex(IntPtr axisMapPtr, long index);
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
-        private static extern long D_numberOfAxisMapElements(IntPtr am);
+        private static extern long D_numberOfAxisMapElements(IntPtr axisMapPtr);
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         private static extern long D_numberOfMeshElements(IntPtr p);
