@@ -3,7 +3,6 @@ using System.IO;
 using UnityEngine;
 using Newtonsoft.Json;
 using PdfSharpCore.Pdf;
-using PdfSharpOrigin = PdfSharpCore;
 using System.Text.RegularExpressions;
 using Oblevan.UI;
 
