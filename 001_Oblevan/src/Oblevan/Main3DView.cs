@@ -5,7 +5,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UE = UnityEngine;
 using TMP = TMPro;
 using Oblevan.UI;
 
