@@ -328,7 +328,7 @@ namespace Oblevan
                     voxels++;
                 }
             }
-            float millimeterLength = (float)voxels * (voxelSize.x * voxelSize.y * voxelSize.z);
+            float millimeterLength = voxels * (voxelSize.x * voxelSize.y * voxelSize.z);
             return FormatMl(millimeterLength);
         }
 
