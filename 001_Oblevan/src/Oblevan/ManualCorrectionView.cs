@@ -607,7 +607,7 @@ namespace Oblevan
             analyzedAxes.Clear();
             foreach (var axis in axes)
             {
-                analyzedAxes.Add(axis.name, (AxisDisplaySlot)AxisUtility.BuildWorldAxisDisplay(axis, analyzedAxesParent));
+                analyzedAxes.Add(axis.name, AxisUtility.BuildWorldAxisDisplay(axis, analyzedAxesParent));
             }
             foreach (AxisDisplaySlot axisSlot in analyzedAxes.Values)
             {
