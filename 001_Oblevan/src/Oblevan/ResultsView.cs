@@ -790,7 +790,7 @@ namespace Oblevan
             analyzedAxes.Clear();
             foreach (Axis axis in axes)
             {
-                analyzedAxes.Add(axis.name, (AxisDisplaySlot)AxisUtility.BuildWorldAxisDisplay(axis, analyzedAxesParent));
+                analyzedAxes.Add(axis.name, AxisUtility.BuildWorldAxisDisplay(axis, analyzedAxesParent));
             }
             foreach (AxisDisplaySlot analyzedAxis in analyzedAxes.Values)
             {
