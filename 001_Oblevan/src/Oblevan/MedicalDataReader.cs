@@ -138,9 +138,9 @@ namespace Oblevan
             // A positive determinant from DicomPatientOrientation means the slices are walked from
             // the last file back to the first, so the volume is filled in reverse file order. A
             // zero or negative value walks forward from index 0.
-            int sliceIncrementBegin = (int)(dicomOrientation > 0 ? fileCount - 1 : 0);
+            int sliceIncrementBegin = dicomOrientation > 0 ? fileCount - 1 : 0;
             Func<int, bool> sliceValidationFunction = dicomOrientation > 0 ? slice => slice >= 0 : slice => slice < fileCount;
-            int sliceIncrement = (int)(dicomOrientation > 0 ? -1 : 1);
+            int sliceIncrement = dicomOrientation > 0 ? -1 : 1;
 
             short minimumPixelData = 0;
             bool firstFile = true;
@@ -340,7 +340,7 @@ namespace Oblevan
 
             int noOfFiles = files.Count;
 
-            int sliceIncrementBegin = (int)(dicomOrientation > 0 ? noOfFiles - 1 : 0);
+            int sliceIncrementBegin = dicomOrientation > 0 ? noOfFiles - 1 : 0;
 
             DicomPixelData pixelData = null;
             // The first file in walking order decides rows and columns for the whole volume.
@@ -403,7 +403,7 @@ namespace Oblevan
                 int noOfFrames = 0;
                 int noOfTotalPixels = 0;
 
-                int sliceIncrementBegin = (int)(dicomOrientation > 0 ? fileCount - 1 : 0);
+                int sliceIncrementBegin = dicomOrientation > 0 ? fileCount - 1 : 0;
                 Func<int, bool> sliceValidationFunction;
                 if (dicomOrientation > 0)
                     sliceValidationFunction = slice => slice >= 0;
@@ -412,7 +412,7 @@ namespace Oblevan
                 else
                     sliceValidationFunction = slice => slice < fileCount;
 
-                int sliceIncrement = (int)(dicomOrientation > 0 ? -1 : 1);
+                int sliceIncrement = dicomOrientation > 0 ? -1 : 1;
 
                 short minimumPixelData = 0;
                 bool firstFile = true;
@@ -596,7 +596,7 @@ namespace Oblevan
                 }
 
                 //We get the first dicom image, Enhanced dicom images only contains 1 file.
-                DicomFile file = files.Count == 1 ? files[0] : files[(int)(dicomOrientation > 0 ? fileCount - 1 : 0)];
+                DicomFile file = files.Count == 1 ? files[0] : files[dicomOrientation > 0 ? fileCount - 1 : 0];
 
                 //Find rescale slope and intercept
                 {
