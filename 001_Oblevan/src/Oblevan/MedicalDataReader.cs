@@ -1104,7 +1104,7 @@ namespace Oblevan
                             ++numberOfIterations;
 
                             if (progressCallback != null)
-                                progressCallback((float)numberOfIterations / (float)totalCalculatedIterations);
+                                progressCallback((float)numberOfIterations / totalCalculatedIterations);
                         }
 
                         study.AddSeries(series);
