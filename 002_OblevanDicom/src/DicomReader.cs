@@ -583,7 +583,7 @@ namespace Oblevan.Dicom
             // rescale the pixel bit allocation
             for (int j = 0; j < pixels.Length; j++)
             {
-                pixels[j] = (short)(((int)rescaleSlope * pixels[j]) + bitAllocationOffset);
+                pixels[j] = (short)((rescaleSlope * pixels[j]) + bitAllocationOffset);
             }
 
             // get metadata values
@@ -815,11 +815,11 @@ namespace Oblevan.Dicom
                 // rescale the pixel bit allocation
                 for (int j = 0; j < pixels.Length; j++)
                 {
-                    pixels[j] = (short)(((int)rescaleSlope * pixels[j]) + bitAllocationOffset);
+                    pixels[j] = (short)((rescaleSlope * pixels[j]) + bitAllocationOffset);
                 }
 
                 // create the dimension vector
-                Vector3Int dicomDimensions = new Vector3Int((int)files[0].Dataset.GetSingleValue<float>(DicomTag.Rows), (int)files[0].Dataset.GetSingleValue<float>(DicomTag.Columns), (int)pixelCount);
+                Vector3Int dicomDimensions = new Vector3Int((int)files[0].Dataset.GetSingleValue<float>(DicomTag.Rows), (int)files[0].Dataset.GetSingleValue<float>(DicomTag.Columns), pixelCount);
 
                 // get metadata values
                 string accessionNumber = files[0].Dataset.GetSingleValueOrDefault(DicomTag.AccessionNumber, "N/A");
