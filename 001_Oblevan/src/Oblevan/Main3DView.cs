@@ -397,8 +397,7 @@ namespace Oblevan
             // The window has a lower bound of 2. Its upper bound is the full HU span, so with min
             // -1024 and max 3071 the window maxes at 4095.
             dicomWindowSlider.minValue = 2;
-            float tmpMaxValue = maxHU - minHU;
-            dicomWindowSlider.maxValue = tmpMaxValue;
+            dicomWindowSlider.maxValue = maxHU - minHU;
 
 
             // Default window and level are applied after the ranges are set. The slider clamps
