@@ -1623,8 +1623,7 @@ namespace Oblevan
 
         private AnnotationLabelMap BuildLabelMapAnnotation(short[] labelmap, string casePath, MedicalImage<short> medicalImage)
         {
-            var result = AnnotationLabelMap.FromAnnotationData(labelmap, casePath, medicalImage);
-            return result;
+            return AnnotationLabelMap.FromAnnotationData(labelmap, casePath, medicalImage);
         }
 
         private void OnExportLocationSelected(string location)
