@@ -111,8 +111,7 @@ namespace Oblevan
                 line = settings[i];
                 if (line.StartsWith(name))
                 {
-                    string value = line.Substring(line.IndexOf('=') + 1).Trim();
-                    return value;
+                    return line.Substring(line.IndexOf('=') + 1).Trim();
                 }
 
                 i++;
