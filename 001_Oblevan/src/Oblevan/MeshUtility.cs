@@ -378,14 +378,13 @@ namespace Oblevan
             7,0,15,15,14,7
             };
 
-            Mesh mesh = new Mesh()
+            return new Mesh()
             {
                 name = "pipe",
                 vertices = vertices,
                 normals = normals,
                 triangles = triangles
             };
-            return mesh;
         }
 
         /// <summary>
