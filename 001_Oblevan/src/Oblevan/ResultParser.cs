@@ -18,15 +18,13 @@ namespace Oblevan
             }
 
             SolverResultsJsonTemplate.Solver result = root.solver;
-            SolverOutput solverOutput = new SolverOutput()
+            return new SolverOutput()
             {
                 version = result.solverVersion,
                 thresholdAir = result.thresholdAir,
                 thresholdBone = result.thresholdBone,
                 meshes = result.meshes
             };
-
-            return solverOutput;
         }
     }
 
