@@ -63,8 +63,7 @@ namespace Oblevan
         public AnnotationLabelMap(MedicalImage<short> image, string annotationName)
         {
             short[] labelmap = new short[image.voxelDimensions.x * image.voxelDimensions.y * image.voxelDimensions.z];
-            var data3D = new short[image.voxelDimensions.x, image.voxelDimensions.y, image.voxelDimensions.z];
-            this.data3D = data3D;
+            this.data3D = new short[image.voxelDimensions.x, image.voxelDimensions.y, image.voxelDimensions.z];
             this.dataShort = labelmap;
             this.hasChanged = false;
             this.voxelSize = image.voxelSize;
