@@ -1099,8 +1099,7 @@ namespace Oblevan
                     {
                         for (int y = 0; y < colCount; y++)
                         {
-                            short val = currentImage.Data3d[x, y, sliceCount - 1 - selectedIndex]; //Inverse slicing
-                            ret[count++] = val;
+                            ret[count++] = currentImage.Data3d[x, y, sliceCount - 1 - selectedIndex]; //Inverse slicing
                         }
                     }
                     break;
@@ -1125,8 +1124,7 @@ namespace Oblevan
                     {
                         for (int z = 0; z < colCount; z++)
                         {
-                            short val = currentImage.Data3d[x, sliceCount - 1 - selectedIndex, z]; //Inverse slicing
-                            ret[count2++] = val;
+                            ret[count2++] = currentImage.Data3d[x, sliceCount - 1 - selectedIndex, z]; //Inverse slicing
                         }
                     }
                     break;
@@ -1151,8 +1149,7 @@ namespace Oblevan
                     {
                         for (int z = 0; z < colCount; z++)
                         {
-                            short val = currentImage.Data3d[sliceCount - 1 - selectedIndex, y, z]; //Inverse slicing
-                            ret[count3++] = val;
+                            ret[count3++] = currentImage.Data3d[sliceCount - 1 - selectedIndex, y, z]; //Inverse slicing
                         }
                     }
                     break;
