@@ -71,14 +71,13 @@ namespace Oblevan
                 {
                     if (e.type == MeasurementType.Angle)
                     {
-                        Axis _, __, ___, ____, _____;
                         // Only existence is checked; the found axes are discarded. All five names
                         // must resolve.
                         if (!axesCollection.TryGetValue(e.parameters[0], out _) ||
-                         !axesCollection.TryGetValue(e.parameters[1], out __) ||
-                         !axesCollection.TryGetValue(e.parameters[2], out ___) ||
-                         !axesCollection.TryGetValue(e.parameters[3], out ____) ||
-                         !axesCollection.TryGetValue(e.parameters[4], out _____))
+                         !axesCollection.TryGetValue(e.parameters[1], out _) ||
+                         !axesCollection.TryGetValue(e.parameters[2], out _) ||
+                         !axesCollection.TryGetValue(e.parameters[3], out _) ||
+                         !axesCollection.TryGetValue(e.parameters[4], out _))
                         {
                             // An entry label repeated within a section throws on Add.
                             currSection.Add(e.label, new Analysis.Measurement(float.NaN, MeasurementType.None, Unit.None, null));
@@ -102,13 +101,11 @@ namespace Oblevan
                     }
                     else if (e.type == MeasurementType.DirectedDistance)
                     {
-                        Point _, __;
-                        Axis ___;
                         // The fourth and fifth names (forward and measurement axis) are not
                         // checked here.
                         if (!pointsCollection.TryGetValue(e.parameters[0], out _) ||
-                             !pointsCollection.TryGetValue(e.parameters[1], out __) ||
-                             !axesCollection.TryGetValue(e.parameters[2], out ___))
+                             !pointsCollection.TryGetValue(e.parameters[1], out _) ||
+                             !axesCollection.TryGetValue(e.parameters[2], out _))
                         {
                             currSection.Add(e.label, new Analysis.Measurement(float.NaN, MeasurementType.None, Unit.None, null));
                         }
@@ -128,11 +125,10 @@ namespace Oblevan
                     }
                     else if (e.type == MeasurementType.RelativeDistance)
                     {
-                        Point _, __, ___;
                         // The two axis names at indices 3 and 4 are not checked here.
                         if (!pointsCollection.TryGetValue(e.parameters[0], out _) ||
-                            !pointsCollection.TryGetValue(e.parameters[1], out __) ||
-                            !pointsCollection.TryGetValue(e.parameters[2], out ___))
+                            !pointsCollection.TryGetValue(e.parameters[1], out _) ||
+                            !pointsCollection.TryGetValue(e.parameters[2], out _))
                         {
                             currSection.Add(e.label, new Analysis.Measurement(float.NaN, MeasurementType.None, Unit.None, null));
                         }
