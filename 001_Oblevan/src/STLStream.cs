@@ -21,7 +21,6 @@ public static class STLStream
         BinaryReader bReader = new BinaryReader(fs);
 
         byte[] readBuffer = bReader.ReadBytes(STLHeaderLength);
-        string header     = Encoding.Default.GetString(readBuffer);
 
         uint storedTriangleCnt = bReader.ReadUInt32();
         const int triangleRecordLength = 50; // normal, 3 vertices, attribute
@@ -90,8 +89,6 @@ public static class STLStream
     public static void Write(Vector3[] vertices, string path, 
         string header = "")
     {
-        var timer = System.Diagnostics.Stopwatch.StartNew();
-
         // The header is always exactly 80 characters, padded with spaces or cut.
         header  = header.Length <= STLHeaderLength ?
             header.PadRight(STLHeaderLength) :
