@@ -58,14 +58,12 @@ namespace Oblevan
 
             foreach (ProjectionTemplate.Entry entry in template.entries)
             {
-                Axis firstAxis, secondAxis, upAxis, forwardAxis;
-
                 if
                   (
-                    axisMap.TryGetValue(entry.firstAxis, out firstAxis) &&
-                    axisMap.TryGetValue(entry.secondAxis, out secondAxis) &&
-                    axisMap.TryGetValue(entry.upAxis, out upAxis) &&
-                    axisMap.TryGetValue(entry.forwardAxis, out forwardAxis)
+                    axisMap.TryGetValue(entry.firstAxis, out _) &&
+                    axisMap.TryGetValue(entry.secondAxis, out _) &&
+                    axisMap.TryGetValue(entry.upAxis, out _) &&
+                    axisMap.TryGetValue(entry.forwardAxis, out _)
                   )
                     projections.Add(entry.label, new Projection(entry.firstAxis, entry.secondAxis, entry.upAxis, entry.forwardAxis));
             }
