@@ -583,7 +583,7 @@ namespace Oblevan.Dicom
             // rescale the pixel bit allocation
             for (int j = 0; j < pixels.Length; j++)
             {
-                pixels[j] = (short)(((int)rescaleSlope * pixels[j]) + bitAllocationOffset);
+                pixels[j] = (short)((rescaleSlope * pixels[j]) + bitAllocationOffset);
             }
 
             // get metadata values
@@ -592,7 +592,7 @@ namespace Oblevan.Dicom
             string patientID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.PatientID, "N/A");
             string bodyPartExamined = files[0].Dataset.GetSingleValueOrDefault(DicomTag.BodyPartExamined, "N/A");
             string laterality = files[0].Dataset.GetSingleValueOrDefault(DicomTag.Laterality, "N/A");
-            string studyInstanceUID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.ImageID, "N/A");
+            string imageID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.ImageID, "N/A");
 
             // create the dimension vector
             Vector3Int dicomDimensions = new Vector3Int(height, width, fileCount);
@@ -600,7 +600,7 @@ namespace Oblevan.Dicom
             // compile the image data and metadata
             DicomImage<short> dicomImage = new DicomImage<short>(
                 pixels, dicomDimensions, dimensions, scalingTransform,
-                accessionNumber, name, patientID, bodyPartExamined, laterality, studyInstanceUID
+                accessionNumber, name, patientID, bodyPartExamined, laterality, imageID
             );
 
             // return the DICOM image data
@@ -815,11 +815,11 @@ namespace Oblevan.Dicom
                 // rescale the pixel bit allocation
                 for (int j = 0; j < pixels.Length; j++)
                 {
-                    pixels[j] = (short)(((int)rescaleSlope * pixels[j]) + bitAllocationOffset);
+                    pixels[j] = (short)((rescaleSlope * pixels[j]) + bitAllocationOffset);
                 }
 
                 // create the dimension vector
-                Vector3Int dicomDimensions = new Vector3Int((int)files[0].Dataset.GetSingleValue<float>(DicomTag.Rows), (int)files[0].Dataset.GetSingleValue<float>(DicomTag.Columns), (int)pixelCount);
+                Vector3Int dicomDimensions = new Vector3Int((int)files[0].Dataset.GetSingleValue<float>(DicomTag.Rows), (int)files[0].Dataset.GetSingleValue<float>(DicomTag.Columns), pixelCount);
 
                 // get metadata values
                 string accessionNumber = files[0].Dataset.GetSingleValueOrDefault(DicomTag.AccessionNumber, "N/A");
@@ -827,12 +827,12 @@ namespace Oblevan.Dicom
                 string patientID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.PatientID, "N/A");
                 string bodyPartExamined = files[0].Dataset.GetSingleValueOrDefault(DicomTag.BodyPartExamined, "N/A");
                 string laterality = files[0].Dataset.GetSingleValueOrDefault(DicomTag.Laterality, "N/A");
-                string studyInstanceUID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.ImageID, "N/A");
+                string imageID = files[0].Dataset.GetSingleValueOrDefault(DicomTag.ImageID, "N/A");
 
                 // compile the image data and metadata
                 DicomImage<short> dicomImage = new DicomImage<short>(
                     pixels, dicomDimensions, dimensions, scalingTransform,
-                    accessionNumber, name, patientID, bodyPartExamined, laterality, studyInstanceUID
+                    accessionNumber, name, patientID, bodyPartExamined, laterality, imageID
                 );
 
                 // return the DICOM image data

@@ -5,7 +5,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UE = UnityEngine;
 using TMP = TMPro;
 using Oblevan.UI;
 
@@ -398,8 +397,7 @@ namespace Oblevan
             // The window has a lower bound of 2. Its upper bound is the full HU span, so with min
             // -1024 and max 3071 the window maxes at 4095.
             dicomWindowSlider.minValue = 2;
-            float tmpMaxValue = maxHU - minHU;
-            dicomWindowSlider.maxValue = tmpMaxValue;
+            dicomWindowSlider.maxValue = maxHU - minHU;
 
 
             // Default window and level are applied after the ranges are set. The slider clamps
