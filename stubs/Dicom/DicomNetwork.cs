@@ -1,4 +1,4 @@
-// Stand-in for fo-dicom 4 (not served by the package registry): the network services 001 uses, over
+// Stand-in for fo-dicom 4 (not served by the package registry): the network services Oblevan uses, over
 // real DICOM associations (PS3.8 upper layer, PS3.7 DIMSE, commands in implicit VR little endian): the
 // legacy DicomClient (C-STORE sender) and DicomServer/DicomService (C-ECHO and C-STORE receiver).
 using System;

@@ -9,7 +9,7 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 root=$(realpath -m "${1:?usage: start.sh ROOT [PORT] [SOLVER [AS]]}")
 port=${2:-2222}
-solver=$(realpath -m "${3:-$here/../../001_Oblevan/bin/Debug/net48/Oblevan_Data/Solver}")
+solver=$(realpath -m "${3:-$here/../../Oblevan/bin/Debug/net48/Oblevan_Data/Solver}")
 installed=$root/${4:-solvers/2.1.0}
 # One account per server (the account's home and shell name its ROOT), so that servers on other ports don't meet.
 account=oblevan${2:+$port}

@@ -1,5 +1,5 @@
 // The decoder names the Unity value types without their namespace, and the linked
-// 001_Oblevan/src/DicomStructure.cs (`using Dicom;`) holds the decoder's fo-dicom 5 files.
+// Oblevan/src/DicomStructure.cs (`using Dicom;`) holds the decoder's fo-dicom 5 files.
 global using Vector3Int = UnityEngine.Vector3Int;
 global using Mathf = UnityEngine.Mathf;
 global using DicomFile = FellowOakDicom.DicomFile;
