@@ -159,6 +159,12 @@ namespace Oblevan.Tests
                 typeof(DicomServer).GetField("stop", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
                 Play.Run("click " + Play.Button("footAndAnkle"), "frames 2");
                 WaitForListener(port);
+                // A series with an image that can't be saved is reported as failed.
+                Directory.CreateDirectory(Path.Combine(storage, "1.2.3.1.2.dcm"));
+                DicomSeries.Run("storescu", $"{Timeouts} -aec OBLEVAN +sd 127.0.0.1 {port} {DicomSeries.WriteSeries(3)}");
+                Assert.True(Case.Notified("RECEIVING DICOM IMAGES FAILED"));
+                Directory.Delete(storage, true);
+
                 var (exitCode, output) = DicomSeries.Run("storescu", $"{Timeouts} -aec OBLEVAN +sd 127.0.0.1 {port} {DicomSeries.WriteSeries(3)}");
                 Assert.True(exitCode == 0, output);
 
@@ -169,12 +175,6 @@ namespace Oblevan.Tests
                 // The called AE title is compared exactly.
                 Assert.Contains("Called AE Title Not Recognized", DicomSeries.Run("echoscu", $"{Timeouts} -aec oblevan 127.0.0.1 {port}").output);
                 Assert.Equal(0, DicomSeries.Run("echoscu", $"{Timeouts} -aec OBLEVAN 127.0.0.1 {port}").exitCode);
-
-                // A series with an image that can't be saved is reported as failed.
-                Directory.Delete(storage, true);
-                Directory.CreateDirectory(Path.Combine(storage, "1.2.3.1.2.dcm"));
-                DicomSeries.Run("storescu", $"{Timeouts} -aec OBLEVAN +sd 127.0.0.1 {port} {DicomSeries.WriteSeries(3)}");
-                Assert.True(Case.Notified("RECEIVING DICOM IMAGES FAILED"));
             }
             finally
             {
