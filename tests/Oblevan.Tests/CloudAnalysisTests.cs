@@ -44,11 +44,15 @@ namespace Oblevan.Tests
             return marking;
         }
 
-        /// <summary>Frames until the server's progress log has ended and the status line is empty again; returns the log.</summary>
+        /// <summary>
+        /// Frames until the server's progress log has ended, the program has taken the run's end (its run button is
+        /// uncovered) and the status line is empty again; returns the log.
+        /// </summary>
         string Finish()
         {
             string progress = Path.Combine(CaseFolder, "progressLog.txt");
-            for (int i = 0; i < 1500 && !(File.Exists(progress) && Regex.IsMatch(File.ReadAllText(progress), "(DONE|FAILED|TERMINATED)\n$") && string.IsNullOrEmpty(StatusDisplay.GetStatus(0))); i++)
+            for (int i = 0; i < 1500 && !(File.Exists(progress) && Regex.IsMatch(File.ReadAllText(progress), "(DONE|FAILED|TERMINATED)\n$")
+                && !Play.Run("list Canvas/mainView/runSolverButton").Contains("covered") && string.IsNullOrEmpty(StatusDisplay.GetStatus(0))); i++)
                 Play.Run();
             return File.ReadAllText(progress);
         }
