@@ -126,6 +126,16 @@ namespace Oblevan
         }
 
         /// <summary>
+        /// Queues the popup and requests an open; beforeOpen runs when this entry is opened.
+        /// </summary>
+        private static void Enqueue(Popup popup, System.Action beforeOpen)
+        {
+            popup.beforeOpen = beforeOpen;
+            instance.popupQueue.Enqueue(popup);
+            instance.openPopup = true;
+        }
+
+        /// <summary>
         /// Opens a HUPopup window with the passed delegate function and displays the 
         /// given arguments.
         /// </summary>
@@ -133,10 +143,7 @@ namespace Oblevan
         {
             // The callback lives on the shared popup object, so it is assigned only when this
             // entry is opened.
-            Popup popup = new Popup(instance.huPopup, args);
-            popup.beforeOpen = () => instance.huPopup.callback = callback;
-            instance.popupQueue.Enqueue(popup);
-            instance.openPopup = true;
+            Enqueue(new Popup(instance.huPopup, args), () => instance.huPopup.callback = callback);
         }
 
         /// <summary>
@@ -145,10 +152,7 @@ namespace Oblevan
         /// </summary>
 		public static void OpenTextInputPopup(TextInputPopupCallback callback, bool[] args, string[] labels)
         {
-            Popup popup = new Popup(instance.textInputPopup, args, labels);
-            popup.beforeOpen = () => instance.textInputPopup.callback = callback;
-            instance.popupQueue.Enqueue(popup);
-            instance.openPopup = true;
+            Enqueue(new Popup(instance.textInputPopup, args, labels), () => instance.textInputPopup.callback = callback);
         }
 
         /// <summary>
@@ -157,18 +161,12 @@ namespace Oblevan
         /// </summary>
         public static void OpenExitPopup(ExitPopupCallback callback, bool[] args, string[] labels)
         {
-            Popup popup = new Popup(instance.exitPopup, args, labels);
-            popup.beforeOpen = () => instance.exitPopup.callback = callback;
-            instance.popupQueue.Enqueue(popup);
-            instance.openPopup = true;
+            Enqueue(new Popup(instance.exitPopup, args, labels), () => instance.exitPopup.callback = callback);
         }
 
         public static void OpenExportPopup(ExportPopupCallback callback)
         {
-            Popup popup = new Popup(instance.exportPopup);
-            popup.beforeOpen = () => instance.exportPopup.callback = callback;
-            instance.popupQueue.Enqueue(popup);
-            instance.openPopup = true;
+            Enqueue(new Popup(instance.exportPopup), () => instance.exportPopup.callback = callback);
         }
 
         /// <summary>
@@ -177,10 +175,7 @@ namespace Oblevan
         /// </summary>
         public static void OpenLateralityPopup(LateralityPopupCallback callback, bool[] args, string[] labels)
         {
-            Popup popup = new Popup(instance.lateralityPopup, args, labels);
-            popup.beforeOpen = () => instance.lateralityPopup.callback = callback;
-            instance.popupQueue.Enqueue(popup);
-            instance.openPopup = true;
+            Enqueue(new Popup(instance.lateralityPopup, args, labels), () => instance.lateralityPopup.callback = callback);
         }
 
         /// <summary>
@@ -201,10 +196,7 @@ namespace Oblevan
 
         public static void OpenModelChangePopup(ModelChangePopupCallback callback, params bool[] args) 
         {
-            Popup popup = new Popup(instance.modelChangePopup, args);
-            popup.beforeOpen = () => instance.modelChangePopup.callback = callback;
-            instance.popupQueue.Enqueue(popup);
-            instance.openPopup = true; 
+            Enqueue(new Popup(instance.modelChangePopup, args), () => instance.modelChangePopup.callback = callback);
         }
     }
 }
