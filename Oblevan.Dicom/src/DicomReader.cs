@@ -184,8 +184,8 @@ namespace Oblevan.Dicom
         {
             try
             {
-                // set file attribute to normal
-                System.IO.File.SetAttributes(file, System.IO.FileAttributes.Normal);
+                // set file attribute to normal, where the media and permissions allow it, as the file is only read
+                try { System.IO.File.SetAttributes(file, System.IO.FileAttributes.Normal); } catch (System.UnauthorizedAccessException) { } catch (System.IO.IOException) { }
 
                 // check, if the file is a valid DICOM file
                 if (!DicomFile.HasValidHeader(file))
@@ -199,7 +199,7 @@ namespace Oblevan.Dicom
                 byte[] dicomData = new byte[dataSize];
 
                 // read the first 1000 bytes from the file
-                using (System.IO.BinaryReader reader = new System.IO.BinaryReader(System.IO.File.Open(file, System.IO.FileMode.Open)))
+                using (System.IO.BinaryReader reader = new System.IO.BinaryReader(System.IO.File.Open(file, System.IO.FileMode.Open, System.IO.FileAccess.Read)))
                 {
                     // set the reader position to 133 as the first 4 bytes of array is "DICM"
                     reader.BaseStream.Seek(133, System.IO.SeekOrigin.Begin);
@@ -453,8 +453,8 @@ namespace Oblevan.Dicom
             // create the iteration values to be used for the data count
             int height = 0;
             int width = 0;
-            int bitAllocationOffset = 0;
-            int rescaleSlope = 1;
+            double bitAllocationOffset = 0;
+            double rescaleSlope = 1;
             int pixelIterator = 0;
             int fileCount = files.Count;
 
@@ -497,10 +497,10 @@ namespace Oblevan.Dicom
                     isFirstFile = false;
 
                     // get the rescaling intercept
-                    bitAllocationOffset = file.Dataset.Contains(DicomTag.RescaleIntercept) ? file.Dataset.GetSingleValue<int>(DicomTag.RescaleIntercept) : 0;
+                    bitAllocationOffset = file.Dataset.Contains(DicomTag.RescaleIntercept) ? file.Dataset.GetSingleValue<double>(DicomTag.RescaleIntercept) : 0;
 
                     // get the rescaling slope
-                    rescaleSlope = file.Dataset.Contains(DicomTag.RescaleSlope) ? file.Dataset.GetSingleValue<int>(DicomTag.RescaleSlope) : 1;
+                    rescaleSlope = file.Dataset.Contains(DicomTag.RescaleSlope) ? file.Dataset.GetSingleValue<double>(DicomTag.RescaleSlope) : 1;
 
                     // initialize the pixel array
                     pixels = new short[checked(height * width * fileCount)];
@@ -647,8 +647,8 @@ namespace Oblevan.Dicom
                 int height = 0;
                 int width = 0;
                 int pixelCount = 0;
-                int bitAllocationOffset = 0;
-                int rescaleSlope = 1;
+                double bitAllocationOffset = 0;
+                double rescaleSlope = 1;
                 int arrayItrerator = 0;
                 int fileCount = files.Count;
                 int framesNumber = 0;
@@ -701,38 +701,38 @@ namespace Oblevan.Dicom
                         // get the rescaling intercept from the first DICOM tag
                         try
                         {
-                            bitAllocationOffset = file.Dataset.GetSequence(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].GetSequence(DicomTag.PixelValueTransformationSequence).Items[0].GetSingleValue<int>(DicomTag.RescaleIntercept);
+                            bitAllocationOffset = file.Dataset.GetSequence(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].GetSequence(DicomTag.PixelValueTransformationSequence).Items[0].GetSingleValue<double>(DicomTag.RescaleIntercept);
                         }
                         catch
                         {
                             // if the first DICOM tag is not set, read the value from another DICOM tag
                             try
                             {
-                                bitAllocationOffset = file.Dataset.GetSequence(DicomTag.SharedFunctionalGroupsSequence).Items[0].GetSequence(DicomTag.PixelValueTransformationSequence).Items[0].GetSingleValue<int>(DicomTag.RescaleIntercept);
+                                bitAllocationOffset = file.Dataset.GetSequence(DicomTag.SharedFunctionalGroupsSequence).Items[0].GetSequence(DicomTag.PixelValueTransformationSequence).Items[0].GetSingleValue<double>(DicomTag.RescaleIntercept);
                             }
                             catch
                             {
                                 // if the DICOM tags are not set, last try to find value from another DICOM tag
-                                bitAllocationOffset = file.Dataset.Contains(DicomTag.RescaleIntercept) ? file.Dataset.GetSingleValue<int>(DicomTag.RescaleIntercept) : 0;
+                                bitAllocationOffset = file.Dataset.Contains(DicomTag.RescaleIntercept) ? file.Dataset.GetSingleValue<double>(DicomTag.RescaleIntercept) : 0;
                             }
                         }
 
                         // get the rescaling slope from the first DICOM tag
                         try
                         {
-                            rescaleSlope = file.Dataset.GetSequence(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].GetSequence(DicomTag.PixelValueTransformationSequence).Items[0].GetSingleValue<int>(DicomTag.RescaleSlope);
+                            rescaleSlope = file.Dataset.GetSequence(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].GetSequence(DicomTag.PixelValueTransformationSequence).Items[0].GetSingleValue<double>(DicomTag.RescaleSlope);
                         }
                         catch
                         {
                             // if the first DICOM tag is not set, read the value from another DICOM tag
                             try
                             {
-                                rescaleSlope = file.Dataset.GetSequence(DicomTag.SharedFunctionalGroupsSequence).Items[0].GetSequence(DicomTag.PixelValueTransformationSequence).Items[0].GetSingleValue<int>(DicomTag.RescaleSlope);
+                                rescaleSlope = file.Dataset.GetSequence(DicomTag.SharedFunctionalGroupsSequence).Items[0].GetSequence(DicomTag.PixelValueTransformationSequence).Items[0].GetSingleValue<double>(DicomTag.RescaleSlope);
                             }
                             catch
                             {
                                 // if the DICOM tags are not set, last try to find value from another DICOM tag
-                                rescaleSlope = file.Dataset.Contains(DicomTag.RescaleSlope) ? file.Dataset.GetSingleValue<int>(DicomTag.RescaleSlope) : 1;
+                                rescaleSlope = file.Dataset.Contains(DicomTag.RescaleSlope) ? file.Dataset.GetSingleValue<double>(DicomTag.RescaleSlope) : 1;
                             }
                         }
 
@@ -1156,8 +1156,8 @@ namespace Oblevan.Dicom
             // iterate through files in the patient list
             for (int i = 0; i < sliceCount; i++)
             {
-                // insert the files to the dictionary, calculate the Z-axis slice
-                dicomSlices.Add(GetSliceOffset(series.files[i]), series.files[i]);
+                // insert the files to the dictionary, calculate the Z-axis slice; of two slices at one position, the later file is kept
+                dicomSlices[GetSliceOffset(series.files[i])] = series.files[i];
             }
 
             // sort the series to the sorted dictionary value

@@ -28,19 +28,22 @@ namespace Oblevan.Tests
         }
 
         /// <summary>HU of the slices in position order.</summary>
-        static void AssertSlices(short[] voxels, int slices, int slope = 1)
+        static void AssertSlices(short[] voxels, int slices, double slope = 1)
         {
             for (int z = 0; z < slices; z++)
                 for (int i = 0; i < 64; i++)
-                    Assert.Equal(slope * DicomSeries.Raw(z, i) - 1024, voxels[z * 64 + i]);
+                    Assert.Equal((short)(slope * DicomSeries.Raw(z, i) - 1024), voxels[z * 64 + i]);
         }
 
         [Fact]
-        public void DecodesUncompressedSeries()
+        public void DecodesUncompressedSeriesFromReadOnlyMedia()
         {
-            string folder = DicomSeries.WriteSeries(4), output = Path.Combine(folder, "out");
-            var (exitCode, log) = Decode(folder, output);
-            Assert.True(exitCode == 0, log);
+            string output = Path.Combine(DicomSeries.NewFolder(), "out");
+            DicomSeries.ReadOnly(DicomSeries.WriteSeries(4), folder =>
+            {
+                var (exitCode, log) = Decode(folder, output);
+                Assert.True(exitCode == 0, log);
+            });
             AssertSlices(AssertImage(output, 4), 4);
         }
 
@@ -71,24 +74,25 @@ namespace Oblevan.Tests
         }
     
         [Fact]
-        public void SortsSlicesByPositionAndDropsOddPixelSpacing()
+        public void SortsSlicesByPositionDropsOddPixelSpacingAndKeepsOneSliceAPosition()
         {
             string folder = DicomSeries.NewFolder(), output = Path.Combine(folder, "out");
             for (int z = 0; z < 4; z++) DicomSeries.Write(folder, DicomSeries.Slice(z), $"IM{3 - z}");
             DicomSeries.Write(folder, DicomSeries.Slice(9, position: 3, spacing: 0.9), "IM9");
+            DicomSeries.Write(folder, DicomSeries.Slice(8, position: 2, pixels: Enumerable.Range(0, 64).Select(i => DicomSeries.Raw(1, i)).ToArray()), "IM8");
             var (exitCode, log) = Decode(folder, output);
             Assert.True(exitCode == 0, log);
             AssertSlices(AssertImage(output, 4), 4);
         }
 
         [Fact]
-        public void AppliesRescaleSlopeAndIntercept()
+        public void AppliesFractionalRescaleSlopeAndIntercept()
         {
             string folder = DicomSeries.NewFolder(), output = Path.Combine(folder, "out");
-            for (int z = 0; z < 3; z++) DicomSeries.Write(folder, DicomSeries.Slice(z, slope: 2), $"IM{z}");
+            for (int z = 0; z < 3; z++) DicomSeries.Write(folder, DicomSeries.Slice(z, slope: 0.5), $"IM{z}");
             var (exitCode, log) = Decode(folder, output);
             Assert.True(exitCode == 0, log);
-            AssertSlices(AssertImage(output, 3), 3, slope: 2);
+            AssertSlices(AssertImage(output, 3), 3, slope: 0.5);
         }
 
         [Fact]

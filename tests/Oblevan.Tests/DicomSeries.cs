@@ -26,7 +26,7 @@ namespace Oblevan.Tests
         public static short Raw(int z, int i) => (short)(100 * z + i);
 
         /// <summary>Slice z of the series: 8x8 pixels (or the square of raw pixels given) at 2 mm steps, 0.5 x 0.7 mm pixels, HU = slope * raw - 1024.</summary>
-        public static DicomDataset Slice(int z, double position = double.NaN, double spacing = 0.5, int slope = 1, bool withPosition = true, short[] pixels = null)
+        public static DicomDataset Slice(int z, double position = double.NaN, double spacing = 0.5, double slope = 1, bool withPosition = true, short[] pixels = null)
         {
             const string series = "1.2.3.1";
             var dataset = new DicomDataset();
@@ -100,6 +100,16 @@ namespace Oblevan.Tests
             string folder = NewFolder();
             for (int z = 0; z < count; z++) Write(folder, Slice(z), $"IM{z:D4}");
             return folder;
+        }
+
+        /// <summary>Runs the action on the folder bound read-only at a new folder, as files on a CD.</summary>
+        public static void ReadOnly(string folder, Action<string> action)
+        {
+            string mount = NewFolder();
+            var (exitCode, log) = Run("mount", $"-o bind,ro \"{folder}\" \"{mount}\"");
+            if (exitCode != 0) throw new InvalidOperationException(log);
+            try { action(mount); }
+            finally { Run("umount", $"-l \"{mount}\""); }
         }
 
         public static (int exitCode, string output) Run(string program, string arguments)

@@ -100,10 +100,11 @@ namespace Oblevan.Tests
         }
 
         [Fact]
-        public void UncompressedSeriesChosenInTheBrowserBecomesThePatientMesh()
+        public void UncompressedSeriesChosenInTheBrowserFromReadOnlyMediaBecomesThePatientMesh()
         {
             long start = Open();
-            Mesh mesh = Load(WriteSeries(8));
+            Mesh mesh = null;
+            DicomSeries.ReadOnly(WriteSeries(8), folder => mesh = Load(folder));
 
             AssertEncloses(mesh, 6);
             string log = Play.Log(start);

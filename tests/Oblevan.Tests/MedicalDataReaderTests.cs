@@ -28,9 +28,10 @@ namespace Oblevan.Tests
         }
 
         [Fact]
-        public void FolderAndDicomDirGiveTheSeriesAndItLoadsInHounsfieldUnits()
+        public void FolderAndDicomDirGiveTheSeriesAndItLoadsInHounsfieldUnitsWithAFractionalSlope()
         {
-            string folder = DicomSeries.WriteSeries(4);
+            string folder = DicomSeries.NewFolder();
+            for (int z = 0; z < 4; z++) DicomSeries.Write(folder, DicomSeries.Slice(z, slope: 0.5), $"IM{z:D4}");
             Series series = MedicalDataReader.ParseDicomFilesInFolder(folder).patientList[0].studyList[0].seriesList[0];
             Assert.Equal("1.2.3.1", series.seriesInstanceID);
             Assert.Equal(4, series.files.Count);
@@ -48,7 +49,7 @@ namespace Oblevan.Tests
             // The first slice (lowest instance number) is dropped when a series is loaded.
             Assert.Equal(new Vector3Int(8, 8, 3), image.voxelDimensions);
             for (int z = 0; z < 3; z++)
-                Assert.Equal(DicomSeries.Raw(z + 1, 9) - 1024, image.data[z * 64 + 9]);
+                Assert.Equal((short)(0.5 * DicomSeries.Raw(z + 1, 9) - 1024), image.data[z * 64 + 9]);
         }
     }
 }

@@ -270,8 +270,9 @@ namespace Oblevan
         {
             try
             {
-                // Set attributes to normal to avoid potential read-only issues
-                File.SetAttributes(file, FileAttributes.Normal);
+                // Set attributes to normal to avoid potential read-only issues. Read-only media and
+                // files without write permission keep theirs, as the file is only read.
+                try { File.SetAttributes(file, FileAttributes.Normal); } catch (UnauthorizedAccessException) { } catch (IOException) { }
                 // If the file is not a valid DICOM file, ignore it.
                 if (!DicomFile.HasValidHeader(file))
                 {
@@ -282,7 +283,7 @@ namespace Oblevan
                 int bytesToRead = 1024;
                 byte[] fileBytes = new byte[bytesToRead];
 
-                using (BinaryReader fileReader = new BinaryReader(new FileStream(file, FileMode.Open)))
+                using (BinaryReader fileReader = new BinaryReader(new FileStream(file, FileMode.Open, FileAccess.Read)))
                 {
                     // Skip the 128-byte preamble and the "DICM" prefix so the scan starts near the
                     // file meta group; the 1024-byte window is only a heuristic, and files whose

@@ -131,8 +131,8 @@ namespace Oblevan
 
             int rows = 0;
             int columns = 0;
-            int rescaleIntercept = 0;
-            int rescaleSlope = 1;
+            double rescaleIntercept = 0;
+            double rescaleSlope = 1;
             int dataIndex = 0;
             int fileCount = files.Count;
             // A positive determinant from DicomPatientOrientation means the slices are walked from
@@ -165,17 +165,17 @@ namespace Oblevan
                         // Lookup order: per-frame functional group first, then shared functional
                         // group, then the top-level tag, then the default 0. Any missing sequence
                         // or item throws and falls to the next level.
-                        rescaleIntercept = file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleIntercept);
+                        rescaleIntercept = file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleIntercept);
                     }
                     catch
                     {
                         try
                         {
-                            rescaleIntercept = file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleIntercept);
+                            rescaleIntercept = file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleIntercept);
                         }
                         catch
                         {
-                            rescaleIntercept = file.Dataset.Contains(DicomTag.RescaleIntercept) ? file.Dataset.Get<int>(DicomTag.RescaleIntercept) : 0;
+                            rescaleIntercept = file.Dataset.Contains(DicomTag.RescaleIntercept) ? file.Dataset.Get<double>(DicomTag.RescaleIntercept) : 0;
                         }
                     }
 
@@ -183,17 +183,17 @@ namespace Oblevan
                     {
                         // Same fallback chain as the intercept, with default 1. The value is read
                         // as an integer, so a fractional slope cannot be represented here.
-                        rescaleSlope = file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleSlope);
+                        rescaleSlope = file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleSlope);
                     }
                     catch
                     {
                         try
                         {
-                            rescaleSlope = file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleSlope);
+                            rescaleSlope = file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleSlope);
                         }
                         catch
                         {
-                            rescaleSlope = file.Dataset.Contains(DicomTag.RescaleSlope) ? file.Dataset.Get<int>(DicomTag.RescaleSlope) : 1;
+                            rescaleSlope = file.Dataset.Contains(DicomTag.RescaleSlope) ? file.Dataset.Get<double>(DicomTag.RescaleSlope) : 1;
                         }
                     }
 
@@ -395,8 +395,8 @@ namespace Oblevan
                 
                 int rows = 0;
                 int columns = 0;
-                int rescaleIntercept = 0;
-                int rescaleSlope = 1;
+                double rescaleIntercept = 0;
+                double rescaleSlope = 1;
                 int dataIndex = 0;
                 int fileCount = files.Count;
 
@@ -435,35 +435,35 @@ namespace Oblevan
 
                         try
                         {
-                            rescaleIntercept = file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleIntercept);
+                            rescaleIntercept = file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleIntercept);
                         }
                         catch
                         {
                             try
                             {
-                                rescaleIntercept = file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleIntercept);
+                                rescaleIntercept = file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleIntercept);
                             }
                             catch
                             {
                                 Debug.LogWarning("Rescale Intercept missing from Shared Functional Groups Sequence and Per Frame Functional Groups Sequence, using general Rescale Intercept value");
-                                rescaleIntercept = file.Dataset.Contains(DicomTag.RescaleIntercept) ? file.Dataset.Get<int>(DicomTag.RescaleIntercept) : 0;
+                                rescaleIntercept = file.Dataset.Contains(DicomTag.RescaleIntercept) ? file.Dataset.Get<double>(DicomTag.RescaleIntercept) : 0;
                             }
                         }
 
                         try
                         {
-                            rescaleSlope = file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleSlope);
+                            rescaleSlope = file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleSlope);
                         }
                         catch
                         {
                             try
                             {
-                                rescaleSlope = file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleSlope);
+                                rescaleSlope = file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleSlope);
                             }
                             catch
                             {
                                 Debug.LogWarning("Rescale Slope missing from Shared Functional Groups Sequence and Per Frame Functional Groups Sequence, using general Rescale Slope value");
-                                rescaleSlope = file.Dataset.Contains(DicomTag.RescaleSlope) ? file.Dataset.Get<int>(DicomTag.RescaleSlope) : 1;
+                                rescaleSlope = file.Dataset.Contains(DicomTag.RescaleSlope) ? file.Dataset.Get<double>(DicomTag.RescaleSlope) : 1;
                             }
                         }
 
@@ -605,37 +605,37 @@ namespace Oblevan
 
                     try
                     {
-                        file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleIntercept);
+                        file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleIntercept);
                     }
                     catch
                     {
                         try
                         {
-                            file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleIntercept);
+                            file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleIntercept);
                         }
                         catch
                         {
                             Debug.LogWarning("Rescale Intercept missing from Shared Functional Groups Sequence and Per Frame Functional Groups Sequence, using general Rescale Intercept value");
                             if (file.Dataset.Contains(DicomTag.RescaleIntercept))
-                                file.Dataset.Get<int>(DicomTag.RescaleIntercept);
+                                file.Dataset.Get<double>(DicomTag.RescaleIntercept);
                         }
                     }
 
                     try
                     {
-                        file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleSlope);
+                        file.Dataset.Get<DicomSequence>(DicomTag.PerFrameFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleSlope);
                     }
                     catch
                     {
                         try
                         {
-                            file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<int>(DicomTag.RescaleSlope);
+                            file.Dataset.Get<DicomSequence>(DicomTag.SharedFunctionalGroupsSequence).Items[0].Get<DicomSequence>(DicomTag.PixelValueTransformationSequence).Items[0].Get<double>(DicomTag.RescaleSlope);
                         }
                         catch
                         {
                             Debug.LogWarning("Rescale Slope missing from Shared Functional Groups Sequence and Per Frame Functional Groups Sequence, using general Rescale Slope value");
                             if (file.Dataset.Contains(DicomTag.RescaleSlope))
-                                file.Dataset.Get<int>(DicomTag.RescaleSlope);
+                                file.Dataset.Get<double>(DicomTag.RescaleSlope);
                         }
                     }
 
