@@ -123,7 +123,11 @@ namespace Oblevan.Tests
             Vector3[] uncompressed = Load(folder).vertices;
 
             long start = Open();
-            Mesh mesh = Load(compressed);
+            Browse(compressed);
+            // A cancelled folder dialog leaves the browsed folder to load.
+            Dialog.Answer("Browse For Folder", "xdotool windowfocus $W key Escape", "click " + browser + "browseButton");
+            Play.Run("click " + browser + "seriesEntryTable/Row", "click " + browser + "loadButton");
+            Mesh mesh = WaitForMesh(null);
             string log = Play.Log(start);
             Assert.Contains("Decompressing DICOM images\n", log);
             Assert.Contains("Decoding and loading DICOM images took", log);

@@ -97,11 +97,13 @@ namespace Oblevan
             browseButton.onClick.AddListener(() =>
             {
                 var path = Dialogs.SelectFolder("Select DICOM folder", currentDicomPath);
-                // A cancelled dialog yields an empty path, which still overwrites currentDicomPath
-                // below.
+                // A cancelled dialog yields an empty path, which leaves the shown folder and
+                // currentDicomPath as they are.
                 if (path != string.Empty)
+                {
                     DicomFolderSelected(path);
-                currentDicomPath = path;
+                    currentDicomPath = path;
+                }
             });
 
             // Assign callback to LOAD button
