@@ -20,10 +20,10 @@ namespace Oblevan
 
         /// <summary>
         /// This is written by DicomPatientOrientation and read by LoadDicomImages in the same
-        /// thread right after. Concurrent loads share this field.
+        /// thread right after. Each load thread has its own copy, so concurrent loads don't mix.
         /// </summary>
-        private static Matrix4x4 straightenedDicomToPatient;
-        private static bool distortedSeries = false;
+        [ThreadStatic] private static Matrix4x4 straightenedDicomToPatient;
+        [ThreadStatic] private static bool distortedSeries = false;
 
         public static void LoadDicomImagesFromPathInThread(string path, MedicalImageCallback callback, int patientIndex, int studyIndex, int seriesIndex)
         {
@@ -830,7 +830,7 @@ namespace Oblevan
             // normal. Below 0.99, which is roughly an 8 degree tilt, the stack is treated as
             // sheared and gets its own matrix.
             var dzNorm = System.Math.Abs(Vector3.Dot(z, sliceDirection));
-            // This is static state shared by every load. Its value belongs to the most recent
+            // This is static state of the load's thread. Its value belongs to the most recent
             // DicomPatientOrientation call and is read later by the loaders.
             distortedSeries = false;
             
