@@ -953,15 +953,19 @@ namespace Oblevan
                     measurementPoints[i] = pointsArray[i].ToPoint();
                 }
 
-                // Each mesh gets two slots. Slot 0 holds per-vertex HU values and slot 1 holds
-                // "normal distance". A slot stays null when the solver wrote no such field.
-                var distanceMaps = new float[analyzedMeshes.Length][][];
-                for (int i = 0; i < analyzedMeshes.Length; i++)
+                // Each shown mesh gets two slots. Slot 0 holds per-vertex HU values and slot 1 holds
+                // "normal distance". A slot stays null when the solver wrote no such field. Each
+                // mesh's fields are found by name, as the metal meshes filtered out above are not
+                // shown, so the indices of the two lists differ.
+                Mesh[] shownMeshes = analyzedMeshesManager.GetAllMeshes();
+                var distanceMaps = new float[shownMeshes.Length][][];
+                for (int i = 0; i < shownMeshes.Length; i++)
                 {
+                    DMesh.Mesh analyzedMesh = Array.Find(analyzedMeshes, mesh => mesh.name == shownMeshes[i].name);
                     distanceMaps[i] = new float[2][];
-                    if (analyzedMeshes[i].vertexFields.TryGetValue("huValues", out var huValues))
+                    if (analyzedMesh.vertexFields.TryGetValue("huValues", out var huValues))
                         distanceMaps[i][0] = huValues;
-                    if (analyzedMeshes[i].vertexFields.TryGetValue("normal distance", out var normalValues))
+                    if (analyzedMesh.vertexFields.TryGetValue("normal distance", out var normalValues))
                         distanceMaps[i][1] = normalValues;
                 }
 
@@ -1496,11 +1500,10 @@ namespace Oblevan
                         }
                     }
 
-                    // This index i addresses analyzedDMeshMeshes in parallel with
-                    // analyzedMeshesManager's meshes. That only holds if the manager keeps every
-                    // analyzed mesh in the same order. When metal meshes were filtered out in
-                    // OnSolverComplete, the two arrays can differ in length.
-                    if (!isCorrected && analyzedDMeshMeshes[i].vertexFields.TryGetValue("huValues", out var huValues))
+                    // The analyzed DMesh mesh is found by name: when metal meshes were filtered
+                    // out in OnSolverComplete, analyzedDMeshMeshes holds more meshes than
+                    // analyzedMeshesManager, so their indices differ.
+                    if (!isCorrected && Array.Find(analyzedDMeshMeshes, mesh => mesh.name == analyzedMeshes[i].name).vertexFields.TryGetValue("huValues", out var huValues))
                         comparingDistanceMaps[i][0] = huValues;
                     tempMeshes.Add(analyzedMeshes[i].name, DMeshLibrary.NewTriangleMesh(analyzedMeshes[i].vertices, analyzedMeshes[i].triangles));
                 }
