@@ -1765,8 +1765,11 @@ namespace Oblevan
             }
             else
             {
-                NotificationUtility.IssueInformation("ReportSendFail");
-                ThreadSyncUtility.Synchronize(() => StatusDisplay.SetStatus(null));
+                ThreadSyncUtility.Synchronize(() =>
+                {
+                    NotificationUtility.IssueInformation("ReportSendFail");
+                    StatusDisplay.SetStatus(null);
+                });
             }
         }
 
