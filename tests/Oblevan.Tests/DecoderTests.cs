@@ -88,8 +88,7 @@ namespace Oblevan.Tests
         [Fact]
         public void AppliesFractionalRescaleSlopeAndIntercept()
         {
-            string folder = DicomSeries.NewFolder(), output = Path.Combine(folder, "out");
-            for (int z = 0; z < 3; z++) DicomSeries.Write(folder, DicomSeries.Slice(z, slope: 0.5), $"IM{z}");
+            string folder = DicomSeries.WriteSeries(3, slope: 0.5), output = Path.Combine(folder, "out");
             var (exitCode, log) = Decode(folder, output);
             Assert.True(exitCode == 0, log);
             AssertSlices(AssertImage(output, 3), 3, slope: 0.5);

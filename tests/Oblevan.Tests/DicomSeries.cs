@@ -94,11 +94,11 @@ namespace Oblevan.Tests
             return path;
         }
 
-        /// <summary>Writes slices 0..count-1 of a series into the folder.</summary>
-        public static string WriteSeries(int count)
+        /// <summary>Writes slices 0..count-1 of a series, with the rescale slope given, into the folder.</summary>
+        public static string WriteSeries(int count, double slope = 1)
         {
             string folder = NewFolder();
-            for (int z = 0; z < count; z++) Write(folder, Slice(z), $"IM{z:D4}");
+            for (int z = 0; z < count; z++) Write(folder, Slice(z, slope: slope), $"IM{z:D4}");
             return folder;
         }
 

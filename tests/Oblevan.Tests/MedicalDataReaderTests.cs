@@ -30,8 +30,7 @@ namespace Oblevan.Tests
         [Fact]
         public void FolderAndDicomDirGiveTheSeriesAndItLoadsInHounsfieldUnitsWithAFractionalSlope()
         {
-            string folder = DicomSeries.NewFolder();
-            for (int z = 0; z < 4; z++) DicomSeries.Write(folder, DicomSeries.Slice(z, slope: 0.5), $"IM{z:D4}");
+            string folder = DicomSeries.WriteSeries(4, slope: 0.5);
             Series series = MedicalDataReader.ParseDicomFilesInFolder(folder).patientList[0].studyList[0].seriesList[0];
             Assert.Equal("1.2.3.1", series.seriesInstanceID);
             Assert.Equal(4, series.files.Count);
