@@ -978,7 +978,7 @@ namespace Oblevan
                 }
 
                 mainView.OnSolverComplete();
-                mainView.SetAnalyzedObjects(analyzedMeshesManager.GetAllMeshes(), distanceMaps, measurementAxes, landmarksDictionary, measurementPoints);
+                mainView.SetAnalyzedObjects(shownMeshes, distanceMaps, measurementAxes, landmarksDictionary, measurementPoints);
                 uiManager.SetActiveTab(resultsView);
 
                 if (ProductManager.availableLicenses.Contains(ProductName.Osteotomy))
